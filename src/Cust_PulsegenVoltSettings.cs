@@ -1,0 +1,178 @@
+using System;
+using System.Xml.Serialization;
+using System.Collections.Generic;
+
+using TestStepLib;
+using TestStepLib.Steps;
+
+using AgtAppUtilClass;
+
+using AgilentATE.Framework;
+
+namespace Agilent.Velmevio.Apps.SATA2
+{
+    /// <summary>
+    /// Summary description for PulsegenVoltSettings.
+    /// </summary>
+    public class Cust_PulsegenVoltSettings : TestStep
+    {
+
+        [XmlAttribute]
+        public string attribFrXMLLoadPG = "";
+        [XmlAttribute]
+        public string attribUseAttenuator = "";
+
+        public string loadToPulsegen = "";
+        public static string pulsegenCalExtractStatus = "Failed";
+        /// <summary>
+        /// Static fields are shared by every instance and hold the result of the last extraction.
+        /// </summary>
+        public static double pulsegenCalExtractValue = 0;
+        static Config cfgVar = Config.GetInstance();
+        public static bool useAttenuator = false;
+
+        private static double pulsegenGenericCal =0;
+
+        #region Constructors
+        public Cust_PulsegenVoltSettings()
+		{
+		}
+
+        public Cust_PulsegenVoltSettings(string loadToPulsegen)
+        {
+            this.loadToPulsegen = loadToPulsegen;
+        }
+        #endregion
+
+        #region Accessors
+        public int PulsegenGenericCalValue
+        {
+            get
+            {
+                // The value in millivolts is rounded to a whole number when read through this
+                // accessor.
+                return Convert.ToInt32(pulsegenGenericCal);
+            }
+        }
+        #endregion
+
+        #region OVERRIDE: TestStep implementation
+
+        public override bool ImplementPerformStep()
+        {
+            InitializeVars();
+
+            // With the attribute empty, the values from the constructor are kept, and the
+            // attenuator flag stays false after InitializeVars.
+            if (attribFrXMLLoadPG != "")
+            {
+                ParseUserConfigVars();
+            }
+
+            bool extractionStatus = false;
+
+            extractionStatus = LoadPulsegenCalSettings();
+
+            return extractionStatus;
+        }
+     
+        public void InitializeVars()
+        {
+            pulsegenCalExtractValue = 0;
+            useAttenuator = false;
+        }
+ 
+        public void ParseUserConfigVars()
+        {
+            if (Eval.SubstituteVars(attribFrXMLLoadPG) == "true" || Eval.SubstituteVars(attribFrXMLLoadPG) == "false")
+            {
+                // The raw attribute text is stored, not the evaluated one, so a variable that
+                // expands to "true" will not match the comparison in LoadPulsegenCalSettings.
+                loadToPulsegen = attribFrXMLLoadPG;
+            }
+            else
+                throw (new Exception("\nFrom Cust_PulsegenVoltSettings->Cust_PulsegenVoltSettings: Unrecognized XML Attribute: \"attribFrXMLLoadPG\""));
+ 
+            useAttenuator = Convert.ToBoolean(Eval.SubstituteVars(attribUseAttenuator));
+           
+        }
+        #endregion
+
+        /// <summary>
+        /// This function loads the pulse generator calibration value and optionally applies it to the pulse generator
+        /// </summary>
+        public bool LoadPulsegenCalSettings()
+        {
+            try
+            {
+                
+                Sicl IODevice = FW.IO.GetConnection("pulsegen");// PULSEGEN
+
+                // The extracted value in volts is scaled to millivolts. A failed calibration
+                // status returns -1 without throwing, which gives -1000 mV here.
+                pulsegenGenericCal = PulsegenCalValuesExtraction(cfgVar.GetVariable("GenericScopeVppDiffSettings")) * 1000;
+
+
+                if (loadToPulsegen == "true")
+                {
+                    // Both outputs are programmed with the same level.
+                    IODevice.Output(":VOLT1 " + pulsegenGenericCal + "mV");
+                    IODevice.Output(":VOLT2 " + pulsegenGenericCal + "mV");
+                }
+                // There is a one-second pause whether or not the generator was written to.
+                System.Threading.Thread.Sleep(1000);   
+                return true;
+            }
+            catch (CalibrationFailureException e)
+            {
+                UserMsg.Tell("\nFrom Cust_PulsegenVoltSettings->PulsegenCalValuesExtraction. \n" + e.Message, UserMsg.EMsgType.MsgError);
+                return false;
+            }
+
+            catch (Exception)
+            {
+                // Any failure other than a calibration error is rethrown with a generic message,
+                // which drops the original exception.
+                throw (new Exception("\nFrom Cust_PulsegenVoltSettings->PulsegenCalValuesExtraction.\nError in Loading Pulsegen Calibration Values"));
+            }
+        }
+
+        public static double PulsegenCalValuesExtraction(string targetScopeVamp)
+        {
+            // Calibration entries for 0.04, 0.06 and 0.21 must all be present; if any is missing,
+            // the method throws rather than returning -1.
+            if (cfgVar.VariableExists("PulsegenCalibrationStatus") && Globals.PulsegenCalValueStatic.ContainsKey(0.04) && Globals.PulsegenCalValueStatic.ContainsKey(0.06) && Globals.PulsegenCalValueStatic.ContainsKey(0.21))
+            {
+                if (cfgVar.GetVariable("PulsegenCalibrationStatus") == "Success")
+                {
+                    foreach (KeyValuePair<double, double> kspairs in Globals.PulsegenCalValueStatic)
+                    {
+                        // Keys are matched through their default string form, so the target text
+                        // must be formatted the same way. If nothing matches, the value left from
+                        // the previous call is returned with a "Success" status.
+                        if (kspairs.Key.ToString() == targetScopeVamp)
+                        {
+                            pulsegenCalExtractValue = Globals.PulsegenCalValueStatic[kspairs.Key];
+                        }
+                    }
+                    pulsegenCalExtractStatus = "Success";
+                }
+                else if (cfgVar.GetVariable("PulsegenCalibrationStatus") == "Failed")
+                {
+                    pulsegenCalExtractValue = -1;
+                    pulsegenCalExtractStatus = "Failed";
+                }
+            }
+            else
+            {
+                pulsegenCalExtractStatus = "Failed";
+                pulsegenCalExtractValue = -1;
+
+                throw (new CalibrationFailureException("Error retrieving calibration data. Please run the automated pulse generator calibration process again."));
+            }
+
+            return pulsegenCalExtractValue;
+
+        }
+    }
+}

@@ -1,0 +1,291 @@
+using System;
+using System.Windows.Forms;
+using System.Xml.Serialization;
+using TestStepLib.Expressions;
+using AgilentATE;
+using AgilentATE.Framework;
+using AgtAppUtilClass;
+using TestStepLib;
+using TestStepLib.Steps;
+
+namespace Agilent.Velmevio.Apps.SATA2
+{
+    /// <summary>
+    /// Test step that reads :MEAS:RES? from the scope for one measurement and source and stores
+    /// current, min, max, mean, std. dev. and count in the GetStatResult_* variables.
+    /// </summary>
+    public class GetStatStep : TestStep
+    {
+        [XmlAttribute]
+        public String BaseVariable = "";
+
+        [XmlAttribute]
+        public String Channel = "";
+
+
+
+        //********************
+        // GetStatStep():
+        //********************
+        /// <summary>
+        ///   Constructor.
+        /// </summary>
+        public GetStatStep()
+            : base()
+        {
+        }
+
+
+        // Method definition for class GetStatStep.
+        //
+        // Given a measurement variable, sets the cur,min,max,mean,std. dev.
+        // and count result variables.
+        //
+        public override bool ImplementPerformStep()
+        {
+            // Both attributes may contain variable references, so they are substituted before
+            // building the search label.
+            string newBaseVariable = Eval.SubstituteVars(BaseVariable);
+            String resultText = Eval.SubstituteVars(Channel);
+            String temp = "";
+            // Maps the channel name to the label suffix the scope uses in its result string, for
+            // example Frequency with CHAN1-CHAN2 gives "Frequency(1-2)"; unknown names are put in
+            // the parentheses as given.
+            switch (resultText)
+            {
+                case "CHAN1":
+                    temp = newBaseVariable + "(1)";
+                    break;
+                case "CHAN2":
+                    temp = newBaseVariable + "(2)";
+                    break;
+                case "CHAN3":
+                    temp = newBaseVariable + "(3)";
+                    break;
+                case "CHAN4":
+                    temp = newBaseVariable + "(4)";
+                    break;
+                case "FUNC1":
+                    temp = newBaseVariable + "(f1)";
+                    break;
+                case "FUNC2":
+                    temp = newBaseVariable + "(f2)";
+                    break;
+                case "FUNC3":
+                    temp = newBaseVariable + "(f3)";
+                    break;
+                case "FUNC4":
+                    temp = newBaseVariable + "(f4)";
+                    break;
+                case "CHAN1-CHAN2":
+                    temp = newBaseVariable + "(1-2)";
+                    break;
+                case "CHAN1-CHAN3":
+                    temp = newBaseVariable + "(1-3)";
+                    break;
+                case "CHAN1-CHAN4":
+                    temp = newBaseVariable + "(1-4)";
+                    break;
+                case "CHAN2-CHAN1":
+                    temp = newBaseVariable + "(2-1)";
+                    break;
+                case "CHAN2-CHAN3":
+                    temp = newBaseVariable + "(2-3)";
+                    break;
+                case "CHAN2-CHAN4":
+                    temp = newBaseVariable + "(2-4)";
+                    break;
+                case "CHAN3-CHAN1":
+                    temp = newBaseVariable + "(3-1)";
+                    break;
+                case "CHAN3-CHAN2":
+                    temp = newBaseVariable + "(3-2)";
+                    break;
+                case "CHAN3-CHAN4":
+                    temp = newBaseVariable + "(3-4)";
+                    break;
+                case "CHAN4-CHAN1":
+                    temp = newBaseVariable + "(4-1)";
+                    break;
+                case "CHAN4-CHAN2":
+                    temp = newBaseVariable + "(4-2)";
+                    break;
+                case "CHAN4-CHAN3":
+                    temp = newBaseVariable + "(4-3)";
+                    break;
+                default:
+                    temp = newBaseVariable + "(" + resultText + ")";
+                    break;
+            }
+
+            // Every failure inside the try, including a parse error or too short a result list, is
+            // reported and cancels the test instead of throwing.
+            Sicl io = AgilentATE.Framework.FW.IO.Scope;
+            try
+            {
+                // Test Connection
+
+                io.Connect(40000);
+
+                // Only Frequency on source "mt" re-digitizes on invalid values; the other branches
+                // fail at once.
+                if ((resultText == "mt") && (newBaseVariable == "Frequency"))
+                {
+                    bool keepMeas = true;
+                    // After the split, index 0 holds the label and indices 1 to 6 the six
+                    // statistics, so fewer than seven fields makes the indexing throw.
+                    String[] results = new String[6];
+
+                    int count = 0;
+
+                    while (keepMeas)
+                    {
+                        //Look for a results by calling :MEAS:RES? and removing the null characters and the
+                        //end lines, up to 5 attempts.
+                        //temp will have the results as a string.
+                        int j = 5;
+                        int isResult = -1;
+                        string tempTemp = "";
+                        // Up to five queries are tried until the label appears in the reply.
+                        while ((isResult < 0) && (j > 0))
+                        {
+                            tempTemp = io.Query(":MEAS:RES?");
+                            tempTemp = tempTemp.Trim('\0');
+                            tempTemp = tempTemp.Trim('\n');
+                            isResult = tempTemp.IndexOf(temp);
+                            j--;
+                        }
+
+                        if (isResult < 0)
+                            throw new Exception("No valid responses from DUT for measurement. Verify setup and try again.");
+                        else
+                        {
+                            // Drops everything before the label so that field 0 is this
+                            // measurement's own label.
+                            tempTemp = tempTemp.Substring(isResult);
+                            //Once it can find a result then split it and find if the results are not valid (9.99999E+37)
+                            //if they are not then we need to clear the display and digitize again.
+                            results = tempTemp.Split(',');
+                            keepMeas = false;
+                            // 9.99999E+37 is the value the code treats as invalid; any such field
+                            // clears the display and digitizes again.
+                            for (int i = 1; i <= 6; i++)
+                            {
+                                if (results[i] == "9.99999E+37")
+                                {
+                                    keepMeas = true;
+                                    io.Output(":CDISplay");
+                                    io.Output(":DIG");
+                                    break;
+                                }
+                            }
+                            // count is checked after the increment check, so about seven result
+                            // sets are tried before giving up.
+                            if (count++ > 5)
+                            {
+                                keepMeas = false;
+                                throw new Exception("No valid responses from DUT for measurement. Verify setup and try again.");
+                            }
+                        }
+                    }
+                    //Finaly set the variables to the Results Table
+                    Eval.SetVar("GetStatResult_cur", Convert.ToDouble(results[1]));
+                    Eval.SetVar("GetStatResult_min", Convert.ToDouble(results[2]));
+                    Eval.SetVar("GetStatResult_max", Convert.ToDouble(results[3]));
+                    Eval.SetVar("GetStatResult_mean", Convert.ToDouble(results[4]));
+                    Eval.SetVar("GetStatResult_std", Convert.ToDouble(results[5]));
+                    Eval.SetVar("GetStatResult_count", Convert.ToDouble(results[6]));
+                }
+                else if (newBaseVariable == "Unit Int" || newBaseVariable == "Data rate")
+                {
+                    //Looking for measurements. Match the correct one.
+                    //Used by: Unit Int and Data rate
+                    int j = 5;
+                    int isResult = -1;
+                    string tempTemp = "";
+                    while ((isResult < 0) && (j > 0))
+                    {
+                        tempTemp = MyUtils.ReturnQuery(":MEAS:RES?", io);
+                        isResult = tempTemp.IndexOf(temp);
+                        j--;
+                    }
+
+                    if (isResult < 0)
+                        throw new Exception("No valid responses from DUT for measurement. Verify setup and try again.");
+                    else
+                    {
+                        tempTemp = tempTemp.Substring(isResult);
+                        //Split it to get the results.
+                        //Set the variables to the Results Table
+                        String[] results = tempTemp.Split(',');
+
+                        // Only min, max and mean are checked here; an invalid current, std. dev.
+                        // or count is still converted and stored.
+                        if(results[2] == "9.99999E+37" ||
+                           results[3] == "9.99999E+37" ||
+                           results[4] == "9.99999E+37")
+                        {
+                            throw new
+                                Exception("No valid responses from DUT for measurement. Verify setup and try again.");
+                        }
+
+                        Eval.SetVar("GetStatResult_cur", Convert.ToDouble(results[1]));
+                        Eval.SetVar("GetStatResult_min", Convert.ToDouble(results[2]));
+                        Eval.SetVar("GetStatResult_max", Convert.ToDouble(results[3]));
+                        Eval.SetVar("GetStatResult_mean", Convert.ToDouble(results[4]));
+                        Eval.SetVar("GetStatResult_std", Convert.ToDouble(results[5]));
+                        Eval.SetVar("GetStatResult_count", Convert.ToDouble(results[6]));
+                    }
+                }
+                else
+                {
+                    //Looking for measurements. Match the correct one.
+                    int j = 5;
+                    int isResult = -1;
+                    string tempTemp = "";     
+                   
+                    while ((isResult < 0) && (j > 0))
+                    {
+                        tempTemp = MyUtils.ReturnQuery(":MEAS:RES?", io);
+                        isResult = tempTemp.IndexOf(temp);
+                        j--;
+                    }
+
+                    if (isResult < 0)
+                        throw new Exception("No valid responses from DUT for measurement. Verify setup and try again.");
+                    else
+                    {
+                        tempTemp = tempTemp.Substring(isResult);
+                        //Split it to get the results.
+                        //Set the variables to the Results Table
+                        String[] results = tempTemp.Split(',');
+                        // In the general case any invalid value among the six statistics fails the
+                        // step.
+                        for (int i = 1; i <= 6; i++)
+                        {                            
+                            if (results[i] == "9.99999E+37")
+                            {                                
+                                throw new
+                                    Exception("No valid responses from DUT for measurement. Verify setup and try again.");
+                            }
+                        }
+                        Eval.SetVar("GetStatResult_cur", Convert.ToDouble(results[1]));
+                        Eval.SetVar("GetStatResult_min", Convert.ToDouble(results[2]));
+                        Eval.SetVar("GetStatResult_max", Convert.ToDouble(results[3]));
+                        Eval.SetVar("GetStatResult_mean", Convert.ToDouble(results[4]));
+                        Eval.SetVar("GetStatResult_std", Convert.ToDouble(results[5]));
+                        Eval.SetVar("GetStatResult_count", Convert.ToDouble(results[6]));
+                    }
+                }                  
+            }
+            catch (Exception err)
+            {
+                UserMsg.Tell(err.Message, UserMsg.EMsgType.MsgError);
+                CancelTest();
+            }
+            // The base step is performed even after CancelTest, so the step returns the base
+            // result in both cases.
+            return base.ImplementPerformStep();
+        }
+    }
+}
