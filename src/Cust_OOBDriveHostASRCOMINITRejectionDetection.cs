@@ -1,7 +1,6 @@
 using System;
 using TestStepLib;
 using TestStepLib.Steps;
-using TestStepLib.Test;
 using AgtAppUtilClass;
 using MathWorks.MATLAB.NET.Arrays;
 

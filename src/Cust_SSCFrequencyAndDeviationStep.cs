@@ -70,13 +70,12 @@ namespace Agilent.Velmevio.Apps.SATA2
 				InitializeVars();
 				ParseUserConfigVars();
 				SSCDisplaySetup();
-				// The comparison is case-sensitive, so a config value of "Auto" or "Manual"
-				// matches neither branch and the results are computed from empty arrays.
-				if (SSCAutoManual == "auto")
+				// The comparison ignores case, so "Auto" (the default) and "Manual" match.
+				if (SSCAutoManual.ToUpper() == "AUTO")
 				{
 					RepeatAutoSSCAcquisitions();
 				}
-				else if (SSCAutoManual == "manual")
+				else if (SSCAutoManual.ToUpper() == "MANUAL")
 				{
 					ManualSSCMeasurement();
 				}
@@ -138,7 +137,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 			try
 			{
 				CheckForCancel();
-				ScopeIO = Framework.FW.IO.Scope;
+				ScopeIO = AgilentATE.Framework.FW.IO.Scope;
 				ScopeIO.Output(":CDISPLAY");
 				ScopeIO.Output(":MEASURE:CLEAR");
 				ScopeIO.Output(":DISPLAY:GRATicule GRID");
@@ -218,7 +217,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 			try
 			{
 				CheckForCancel();
-				ScopeIO = Framework.FW.IO.Scope;
+				ScopeIO = AgilentATE.Framework.FW.IO.Scope;
 				bool resultGood = false;
 				// One SSC cycle is taken as 33.33 us, about a 30 kHz modulation. At 0.1 ns between
 				// samples (10 GSa/s) that is 333,333 intervals, so 333,334 samples per cycle.
@@ -420,13 +419,13 @@ namespace Agilent.Velmevio.Apps.SATA2
 			bool retResult = false;
 			try
 			{
-				ScopeIO = Framework.FW.IO.Scope;
+				ScopeIO = AgilentATE.Framework.FW.IO.Scope;
 				long oldTimeout = ScopeIO.Timeout;
 				// A 3-minute timeout is set because the statistics query over a long record can be
 				// slow. The previous timeout is only restored if the query succeeds.
-				ScopeIO.Timeout = (long)180000;
+				ScopeIO.Timeout = 180000;
 				string stringResults = ScopeIO.Query(":meas:res?");
-				ScopeIO.Timeout = oldTimeout;
+				ScopeIO.Timeout = (int)oldTimeout;
 				string[] tokens = stringResults.Split(',');
 				// Fields are read by position in the :meas:res? reply. Field 4 is the mean
 				// frequency and decides validity; 18, 11 and 6 are taken as Vmax, Vmin and the
@@ -479,7 +478,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 			try
 			{
 				
-				ScopeIO = Framework.FW.IO.Scope;
+				ScopeIO = AgilentATE.Framework.FW.IO.Scope;
 				int null2decWarning =0;
 				double AxBx = 0;
 				PercentComplete = 0;
@@ -501,12 +500,12 @@ namespace Agilent.Velmevio.Apps.SATA2
 						ScopeIO.Output(":MEASURE:FREQuency MTREND,RISing");
 						ScopeIO.Output(":MARKer:MODE MEASurement");
 						ScopeIO.Output(":DIG");
-						// Vmin and Vmax are stored on every retry of the inner loop, so these
-						// counters can run ahead of the frequency counter and overrun the arrays.
-						this.SSCVmin[this.SSCVminCounter] = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmin? MTREND", ScopeIO));
-						this.SSCVminCounter++;
-						this.SSCVmax[this.SSCVmaxCounter] = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmax? MTREND", ScopeIO));
-						this.SSCVmaxCounter++;
+						// Vmin and Vmax of the latest try go in this sample's slot, so their counters
+						// stay in step with the frequency counter.
+						this.SSCVmin[this.SSCFrequencyCounter] = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmin? MTREND", ScopeIO));
+						this.SSCVminCounter = this.SSCFrequencyCounter + 1;
+						this.SSCVmax[this.SSCFrequencyCounter] = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmax? MTREND", ScopeIO));
+						this.SSCVmaxCounter = this.SSCFrequencyCounter + 1;
 						AxBx = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,RISing", ScopeIO));
 						// A frequency above 300 kHz, or the no-result value, counts as a failed
 						// edge. The rising edge is tried first, then the falling edge.

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using AgtAppUtilClass;
 using AutomatedTestEngine;
 using TestStepLib.Steps;
-using TestStepLib.Settings;
 using TestStepLib.Max;
 using System.Drawing;
 using System.Xml.Serialization;

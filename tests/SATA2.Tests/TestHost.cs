@@ -1,0 +1,145 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml;
+using System.Xml.Serialization;
+using AgtAppUtilClass;
+using HostStubs.Instruments;
+using TestStepLib;
+using TestStepLib.Steps;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SATA2.Tests
+{
+	/// <summary>Runs the plug-in's code as the host does: settings, instrument reply files, steps read from plan XML.</summary>
+	public static class TestHost
+	{
+		public static readonly string RepoDir = FindRepo();
+
+		private static string FindRepo()
+		{
+			string dir = AppDomain.CurrentDomain.BaseDirectory;
+			while (!Directory.Exists(Path.Combine(dir, "config")))
+				dir = Path.GetDirectoryName(dir);
+			return dir;
+		}
+
+		/// <summary>Points the host at a fresh folder: settings, the two reply files (given as text) and the shipped config.</summary>
+		public static string Setup(string scopeReplies, string pulsegenReplies = "")
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "sata2-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			File.WriteAllText(Path.Combine(dir, "scope.txt"), scopeReplies);
+			File.WriteAllText(Path.Combine(dir, "pulsegen.txt"), pulsegenReplies);
+			File.WriteAllText(Path.Combine(dir, "settings.txt"),
+				"TestConfigDir=" + Path.Combine(RepoDir, "config") + "\nScopeAddress=TCPIP0::localhost::inst0::INSTR\n" +
+				"ReportDir=report\nReportFilesDir=report\nCurrentConnection=DUT_Type_Connection\n" +
+				"ScopeReplyFile=scope.txt\nPulsegenReplyFile=pulsegen.txt\n");
+			Settings.Load(Path.Combine(dir, "settings.txt"));
+			SimulatedInstrument.Reset();
+			Test.Current = new Test("test");
+			return dir;
+		}
+
+		/// <summary>A step read from its plan XML element, as the host reads it, bound to the current test.</summary>
+		public static T Step<T>(string xml) where T : TestStep
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(xml);
+			T step = (T)new XmlSerializer(typeof(T)).Deserialize(new XmlNodeReader(doc.DocumentElement));
+			step.SetObjRefs(Evaluator.Instance, Test.Current);
+			return step;
+		}
+
+		public static string Cfg(string name)
+		{
+			return Config.GetInstance().GetVariable(name);
+		}
+
+		public static double Var(string name)
+		{
+			return Evaluator.Instance.GetVar(name);
+		}
+
+		public static SimulatedInstrument Scope
+		{
+			get { return SimulatedInstrument.Get("scope"); }
+		}
+
+		public static SimulatedInstrument Pulsegen
+		{
+			get { return SimulatedInstrument.Get("pulsegen"); }
+		}
+
+		/// <summary>
+		/// Answers the next windows as a user would: for each answer in turn, waits for an open form of type TForm
+		/// (a message box by default) and clicks its button with that text. Returns the texts of the forms answered.
+		/// </summary>
+		public static Answerer Answer(params string[] buttons)
+		{
+			return new Answerer(form => form is UserMsgForm, buttons);
+		}
+
+		public static Answerer AnswerForm<TForm>(params string[] buttons) where TForm : Form
+		{
+			return new Answerer(form => form is TForm, buttons);
+		}
+
+		public class Answerer : IDisposable
+		{
+			public readonly System.Collections.Generic.List<string> Shown = new System.Collections.Generic.List<string>();
+			private readonly Thread mThread;
+			private volatile bool mStop;
+
+			public Answerer(Func<Form, bool> match, string[] buttons)
+			{
+				mThread = new Thread(() =>
+				{
+					foreach (string button in buttons)
+					{
+						Form form = null;
+						while (form == null && !mStop)
+						{
+							Thread.Sleep(50);
+							foreach (Form open in Application.OpenForms)
+								if (match(open) && open.Visible && !Shown.Contains(open.GetHashCode() + ""))
+									form = open;
+						}
+						if (form == null)
+							return;
+						Shown.Add(form.GetHashCode() + "");
+						Shown.Add(form is UserMsgForm ? ((UserMsgForm)form).MessageText : form.Text);
+						form.Invoke((MethodInvoker)delegate { Click(form, button); });
+					}
+				});
+				mThread.IsBackground = true;
+				mThread.Start();
+			}
+
+			private static void Click(Control parent, string text)
+			{
+				foreach (Control c in parent.Controls)
+				{
+					if (c is ButtonBase && c.Text.Replace("&", "") == text && c.Enabled)
+					{
+						if (c is Button)
+							((Button)c).PerformClick();
+						else
+							((ButtonBase)c).GetType().GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
+						return;
+					}
+					Click(c, text);
+				}
+			}
+
+			public void Dispose()
+			{
+				mStop = true;
+				mThread.Join(2000);
+			}
+		}
+	}
+}
