@@ -97,8 +97,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 		public void SetVariables()
 		{
-			// These names are read by later steps; DutTxDiffOffset receives the single-ended
-			// offset, not the computed differential offset.
+			// These names are read by later steps.
 			Eval.SetVar(	"DutTxPosScale",
 				DutTxVertScalePos		);
 
@@ -115,7 +114,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 				DutTxDiffScale		);
 
 			Eval.SetVar(	"DutTxDiffOffset",
-				DutTxOffset		);
+				DutTxDiffOffset		);
 		}
 
 		public void Scaling()

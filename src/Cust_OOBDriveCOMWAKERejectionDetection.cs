@@ -181,7 +181,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge);
 
                     //Spawn class to store TriggerPulse Information 
-                    triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, runningEdgeCounter, triggerPulseTimeTarget);
+                    triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, totalTriggerEdgeCounter, triggerPulseTimeTarget);
 
                     // Spawn class to store OOB Information
 

@@ -232,7 +232,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     DutTriggerPreviousEdge = DutTriggerCurrentEdge;
 
                     this.DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? 0," + triggerPolarity + runningTriggerEdgeCounter + ",CHAN4"));
-                    triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, runningEdgeCounter, triggerPulseTimeTarget);
+                    triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, totalTriggerEdgeCounter, triggerPulseTimeTarget);
 
                     ScopeIO.Output(":MARKer:X2Y2source CHAN4");
                     ScopeIO.Output(":MARKER:Y1POSITION 0");

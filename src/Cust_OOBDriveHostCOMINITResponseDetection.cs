@@ -187,7 +187,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 					ScopeIO.Output(":MARKer:X2Y2source CHAN4");	
 					ScopeIO.Output(":MARKER:Y2POSITION 0");
 					ScopeIO.Output(":MARKER:X2POSITION "+DutTriggerCurrentEdge);
-					triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, runningEdgeCounter, triggerPulseTimeTarget);					
+					triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, totalTriggerEdgeCounter, triggerPulseTimeTarget);					
 					BurstGapVerification();
 					oobSignal[oobSignalCounter] = new Cust_OOBSignal(oobSignalCounter,targetOOBResponse,oobBurst,oobGap);					
 					// Checks that the bursts and gaps just measured lie between this trigger

@@ -253,7 +253,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 					ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge);					
 			
 					// Obtain pulse value
-					triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge,DutTriggerCurrentEdge, runningEdgeCounter, triggerPulseTimeTarget);
+					triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge,DutTriggerCurrentEdge, totalTriggerEdgeCounter, triggerPulseTimeTarget);
 								
 					//Determines if COMINIT or COMWAKE expected
 					DetermineTargetOOBReponse(false);

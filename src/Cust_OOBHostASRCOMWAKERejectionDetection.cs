@@ -182,7 +182,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     ScopeIO.Output(":MARKER:Y2POSITION 0");
                     ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge);
 
-                    triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, runningEdgeCounter, triggerPulseTimeTarget);
+                    triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, totalTriggerEdgeCounter, triggerPulseTimeTarget);
                     
                     // Before analysis: toggles the expected response for every signal after the
                     // first, and flips prevOOBResponse to match.

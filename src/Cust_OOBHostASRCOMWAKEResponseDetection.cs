@@ -205,7 +205,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     ScopeIO.Output(":MARKer:X2Y2source CHAN4");
                     ScopeIO.Output(":MARKER:Y2POSITION 0");
                     ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge);
-                    triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, runningEdgeCounter, triggerPulseTimeTarget);
+                    triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, totalTriggerEdgeCounter, triggerPulseTimeTarget);
                     // Resets the flag on every signal, so gap errors are raised unless something
                     // clears the flag.
                     throwOOBError = true; //true -> flag no errors. GapDetection for an oobSignal only. set false only while verifying multi bursts in one oob signal

@@ -197,7 +197,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                     // The trigger array holds 150 entries, so more than 150 passes before the
                     // position reaches 2 ms would overrun it.
-                    triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, runningEdgeCounter, triggerPulseTimeTarget);
+                    triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, totalTriggerEdgeCounter, triggerPulseTimeTarget);
 
                     // Set before DetermineOOBCountType so that the COMWAKE counter is the one
                     // copied into the burst and gap records.
@@ -291,7 +291,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             // Any edge that falls before the end of the trigger pulse means an unexpected extra
             // signal followed the one just checked.
             if (DutTxDiffStartEdge < triggerPulse[totalTriggerEdgeCounter].endTrigEdge || DutTxDiffEndEdge < triggerPulse[totalTriggerEdgeCounter].endTrigEdge)  //Test Edges are next to OOB signal
-                throw new OOBInconsistencyException("No Rising or Falling Edge should be detected after COMINIT verification. " +
+                throw new OOBInconsistencyException("No Rising or Falling Edge should be detected after COMWAKE verification. " +
                                                     "Possible occurence of COMWAKE or Speed Negotiation Sequence");
         }
 

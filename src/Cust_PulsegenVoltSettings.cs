@@ -86,9 +86,7 @@ namespace Agilent.Velmevio.Apps.SATA2
         {
             if (Eval.SubstituteVars(attribFrXMLLoadPG) == "true" || Eval.SubstituteVars(attribFrXMLLoadPG) == "false")
             {
-                // The raw attribute text is stored, not the evaluated one, so a variable that
-                // expands to "true" will not match the comparison in LoadPulsegenCalSettings.
-                loadToPulsegen = attribFrXMLLoadPG;
+                loadToPulsegen = Eval.SubstituteVars(attribFrXMLLoadPG);
             }
             else
                 throw (new Exception("\nFrom Cust_PulsegenVoltSettings->Cust_PulsegenVoltSettings: Unrecognized XML Attribute: \"attribFrXMLLoadPG\""));

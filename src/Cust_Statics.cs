@@ -395,12 +395,12 @@ namespace Agilent.Velmevio.Apps.SATA2
             {
                 String dbgCalIntrplStatus = (String)calDbgIntrplKey.GetValue("DebugCalibrationAndInterpolationStatus");
                 String regPulsegenStatus = (String)calDataKey.GetValue("PulsegenCalStatus");
-                //Set to a decimal type so that I may use the Math.Round() method on the data I get from the registry
-                decimal calSteps = Math.Round(Convert.ToDecimal(calDbgIntrplKey.GetValue("DebugCalSteps")),3);
 
                 //First Case: Both calibration and interpolation are good
                 if ((dbgCalIntrplStatus == "Success") && (regPulsegenStatus == "Success"))
                 {
+                    //Set to a decimal type so that I may use the Math.Round() method on the data I get from the registry
+                    decimal calSteps = Math.Round(Convert.ToDecimal(calDbgIntrplKey.GetValue("DebugCalSteps")),3);
                     cfgVar.SetVariable("PulsegenCalibrationStatus", "Success");
                     cfgVar.SetVariable("DebugCalibrationAndInterpolationStatus", "Success");
                     cfgVar.SetVariable("VthreshDebugResponsetoInconsistentSteps",calSteps.ToString());

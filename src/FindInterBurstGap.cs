@@ -523,7 +523,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     }
                 }
                 //This is done here because in the loop the last edge was not yet calculated and gaps were -ve 
-                if (firstEdgeOnly == "false")
+                if (firstEdgeOnly != "true")
                 {
                     float LargestOOBGap, LargestOOBBurst, SmallestOOBGap, SmallestOOBBurst;
                     float temporaryOOBGaps, temporaryOOBValue;
@@ -539,7 +539,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     SmallestOOBGap = Math.Abs(OOBBurstProperty[0].TimeStampOfLastEdge - OOBBurstProperty[1].TimeStampOfFirstEdge);
                     // ArrayIndex marks the gap whose end bursts receive the markers. It must stay
                     // at 4 or below, because burst [ArrayIndex + 1] is read later.
-                    ArrayIndex = 1;
+                    ArrayIndex = 0;
                     temporaryOOBGaps = 0;
                     temporaryOOBValue = 0;
 

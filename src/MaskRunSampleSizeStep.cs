@@ -90,7 +90,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 								//To cancel the current test and proceed to the next one to be run after currect test.
 							else
 							{
-								UserMsg.Tell("Maximum of 6 retries has been met, current test will be cancelled. " +
+								UserMsg.Tell("Maximum of 4 retries has been met, current test will be cancelled. " +
 									"Please verify the setup and the required test pattern is available before retry.", 
 									UserMsg.EMsgType.Exclamation);
 								cancelTest=true;

@@ -206,10 +206,6 @@ namespace Agilent.Velmevio.Apps.SATA2
                     SiclDevice Device = TestStepLib.SiclDevices.GetDevice("pulsegen");
                     Device.Address = txtSICLAddress;
                 }
-                SiclDevice dev = TestStepLib.SiclDevices.GetDevice("pulsegen");
-                // Overwrites whichever address was set just above with PulsegenIPAddress, so in
-                // SICL mode the device address ends up as the IP text.
-                dev.Address = PulsegenIPAddress;
                 Sicl sicl = (Sicl)AgilentATE.Framework.FW.IO.GetConnection("pulsegen");
                 String result = "";
                 result = sicl.Query(QUERY_COMMAND);

@@ -882,7 +882,7 @@ namespace Agilent.Velmevio.Apps.SATA2
       mTestFilters.Add(DriveString + GenIString + InterfaceIString + PulseGenGood + SSCUnChecked + DCModeUnChecked, new int[] { 10, 15, 28, 29, 40, 63, 66, 80, 91, 330, 331, 332, 333, 334, 335, 336, 337, 338, 339, 340, 341, 342, 355, 
                                                                                                                       356 });
       // m                                                                                                                 
-      mTestFilters.Add(DriveString + GenIString + InterfaceMString + PulseGenGood + SSCUnChecked + DCModeUnChecked, new int[] { 10, 15, 28, 29, 40, 63, 66, 80, 91, 330, 331, 332, 333, 334, 335, 336, 337, 338, 339, 340, 341, 342, 350, 355, 
+      mTestFilters.Add(DriveString + GenIString + InterfaceMString + PulseGenGood + SSCUnChecked + DCModeUnChecked, new int[] { 10, 15, 28, 29, 40, 63, 66, 80, 91, 330, 331, 332, 333, 334, 335, 336, 337, 338, 339, 340, 341, 342, 355, 
                                                                                                                       356 });
       // x                                                                                                              
       mTestFilters.Add(DriveString + GenIString + InterfaceXString + PulseGenGood + SSCUnChecked + DCModeUnChecked, new int[] { 11, 17, 26, 27, 40, 64, 67, 75, 76, 80, 91, 330, 331, 332, 333, 334, 335, 336, 337, 338, 339, 340, 341, 

@@ -177,7 +177,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 			// asks the user for a choice.
 			if (MsgBoxButton != MessageBoxButtons.OK)
 			{
-                DialogResult result = UserMsg.Ask(realMessage, "" , MsgBoxButton, MsgBoxDefaultButton);
+                DialogResult result = UserMsg.Ask(realMessage, realTitle, MsgBoxButton, MsgBoxDefaultButton);
 				evaluateDialogResult(result);
 
                 // Success is set again after the answer is handled, so this step never returns
@@ -186,7 +186,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 			} 
 			else if (MsgBoxButton == MessageBoxButtons.OK)
 			{
-                UserMsg.Tell(realMessage, UserMsg.EMsgType.MsgInformation);
+                UserMsg.Tell(realMessage, realTitle, UserMsg.EMsgType.MsgInformation);
 				SuccessFlag = true;
 			}
 

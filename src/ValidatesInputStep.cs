@@ -83,11 +83,11 @@ namespace Agilent.Velmevio.Apps.SATA2
                         errorMessageFormattedString += "-  " + s + "\n";
 
                     errorMessageFormattedString += "\nPlease verify the setups / connections are correct and rerun the test.\n\n";
-                    errorMessageFormattedString += "Press OK to abort the remaining test(s), or Retry to ignore this message to continue the test.\n";
+                    errorMessageFormattedString += "Press Cancel to abort the remaining test(s), or Retry to ignore this message to continue the test.\n";
 
 
                     // Retry would return DialogResult.Retry, Cancel would retun DialogResult.Cancel
-                    DialogResult pressedButton = UserMsg.Ask("Signals validation failed", "", MessageBoxButtons.RetryCancel, MessageBoxDefaultButton.Button1);
+                    DialogResult pressedButton = UserMsg.Ask(errorMessageFormattedString, "Signals validation failed", MessageBoxButtons.RetryCancel, MessageBoxDefaultButton.Button1);
                     // Cancel aborts the whole test; Retry continues the test anyway.
                     if (pressedButton == DialogResult.Cancel)
                     {
@@ -121,9 +121,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             IODevice.Output(":MEASure:CLOCK:METHod FIXed,AUTO");
             IODevice.Output(":MEAS:DEF THR,PERC,80,50,20,"+Channel);
             IODevice.Output(":MEAS:DEF TOPBASE, MINMax," + Channel);
-            // The %EV:...% token is sent to the scope exactly as written; it is not run through
-            // Eval.SubstituteVars in this method.
-            IODevice.Output(":MEASURE:DATarate,semi,%EV:Nominal_DUT_DataRate% "+Channel);
+            IODevice.Output(Eval.SubstituteVars(":MEASURE:DATarate,semi,%EV:Nominal_DUT_DataRate% "+Channel));
             
             queryResult = IODevice.Query(":MEASURE:DATarate? " + Channel);
             queryResult = queryResult.Trim('\n');

@@ -181,10 +181,9 @@ namespace Agilent.Velmevio.Apps.SATA2
 							}
 							else if (answer==DialogResult.Retry)
 							{
-								// Retry resets MaxCount to 0 and returns to TRIGGered sweep.
-								// Counter stays at 4, so every later pass goes straight back to
-								// this prompt rather than polling again.
-								MaxCount=0;
+								// Retry resets Counter to 0 and returns to TRIGGered sweep, so the
+								// trigger is polled again; MaxCount keeps counting the prompts.
+								Counter=0;
 
 								Scope.Output(":TRIGger:SWEep TRIGGered");
 								Scope.Output("*CLS");

@@ -355,15 +355,14 @@ namespace Agilent.Velmevio.Apps.SATA2
 						try
 						{
 							UserMsg.Tell("ATF ATFOOBResponseCMDFileArray Flag Trigger From Cust_OOBGapDetectionWindows->LoadPulsegenStimulusVpp",UserMsg.EMsgType.eWarning);
-							// The sleep grows by 2 s each pass, so the total wait rises
-							// quadratically (2 s, 4 s, 6 s and so on). The timeout trips once a
-							// single sleep would exceed 240 s, not after 240 s in total.
-							int noOfSecondsToWait=2000;
+							// Polls every 2 s and counts the total wait; the timeout trips once 240 s
+							// in total have passed.
+							int noOfSecondsToWait=0;
 							while(cfgVar.GetVariable("ATFReady") == "false")
 							{
-								System.Threading.Thread.Sleep(noOfSecondsToWait);
+								System.Threading.Thread.Sleep(2000);
 								noOfSecondsToWait += 2000;
-								if(noOfSecondsToWait > 240000)
+								if(noOfSecondsToWait >= 240000)
 								{
 									throw new ATFException("ATF Pooling Timeout after " + noOfSecondsToWait + "ms");
 								}

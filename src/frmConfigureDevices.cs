@@ -599,6 +599,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                 btnCalibratePulsegen.Text = "Calibrate";
                 lblPulsegenCalibration.Text = "Calibration Aborted!";
+                panel3.Enabled = true;
                 btnClose.Enabled = true;
                 grpBoxPulsegenCal.Refresh();
                 lblPulsegenCalibration.Refresh();
