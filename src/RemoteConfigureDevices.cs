@@ -90,8 +90,8 @@ namespace Agilent.Velmevio.Apps.SATA2
         {
             System.String keyName = "SOFTWARE\\Agilent\\Velmevio Apps\\SATA";
             Microsoft.Win32.RegistryKey Key = OpenCreateKey(keyName);
-            Key.SetValue("IPAddress", txtIPAddress);
-            Key.SetValue("SICLAddress", txtSICLAddress);
+            Key.SetValue("IpAddress", txtIPAddress);
+            Key.SetValue("SiclAddress", txtSICLAddress);
             Key.SetValue("AddressMode", mAddressMode.ToString());
             Key.Close();
             
@@ -274,7 +274,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             // This key is never closed here; mHandleSettingChange later writes the same values
             // again through its own key.
             Microsoft.Win32.RegistryKey Key = OpenCreateKey(keyName);
-            Key.SetValue("IPAddress", txtIPAddress);
+            Key.SetValue("IpAddress", txtIPAddress);
             Key.SetValue("AddressMode", AddressMode.IpAddress.ToString());
             GetIDN();
             // "UsePG" is set to TRUE even when the connection test failed.

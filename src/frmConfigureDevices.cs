@@ -132,8 +132,8 @@ namespace Agilent.Velmevio.Apps.SATA2
             // OpenCreateKey never returns null, because it creates the key when it is absent, so
             // the SetValue calls need no guard.
             RegistryKey RegKey1 = OpenCreateKey(key);
-            RegKey1.SetValue("IPAddress", txtIPAddress.Text);
-            RegKey1.SetValue("SICLAddress", txtSICLAddress.Text);
+            RegKey1.SetValue("IpAddress", txtIPAddress.Text);
+            RegKey1.SetValue("SiclAddress", txtSICLAddress.Text);
             // The enum name is stored as text, and mLoadSettings compares against
             // AddressMode.IpAddress.ToString(). Renaming the enum members makes saved settings
             // load as SICL mode.
@@ -213,8 +213,6 @@ namespace Agilent.Velmevio.Apps.SATA2
             string key = "SOFTWARE\\Agilent\\Velmevio Apps\\SATA";
             
             RegistryKey RegKey1 = OpenCreateKey(key);
-            // Registry value names are case-insensitive, so "IpAddress" reads the value saved as
-            // "IPAddress", and "SiclAddress" reads "SICLAddress".
             txtIPAddress.Text = GetKeyDefault(RegKey1, "IpAddress", "");
             string addrMode = AddressMode.IpAddress.ToString();
             txtSICLAddress.Text = GetKeyDefault(RegKey1, "SiclAddress", "");

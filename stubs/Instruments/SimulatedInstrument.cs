@@ -1,6 +1,7 @@
 // Stand-in for the instruments themselves (the oscilloscope and the pulse generator on the SICL bus). A simulated
-// instrument keeps each setting written to it and answers the matching query with it; every other query is answered
-// from its reply file, named by the host setting <Device>ReplyFile (e.g. ScopeReplyFile). Reply-file format:
+// instrument keeps each setting written to it and answers the matching query with it, unless its reply file has an
+// entry for that query (a setting clamped to the instrument's limit); every other query is answered from its reply file,
+// named by the host setting <Device>ReplyFile (e.g. ScopeReplyFile). Reply-file format:
 //   # comment
 //   :MEAS:VPP? CHAN1 => 0.5 ; 0.6      replies in order, the last repeats; more lines for one query append
 //   :WAV:DATA? CHAN1 => 100, 200, -100 WORD samples of :WAVeform:DATA? for :WAVeform:SOURce CHAN1
@@ -137,9 +138,11 @@ namespace HostStubs.Instruments
 		private byte[] Answer(string header, string args)
 		{
 			string value;
-			if (args.Length == 0 && settings.TryGetValue(header, out value))
-				return latin1.GetBytes(value + "\n");
 			LoadReplyFile();
+			// A reply-file entry for the query answers before the kept setting, as an instrument that clamps a setting
+			// to its limit does (e.g. :ACQ:POINTS on a scope with little memory).
+			if (args.Length == 0 && !replies.ContainsKey(header + "?") && settings.TryGetValue(header, out value))
+				return latin1.GetBytes(value + "\n");
 			if (header == "WAV:DATA")
 			{
 				string source;
