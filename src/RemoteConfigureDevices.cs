@@ -283,8 +283,7 @@ namespace Agilent.Velmevio.Apps.SATA2
         }
 
         /// <summary>
-        /// Same flow as GetConnectionIP but in SICL mode; the later SICL-mode query still uses the
-        /// IP address text.
+        /// Same flow as GetConnectionIP but in SICL mode: the query goes to the SICL address.
         /// </summary>
         public void GetConnectionSicl(String SiclC)
         {

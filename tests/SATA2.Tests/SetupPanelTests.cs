@@ -388,6 +388,8 @@ namespace SATA2.Tests
 	/// <summary>The user, on a helper thread: works the shown windows in turn while the test thread is held by a modal one.</summary>
 	internal sealed class User : IDisposable
 	{
+		private static T Get<T>(object o, string field) { return SetupPanelTests.Get<T>(o, field); }
+
 		public readonly List<string> Messages = new List<string>();
 		private readonly HashSet<Form> mSeen = new HashSet<Form>();
 		private readonly Thread mThread;
@@ -398,7 +400,11 @@ namespace SATA2.Tests
 			mThread = new Thread(() =>
 			{
 				try { script(this); }
-				catch (Exception e) { mError = e; }
+				catch (Exception e)
+				{
+					mError = e;
+					CloseAll();
+				}
 			});
 			mThread.IsBackground = true;
 			mThread.Start();
@@ -423,6 +429,15 @@ namespace SATA2.Tests
 			throw new TimeoutException("No " + typeof(T).Name + " was shown.");
 		}
 
+		/// <summary>Waits until the condition holds (what the user watches on screen).</summary>
+		public void Until(Func<bool> condition, int seconds = 60)
+		{
+			for (int i = 0; i < seconds * 20 && !condition(); i++)
+				Thread.Sleep(50);
+			if (!condition())
+				throw new TimeoutException("The awaited state was not reached.");
+		}
+
 		public void Do(Form form, Action action)
 		{
 			form.BeginInvoke((MethodInvoker)(() => action()));
@@ -430,7 +445,7 @@ namespace SATA2.Tests
 
 		public void Click(Form form, string button)
 		{
-			Do(form, () => SetupPanelTests.Get<Button>(form, button).PerformClick());
+			Do(form, () => Get<Button>(form, button).PerformClick());
 		}
 
 		/// <summary>Answers the next message box with that button; returns its text.</summary>
@@ -442,9 +457,29 @@ namespace SATA2.Tests
 			return box.MessageText;
 		}
 
+		/// <summary>After a failed script: closes the windows still open (Cancel, else OK, on message boxes) so no test hangs.</summary>
+		private static void CloseAll()
+		{
+			for (int i = 0; i < 100; i++)
+			{
+				Thread.Sleep(300);
+				Form[] open;
+				try { open = Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal).ToArray(); }
+				catch (InvalidOperationException) { continue; }
+				if (open.Length == 0)
+					return;
+				foreach (Form form in open)
+					if (form is UserMsgForm)
+						try { ((UserMsgForm)form).PressButton("Cancel"); }
+						catch (ArgumentException) { ((UserMsgForm)form).PressButton("OK"); }
+					else
+						form.BeginInvoke((MethodInvoker)form.Close);
+			}
+		}
+
 		public void Dispose()
 		{
-			if (!mThread.Join(60000))
+			if (!mThread.Join(180000))
 				throw new TimeoutException("The user script did not finish.");
 			if (mError != null)
 				throw new Exception("User script: " + mError.Message, mError);
