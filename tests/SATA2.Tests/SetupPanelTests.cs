@@ -32,7 +32,14 @@ namespace SATA2.Tests
 			Setup(scopeReplies, pulsegenReplies);
 			Registry.CurrentUser.DeleteSubKeyTree(SataKey, false);
 			AppEvents app = new AppEvents();
-			Assert.Throws<NotImplementedException>(() => app.OnAppStartup());
+			try
+			{
+				app.OnAppStartup();
+			}
+			catch (NotImplementedException)
+			{
+				// its last call, the GAC install of the MATLAB runtime, is not implemented by Mono (the example host goes on too)
+			}
 			return app;
 		}
 
