@@ -1,0 +1,346 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Agilent.Velmevio.Apps.SATA2;
+using TestStepLib;
+using Xunit;
+using static SATA2.Tests.TestHost;
+
+namespace SATA2.Tests
+{
+	/// <summary>Jobs 48-52: squelch search, inter-burst gaps, the amplitude and gap stress steps, worst case.</summary>
+	public class OOBStressTests
+	{
+		// Trigger period of the shipped OOB command files (:OUTP0:DIV +30720, 1.5 Gb/s).
+		private const double T = 30720 * 6.666666666666666E-10;
+		private const double Burst = 106.67e-9;
+
+		private static string F(double v)
+		{
+			return v.ToString("R", CultureInfo.InvariantCulture);
+		}
+
+		private static void SetCfg(params string[] nameValues)
+		{
+			for (int i = 0; i < nameValues.Length; i += 2)
+				Config.GetInstance().SetVariable(nameValues[i], nameValues[i + 1]);
+		}
+
+		private static string Replies(Dictionary<string, List<string>> replies)
+		{
+			StringBuilder text = new StringBuilder();
+			foreach (KeyValuePair<string, List<string>> pair in replies)
+				text.Append(pair.Key).Append(" => ").Append(string.Join(" ; ", pair.Value)).Append('\n');
+			return text.ToString();
+		}
+
+		private static void Add(Dictionary<string, List<string>> replies, string query, double value)
+		{
+			if (!replies.ContainsKey(query))
+				replies[query] = new List<string>();
+			replies[query].Add(F(value));
+		}
+
+		// Scalar answers the detection setup reads: Tx legs 0.5 Vpp, trigger found, FUNC4 (the squared, filtered
+		// difference) 0.4 Vpp, so the detection threshold is 0.27 * 0.4 V.
+		private const string SetupReplies =
+			":CHAN1:SCAL? => 0.05\n:CHAN3:SCAL? => 0.05\n:MEAS:VPP? CHAN1 => 0.5\n:MEAS:VMIN? CHAN1 => -0.25\n" +
+			":MEAS:VMIN? CHAN3 => -0.25\n:TER? => +1\n:MEAS:VPP? CHAN4 => 1\n:MEAS:VMIN? CHAN4 => 0\n:MEAS:VMAX? CHAN4 => 1\n" +
+			":MEAS:VPP? FUNC1 => 1\n:MEAS:VMIN? FUNC1 => -0.5\n:MEAS:VMAX? FUNC1 => 0.5\n:MEAS:VPP? FUNC2 => 0.25\n" +
+			":MEAS:VMIN? FUNC2 => 0\n:MEAS:VMAX? FUNC2 => 0.25\n:MEAS:VPP? FUNC3 => 0.4\n:MEAS:VMIN? FUNC3 => 0\n" +
+			":MEAS:VMAX? FUNC3 => 0.4\n:MEAS:VPP? FUNC4 => 0.4\n:MEAS:VMIN? FUNC4 => 0\n:MEAS:VMAX? FUNC4 => 0.4\n";
+
+		/// <summary>
+		/// The screen-by-screen answers a drive gives to Cust_OOBDriveHostCOMINITResponseDetection (5 us/div, first
+		/// screen at 1 us, each next screen 300 ns after the last trigger edge): trigger edges every T from t = 0,
+		/// and 2 us after each one a COMINIT of six 106.67 ns bursts and 320 ns gaps; gap `badGap` of answer
+		/// `badAnswer` is `badWidth` long instead.
+		/// </summary>
+		private static string DriveCominitAnswers(double vpp, int badAnswer, int badGap, double badWidth)
+		{
+			string vt = (0.27 * vpp).ToString();
+			Dictionary<string, List<string>> replies = new Dictionary<string, List<string>>();
+			double position = 1e-6;
+			for (int k = 0; position < 2e-3; k++)
+			{
+				double start = k * T + 2e-6;
+				for (int b = 0; b < 6; b++)
+				{
+					if (b == 0)
+					{
+						Add(replies, ":MEASure:TVOLt? " + vt + ",+1,FUNC4", start);
+						Add(replies, ":MEASure:TVOLt? " + vt + ",-1,FUNC4", start + Burst);
+						Add(replies, ":MEASure:TVOLt? 0,+1,CHAN4", (k + 1) * T);
+					}
+					Add(replies, ":MEASure:TVOLt? " + vt + ",+" + (b + 1) + ",FUNC4", start);
+					Add(replies, ":MEASure:TVOLt? " + vt + ",-" + (b + 1) + ",FUNC4", start + Burst);
+					start += Burst + (k == badAnswer && b == badGap ? badWidth : 320e-9);
+				}
+				position = (k + 1) * T + 300e-9;
+			}
+			return Replies(replies);
+		}
+
+		private static void Near(double expected, double actual)
+		{
+			Assert.InRange(actual, expected - 1e-12, expected + 1e-12);
+		}
+
+		private static List<string> Values(IEnumerable<string> log, string header)
+		{
+			return log.Where(c => c.StartsWith(header + " ")).Select(c => c.Substring(header.Length + 1)).ToList();
+		}
+
+		/// <summary>Clicks the buttons of the next shown form of that type in turn, as a user would.</summary>
+		private static Thread ClickOn<TForm>(params string[] buttons) where TForm : Form
+		{
+			Thread thread = new Thread(() =>
+			{
+				Form form = null;
+				for (int i = 0; i < 600 && form == null; i++)
+				{
+					Thread.Sleep(50);
+					foreach (Form open in Application.OpenForms)
+						if (open is TForm && open.Visible)
+							form = open;
+				}
+				foreach (string text in buttons)
+					if (form != null)
+						form.Invoke((MethodInvoker)delegate { FindButton(form, text).PerformClick(); });
+			});
+			thread.IsBackground = true;
+			thread.Start();
+			return thread;
+		}
+
+		private static Button FindButton(Control parent, string text)
+		{
+			foreach (Control c in parent.Controls)
+			{
+				Button found = c is Button && c.Text == text ? (Button)c : FindButton(c, text);
+				if (found != null)
+					return found;
+			}
+			return null;
+		}
+
+		// Job 48. Vpp of FUNC4 as a DUT with its squelch at 0.1734 V gives it (Vpp = 11.64 V^-1 * ampl^2), in the
+		// order the step probes: 0.2, 0.19, 0.18, 0.17 (coarse), then 0.17, 0.18, 0.175, 0.1725, 0.17375, 0.173125.
+		[Fact]
+		public void FindSquelchStep_WalksDownThenBisectsToSquelchAndUserRaisesItOneMillivolt()
+		{
+			Setup(":MEAS:VPP? FUNC4 => 0.4656 ; 0.4202 ; 0.3771 ; 0.3364 ; 0.3364 ; 0.3771 ; 0.3565 ; 0.3464 ; 0.3514 ; 0.3489",
+				":SOUR:VOLT1:AMPL? => 0.2");
+			Thread user = ClickOn<frmFineTunePulseGenAmpl>("Increase", "OK");
+			Step<FindSquelchStep>("<FindSquelchStep DeviceName=\"pulsegen\" />").ImplementPerformStep();
+			user.Join(5000);
+
+			float[] expected = { 0.19f, 0.18f, 0.17f, 0.17f, 0.18f, 0.175f, 0.1725f, 0.17375f, 0.173125f, 0.174125f };
+			List<string> volt1 = Values(Pulsegen.Log, ":SOUR:VOLT1:AMPL");
+			List<string> volt2 = Values(Pulsegen.Log, ":SOUR:VOLT2:AMPL");
+			Assert.Equal(expected.Length, volt1.Count);
+			for (int i = 0; i < expected.Length; i++)
+			{
+				Assert.Equal(expected[i], float.Parse(volt1[i]), 4);
+				Assert.Equal(volt1[i], volt2[i]);
+			}
+			Assert.Equal(10, Scope.Log.Count(c => c == ":MEAS:VPP? FUNC4"));
+			Assert.Equal(":RUN", Scope.Log.Last());
+		}
+
+		// Job 49 with issue 9 items 11 and 12: a COMINIT on CHAN1, six bursts of 40 edges a polarity (rising every
+		// 2.667 ns, falling half a period later), gap 0 400 ns and the others 320 ns, then silence. With FirstEdgeOnly
+		// left at its default "" the results are published, and the markers mark gap 0, the largest.
+		[Fact]
+		public void FindInterBurstGap_PublishesBurstsGapsAndMarksLargestGapZero()
+		{
+			const double P = 2.6667e-9;
+			double[] start = new double[6];
+			start[0] = 1e-6;
+			for (int i = 1; i < 6; i++)
+				start[i] = start[i - 1] + 40 * P + (i == 1 ? 400e-9 : 320e-9);
+			StringBuilder replies = new StringBuilder(":MEASURE:TEDGE? => 9.99999E+37\n");
+			for (int n = 0; n < 240; n++)
+			{
+				double t = start[n / 40] + (n % 40) * P;
+				replies.Append(":MEASURE:TEDGE? MIDDLE,+" + (n + 1) + ",CHAN1 => " + F(t) + "\n");
+				replies.Append(":MEASURE:TEDGE? MIDDLE,-" + (n + 1) + ",CHAN1 => " + F(t + P / 2) + "\n");
+			}
+			string dir = Setup(replies.ToString());
+			for (int i = 0; i < 6; i++)
+				Evaluator.Instance.SetVar("COMInitOOBBurst" + i, "unset");
+
+			Step<FindInterBurstGap>("<FindInterBurstGap Channel=\"CHAN1\" OOB=\"COMInit\" VTop=\"0.15\" VBase=\"-0.15\" DUT=\"Drive\" />").ImplementPerformStep();
+
+			Func<int, float> last = i => (float)(start[i] + 39.5 * P);
+			Near(1e-6, Var("FirstEdgeTime"));
+			for (int i = 0; i < 6; i++)
+				Near(last(i) - (float)start[i], Var("COMInitOOBBurst" + i));
+			for (int i = 0; i < 5; i++)
+				Near((float)start[i + 1] - last(i), Var("COMInitOOBGap" + i));
+			Near(last(5) - (float)start[0], Var("COMInitMaskScalingFactor"));
+			Near(last(0), float.Parse(Values(Scope.Log, ":MARKER:X1POSITION").Last()));
+			Near((float)start[1], float.Parse(Values(Scope.Log, ":MARKER:X2POSITION").Last()));
+			Assert.True(File.Exists(Path.Combine(dir, "report", "COMINITImage.png")));
+			Assert.EndsWith("COMINITImage.png", Cfg("COMINITImage"));
+		}
+
+		[Fact]
+		public void FindInterBurstGap_FirstEdgeOnlyStopsAfterTheFirstEdge()
+		{
+			string dir = Setup(":MEASURE:TEDGE? MIDDLE,+1,CHAN2 => 2.5E-06\n:MEASURE:TEDGE? MIDDLE,-1,CHAN2 => 2.1E-06\n");
+			Evaluator.Instance.SetVar("COMWakeOOBGap0", "unset");
+			Step<FindInterBurstGap>("<FindInterBurstGap Channel=\"CHAN2\" OOB=\"COMWake\" FirstEdgeOnly=\"true\" VTop=\"0.15\" VBase=\"-0.15\" />").ImplementPerformStep();
+			Near(2.1e-6, Var("FirstEdgeTime"));
+			Assert.Equal(2, Scope.Log.Count(c => c.StartsWith(":MEASURE:TEDGE?")));
+			Assert.Equal("unset", Evaluator.Instance.Snapshot()["COMWakeOOBGap0"]);
+			Assert.True(File.Exists(Path.Combine(dir, "report", "COMWAKEImage.png")));
+		}
+
+		[Fact]
+		public void FindInterBurstGap_NoEdgeOnChannelTellsUserAndCancelsTest()
+		{
+			Setup(":MEASURE:TEDGE? => 9.99999E+37\n");
+			using (Answerer user = Answer("OK"))
+			{
+				Step<FindInterBurstGap>("<FindInterBurstGap Channel=\"CHAN1\" OOB=\"COMInit\" VTop=\"0.15\" VBase=\"-0.15\" />").ImplementPerformStep();
+				Assert.Contains("Could not find valid OOB signals", user.Shown[1]);
+			}
+			Assert.True(Test.Current.IsCancelled());
+		}
+
+		// Job 50: amplitude stress of a drive at 0.25 V: DUT prompt (OK), setup with the ideal COMINIT stimulus at the
+		// generic 500 mV, manual test (the user picks Cancel = automated), then the COMINIT response detection over
+		// 2 ms of trigger periods, each answered with a good COMINIT.
+		[Fact]
+		public void Cust_OOBSignalDetectionThreshold_RunsSetupManualAndDetectionToPass()
+		{
+			Setup(SetupReplies + DriveCominitAnswers(0.4, -1, 0, 0), "*IDN? => 81134A\n");
+			SetCfg("StartedNonOOBTest", "false", "DoneStartedNonOOBTestEqualsFalseResetDUTForOOB", "false",
+				"StartedOOBResponseDetectionSetup", "false", "OOBGapVThreshDetectionMode", "manual", "UserDebugMode", "False",
+				"GenericScopeVppDiffSettings", "500", "DutTxPos", "CHAN1", "DutTxNeg", "CHAN3", "OOBResTestBurstTol", "0",
+				"OOBResTestGapTol", "0", "VthreshDebugResponsetoInconsistent", "Disable", "OOBGapVthreshErrorMesssage", "old");
+			using (Answerer user = Answer("OK", "Cancel"))
+			{
+				Step<Cust_OOBSignalDetectionThreshold>("<Cust_OOBSignalDetectionThreshold attribDesiredScopeVampt=\"0.25\" " +
+					"attribOOBStimulus=\"COMINIT\" attribResponseReject=\"RESPONSE\" attribDevice=\"DRIVE\" attribUseAttenuator=\"false\" />")
+					.ImplementPerformStep();
+				Assert.Contains("Built In Selftest", user.Shown[1]);
+				Assert.Contains("DRIVE responded consistently to In-Specification COMINIT", user.Shown[3]);
+			}
+			Assert.Equal(0, Var("OOBVThreshResponseRejectStatus"));
+			Assert.Equal(0.4, Var("tVoltVoltagePoint"));
+			Assert.Equal(30720, Var("CurrentTriggerOutDivisor"));
+			Assert.Equal("", Cfg("OOBGapVthreshErrorMesssage"));
+			Assert.Equal("true", Cfg("StartedOOBResponseDetectionSetup"));
+			// the command file's own 500 mV, then the setup amplitude; again the file's, then the stress amplitude
+			Assert.Equal(new[] { "500mV", "500mV", "500mV", "250mV" }, Values(Pulsegen.Log, ":VOLT1"));
+			Assert.Equal(":ARM:STOP", Pulsegen.Log.Last());
+			Assert.Equal(98, Scope.Log.Count(c => c == ":MEASure:TVOLt? 0,+1,CHAN4"));
+			Assert.Contains(":MEASure:TVOLt? " + (0.27 * 0.4) + ",+6,FUNC4", Scope.Log);
+		}
+
+		// Job 51: gap stress with the ideal stimulus file, for a drive whose fourth COMINIT answer has a 400 ns
+		// gap 2: setup, manual test (Cancel = automated), detection; the stress step reports the fail and its reason.
+		[Fact]
+		public void Cust_OOBGapDetectionWindows_RunsSetupManualAndDetectionToFailOnBadGap()
+		{
+			Setup(SetupReplies + DriveCominitAnswers(0.4, 3, 2, 400e-9), "*IDN? => 81134A\n");
+			SetCfg("StartedNonOOBTest", "true", "DoneStartedNonOOBTestResetDUTForOOB", "false",
+				"StartedOOBResponseDetectionSetup", "false", "OOBGapVThreshDetectionMode", "manual", "UserDebugMode", "True",
+				"81134OOBVpp", "450", "DutTxPos", "CHAN1", "DutTxNeg", "CHAN3", "OOBResTestBurstTol", "0", "OOBResTestGapTol", "0",
+				"ATFOOBResponseCMDFileArray", "false");
+			using (Answerer user = Answer("OK", "Cancel"))
+				Step<Cust_OOBGapDetectionWindows>("<Cust_OOBGapDetectionWindows attribDesiredGap=\"Ideal\" " +
+					"attribOOBStimulus=\"COMINIT\" attribResponseReject=\"RESPONSE\" attribDevice=\"Drive\" />").ImplementPerformStep();
+
+			Assert.Equal(1, Var("OOBGapResponseRejectStatus"));
+			Assert.Contains("COMINIT Gap2 at OOB index count 3", Cfg("OOBGapVthreshErrorMesssage"));
+			Assert.Equal(4, Scope.Log.Count(c => c == ":MEASure:TVOLt? 0,+1,CHAN4"));
+			Assert.Equal(0.4, Var("tVoltVoltagePoint"));
+			Assert.Equal("true", Cfg("DoneStartedNonOOBTestResetDUTForOOB"));
+			Assert.Equal(new[] { "500mV", "450mV", "500mV", "450mV" }, Values(Pulsegen.Log, ":VOLT1"));
+			Assert.Equal(2, Pulsegen.Log.Count(c => c.StartsWith(":DIG1:PATT:LDAT #47680c1555557")));
+			Assert.Equal(":ARM:STOP", Pulsegen.Log.Last());
+		}
+
+		// Issue 9 item 10: with the ATF flag set, the step waits for ATFReady, polling every 2 s; set 2.5 s into the
+		// wait, it is seen at the second poll (about 4 s), and consumed.
+		[Fact]
+		public void Cust_OOBGapDetectionWindows_AtfWaitPollsEveryTwoSecondsAndConsumesReady()
+		{
+			Setup("", ":OUTPUT0:DIV? => +45000\n");
+			SetCfg("StartedNonOOBTest", "false", "DoneStartedNonOOBTestEqualsFalseResetDUTForOOB", "true",
+				"StartedOOBResponseDetectionSetup", "true", "OOBGapVThreshDetectionMode", "none", "UserDebugMode", "False",
+				"GenericScopeVppDiffSettings", "500", "ATFOOBResponseCMDFileArray", "true", "ATFReady", "false");
+			Evaluator.Instance.SetVar("tVoltVoltagePoint", 0.4);
+			Stopwatch waited = new Stopwatch();
+			Thread atf = new Thread(() =>
+			{
+				while (OpenMessage() == null)
+					Thread.Sleep(20);
+				waited.Start();
+				Thread.Sleep(2500);
+				SetCfg("ATFReady", "true");
+			});
+			atf.IsBackground = true;
+			using (Answerer user = Answer("OK"))
+			{
+				atf.Start();
+				Step<Cust_OOBGapDetectionWindows>("<Cust_OOBGapDetectionWindows attribDesiredGap=\"480\" attribOOBStimulus=\"COMINIT\" " +
+					"attribResponseReject=\"REJECT\" attribDevice=\"HOST\" />").ImplementPerformStep();
+				waited.Stop();
+				Assert.Contains("ATFOOBResponseCMDFileArray", user.Shown[1]);
+			}
+			Assert.InRange(waited.ElapsedMilliseconds, 2500, 5000);
+			Assert.Equal("false", Cfg("ATFReady"));
+			Assert.Equal(45000, Var("CurrentTriggerOutDivisor"));
+			Assert.DoesNotContain("*IDN?", Pulsegen.Log);
+		}
+
+		private static Form OpenMessage()
+		{
+			foreach (Form open in Application.OpenForms)
+				if (open is AgtAppUtilClass.UserMsgForm && open.Visible)
+					return open;
+			return null;
+		}
+
+		// Job 52: gaps of a COMINIT against its 310.4-329.6 ns window (middle 320 ns): 313 and 327 ns lie equally far
+		// out, and the earlier one stays the worst.
+		[Fact]
+		public void Cust_OOBWorstCaseCalculation_PublishesValueFurthestFromMiddleKeepingEarlierOnTie()
+		{
+			Setup("");
+			Evaluator.Instance.SetVar("COMInitOOBGap1", "3.13E-07");
+			Evaluator.Instance.SetVar("COMInitOOBGap2", "3.27E-07");
+			Step<Cust_OOBWorstCaseCalculation>("<Cust_OOBWorstCaseCalculation attribOOBType=\"COMInit\" attribBurstGapOpt=\"Gap\" " +
+				"attribUpperBound=\"329.6E-9\" attribLowerBound=\"310.4E-9\"><ParameterList><Params>3.2E-07</Params>" +
+				"<Params>%COMInitOOBGap1%</Params><Params>%COMInitOOBGap2%</Params></ParameterList></Cust_OOBWorstCaseCalculation>")
+				.ImplementPerformStep();
+			Assert.Equal(3.13e-7, Var("COMInitWorstOOBGap"), 15);
+		}
+
+		[Fact]
+		public void Cust_OOBWorstCaseCalculation_MoreThanTenValuesTellsErrorAndPublishesNothing()
+		{
+			Setup("");
+			Evaluator.Instance.SetVar("COMWakeWorstOOBBurst", "unset");
+			string items = string.Concat(Enumerable.Repeat("<Params>1.0E-07</Params>", 11));
+			using (Answerer user = Answer("OK"))
+			{
+				Step<Cust_OOBWorstCaseCalculation>("<Cust_OOBWorstCaseCalculation attribOOBType=\"COMWake\" attribBurstGapOpt=\"Burst\" " +
+					"attribUpperBound=\"109.9E-9\" attribLowerBound=\"103.5E-9\"><ParameterList>" + items + "</ParameterList></Cust_OOBWorstCaseCalculation>")
+					.ImplementPerformStep();
+				Assert.Contains("from Cust_OOBWorstCaseCalculation", user.Shown[1]);
+			}
+			Assert.Equal("unset", Evaluator.Instance.Snapshot()["COMWakeWorstOOBBurst"]);
+		}
+	}
+}
