@@ -270,6 +270,34 @@ namespace SATA2.Tests
 			Assert.Equal(":ARM:STOP", Pulsegen.Log.Last());
 		}
 
+		// The gap stress loads the stimulus named by the plan's gap (an ASR host's COMWAKE response has its own file);
+		// in manual mode the user's verdict is the result and no detection runs.
+		[Theory]
+		[InlineData("HOST", "COMWAKE", "RESPONSE", "480", "HOST480nsRESPONSEOneCOMINITTail.CMD", "Yes", 0)]
+		[InlineData("DRIVE", "COMWAKE", "REJECT", "175", "DRIVEHOST175nsREJECT.CMD", "No", 1)]
+		public void Cust_OOBGapDetectionWindows_LoadsStimulusNamedByGapAndTakesManualVerdict(string device, string stimulus,
+			string responseReject, string gap, string file, string verdict, int status)
+		{
+			string dir = Setup("", "*IDN? => 81134A\n");
+			Directory.CreateDirectory(Path.Combine(dir, "config", "app", "81134", "OOB"));
+			File.WriteAllText(Path.Combine(dir, "config", "app", "81134", "OOB", file), "*RST\n:DIG1:PATT:LDAT #14" + gap + "\n:OUTP0:DIV +30720\n");
+			Settings.GetInstance().SetSetting("TestConfigDir", Path.Combine(dir, "config"));
+			Evaluator.Instance.SetVar("tVoltVoltagePoint", 0.4);
+			SetCfg("StartedNonOOBTest", "false", "DoneStartedNonOOBTestEqualsFalseResetDUTForOOB", "true",
+				"StartedOOBResponseDetectionSetup", "true", "OOBGapVThreshDetectionMode", "manual", "HostASR", "Yes",
+				"UserDebugMode", "False", "GenericScopeVppDiffSettings", "500", "ATFOOBResponseCMDFileArray", "false");
+			using (Answerer user = Answer(verdict))
+			{
+				Step<Cust_OOBGapDetectionWindows>("<Cust_OOBGapDetectionWindows attribDesiredGap=\"" + gap + "\" attribOOBStimulus=\"" +
+					stimulus + "\" attribResponseReject=\"" + responseReject + "\" attribDevice=\"" + device + "\" />").ImplementPerformStep();
+				Assert.Contains(device + (status == 0 ? " responded" : " does not respond"), user.Shown[1]);
+			}
+			Assert.Equal(status, Var("OOBGapResponseRejectStatus"));
+			Assert.Contains(":DIG1:PATT:LDAT #14" + gap, Pulsegen.Log);
+			Assert.Equal(30720, Var("CurrentTriggerOutDivisor"));
+			Assert.Equal(new[] { ":DIG" }, Scope.Log);
+		}
+
 		// Issue 9 item 10: with the ATF flag set, the step waits for ATFReady, polling every 2 s; set 2.5 s into the
 		// wait, it is seen at the second poll (about 4 s), and consumed.
 		[Fact]
