@@ -148,20 +148,26 @@ namespace TestStepLib
 			}
 			else
 			{
-				int x = 0;
 				for (int i = 0; i < mChoices.Length; i++)
 				{
 					RadioButton rb = new RadioButton();
 					rb.Text = mChoices[i];
-					rb.AutoSize = true;
-					rb.Location = new Point(x, 0);
 					int index = i;
 					rb.CheckedChanged += delegate { if (!mQuiet && rb.Checked) Choose(index, true); };
 					Controls.Add(rb);
-					x += rb.PreferredSize.Width + 4;
 				}
+				PerformLayout();
 			}
 			Display(mIndex >= 0 ? mIndex : mDefaultChoiceIndex);
+		}
+
+		/// <summary>The radio buttons share the control's width side by side.</summary>
+		protected override void OnLayout(LayoutEventArgs e)
+		{
+			if (mControlType == eControlType.RadioButtons)
+				for (int i = 0; i < Controls.Count; i++)
+					Controls[i].SetBounds(i * Width / Controls.Count, 0, Width / Controls.Count, Height);
+			base.OnLayout(e);
 		}
 	}
 }
