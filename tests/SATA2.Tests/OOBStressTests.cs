@@ -309,17 +309,17 @@ namespace SATA2.Tests
 				"GenericScopeVppDiffSettings", "500", "ATFOOBResponseCMDFileArray", "true", "ATFReady", "false");
 			Evaluator.Instance.SetVar("tVoltVoltagePoint", 0.4);
 			Stopwatch waited = new Stopwatch();
-			Thread atf = new Thread(() =>
-			{
-				while (OpenMessage() == null)
-					Thread.Sleep(20);
-				waited.Start();
-				Thread.Sleep(2500);
-				SetCfg("ATFReady", "true");
-			});
-			atf.IsBackground = true;
 			using (Answerer user = Answer("OK"))
 			{
+				Thread atf = new Thread(() =>
+				{
+					while (user.Shown.Count < 2)
+						Thread.Sleep(10);
+					waited.Start();
+					Thread.Sleep(2500);
+					SetCfg("ATFReady", "true");
+				});
+				atf.IsBackground = true;
 				atf.Start();
 				Step<Cust_OOBGapDetectionWindows>("<Cust_OOBGapDetectionWindows attribDesiredGap=\"480\" attribOOBStimulus=\"COMINIT\" " +
 					"attribResponseReject=\"REJECT\" attribDevice=\"HOST\" />").ImplementPerformStep();
@@ -330,14 +330,6 @@ namespace SATA2.Tests
 			Assert.Equal("false", Cfg("ATFReady"));
 			Assert.Equal(45000, Var("CurrentTriggerOutDivisor"));
 			Assert.DoesNotContain("*IDN?", Pulsegen.Log);
-		}
-
-		private static Form OpenMessage()
-		{
-			foreach (Form open in Application.OpenForms)
-				if (open is AgtAppUtilClass.UserMsgForm && open.Visible)
-					return open;
-			return null;
 		}
 
 		// Job 52: gaps of a COMINIT against its 310.4-329.6 ns window (middle 320 ns): 313 and 327 ns lie equally far
