@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace HostStubs.Instruments
 {
@@ -138,7 +139,7 @@ namespace HostStubs.Instruments
 		{
 			string value;
 			if (args.Length == 0 && settings.TryGetValue(header, out value))
-				return latin1.GetBytes(value + "\n");
+				return latin1.GetBytes(Numeric(value) + "\n");
 			LoadReplyFile();
 			if (header == "WAV:DATA")
 			{
@@ -149,6 +150,19 @@ namespace HostStubs.Instruments
 			}
 			string text = NextReply(header, args);
 			return text == null ? null : latin1.GetBytes(text + "\n");
+		}
+
+		// A number written with a multiplier or unit ("40G", "500mV", "1.5GHz") is answered as a plain number, as an
+		// instrument answers the query of a numeric setting (MHZ is megahertz, a lone M milli); other text stays.
+		private static string Numeric(string value)
+		{
+			Match m = Regex.Match(value, @"^([-+]?(?:\d+\.?\d*|\.\d+)(?:E[-+]?\d+)?)\s*(G|M|K|U|N|P)?(V|HZ|S)?$", RegexOptions.IgnoreCase);
+			if (!m.Success || m.Groups[2].Length + m.Groups[3].Length == 0)
+				return value;
+			string prefix = m.Groups[2].Value.ToUpperInvariant();
+			int power = prefix == "M" && m.Groups[3].Value.ToUpperInvariant() == "HZ" ? 6 : prefix.Length == 0 ? 0 : new int[] { 9, -3, 3, -6, -9, -12 }["GMKUNP".IndexOf(prefix)];
+			double number = double.Parse(m.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture) * Math.Pow(10, power);
+			return number.ToString("R", CultureInfo.InvariantCulture);
 		}
 
 		private string NextReply(string header, string args)
