@@ -139,6 +139,39 @@ namespace SATA2.Tests
 		}
 
 		[Fact]
+		public void ShowDialog_ShowsInstructionWindowUntilOK()
+		{
+			Setup("");
+			Test.Current = new Test("Squelch");
+			Config.GetInstance().SetVariable("Page", "help\\Drive_FERT_Attenuator.html");
+			using (Answerer answers = AnswerForm<UserInstructions>("OK"))
+			{
+				Assert.True(Step<ShowDialog>("<ShowDialog><HtmlInstructions>%CFG:Page%</HtmlInstructions></ShowDialog>").ImplementPerformStep());
+				Assert.Equal("Test Instructions for Squelch", answers.Shown[1]);
+			}
+		}
+
+		[Fact]
+		public void ShowDialog_RemoteTellsShowText()
+		{
+			Setup("");
+			Config.GetInstance().SetVariable("Lane", "Tx+");
+			RemoteAppUtils.IsRemote = true;
+			try
+			{
+				using (Answerer answers = Answer("OK"))
+				{
+					Step<ShowDialog>("<ShowDialog><HtmlInstructions>help\\none.html</HtmlInstructions><ShowText>Connect %CFG:Lane%</ShowText></ShowDialog>").ImplementPerformStep();
+					Assert.Equal("Connect Tx+", answers.Shown[1]);
+				}
+			}
+			finally
+			{
+				RemoteAppUtils.IsRemote = false;
+			}
+		}
+
+		[Fact]
 		public void MyReportImageStep_ReportsTheTrialsImage()
 		{
 			Setup("");
