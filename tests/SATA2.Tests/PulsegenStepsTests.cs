@@ -205,6 +205,18 @@ namespace SATA2.Tests
 			Assert.Equal(new[] { "*IDN?", "*RST", ":ARM:START", "*IDN?" }, new[] { log[0], log[1], log[log.Count - 2], log[log.Count - 1] });
 		}
 
+		[Fact]
+		public void Cust_LoadPulsegen_MissingFileIsToldNamingCaller()
+		{
+			Setup("", "*IDN? => SIM,81134A,0,1");
+			using (Answerer answers = Answer("OK"))
+			{
+				Cust_LoadPulsegen.LoadToPulsegen("Cust_OOBGapDetectionWindows", "\\app\\81134\\OOB\\DRIVEHOST999nsREJECT.CMD");
+				Assert.Equal("Error in Pulsegen Command File Creation in Cust_OOBGapDetectionWindows", answers.Shown[1]);
+			}
+			Assert.Equal(new[] { "*IDN?", "*IDN?" }, Pulsegen.Log);
+		}
+
 		// Issue 7: the eleven custom files from the templates, with the filler for 1 us (1496 bits): Drive (1496+768)/4 = 566,
 		// padded so filler + pattern size is a multiple of 32; the last (ComInit334, 5056) sets the published times.
 		[Fact]
