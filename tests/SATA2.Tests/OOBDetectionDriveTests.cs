@@ -205,11 +205,14 @@ namespace SATA2.Tests
 
 		static readonly int[] ComInitAsks = Edges(1, 1).Concat(Edges(1, 6)).ToArray();
 
-		[Fact]
-		public void Cust_OOBDriveHostCOMINITResponseDetection_OneCominitPerTriggerPulsePasses()
+		// The drive answers COMINIT with COMINIT; a host without ASR answers with COMWAKE (the orchestrators' two uses).
+		[Theory]
+		[InlineData("COMINIT", ComInitGap)]
+		[InlineData("COMWAKE", ComWakeGap)]
+		public void Cust_OOBDriveHostCOMINITResponseDetection_OneSequencePerTriggerPulsePasses(string type, double gapUs)
 		{
-			Prepare(Replies(Triggers(45), k => Cat(new[] { 2.0 }, Seq(ComInitGap)), 5, ComInitAsks), 67500);
-			Cust_OOBDriveHostCOMINITResponseDetection step = Joined(new Cust_OOBDriveHostCOMINITResponseDetection(Vpp, "COMINIT"));
+			Prepare(Replies(Triggers(45), k => Cat(new[] { 2.0 }, Seq(gapUs)), 5, ComInitAsks), 67500);
+			Cust_OOBDriveHostCOMINITResponseDetection step = Joined(new Cust_OOBDriveHostCOMINITResponseDetection(Vpp, type));
 			Assert.Equal(0, step.OOBResponseStatus);
 			Assert.Equal("", Cfg("OOBGapVthreshErrorMesssage"));
 			// 45 trigger pulses walked until the screen passed 2 ms, then the wide view restored.
@@ -271,7 +274,7 @@ namespace SATA2.Tests
 		[Theory]
 		[InlineData(false, 0, "")]
 		[InlineData(true, 1, "No Rising or Falling Edge should be detected after COMINIT verification. Possible occurence of COMWAKE or Speed Negotiation Sequence")]
-		public void Cust_OOBDriveCOMWAKERejectionDetection_OnlyCominitRepeatsPasses(bool wakesInPeriod2, double status, string error)
+		public void Cust_OOBDriveCOMWAKERejectionDetection_PassesOnlyWhenNothingFollowsCominit(bool wakesInPeriod2, double status, string error)
 		{
 			Prepare(Replies(Triggers(80), k => Cat(new[] { 2.0 }, Seq(ComInitGap), wakesInPeriod2 && k == 2 ? Cat(new[] { 1.0 }, Seq(ComWakeGap)) : new double[0]),
 				15, Edges(1, 1).Concat(Edges(1, 7)).ToArray(), 1), 120000);
