@@ -246,13 +246,13 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                 ScopeIO = AgilentATE.Framework.FW.IO.Scope;
                 usedOpt = ScopeIO.Query("*OPT?");
-                // The *OPT? reply is comma separated; each entry must match "SWT" exactly, with no
-                // trimming of spaces.
+                // The *OPT? reply is comma separated; each entry, trimmed of spaces and the reply's
+                // terminator, must match "SWT" exactly.
                 Opt = usedOpt.Split(',');
 
                 foreach (string element in Opt)
                 {
-                    if (element == "SWT")
+                    if (element.Trim() == "SWT")
                     {
                         InfiniiscanOpt = true;
                     }
