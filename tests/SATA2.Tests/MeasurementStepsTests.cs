@@ -34,7 +34,7 @@ namespace SATA2.Tests
 			return Scope.Log.Count(c => c.Equals(command, StringComparison.OrdinalIgnoreCase));
 		}
 
-		// Job 30
+		// Job 30: SWT is the last option of the *OPT? reply, so it arrives with the reply's "\n".
 		[Fact]
 		public void Cust_InfiniiscanOptSetup_OnSetsSerialTriggerAndRecoveryRestoresTheBackups()
 		{
