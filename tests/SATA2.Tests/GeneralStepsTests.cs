@@ -115,7 +115,7 @@ namespace SATA2.Tests
 			{
 				Assert.True(Step<Cust_XMLMessageBoxStep>("<Cust_XMLMessageBoxStep attribUsage=\"VerifyPulsegenCalibrated_Response\" />").ImplementPerformStep());
 				Assert.Equal(cancelled, Test.Current.IsCancelled());
-				Assert.Equal(cancelled, answers.Shown.Count == 2 && answers.Shown[1].Contains("Error retrieving calibration data"));
+				Assert.Equal(cancelled, answers.Shown.Count == 1 && answers.Shown[0].Contains("Error retrieving calibration data"));
 			}
 		}
 
@@ -132,7 +132,7 @@ namespace SATA2.Tests
 			{
 				Assert.True(Step<SATAMessageBoxStep>("<SATAMessageBoxStep><Type>" + type + "</Type><Title>Probe %CFG:Lane%</Title>" +
 					"<Message>Connect %CFG:Lane% to CHAN1</Message><DefaultButton>Button2</DefaultButton></SATAMessageBoxStep>").ImplementPerformStep());
-				Assert.Equal("Connect Tx+ to CHAN1", answers.Shown[1]);
+				Assert.Equal("Connect Tx+ to CHAN1", answers.Shown[0]);
 			}
 			Assert.Equal("Probe Tx+", UserMsg.LastCaption);
 			Assert.Equal(cancelled, Test.Current.IsCancelled());
@@ -147,7 +147,7 @@ namespace SATA2.Tests
 			using (Answerer answers = AnswerForm<UserInstructions>("OK"))
 			{
 				Assert.True(Step<ShowDialog>("<ShowDialog><HtmlInstructions>%CFG:Page%</HtmlInstructions></ShowDialog>").ImplementPerformStep());
-				Assert.Equal("Test Instructions for Squelch", answers.Shown[1]);
+				Assert.Equal("Test Instructions for Squelch", answers.Shown[0]);
 			}
 		}
 
@@ -162,7 +162,7 @@ namespace SATA2.Tests
 				using (Answerer answers = Answer("OK"))
 				{
 					Step<ShowDialog>("<ShowDialog><HtmlInstructions>help\\none.html</HtmlInstructions><ShowText>Connect %CFG:Lane%</ShowText></ShowDialog>").ImplementPerformStep();
-					Assert.Equal("Connect Tx+", answers.Shown[1]);
+					Assert.Equal("Connect Tx+", answers.Shown[0]);
 				}
 			}
 			finally
@@ -208,9 +208,9 @@ namespace SATA2.Tests
 			{
 				Assert.Equal(ok, Step<CheckProbeType>("<CheckProbeType><Probes><Probe Channel=\"CHAN1\" Description=\"Tx+\" Type=\"SING\" />" +
 					"<Probe Channel=\"%CFG:DutTxNeg%\" Description=\"Tx-\" /><Probe Channel=\"\" /></Probes><Message>Use a differential probe.</Message></CheckProbeType>").ImplementPerformStep());
-				Assert.Equal(ok ? 0 : 2, answers.Shown.Count);
+				Assert.Equal(ok ? 0 : 1, answers.Shown.Count);
 				if (!ok)
-					Assert.EndsWith("CHAN3\tDIFF\tSING\tTx-\nPlease change probe type accordingly before proceed.\nUse a differential probe.", answers.Shown[1]);
+					Assert.EndsWith("CHAN3\tDIFF\tSING\tTx-\nPlease change probe type accordingly before proceed.\nUse a differential probe.", answers.Shown[0]);
 			}
 			Assert.Equal(new[] { ":CHAN1:PROBE:STYPE?", ":CHAN3:PROBE:STYPE?" }, Scope.Log);
 		}

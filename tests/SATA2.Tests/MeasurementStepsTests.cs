@@ -155,7 +155,7 @@ namespace SATA2.Tests
 			{
 				Step<GetStatStep>("<GetStatStep BaseVariable=\"" + name + "\" Channel=\"" + channel + "\" />").ImplementPerformStep();
 				Assert.Equal(double.IsNaN(mean), Test.Current.IsCancelled());
-				Assert.Equal(double.IsNaN(mean) ? 2 : 0, user.Shown.Count);
+				Assert.Equal(double.IsNaN(mean) ? 1 : 0, user.Shown.Count);
 			}
 			Assert.Equal(mean, Var("GetStatResult_mean"));
 			Assert.Equal(redigitized, Count(":DIG"));
@@ -217,7 +217,7 @@ namespace SATA2.Tests
 			using (Answerer user = Answer("OK"))
 			{
 				Step<Cust_SSCFrequencyAndDeviationStep>("<Cust_SSCFrequencyAndDeviationStep />").ImplementPerformStep();
-				Assert.Contains("sample 1 of total 1", user.Shown[1]);
+				Assert.Contains("sample 1 of total 1", user.Shown[0]);
 			}
 			Assert.False(Test.Current.IsCancelled());
 			Assert.Equal(31250, Var("SSCFrequencyMean"), 9);
@@ -313,7 +313,7 @@ namespace SATA2.Tests
 			using (Answerer user = Answer("Retry", "Retry", "Retry", "Retry", "Retry", "OK"))
 			{
 				Step<MaskRunSampleSizeStep>("<MaskRunSampleSizeStep samplesize=\"10\" />").ImplementPerformStep();
-				Assert.Contains("Maximum of 4 retries", user.Shown[11]);
+				Assert.Contains("Maximum of 4 retries", user.Shown[5]);
 			}
 			Assert.Equal(4, Scope.Log.Count(c => c.StartsWith(":DISK:LOAD")));
 			Assert.True(Test.Current.IsCancelled());
@@ -354,7 +354,7 @@ namespace SATA2.Tests
 			using (Answerer user = Answer("OK"))
 			{
 				Step<ReadMeasurementWithTrialsStep>("<ReadMeasurementWithTrialsStep querystring=\":MEASure:VPP? CHAN1\" trials=\"1\" basevariable=\"VppTx\" />").ImplementPerformStep();
-				Assert.Contains("could not obtain a valid measurement", user.Shown[1]);
+				Assert.Contains("could not obtain a valid measurement", user.Shown[0]);
 			}
 			Assert.True(Test.Current.IsCancelled());
 			Assert.Equal(2, Count(":MEASure:VPP? CHAN1"));
@@ -396,9 +396,9 @@ namespace SATA2.Tests
 			using (Answerer user = Answer(button))
 			{
 				Assert.Equal(passed, Step<ValidatesInputStep>("<ValidatesInputStep TestPattern=\"HFTP\" Speed=\"Gen II\" />").ImplementPerformStep());
-				Assert.Contains("Gen I speed signal detected at Channel 1", user.Shown[1]);
-				Assert.Contains("No valid signal found at Channel 3", user.Shown[1]);
-				Assert.Contains("Press Cancel to abort", user.Shown[1]);
+				Assert.Contains("Gen I speed signal detected at Channel 1", user.Shown[0]);
+				Assert.Contains("No valid signal found at Channel 3", user.Shown[0]);
+				Assert.Contains("Press Cancel to abort", user.Shown[0]);
 			}
 			Assert.Equal(!passed, Test.Current.IsCancelled());
 		}
@@ -424,8 +424,8 @@ namespace SATA2.Tests
 			using (Answerer user = Answer("Retry", "Cancel"))
 			{
 				Assert.True(Step<VerifyTriggerStep>("<VerifyTriggerStep BaseVariable=\"TrigOK\" Type=\"Basic\" />").ImplementPerformStep());
-				Assert.Equal(2, user.Shown.Count);
-				Assert.Contains("5 more time(s)", user.Shown[1]);
+				Assert.Equal(1, user.Shown.Count);
+				Assert.Contains("5 more time(s)", user.Shown[0]);
 			}
 			Assert.Equal("true", Cfg("TrigOK"));
 			Assert.Equal(13, Count(":TER?"));

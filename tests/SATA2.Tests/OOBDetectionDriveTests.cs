@@ -120,8 +120,8 @@ namespace SATA2.Tests
 				Cust_Statics.Cust_AskUserPutDUTIntoOOBModeStatic(Evaluator.Instance, Test.Current);
 				Cust_Statics.Cust_AskUserPutDUTIntoOOBModeStatic(Evaluator.Instance, Test.Current);
 			}
-			Assert.Equal(2, answers.Shown.Count);
-			Assert.Contains("Far End Retimed Mode", answers.Shown[1]);
+			Assert.Equal(1, answers.Shown.Count);
+			Assert.Contains("Far End Retimed Mode", answers.Shown[0]);
 			Assert.Equal("true", Cfg(flag));
 			Assert.Equal("false", Cfg(otherFlag));
 			Assert.False(Test.Current.IsCancelled());
@@ -151,7 +151,7 @@ namespace SATA2.Tests
 			TestHost.Answerer answers;
 			using (answers = Answer(button))
 				step = Joined(new Cust_OOBGapVThreshDetectionManualTest("Drive", responseReject, "COMINIT"));
-			Assert.Contains(text, answers.Shown[1]);
+			Assert.Contains(text, answers.Shown[0]);
 			Assert.Equal(status, step.OOBResponseRejectStatus);
 			Assert.Equal(autoManual, step.OOBAutoManual);
 			Assert.Equal(new[] { ":DIG" }, Scope.Log);
@@ -195,7 +195,7 @@ namespace SATA2.Tests
 			TestHost.Answerer answers;
 			using (answers = Answer("OK"))
 				step = RunSetup("+0");
-			Assert.Contains("OOB Signal Trigger not found", answers.Shown[1]);
+			Assert.Contains("OOB Signal Trigger not found", answers.Shown[0]);
 			Assert.True(Test.Current.IsCancelled());
 			Assert.Equal(0, step.DutTxDiffSquareLPF2VppPub);
 			Assert.Equal("true", Cfg("StartedOOBResponseDetectionSetup"));

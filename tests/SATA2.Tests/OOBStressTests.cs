@@ -210,7 +210,7 @@ namespace SATA2.Tests
 			using (Answerer user = Answer("OK"))
 			{
 				Step<FindInterBurstGap>("<FindInterBurstGap Channel=\"CHAN1\" OOB=\"COMInit\" VTop=\"0.15\" VBase=\"-0.15\" />").ImplementPerformStep();
-				Assert.Contains("Could not find valid OOB signals", user.Shown[1]);
+				Assert.Contains("Could not find valid OOB signals", user.Shown[0]);
 			}
 			Assert.True(Test.Current.IsCancelled());
 		}
@@ -231,8 +231,8 @@ namespace SATA2.Tests
 				Step<Cust_OOBSignalDetectionThreshold>("<Cust_OOBSignalDetectionThreshold attribDesiredScopeVampt=\"0.25\" " +
 					"attribOOBStimulus=\"COMINIT\" attribResponseReject=\"RESPONSE\" attribDevice=\"DRIVE\" attribUseAttenuator=\"false\" />")
 					.ImplementPerformStep();
-				Assert.Contains("Built In Selftest", user.Shown[1]);
-				Assert.Contains("DRIVE responded consistently to In-Specification COMINIT", user.Shown[3]);
+				Assert.Contains("Built In Selftest", user.Shown[0]);
+				Assert.Contains("DRIVE responded consistently to In-Specification COMINIT", user.Shown[1]);
 			}
 			Assert.Equal(0, Var("OOBVThreshResponseRejectStatus"));
 			Assert.Equal(0.4, Var("tVoltVoltagePoint"));
@@ -290,7 +290,7 @@ namespace SATA2.Tests
 			{
 				Step<Cust_OOBGapDetectionWindows>("<Cust_OOBGapDetectionWindows attribDesiredGap=\"" + gap + "\" attribOOBStimulus=\"" +
 					stimulus + "\" attribResponseReject=\"" + responseReject + "\" attribDevice=\"" + device + "\" />").ImplementPerformStep();
-				Assert.Contains(device + (status == 0 ? " responded" : " does not respond"), user.Shown[1]);
+				Assert.Contains(device + (status == 0 ? " responded" : " does not respond"), user.Shown[0]);
 			}
 			Assert.Equal(status, Var("OOBGapResponseRejectStatus"));
 			Assert.Contains(":DIG1:PATT:LDAT #14" + gap, Pulsegen.Log);
@@ -313,7 +313,7 @@ namespace SATA2.Tests
 			{
 				Thread atf = new Thread(() =>
 				{
-					while (user.Shown.Count < 2)
+					while (user.Shown.Count < 1)
 						Thread.Sleep(10);
 					waited.Start();
 					Thread.Sleep(2500);
@@ -324,7 +324,7 @@ namespace SATA2.Tests
 				Step<Cust_OOBGapDetectionWindows>("<Cust_OOBGapDetectionWindows attribDesiredGap=\"480\" attribOOBStimulus=\"COMINIT\" " +
 					"attribResponseReject=\"REJECT\" attribDevice=\"HOST\" />").ImplementPerformStep();
 				waited.Stop();
-				Assert.Contains("ATFOOBResponseCMDFileArray", user.Shown[1]);
+				Assert.Contains("ATFOOBResponseCMDFileArray", user.Shown[0]);
 			}
 			Assert.InRange(waited.ElapsedMilliseconds, 2500, 5000);
 			Assert.Equal("false", Cfg("ATFReady"));
@@ -358,7 +358,7 @@ namespace SATA2.Tests
 				Step<Cust_OOBWorstCaseCalculation>("<Cust_OOBWorstCaseCalculation attribOOBType=\"COMWake\" attribBurstGapOpt=\"Burst\" " +
 					"attribUpperBound=\"109.9E-9\" attribLowerBound=\"103.5E-9\"><ParameterList>" + items + "</ParameterList></Cust_OOBWorstCaseCalculation>")
 					.ImplementPerformStep();
-				Assert.Contains("from Cust_OOBWorstCaseCalculation", user.Shown[1]);
+				Assert.Contains("from Cust_OOBWorstCaseCalculation", user.Shown[0]);
 			}
 			Assert.Equal("unset", Evaluator.Instance.Snapshot()["COMWakeWorstOOBBurst"]);
 		}

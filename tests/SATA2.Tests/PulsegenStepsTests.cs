@@ -27,7 +27,7 @@ namespace SATA2.Tests
 			using (Answerer answers = Answer("OK"))
 			{
 				Step<VerifyPulseGenStep>("<VerifyPulseGenStep pulsegenok=\"%CFG:PGok%\" />").ImplementPerformStep();
-				Assert.Equal(cancelled, answers.Shown.Count == 2 && answers.Shown[1].Contains("not properly configured"));
+				Assert.Equal(cancelled, answers.Shown.Count == 1 && answers.Shown[0].Contains("not properly configured"));
 			}
 			Assert.Equal(cancelled, Test.Current.IsCancelled());
 			Assert.Equal(cancelled, Test.Current.RunCancelled);
@@ -57,8 +57,8 @@ namespace SATA2.Tests
 			using (Answerer answers = Answer(buttons))
 			{
 				Assert.True(Step<Cust_HostAskUserResetDUT>("<Cust_HostAskUserResetDUT />").ImplementPerformStep());
-				Assert.Equal(buttons.Length * 2, answers.Shown.Count);
-				Assert.StartsWith("Trigger not found", answers.Shown[3]);
+				Assert.Equal(buttons.Length, answers.Shown.Count);
+				Assert.StartsWith("Trigger not found", answers.Shown[1]);
 			}
 			Assert.Equal(cancelled, Test.Current.IsCancelled());
 			Assert.Equal(new[] { ":VOLT1 250mV", ":VOLT2 250mV" }, Pulsegen.Log);
@@ -82,7 +82,7 @@ namespace SATA2.Tests
 			using (Answerer answers = Answer("OK"))
 			{
 				Step<Cust_PulsegenOnOffWithSleep>("<Cust_PulsegenOnOffWithSleep attribSleepTimeBeforeStart=\"soon\" />").ImplementPerformStep();
-				Assert.Contains("from Cust_PulsegenOnOffWithSleep", answers.Shown[1]);
+				Assert.Contains("from Cust_PulsegenOnOffWithSleep", answers.Shown[0]);
 			}
 			Assert.Empty(Pulsegen.Log);
 			Assert.False(Test.Current.IsCancelled());
@@ -112,7 +112,7 @@ namespace SATA2.Tests
 			using (Answerer answers = Answer("OK"))
 			{
 				Assert.False(Step<Cust_PulsegenVoltSettings>("<Cust_PulsegenVoltSettings attribFrXMLLoadPG=\"true\" attribUseAttenuator=\"false\" />").ImplementPerformStep());
-				Assert.Contains("Error retrieving calibration data", answers.Shown[1]);
+				Assert.Contains("Error retrieving calibration data", answers.Shown[0]);
 			}
 			Assert.Empty(Pulsegen.Log);
 		}
@@ -179,7 +179,7 @@ namespace SATA2.Tests
 				Step<Cust_AttemptTriggerSearch>("<Cust_AttemptTriggerSearch attribGeneration=\"Gen I\" attribPulsegenStimulusFreqGen1=\"1.5\" attribPulsegenStimulusFreqGen2=\"3.0\" " +
 					"attribPulsegenFreqRangeTrigAttemptPPM=\"5000\" attribPulsegenFreqTrigAttemptStepResolutionPPM=\"100\" attribPulsegenRefirePerTrigger=\"0\" " +
 					"attribTestMode=\"BIST\" />").ImplementPerformStep();
-				Assert.Contains("required signal LFTP", answers.Shown[3]);
+				Assert.Contains("required signal LFTP", answers.Shown[1]);
 			}
 			Assert.True(Test.Current.IsCancelled());
 			Assert.Equal("", Cfg("TriggerRegistered"));
@@ -212,7 +212,7 @@ namespace SATA2.Tests
 			using (Answerer answers = Answer("OK"))
 			{
 				Cust_LoadPulsegen.LoadToPulsegen("Cust_OOBGapDetectionWindows", "\\app\\81134\\OOB\\DRIVEHOST999nsREJECT.CMD");
-				Assert.Equal("Error in Pulsegen Command File Creation in Cust_OOBGapDetectionWindows", answers.Shown[1]);
+				Assert.Equal("Error in Pulsegen Command File Creation in Cust_OOBGapDetectionWindows", answers.Shown[0]);
 			}
 			Assert.Equal(new[] { "*IDN?", "*IDN?" }, Pulsegen.Log);
 		}
@@ -264,7 +264,7 @@ namespace SATA2.Tests
 			using (Answerer answers = Answer("OK"))
 			{
 				Step<CustomPatternStep>("<CustomPatternStep DelayTime=\"13\" DUT=\"Host\" AppPath=\"" + dir + "\" />").ImplementPerformStep();
-				Assert.StartsWith("No responses from DUT", answers.Shown[1]);
+				Assert.StartsWith("No responses from DUT", answers.Shown[0]);
 			}
 			Assert.True(Test.Current.IsCancelled());
 			Assert.False(File.Exists(Path.Combine(oob, "PulseGenComInit334_Custom.cmd")));

@@ -91,6 +91,7 @@ namespace SATA2.Tests
 		public class Answerer : IDisposable
 		{
 			public readonly System.Collections.Generic.List<string> Shown = new System.Collections.Generic.List<string>();
+			private readonly System.Collections.Generic.List<Form> mAnswered = new System.Collections.Generic.List<Form>();
 			private readonly Thread mThread;
 			private volatile bool mStop;
 
@@ -105,12 +106,12 @@ namespace SATA2.Tests
 						{
 							Thread.Sleep(50);
 							foreach (Form open in Application.OpenForms)
-								if (match(open) && open.Visible && !Shown.Contains(open.GetHashCode() + ""))
+								if (match(open) && open.Visible && !mAnswered.Contains(open))
 									form = open;
 						}
 						if (form == null)
 							return;
-						Shown.Add(form.GetHashCode() + "");
+						mAnswered.Add(form);
 						Shown.Add(form is UserMsgForm ? ((UserMsgForm)form).MessageText : form.Text);
 						form.Invoke((MethodInvoker)delegate { Click(form, button); });
 					}
