@@ -1,10 +1,11 @@
 // Stand-in for the instruments themselves (the oscilloscope and the pulse generator on the SICL bus). A simulated
-// instrument keeps each setting written to it and answers the matching query with it, unless its reply file has an
-// entry for that query (a setting clamped to the instrument's limit); every other query is answered from its reply file,
-// named by the host setting <Device>ReplyFile (e.g. ScopeReplyFile). Reply-file format:
+// instrument keeps each setting written to it and answers the matching query with it (clamped to the limit its reply
+// file gives); every other query is answered from its reply file, named by the host setting <Device>ReplyFile
+// (e.g. ScopeReplyFile). Reply-file format:
 //   # comment
 //   :MEAS:VPP? CHAN1 => 0.5 ; 0.6      replies in order, the last repeats; more lines for one query append
 //   :WAV:DATA? CHAN1 => 100, 200, -100 WORD samples of :WAVeform:DATA? for :WAVeform:SOURce CHAN1
+//   :ACQ:POINTS? <= 4.1E+6             the instrument's limit: a larger setting is answered as 4.1E+6
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -24,6 +25,7 @@ namespace HostStubs.Instruments
 		private readonly Dictionary<string, string> settings = new Dictionary<string, string>();
 		private readonly Dictionary<string, List<string>> replies = new Dictionary<string, List<string>>();
 		private readonly Dictionary<string, int> replyCount = new Dictionary<string, int>();
+		private readonly Dictionary<string, double> limits = new Dictionary<string, double>();
 		private readonly List<string> log = new List<string>();
 		private string loadedFile;
 		private DateTime loadedTime;
@@ -140,10 +142,15 @@ namespace HostStubs.Instruments
 		{
 			string value;
 			LoadReplyFile();
-			// A reply-file entry for the query answers before the kept setting, as an instrument that clamps a setting
-			// to its limit does (e.g. :ACQ:POINTS on a scope with little memory).
-			if (args.Length == 0 && !replies.ContainsKey(header + "?") && settings.TryGetValue(header, out value))
-				return latin1.GetBytes(Numeric(value) + "\n");
+			if (args.Length == 0 && settings.TryGetValue(header, out value))
+			{
+				// A setting beyond the instrument's limit is clamped to it (e.g. :ACQ:POINTS of a scope with little memory).
+				double number, limit;
+				value = Numeric(value);
+				if (limits.TryGetValue(header, out limit) && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out number) && number > limit)
+					value = limit.ToString("R", CultureInfo.InvariantCulture);
+				return latin1.GetBytes(value + "\n");
+			}
 			if (header == "WAV:DATA")
 			{
 				string source;
@@ -208,6 +215,7 @@ namespace HostStubs.Instruments
 			{
 				loadedFile = null;
 				replies.Clear();
+				limits.Clear();
 				return;
 			}
 			if (!File.Exists(path))
@@ -219,13 +227,19 @@ namespace HostStubs.Instruments
 				return;
 			replies.Clear();
 			replyCount.Clear();
+			limits.Clear();
 			string[] lines = File.ReadAllLines(path);
 			for (int i = 0; i < lines.Length; i++)
 			{
 				string line = lines[i].Trim();
 				if (line.Length == 0 || line.StartsWith("#"))
 					continue;
-				int arrow = line.IndexOf("=>");
+				int arrow = line.IndexOf("=>"), limit = line.IndexOf("<=");
+				if (arrow < 0 && limit > 0)
+				{
+					limits[ShortHeader(line.Substring(0, limit))] = double.Parse(line.Substring(limit + 2), NumberStyles.Float, CultureInfo.InvariantCulture);
+					continue;
+				}
 				if (arrow < 0)
 					throw new InvalidDataException(path + " line " + (i + 1) + ": expected \"QUERY? => reply ; reply ...\"");
 				string query = line.Substring(0, arrow).Trim();

@@ -155,7 +155,7 @@ namespace SATA2.Tests
 			using (Answerer box = Answer("OK"))
 			{
 				interpolation.PerformInterpolation(0.005m);
-				Assert.Contains("Calibration values not found", box.Shown[1]);
+				Assert.Contains("Calibration values not found", box.Shown[0]);
 			}
 			Assert.Equal("Failed", result.InterpolationStatus);
 			Assert.Equal("null", RegValue("DebugCalSteps", CalKey + @"\DebugInterpolation"));

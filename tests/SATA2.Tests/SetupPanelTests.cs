@@ -85,7 +85,7 @@ namespace SATA2.Tests
 		public void AppEvents_StartProbesScopeSetsDefaultsAndShowsPanelWithSavedCalibration()
 		{
 			// a 20 GSa/s scope with 4 Mpts at full rate clamps what the probe asks for
-			Start(":ACQ:SRATE? => 20E+9\n:ACQ:POINTS? => 4.1E+6\n");
+			Start(":ACQ:SRATE? <= 20E+9\n:ACQ:POINTS? <= 4.1E+6\n");
 			using (RegistryKey k = Registry.CurrentUser.CreateSubKey(SataKey + @"\PulsegenCal"))
 			{
 				k.SetValue("PulsegenCalStatus", "Success");
@@ -117,7 +117,7 @@ namespace SATA2.Tests
 		[Fact]
 		public void SATADeviceDescription_EachChoicePublishesTheTestsOfItsKey()
 		{
-			Start(":ACQ:POINTS? => 4.1E+6\n");
+			Start(":ACQ:POINTS? <= 4.1E+6\n");
 			List<TestFilter> filters = new List<TestFilter>();
 			SATADeviceDescription panel = ShowPanel(filters);
 			Assert.Equal(GenIi, filters.Last().TestIds);
@@ -164,7 +164,7 @@ namespace SATA2.Tests
 		[Fact]
 		public void SATADeviceDescription_LittleScopeMemoryDropsDeepMemoryTestsAndTheLinkNamesThem()
 		{
-			Start(":ACQ:POINTS? => 500E+3\n");
+			Start(":ACQ:POINTS? <= 500E+3\n");
 			Assert.False(Globals.ShowDeepMemoryTests);
 			List<TestFilter> filters = new List<TestFilter>();
 			SATADeviceDescription panel = ShowPanel(filters);
@@ -182,8 +182,8 @@ namespace SATA2.Tests
 			{
 				link.GetType().GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
 					.Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
-				Assert.Contains("SSC Modulation Frequency\nDrive COMINIT Response\n\nPlease consult", box.Shown[1]);
-				Assert.DoesNotContain("TX Rise/Fall Time", box.Shown[1]);
+				Assert.Contains("SSC Modulation Frequency\nDrive COMINIT Response\n\nPlease consult", box.Shown[0]);
+				Assert.DoesNotContain("TX Rise/Fall Time", box.Shown[0]);
 			}
 			panel.FindForm().Close();
 		}
@@ -276,7 +276,7 @@ namespace SATA2.Tests
 				using (Answerer box = Answer("OK"))
 				{
 					connection.SelectValue("pulsegenSicl", true);
-					Assert.Contains("IDN=Simulated 81134A", box.Shown[1]);
+					Assert.Contains("IDN=Simulated 81134A", box.Shown[0]);
 				}
 				Assert.Equal("lan[localhost]:inst0", SiclDevices.GetDevice("pulsegen").Address);
 				Assert.Equal("lan[localhost]:inst0", SiclDevices.GetDevice("pulsegen").FullAddress);
