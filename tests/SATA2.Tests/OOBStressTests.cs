@@ -97,39 +97,6 @@ namespace SATA2.Tests
 			return log.Where(c => c.StartsWith(header + " ")).Select(c => c.Substring(header.Length + 1)).ToList();
 		}
 
-		/// <summary>Clicks the buttons of the next shown form of that type in turn, as a user would.</summary>
-		private static Thread ClickOn<TForm>(params string[] buttons) where TForm : Form
-		{
-			Thread thread = new Thread(() =>
-			{
-				Form form = null;
-				for (int i = 0; i < 600 && form == null; i++)
-				{
-					Thread.Sleep(50);
-					foreach (Form open in Application.OpenForms)
-						if (open is TForm && open.Visible)
-							form = open;
-				}
-				foreach (string text in buttons)
-					if (form != null)
-						form.Invoke((MethodInvoker)delegate { FindButton(form, text).PerformClick(); });
-			});
-			thread.IsBackground = true;
-			thread.Start();
-			return thread;
-		}
-
-		private static Button FindButton(Control parent, string text)
-		{
-			foreach (Control c in parent.Controls)
-			{
-				Button found = c is Button && c.Text == text ? (Button)c : FindButton(c, text);
-				if (found != null)
-					return found;
-			}
-			return null;
-		}
-
 		// Job 48. Vpp of FUNC4 as a DUT with its squelch at 0.1734 V gives it (Vpp = 11.64 V^-1 * ampl^2), in the
 		// order the step probes: 0.2, 0.19, 0.18, 0.17 (coarse), then 0.17, 0.18, 0.175, 0.1725, 0.17375, 0.173125.
 		[Fact]
@@ -137,9 +104,13 @@ namespace SATA2.Tests
 		{
 			Setup(":MEAS:VPP? FUNC4 => 0.4656 ; 0.4202 ; 0.3771 ; 0.3364 ; 0.3364 ; 0.3771 ; 0.3565 ; 0.3464 ; 0.3514 ; 0.3489",
 				":SOUR:VOLT1:AMPL? => 0.2");
-			Thread user = ClickOn<frmFineTunePulseGenAmpl>("Increase", "OK");
-			Step<FindSquelchStep>("<FindSquelchStep DeviceName=\"pulsegen\" />").ImplementPerformStep();
-			user.Join(5000);
+			using (new User(user =>
+			{
+				frmFineTunePulseGenAmpl window = user.Next<frmFineTunePulseGenAmpl>();
+				user.Click(window, "cmdIncrease");
+				user.Click(window, "cmdOK");
+			}))
+				Step<FindSquelchStep>("<FindSquelchStep DeviceName=\"pulsegen\" />").ImplementPerformStep();
 
 			float[] expected = { 0.19f, 0.18f, 0.17f, 0.17f, 0.18f, 0.175f, 0.1725f, 0.17375f, 0.173125f, 0.174125f };
 			List<string> volt1 = Values(Pulsegen.Log, ":SOUR:VOLT1:AMPL");
