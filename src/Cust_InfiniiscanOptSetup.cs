@@ -43,11 +43,11 @@ namespace Agilent.Velmevio.Apps.SATA2
         decimal loopBW;
         decimal dampingFactor;
         /// <summary>
-        /// Backups taken only on the "ON" path; a "RECOVERY" run on a fresh instance writes these
-        /// empty strings back to the scope.
+        /// Backups taken on the "ON" path; static, so that the "RECOVERY" step, another instance,
+        /// writes them back to the scope.
         /// </summary>
-        string originalInfiniiscanMode = "";
-        string originalClockRecoveryMethod = "";
+        static string originalInfiniiscanMode = "";
+        static string originalClockRecoveryMethod = "";
         string originalMemoryDepth = "";
         //External I/O Resource
         AgtAppUtilClass.Sicl ScopeIO;

@@ -219,8 +219,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                     }
                     else if (responseReject.ToUpper()== "REJECT")
                     {
-                        // Both branches build the same rejection detector, so HostASR does not
-                        // change host rejection.
+                        // An ASR host is checked by the ASR rejection detector, any other host by
+                        // the host rejection detector.
                         if (cfgVar.GetVariable("HostASR") == "Yes")
                         {
                             cust_OOBDriveHostASRCOMINITRejectionDetection = new Cust_OOBDriveHostASRCOMINITRejectionDetection(DutTxDiffSquareLPF2VppSetup);
@@ -230,10 +230,10 @@ namespace Agilent.Velmevio.Apps.SATA2
                         }
                         else
                         {
-                            cust_OOBDriveHostASRCOMINITRejectionDetection = new Cust_OOBDriveHostASRCOMINITRejectionDetection(DutTxDiffSquareLPF2VppSetup);
-                            cust_OOBDriveHostASRCOMINITRejectionDetection.SetObjRefs(Evaluator, Test);
-                            cust_OOBDriveHostASRCOMINITRejectionDetection.ImplementPerformStep();
-                            OOBResponseRejectStatus = cust_OOBDriveHostASRCOMINITRejectionDetection.OOBRejectStatus;
+                            Cust_OOBHostCOMINITRejectionDetection cust_OOBHostCOMINITRejectionDetection = new Cust_OOBHostCOMINITRejectionDetection(DutTxDiffSquareLPF2VppSetup);
+                            cust_OOBHostCOMINITRejectionDetection.SetObjRefs(Evaluator, Test);
+                            cust_OOBHostCOMINITRejectionDetection.ImplementPerformStep();
+                            OOBResponseRejectStatus = cust_OOBHostCOMINITRejectionDetection.OOBRejectStatus;
                         }
                     }
                 }

@@ -195,8 +195,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 						// Check for HostASR flag
 						if(cfgVar.GetVariable("HostASR")=="Yes")
 						{
-							// Both HostASR branches build the same rejection object.
-							// targetOOBResponse stays empty in this class because nothing assigns
+							// An ASR host is checked by the ASR rejection object, any other host by the
+							// host rejection object. targetOOBResponse stays empty in this class because nothing assigns
 							// it.
 							this.cust_OOBDriveHostASRCOMINITRejectionDetection = new Cust_OOBDriveHostASRCOMINITRejectionDetection
 								(this.DutTxDiffSquareLPF2VppSetup,targetOOBResponse);
@@ -206,11 +206,11 @@ namespace Agilent.Velmevio.Apps.SATA2
 						}
 						else
 						{
-							this.cust_OOBDriveHostASRCOMINITRejectionDetection = new Cust_OOBDriveHostASRCOMINITRejectionDetection
+							Cust_OOBHostCOMINITRejectionDetection cust_OOBHostCOMINITRejectionDetection = new Cust_OOBHostCOMINITRejectionDetection
 								(this.DutTxDiffSquareLPF2VppSetup,targetOOBResponse);
-							this.cust_OOBDriveHostASRCOMINITRejectionDetection.SetObjRefs(this.Evaluator, this.Test);
-							this.cust_OOBDriveHostASRCOMINITRejectionDetection.ImplementPerformStep();
-							this.OOBResponseRejectStatus = this.cust_OOBDriveHostASRCOMINITRejectionDetection.OOBRejectStatus;
+							cust_OOBHostCOMINITRejectionDetection.SetObjRefs(this.Evaluator, this.Test);
+							cust_OOBHostCOMINITRejectionDetection.ImplementPerformStep();
+							this.OOBResponseRejectStatus = cust_OOBHostCOMINITRejectionDetection.OOBRejectStatus;
 						}
 					}
 				}

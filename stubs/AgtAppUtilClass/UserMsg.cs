@@ -65,6 +65,7 @@ namespace AgtAppUtilClass
 
 			FlowLayoutPanel layout = new FlowLayoutPanel();
 			layout.FlowDirection = FlowDirection.TopDown;
+			layout.WrapContents = false;
 			layout.AutoSize = true;
 			layout.Padding = new Padding(10);
 			Label label = new Label();
@@ -74,6 +75,7 @@ namespace AgtAppUtilClass
 			layout.Controls.Add(label);
 			FlowLayoutPanel row = new FlowLayoutPanel();
 			row.AutoSize = true;
+			row.WrapContents = false;
 			layout.Controls.Add(row);
 			Controls.Add(layout);
 
@@ -85,7 +87,11 @@ namespace AgtAppUtilClass
 				button.DialogResult = answers[i];
 				row.Controls.Add(button);
 				if (i == (int)defaultButton / 256 || (i == 0 && (int)defaultButton / 256 >= answers.Length))
+				{
+					// The default button has the focus, so Return answers with it, as in a message box.
 					AcceptButton = button;
+					ActiveControl = button;
+				}
 				if (answers[i] == DialogResult.Cancel || answers.Length == 1)
 					CancelButton = button;
 			}

@@ -149,6 +149,9 @@ namespace HostStubs.Instruments
 				value = Numeric(value);
 				if (limits.TryGetValue(header, out limit) && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out number) && number > limit)
 					value = limit.ToString("R", CultureInfo.InvariantCulture);
+				// The scope keeps a whole number of points in its record.
+				if (header == "ACQ:POIN" && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
+					value = Math.Round(number).ToString("R", CultureInfo.InvariantCulture);
 				return latin1.GetBytes(value + "\n");
 			}
 			if (header == "WAV:DATA")

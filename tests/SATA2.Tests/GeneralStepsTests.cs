@@ -119,9 +119,9 @@ namespace SATA2.Tests
 			}
 		}
 
-		// Issue 9 item 14: the evaluated Title is the caption.
+		// Issue 9 item 14: the evaluated Title is the caption. Issue 12: Return answers with the default button.
 		[Theory]
-		[InlineData("OKCancel", "Cancel", true)]
+		[InlineData("OKCancel", Answerer.Return, true)]
 		[InlineData("YesNoCancel", "No", false)]
 		[InlineData("OK", "OK", false)]
 		public void SATAMessageBoxStep_ShowsTitledBoxAndCancelsOnCancel(string type, string button, bool cancelled)

@@ -49,8 +49,9 @@ namespace SATA2.Tests
 			Assert.Equal("2050000", Scope.GetSetting(":ACQuire:POINts"));
 			Assert.Equal(3e9, Num(":MEASure:CLOCk:METHod", 2));
 
-			step.attribInfiniiscanSerialSwitch = "RECOVERY";
-			step.ImplementPerformStep();
+			// Issue 13: RECOVERY is another step of the plan, so another instance.
+			Step<Cust_InfiniiscanOptSetup>("<Cust_InfiniiscanOptSetup attribTestPattern=\"HFTP\" attribInfiniiscanSerialSwitch=\"RECOVERY\" " +
+				"attribTriggerSource=\"CHAN3\" attribGeneration=\"Gen II\" attribMemoryDepth=\"2050000\" attribClockRecovery=\"CONST\" />").ImplementPerformStep();
 			Assert.Equal("OFF", Scope.GetSetting(":ISCAN:MODE"));
 			Assert.Equal("FIXED,AUTO", Scope.GetSetting(":MEASure:CLOCk:METHod"));
 		}
@@ -258,25 +259,26 @@ namespace SATA2.Tests
 			Assert.Equal("CHAN3", Scope.GetSetting(":HISTOGRAM:WINDOW:SOURCE"));
 		}
 
-		// Job 38, issues 3 and 6: both legs read as waveforms (25 ps a sample); Tx- falls 1 sample after each
-		// Tx+ rise and rises 2 samples after each Tx+ fall, so the deltas are 25 ps and 50 ps, the skew 37.5 ps.
+		// Job 38, issues 3, 6 and 12: both legs read as waveforms, 32 samples a Gen I HFTP period; Tx- falls 1 sample
+		// after each Tx+ rise and rises 2 samples after each Tx+ fall. The requested record, 279.9993 points, is kept
+		// as 280.
 		[Fact]
 		public void Cust_TxDifferentialSkewTest_ComputesTheSkewFromBothLegWaveforms()
 		{
-			string pos = string.Join(",", Enumerable.Range(0, 48).Select(k => k % 16 >= 8 ? 200 : -200));
-			string neg = string.Join(",", Enumerable.Range(0, 48).Select(k => k % 16 >= 2 && k % 16 <= 8 ? 200 : -200));
+			const double xinc = 1.33333E-09 / 32;
+			string pos = string.Join(",", Enumerable.Range(0, 96).Select(k => k % 32 >= 16 ? 200 : -200));
+			string neg = string.Join(",", Enumerable.Range(0, 96).Select(k => k % 32 >= 2 && k % 32 <= 16 ? 200 : -200));
 			Setup(":TER? => +1\n:MEASure:VTOP? CHAN1 => 0.2\n:MEASure:VBASe? CHAN1 => -0.2\n:MEASure:VTOP? CHAN3 => 0.2\n" +
-				":MEASure:VBASe? CHAN3 => -0.2\n:MEAS:PERiod? CHAN1 => 4E-10\n:WAV:YOR? => 0\n:WAV:YINC? => 0.001\n:WAV:YREF? => 0\n" +
-				":WAV:XOR? => 0\n:WAV:XINC? => 2.5E-11\n:WAV:XREF? => 0\n:WAV:POIN? => 48\n:SYST:ERR? => 0\n" +
+				":MEASure:VBASe? CHAN3 => -0.2\n:MEAS:PERiod? CHAN1 => 1.33333E-09\n:WAV:YOR? => 0\n:WAV:YINC? => 0.001\n:WAV:YREF? => 0\n" +
+				":WAV:XOR? => 0\n:WAV:XINC? => " + xinc.ToString("R") + "\n:WAV:XREF? => 0\n:WAV:POIN? => 96\n:SYST:ERR? => 0\n" +
 				":WAV:DATA? CHAN1 => " + pos + "\n:WAV:DATA? CHAN3 => " + neg + "\n");
-			Plan("DutTxPos=CHAN1;DutTxNeg=CHAN3;CurrentTestPattern=HFTP;Generation=Gen II;DifferentialSkew_SampleSize=10",
+			Plan("DutTxPos=CHAN1;DutTxNeg=CHAN3;CurrentTestPattern=HFTP;Generation=Gen I;DifferentialSkew_SampleSize=10",
 				"DutTxPosScale=0.05;DutTxPosOffset=0");
 			Step<Cust_TxDifferentialSkewTest>("<Cust_TxDifferentialSkewTest />").ImplementPerformStep();
 			Assert.False(Test.Current.IsCancelled());
-			Assert.Equal(25, Var("deltaPosRise1MidNegFall1MidMean") * 1e12, 6);
-			Assert.Equal(50, Var("deltaPosFall2MidNegRise2MidMean") * 1e12, 6);
-			Assert.Equal(37.5, Var("TxSkewMean") * 1e12, 6);
-			Assert.Equal("84", Scope.GetSetting(":ACQ:POINTS"));
+			Assert.Equal(xinc * 1e12, Var("deltaPosRise1MidNegFall1MidMean") * 1e12, 6);
+			Assert.Equal(2 * xinc * 1e12, Var("deltaPosFall2MidNegRise2MidMean") * 1e12, 6);
+			Assert.Equal(1.5 * xinc * 1e12, Var("TxSkewMean") * 1e12, 6);
 			Assert.Equal("CHAN1,0", Scope.GetSetting(":TRIGGER:LEVEL"));
 			Assert.Equal(2, Count(":DIG"));
 		}

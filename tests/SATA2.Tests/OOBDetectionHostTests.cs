@@ -188,18 +188,25 @@ namespace SATA2.Tests
 				Assert.Contains(":TIMebase:POSition " + (dut.Fall[5] + 5e-6), Scope.Log);
 		}
 
-		// Job 60: a flat FUNC4 passes after 50 windows of 50 µs; 8 mV of swing or any edge fails.
+		// Job 60 (issue 13): the gap-window orchestrator checks a non-ASR host's COMINIT rejection: a flat FUNC4 passes
+		// after 50 windows of 50 µs; 8 mV of swing or any edge fails.
 		[Theory]
 		[InlineData(0.002, false, 0, "")]
 		[InlineData(0.02, false, 1, "Possible OOB Signal Presence Detected")]
 		[InlineData(0.002, true, 1, "Possible OOB Signal Edge Detected")]
-		public void Cust_OOBHostCOMINITRejectionDetection_RejectsAnyOOBActivity(double floorVpp, bool cominit, int status, string message)
+		public void Cust_OOBGapDetectionWindows_NonASRHostCOMINITRejectRejectsAnyOOBActivity(double floorVpp, bool cominit, int status, string message)
 		{
 			Dut dut = new Dut { FloorVpp = floorVpp };
 			if (cominit)
 				dut.Seq(900e-6, Gaps(Cominit));
-			var step = Run(new Cust_OOBHostCOMINITRejectionDetection(Vpp), WindowScan(dut, 1.2e-6));
-			Assert.Equal(status, step.OOBRejectStatus);
+			Setup(WindowScan(dut, 1.2e-6), "*IDN? => 81134A\n:OUTPUT0:DIV? => +45000\n");
+			SetCfg("StartedNonOOBTest", "false", "DoneStartedNonOOBTestEqualsFalseResetDUTForOOB", "true", "StartedOOBResponseDetectionSetup", "true",
+				"OOBGapVThreshDetectionMode", "auto", "HostASR", "No", "UserDebugMode", "False", "GenericScopeVppDiffSettings", "500",
+				"ATFOOBResponseCMDFileArray", "false", "OOBGapVthreshErrorMesssage", "");
+			Evaluator.Instance.SetVar("tVoltVoltagePoint", Vpp);
+			Step<Cust_OOBGapDetectionWindows>("<Cust_OOBGapDetectionWindows attribDesiredGap=\"Ideal\" attribOOBStimulus=\"COMINIT\" " +
+				"attribResponseReject=\"REJECT\" attribDevice=\"Host\" />").ImplementPerformStep();
+			Assert.Equal(status, Var("OOBGapResponseRejectStatus"));
 			Assert.Contains(message, Cfg("OOBGapVthreshErrorMesssage"));
 			if (status == 0)
 				Assert.Equal(50, Count(":Measure:Vpp? FUNC4"));

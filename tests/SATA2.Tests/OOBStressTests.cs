@@ -26,12 +26,6 @@ namespace SATA2.Tests
 			return v.ToString("R", CultureInfo.InvariantCulture);
 		}
 
-		private static void SetCfg(params string[] nameValues)
-		{
-			for (int i = 0; i < nameValues.Length; i += 2)
-				Config.GetInstance().SetVariable(nameValues[i], nameValues[i + 1]);
-		}
-
 		private static string Replies(Dictionary<string, List<string>> replies)
 		{
 			StringBuilder text = new StringBuilder();

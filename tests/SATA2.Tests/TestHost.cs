@@ -59,6 +59,13 @@ namespace SATA2.Tests
 			return Config.GetInstance().GetVariable(name);
 		}
 
+		/// <summary>Sets config variables given as name, value, name, value, ...</summary>
+		public static void SetCfg(params string[] nameValues)
+		{
+			for (int i = 0; i < nameValues.Length; i += 2)
+				Config.GetInstance().SetVariable(nameValues[i], nameValues[i + 1]);
+		}
+
 		public static double Var(string name)
 		{
 			return Evaluator.Instance.GetVar(name);
@@ -113,11 +120,27 @@ namespace SATA2.Tests
 							return;
 						mAnswered.Add(form);
 						Shown.Add(form is UserMsgForm ? ((UserMsgForm)form).MessageText : form.Text);
-						form.Invoke((MethodInvoker)delegate { Click(form, button); });
+						form.Invoke((MethodInvoker)delegate
+						{
+							if (button == Return)
+								PressReturn(form);
+							else
+								Click(form, button);
+						});
 					}
 				});
 				mThread.IsBackground = true;
 				mThread.Start();
+			}
+
+			/// <summary>The answer that presses Return on the window: the focused control takes it, as from the keyboard.</summary>
+			public const string Return = "{Return}";
+
+			private static void PressReturn(Form form)
+			{
+				Control focused = form.ActiveControl ?? form;
+				Message keyDown = Message.Create(focused.Handle, 0x100 /* WM_KEYDOWN */, (IntPtr)Keys.Return, IntPtr.Zero);
+				focused.PreProcessMessage(ref keyDown);
 			}
 
 			private static void Click(Control parent, string text)
