@@ -1,5 +1,6 @@
 // The example host: it does the host framework's part and no more. It reads the host settings, starts the
-// plug-in (AppEvents), creates its setup panel and either shows it or runs a test plan through the plug-in's steps.
+// plug-in (AppEvents), loads the project's settings into its setup panel and either shows it or runs a test plan
+// through the plug-in's steps.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,15 +10,22 @@ using System.Xml;
 using System.Xml.Serialization;
 using AgilentATE.Framework;
 using Agilent.Velmevio.Apps.SATA2;
+using AgtAppUtilClass;
 using TestStepLib;
+using TestStepLib.ReportHeader;
 using TestStepLib.Steps;
 
 namespace ExampleHost
 {
-	/// <summary>A test plan: config variables, then tests (ID, name, step elements named by their class).</summary>
+	/// <summary>
+	/// A test plan: the version of the project it stands for, config and test variables, then tests (ID, name, step
+	/// elements named by their class).
+	/// </summary>
 	public class TestPlan
 	{
+		public Version Version;
 		public readonly Dictionary<string, string> ConfigVars = new Dictionary<string, string>();
+		public readonly Dictionary<string, string> TestVars = new Dictionary<string, string>();
 		public readonly List<XmlElement> Tests = new List<XmlElement>();
 
 		public static TestPlan Load(string path)
@@ -25,8 +33,12 @@ namespace ExampleHost
 			XmlDocument doc = new XmlDocument();
 			doc.Load(path);
 			TestPlan plan = new TestPlan();
+			if (doc.DocumentElement.HasAttribute("Version"))
+				plan.Version = new Version(doc.DocumentElement.GetAttribute("Version"));
 			foreach (XmlElement cfg in doc.DocumentElement.SelectNodes("Config"))
 				plan.ConfigVars[cfg.GetAttribute("Name")] = cfg.GetAttribute("Value");
+			foreach (XmlElement var in doc.DocumentElement.SelectNodes("Var"))
+				plan.TestVars[var.GetAttribute("Name")] = var.GetAttribute("Value");
 			foreach (XmlElement test in doc.DocumentElement.SelectNodes("Test"))
 				plan.Tests.Add(test);
 			return plan;
@@ -40,28 +52,41 @@ namespace ExampleHost
 		{
 			if (args.Length < 1)
 			{
-				Console.Error.WriteLine("usage: ExampleHost <settings file> [test plan]");
+				Console.Error.WriteLine("usage: ExampleHost <settings file> [test plan [panel]]");
 				return 2;
 			}
 			TestPlan plan = args.Length > 1 ? TestPlan.Load(args[1]) : null;
 			SATADeviceDescription panel = Start(args[0], plan, Console.Out);
-			if (plan != null)
+			if (panel == null)
+				return 1;
+			if (plan != null && (args.Length < 3 || args[2] != "panel"))
 				return RunPlan(plan, panel, Console.Out);
 
+			Application.Run(ShowPanel(panel));
+			return 0;
+		}
+
+		/// <summary>The panel in the host's window, shown.</summary>
+		public static Form ShowPanel(SATADeviceDescription panel)
+		{
 			Form window = new Form();
 			window.Text = "SATA2 setup";
 			window.AutoSize = true;
 			panel.Dock = DockStyle.Fill;
 			window.Controls.Add(panel);
 			window.ClientSize = panel.Size;
-			Application.Run(window);
-			return 0;
+			window.Show();
+			return window;
 		}
 
-		/// <summary>Reads the settings, starts the plug-in and creates its setup panel, as the host does.</summary>
+		/// <summary>
+		/// Reads the settings, starts the plug-in, loads the project (the plan) and creates the setup panel, as the host
+		/// does; null when the plug-in refuses the project's version.
+		/// </summary>
 		public static SATADeviceDescription Start(string settingsFile, TestPlan plan, TextWriter output)
 		{
 			Settings.Load(settingsFile);
+			RemoteAppUtils.IsRemote = Settings.GetInstance().GetSetting("Remote") == "true";
 			AppEvents app = new AppEvents();
 			sApp = app;
 			try
@@ -73,24 +98,55 @@ namespace ExampleHost
 				// Its last call, the GAC install of the MATLAB runtime, is not implemented by Mono.
 				output.WriteLine("OnAppStartup: " + e.Message);
 			}
-			Version version = typeof(AppEvents).Assembly.GetName().Version;
-			output.WriteLine("OnLoadProject(" + version + "): " + app.OnLoadProject(version));
-
-			if (plan != null)
-				foreach (KeyValuePair<string, string> cfg in plan.ConfigVars)
-					Config.GetInstance().SetVariable(cfg.Key, cfg.Value);
+			Version version = plan != null && plan.Version != null ? plan.Version : typeof(AppEvents).Assembly.GetName().Version;
+			bool loads = app.OnLoadProject(version);
+			output.WriteLine("OnLoadProject(" + version + "): " + loads);
+			if (!loads)
+			{
+				output.WriteLine("The plug-in does not load a project of version " + version + "; nothing runs.");
+				return null;
+			}
 
 			SATADeviceDescription panel = new SATADeviceDescription();
-			if (plan != null)
-				foreach (XmlElement test in plan.Tests)
-					panel.Tests.Add(int.Parse(test.GetAttribute("ID")), test.GetAttribute("Name"));
 			panel.TestFilterChanged += delegate(object sender, TestFilterEventArgs e)
 			{
 				output.WriteLine("Filter " + e.Filter.Name + ": " + string.Join(",", e.Filter.TestIds));
 			};
 			sStartupFilter = panel.GetStartupFilter();
 			output.WriteLine("Startup filter " + sStartupFilter.Name + ": " + string.Join(",", sStartupFilter.TestIds));
+			// The panel loads first; then the project's settings and tests are loaded into it.
+			panel.CreateControl();
+			if (plan != null)
+				LoadProject(plan, panel);
 			return panel;
+		}
+
+		private static void LoadProject(TestPlan plan, SATADeviceDescription panel)
+		{
+			foreach (XmlElement test in plan.Tests)
+				panel.Tests.Add(int.Parse(test.GetAttribute("ID")), test.GetAttribute("Name"));
+			foreach (KeyValuePair<string, string> var in plan.TestVars)
+				Evaluator.Instance.SetVar(var.Key, var.Value);
+			// A remote client sets the panel's remote choices one by one, so each change runs the choice's event.
+			List<PersistentOptionSet> remoteChoices = new List<PersistentOptionSet>();
+			if (RemoteAppUtils.IsRemote)
+				FindRemoteChoices(panel.Controls, remoteChoices);
+			foreach (KeyValuePair<string, string> cfg in plan.ConfigVars)
+				if (!remoteChoices.Exists(c => c.ConfigVar == cfg.Key))
+					Config.GetInstance().SetVariable(cfg.Key, cfg.Value);
+			panel.RefreshControlsFromSettings();
+			foreach (PersistentOptionSet choice in remoteChoices)
+				if (plan.ConfigVars.ContainsKey(choice.ConfigVar))
+					choice.SelectValue(plan.ConfigVars[choice.ConfigVar], true);
+		}
+
+		private static void FindRemoteChoices(Control.ControlCollection controls, List<PersistentOptionSet> found)
+		{
+			foreach (Control c in controls)
+				if (c is PersistentOptionSet && !string.IsNullOrEmpty(((PersistentOptionSet)c).RemoteLabel))
+					found.Add((PersistentOptionSet)c);
+				else
+					FindRemoteChoices(c.Controls, found);
 		}
 
 		private static AppEvents sApp;
@@ -99,8 +155,6 @@ namespace ExampleHost
 		/// <summary>Runs the plan's tests that the panel's current filter holds; returns 1 if a step failed.</summary>
 		public static int RunPlan(TestPlan plan, SATADeviceDescription panel, TextWriter output)
 		{
-			panel.CreateControl();
-			panel.RefreshControlsFromSettings();
 			TestFilter filter = panel.CurrentFilter ?? sStartupFilter;
 			int failures = 0;
 			sApp.OnStartingRun();
@@ -129,6 +183,13 @@ namespace ExampleHost
 				}
 				if (test.RunCancelled)
 					break;
+			}
+			// What the host puts in the report's header.
+			foreach (ReportHeaderGroup group in panel.GetReportHeaderGroups())
+			{
+				output.WriteLine("Report header " + group.GroupName);
+				foreach (object item in group.ReportHeaderItems)
+					output.WriteLine("  " + item);
 			}
 			return failures == 0 ? 0 : 1;
 		}

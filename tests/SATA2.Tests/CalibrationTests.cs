@@ -29,13 +29,15 @@ namespace SATA2.Tests
 				":MEAS:VMIN? CHAN3 => -0.2\n:MEAS:VPP? FUNC4 => 0.2\n:MEAS:VMIN? FUNC4 => -0.1\n:MEAS:VMAX? FUNC4 => 0.1\n:MEAS:RES? => " + res + "\n";
 		}
 
-		/// <summary>Start, panel with the pulse generator chosen, Configure Devices opened by its button while user works it.</summary>
+		/// <summary>
+		/// The example host's panel window opened with a plan that names the legs (issue 14 item 2), the pulse generator
+		/// chosen, Configure Devices opened by its button while the user works it.
+		/// </summary>
 		private static void CalibrateThroughPanel(Action<User, frmConfigureDevices> afterStart)
 		{
-			Start(CalibrationScope(), "*IDN? => Simulated 81134A,0,0,1.0\n*OPC? => +1\n");
-			Config.GetInstance().SetVariable("DutTxPos", "CHAN1");
-			Config.GetInstance().SetVariable("DutTxNeg", "CHAN3");
-			SATADeviceDescription panel = ShowPanel();
+			SATADeviceDescription panel = ExampleHostTests.StartExample("<TestPlan><Config Name=\"DutTxPos\" Value=\"CHAN1\" />" +
+				"<Config Name=\"DutTxNeg\" Value=\"CHAN3\" /></TestPlan>", CalibrationScope(), "*IDN? => Simulated 81134A,0,0,1.0\n*OPC? => +1\n");
+			ExampleHost.Program.ShowPanel(panel);
 			Choose(panel, "optPulseGen", "Yes");
 			using (User user = new User(u =>
 			{
@@ -59,6 +61,7 @@ namespace SATA2.Tests
 			return Get<Label>(dialog, "lblPulsegenCalibration").Text;
 		}
 
+		// Job 4 and issue 14 item 2.
 		[Fact]
 		public void Cust_CalibratePulsegen_CalibrateFindsTheGeneratorLevelOfEachTargetAndStoresTheTable()
 		{

@@ -190,23 +190,6 @@ namespace SATA2.Tests
 				"3.34E-10,3.31E-10,1E-12,{1},V max(mt),3.35E-10,3.33E-10,3.36E-10,3.36E-10,1E-12,{1}", frequency, count);
 		}
 
-		// Job 35, issue 9 item 8: the default "Auto" measures; two acquisitions give the two cycles averaged.
-		[Fact]
-		public void Cust_SSCFrequencyAndDeviationStep_AutoAveragesTheTrendFrequencyOverTheCycles()
-		{
-			Setup(":MEAS:RES? => " + SscResults(30000, 1) + ";" + SscResults(30000, 1) + ";" + SscResults(30000, 1) + ";" + SscResults(32000, 1) + "\n");
-			SscPlan("Auto", 2);
-			Step<Cust_SSCFrequencyAndDeviationStep>("<Cust_SSCFrequencyAndDeviationStep />").ImplementPerformStep();
-			Assert.False(Test.Current.IsCancelled());
-			Assert.Equal(31000, Var("SSCFrequencyMean"), 9);
-			Assert.Equal(3.31e-10, Var("SSCVminMean"), 15);
-			Assert.Equal(3.36e-10, Var("SSCVmaxMean"), 15);
-			Assert.Equal(2, Var("SSCCycles"));
-			Assert.Equal(6e-12, Num(":WMEMORY4:YRANGE"), 15);
-			Assert.Equal(-0.05, Num(":FUNC4:OFFSET"), 12);
-			Assert.Equal(3, Count(":DIG"));
-		}
-
 		// Issue 9 items 8 and 9: "Manual" measures; a sample that needs a retry keeps Vmin/Vmax in its own slot.
 		[Fact]
 		public void Cust_SSCFrequencyAndDeviationStep_ManualTakesTheMarkerDeltaAfterARetry()

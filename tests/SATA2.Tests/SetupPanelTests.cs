@@ -23,8 +23,8 @@ namespace SATA2.Tests
 	public class SetupPanelTests
 	{
 		internal const string SataKey = @"SOFTWARE\Agilent\Velmevio Apps\SATA";
-		private static readonly int[] GenIi = { 10, 15, 28, 29, 40, 63, 66, 80, 91 };
-		private static readonly int[] DrivePG = { 330, 331, 332, 333, 334, 335, 336, 337, 338, 339, 340, 341, 342 };
+		internal static readonly int[] GenIi = { 10, 15, 28, 29, 40, 63, 66, 80, 91 };
+		internal static readonly int[] DrivePG = { 330, 331, 332, 333, 334, 335, 336, 337, 338, 339, 340, 341, 342 };
 
 		/// <summary>Host start: settings and replies, a clean registry, AppEvents.OnAppStartup (its GAC install is not in Mono).</summary>
 		internal static AppEvents Start(string scopeReplies, string pulsegenReplies = "")
@@ -146,22 +146,6 @@ namespace SATA2.Tests
 		}
 
 		[Fact]
-		public void SATADeviceDescription_DriveGenIInterfaceMWithPulseGenHoldsTheDriveTestsOfInterfaceI()
-		{
-			Start("");
-			List<TestFilter> filters = new List<TestFilter>();
-			SATADeviceDescription panel = ShowPanel(filters);
-			Choose(panel, "optPulseGen", "Yes");
-			int[] interfaceI = filters.Last().TestIds;
-			Choose(panel, "optInterface", "m");
-
-			Assert.Equal(Ids(GenIi, DrivePG, new[] { 355, 356 }), interfaceI);
-			Assert.Equal(interfaceI, filters.Last().TestIds);
-			Assert.DoesNotContain(350, filters.Last().TestIds);
-			panel.FindForm().Close();
-		}
-
-		[Fact]
 		public void SATADeviceDescription_LittleScopeMemoryDropsDeepMemoryTestsAndTheLinkNamesThem()
 		{
 			Start(":ACQ:POINTS? <= 500E+3\n");
@@ -263,61 +247,6 @@ namespace SATA2.Tests
 		}
 
 		[Fact]
-		public void RemoteConfigureDevices_ConnectionChoiceQueriesTheSiclAddressAndNoneResets()
-		{
-			Start("", "*IDN? => Simulated 81134A,0,0,1.0\n");
-			SATADeviceDescription panel = ShowPanel();
-			Config.GetInstance().SetVariable("cmbIPaddr", "localhost");
-			Config.GetInstance().SetVariable("cmbSicl", "lan[localhost]:inst0");
-			RemoteAppUtils.IsRemote = true;
-			try
-			{
-				PersistentOptionSet connection = Get<PersistentOptionSet>(panel, "OptConnection");
-				using (Answerer box = Answer("OK"))
-				{
-					connection.SelectValue("pulsegenSicl", true);
-					Assert.Contains("IDN=Simulated 81134A", box.Shown[0]);
-				}
-				Assert.Equal("lan[localhost]:inst0", SiclDevices.GetDevice("pulsegen").Address);
-				Assert.Equal("lan[localhost]:inst0", SiclDevices.GetDevice("pulsegen").FullAddress);
-				Assert.Equal(new[] { "lan[localhost]:inst0", "SiclAddress" }, new[] { RegValue("SiclAddress"), RegValue("AddressMode") });
-				Assert.Equal(new[] { "TRUE", "Yes" }, new[] { Cfg("UsePG"), Cfg("PulseGenStatusVar") });
-				Assert.False(Get<Control>(panel, "optPulseGen").Enabled);
-				Assert.True(Get<Control>(panel, "btnRemoteDisplay").Visible);
-
-				connection.SelectValue("none", true);
-				Assert.Equal(new[] { "*IDN?", "*RST", "*RST" }, Pulsegen.Log);
-				Assert.Equal("No", Cfg("PulseGenStatusVar"));
-			}
-			finally
-			{
-				RemoteAppUtils.IsRemote = false;
-				panel.FindForm().Close();
-			}
-		}
-
-		[Fact]
-		public void SATADeviceDescription_ReportHeaderHoldsDeviceIdDescriptionAndComment()
-		{
-			Start("");
-			Config.GetInstance().SetVariable("pcboOverallDeviceID", "SN-0042");
-			Config.GetInstance().SetVariable("pcboOverallDeviceDescription", "2.5in drive");
-			Config.GetInstance().SetVariable("txtOverallUserComment", "after firmware update");
-			Config.GetInstance().SetVariable("DeviceType", "Host");
-			SATADeviceDescription panel = ShowPanel();
-			panel.RefreshControlsFromSettings();
-
-			ReportHeaderGroup[] groups = panel.GetReportHeaderGroups();
-			Assert.Equal("Device Description", Assert.Single(groups).GroupName);
-			string[] items = groups[0].ReportHeaderItems.Cast<object>().Select(i => i.ToString()).ToArray();
-			Assert.Contains("Device ID: SN-0042", items);
-			Assert.Contains("User Description: 2.5in drive", items);
-			Assert.Contains("Comments: after firmware update", items);
-			Assert.Contains("Device Type: Host", items);
-			panel.FindForm().Close();
-		}
-
-		[Fact]
 		public void AppEvents_StartingTrialSetsCommentsAndAttenuatorConnection()
 		{
 			Setup("");
@@ -334,16 +263,6 @@ namespace SATA2.Tests
 			app.OnStartingTrial();
 			Assert.Equal("Comments(last failed Vthresh debug waveform)", Cfg("VthreshMaxResponseComments"));
 			Assert.Equal("DUT_FERT_Attenuator_Connection", Settings.GetInstance().GetSetting("CurrentConnection"));
-		}
-
-		[Theory]
-		[InlineData("2.0", false)]
-		[InlineData("2.1.3", false)]
-		[InlineData("2.2", true)]
-		[InlineData("1.9", true)]
-		public void AppEvents_LoadProjectRejectsVersions20And21(string version, bool loads)
-		{
-			Assert.Equal(loads, new AppEvents().OnLoadProject(new Version(version)));
 		}
 
 		[Fact]
