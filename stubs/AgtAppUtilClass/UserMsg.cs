@@ -1,5 +1,6 @@
 // Stand-in for UserMsg of the host's utility library (AgtAppUtilClass): modal messages to the user, shown in a
 // small own form (UserMsgForm) with real buttons, so that the answer is the button the user clicks.
+using System;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -60,24 +61,16 @@ namespace AgtAppUtilClass
 			FormBorderStyle = FormBorderStyle.FixedDialog;
 			StartPosition = FormStartPosition.CenterScreen;
 			MinimizeBox = MaximizeBox = ShowInTaskbar = false;
-			AutoSize = true;
-			AutoSizeMode = AutoSizeMode.GrowAndShrink;
 
-			FlowLayoutPanel layout = new FlowLayoutPanel();
-			layout.FlowDirection = FlowDirection.TopDown;
-			layout.WrapContents = false;
-			layout.AutoSize = true;
-			layout.Padding = new Padding(10);
 			Label label = new Label();
-			label.AutoSize = true;
-			label.MaximumSize = new Size(560, 0);
+			label.Location = new Point(12, 12);
 			label.Text = message;
-			layout.Controls.Add(label);
-			FlowLayoutPanel row = new FlowLayoutPanel();
-			row.AutoSize = true;
-			row.WrapContents = false;
-			layout.Controls.Add(row);
-			Controls.Add(layout);
+			label.Size = TextRenderer.MeasureText(message, label.Font, new Size(560, 0), TextFormatFlags.WordBreak) + new Size(4, 4);
+			Controls.Add(label);
+			mRow = new FlowLayoutPanel();
+			mRow.AutoSize = true;
+			mRow.WrapContents = false;
+			Controls.Add(mRow);
 
 			DialogResult[] answers = Answers(buttons);
 			for (int i = 0; i < answers.Length; i++)
@@ -85,7 +78,7 @@ namespace AgtAppUtilClass
 				Button button = new Button();
 				button.Text = answers[i].ToString();
 				button.DialogResult = answers[i];
-				row.Controls.Add(button);
+				mRow.Controls.Add(button);
 				if (i == (int)defaultButton / 256 || (i == 0 && (int)defaultButton / 256 >= answers.Length))
 				{
 					// The default button has the focus, so Return answers with it, as in a message box.
@@ -95,8 +88,14 @@ namespace AgtAppUtilClass
 				if (answers[i] == DialogResult.Cancel || answers.Length == 1)
 					CancelButton = button;
 			}
+			// Sized to show the whole text and every button in one row beneath it.
+			mRow.Size = mRow.PreferredSize;
+			mRow.Location = new Point(12, label.Bottom + 12);
+			ClientSize = new Size(Math.Max(label.Right, mRow.Right) + 12, mRow.Bottom + 12);
 			MessageText = message;
 		}
+
+		private readonly FlowLayoutPanel mRow;
 
 		/// <summary>The text shown.</summary>
 		public string MessageText { get; private set; }
@@ -109,14 +108,13 @@ namespace AgtAppUtilClass
 				Invoke(new MethodInvoker(delegate { PressButton(text); }));
 				return;
 			}
-			foreach (Control row in Controls[0].Controls)
-				foreach (Control c in row.Controls)
-					if (c is Button && c.Text == text)
-					{
-						((Button)c).PerformClick();
-						return;
-					}
-			throw new System.ArgumentException("No button \"" + text + "\" on the message form.");
+			foreach (Control c in mRow.Controls)
+				if (c is Button && c.Text == text)
+				{
+					((Button)c).PerformClick();
+					return;
+				}
+			throw new ArgumentException("No button \"" + text + "\" on the message form.");
 		}
 
 		private static DialogResult[] Answers(MessageBoxButtons buttons)
