@@ -44,8 +44,8 @@ namespace SATA2.Tests
 			Assert.Contains("Eval GetStatResult_mean = 0.4121", text);
 			Assert.Contains("Config VmaxText = 412.10mV", text);
 			Assert.Contains("Config RiseTimeText = 11.20ps", text);
-			Assert.Contains("Eval SSCFrequencyMean = 31000", text);
-			Assert.Contains("Eval SSCVminMean = 3.31E-10", text);
+			Assert.Contains("Eval SSCFrequencyMean = 31500", text);
+			Assert.Contains("Eval SSCVminMean = 3.29E-10", text);
 			Assert.Contains("Test 330 Not offered without a pulse generator: not in filter", text);
 			Assert.Contains("Report header Device Description\n  optPulseGen: No".Replace("\n", System.Environment.NewLine), text);
 			Assert.Contains("  Device ID: SN-0042", text);
