@@ -60,7 +60,8 @@ namespace SATA2.Tests
 		public void Start_PlanSettingsWinOverThePanelsLoad()
 		{
 			SATADeviceDescription panel = StartExample("<TestPlan><Config Name=\"DeviceType\" Value=\"Drive\" /><Config Name=\"Generation\" Value=\"Gen I\" />" +
-				"<Config Name=\"Interface\" Value=\"m\" /><Config Name=\"PulseGenStatusVar\" Value=\"Yes\" /></TestPlan>", "");
+				"<Config Name=\"Interface\" Value=\"m\" /><Config Name=\"PulseGenStatusVar\" Value=\"Yes\" /><Config Name=\"ckBoxDCMode\" Value=\"False\" />" +
+				"<Config Name=\"ckBoxSSC\" Value=\"False\" /></TestPlan>", "");
 			Assert.Equal(GenIi.Concat(DrivePG).Concat(new[] { 355, 356 }), panel.CurrentFilter.TestIds);
 		}
 
