@@ -196,8 +196,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 						if(cfgVar.GetVariable("HostASR")=="Yes")
 						{
 							// An ASR host is checked by the ASR rejection object, any other host by the
-							// host rejection object. targetOOBResponse stays empty in this class because nothing assigns
-							// it.
+							// host rejection object. targetOOBResponse stays empty in this class because
+							// nothing assigns it.
 							this.cust_OOBDriveHostASRCOMINITRejectionDetection = new Cust_OOBDriveHostASRCOMINITRejectionDetection
 								(this.DutTxDiffSquareLPF2VppSetup,targetOOBResponse);
 							this.cust_OOBDriveHostASRCOMINITRejectionDetection.SetObjRefs(this.Evaluator, this.Test);

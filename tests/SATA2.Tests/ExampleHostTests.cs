@@ -73,13 +73,14 @@ namespace SATA2.Tests
 			Form window = null;
 			try
 			{
+				SATADeviceDescription panel;
 				using (Answerer box = Answer("OK"))
 				{
-					window = Program.ShowPanel(StartExample("<TestPlan><Config Name=\"cmbSicl\" Value=\"lan[127.0.0.1]:inst0\" />" +
-						"<Config Name=\"optConnection\" Value=\"pulsegenSicl\" /></TestPlan>", "", "*IDN? => Simulated 81134A,0,0,1.0\n", "Remote=true\n"));
+					panel = StartExample("<TestPlan><Config Name=\"cmbSicl\" Value=\"lan[127.0.0.1]:inst0\" />" +
+						"<Config Name=\"optConnection\" Value=\"pulsegenSicl\" /></TestPlan>", "", "*IDN? => Simulated 81134A,0,0,1.0\n", "Remote=true\n");
 					Assert.Contains("IDN=Simulated 81134A", box.Shown[0]);
 				}
-				SATADeviceDescription panel = (SATADeviceDescription)window.Controls[0];
+				window = Program.ShowPanel(panel);
 				Assert.Equal("lan[127.0.0.1]:inst0", SiclDevices.GetDevice("pulsegen").FullAddress);
 				Assert.Equal(new[] { "lan[127.0.0.1]:inst0", "SiclAddress" }, new[] { RegValue("SiclAddress"), RegValue("AddressMode") });
 				Assert.Equal(new[] { "TRUE", "Yes" }, new[] { Cfg("UsePG"), Cfg("PulseGenStatusVar") });
