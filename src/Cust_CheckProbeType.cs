@@ -90,8 +90,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 			catch (Exception e)
 			{
-				// After an exception, bRet keeps whatever value it had. A failure before any
-				// mismatch still returns true.
+				// An exception fails the check, as the remaining probes were not verified.
+				bRet	= false;
 				TestStepLib.AppDebug.DoException(e, "Error Performing CheckProbeType.");
 			}
 

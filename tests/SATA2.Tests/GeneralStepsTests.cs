@@ -214,5 +214,18 @@ namespace SATA2.Tests
 			}
 			Assert.Equal(new[] { ":CHAN1:PROBE:STYPE?", ":CHAN3:PROBE:STYPE?" }, Scope.Log);
 		}
+
+		// Issue 18 item 16: a channel query that fails before any mismatch fails the check.
+		[Fact]
+		public void CheckProbeType_FailsWhenAChannelQueryFails()
+		{
+			Setup(":CHAN1:PROBe:STYPe? => SINGle\n");
+			using (Answerer answers = Answer("OK", "OK"))
+			{
+				Assert.False(Step<CheckProbeType>("<CheckProbeType><Probes><Probe Channel=\"CHAN1\" Type=\"SING\" />" +
+					"<Probe Channel=\"CHAN3\" /></Probes></CheckProbeType>").ImplementPerformStep());
+				Assert.StartsWith("Error Performing CheckProbeType.", answers.Shown[0]);
+			}
+		}
 	}
 }
