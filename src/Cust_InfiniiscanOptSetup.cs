@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Agilent.AgilentATE;
 using Agilent.AgilentATE.AgtLib;
 using Agilent.AgilentATE.Framework;
@@ -175,12 +176,12 @@ namespace Agilent.Velmevio.Apps.SATA2
                 if (ClockRecovery == "SOPLL")
                 {
                     //Induced Divergence 2nd Order Clock Recovery is used
-                    ScopeIO.Output(":MEASure:CLOCK:METHOD SOPLL," + DUTNominalFreq + "," + loopBW + "," + dampingFactor);
+                    ScopeIO.Output(":MEASure:CLOCK:METHOD SOPLL," + DUTNominalFreq.ToString(CultureInfo.InvariantCulture) + "," + loopBW.ToString(CultureInfo.InvariantCulture) + "," + dampingFactor.ToString(CultureInfo.InvariantCulture));
                 }
                 else if (ClockRecovery == "CONST")
                 {
                     //Constant Nominal Rate Clock Recovery is used
-                    ScopeIO.Output(":MEASure:CLOCk:METHod fixed,semi," + DUTNominalFreq);
+                    ScopeIO.Output(":MEASure:CLOCk:METHod fixed,semi," + DUTNominalFreq.ToString(CultureInfo.InvariantCulture));
                 }
             }
             catch (Exception except)

@@ -56,6 +56,27 @@ namespace SATA2.Tests
 			Assert.Equal("FIXED,AUTO", Scope.GetSetting(":MEASure:CLOCk:METHod"));
 		}
 
+		// Issue 19 item 38: the clock recovery numbers go to the scope with dot decimals under a comma culture.
+		[Theory]
+		[InlineData("SOPLL", "SOPLL,3000000000.0,6000000,0.707")]
+		[InlineData("CONST", "fixed,semi,3000000000.0")]
+		public void Cust_InfiniiscanOptSetup_SendsTheClockRecoveryWithDotDecimals(string method, string sent)
+		{
+			Setup("*OPT? => 001,EZJ,SWT\n:ISCan:MODE? => OFF\n:MEASure:CLOCk:METHod? => FIXED,AUTO\n");
+			CultureInfo old = CultureInfo.CurrentCulture;
+			try
+			{
+				CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+				Step<Cust_InfiniiscanOptSetup>("<Cust_InfiniiscanOptSetup attribTestPattern=\"HFTP\" attribInfiniiscanSerialSwitch=\"ON\" " +
+					"attribTriggerSource=\"CHAN1\" attribGeneration=\"Gen II\" attribMemoryDepth=\"2050000\" attribClockRecovery=\"" + method + "\" />").ImplementPerformStep();
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = old;
+			}
+			Assert.Equal(sent, Scope.GetSetting(":MEASure:CLOCk:METHod"));
+		}
+
 		[Fact]
 		public void Cust_InfiniiscanOptSetup_WithoutTheSwtOptionSendsNothing()
 		{
