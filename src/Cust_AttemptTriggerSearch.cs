@@ -172,6 +172,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             catch (Exception e)
             {
                 UserMsg.Tell("Error thrown: \n" + e.Message + "\nFrom Cust_AttemptTriggerSearch", UserMsg.EMsgType.mtDsp_DlgCritical);
+                Test.CancelTest();
             }
             return base.ImplementPerformStep();
         }
@@ -316,7 +317,9 @@ namespace Agilent.Velmevio.Apps.SATA2
             }
             finally
             {
-                PulseIO.Disconnect();
+                // PulseIO is still unassigned when the scope connection fails on the first run.
+                if (PulseIO != null)
+                    PulseIO.Disconnect();
                 ScopeIO.Disconnect();
             }
             return isTriggerRegistered;

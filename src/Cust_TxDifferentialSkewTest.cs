@@ -40,7 +40,9 @@ namespace Agilent.Velmevio.Apps.SATA2
                 // Trigger level, scale and timebase must be set before the waveforms are captured
                 // for the skew calculation.
                 TimingAndVertDisplayAndThreshold();
-                SkewMeasurementMATLAB();
+                // A setup that failed has already cancelled the test; nothing is captured then.
+                if (!Test.IsCancelled())
+                    SkewMeasurementMATLAB();
             }
 
             catch (Exception _exception)
