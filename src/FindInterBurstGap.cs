@@ -408,7 +408,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                         //Setting up the top base and mid level along the requested channel
                         // Rising Edge
-                        ScopeIO.Output(":MEASURE:DEFINE TOPBASE,-50E-3," + -150E-3 + "," + Channelstring);
+                        ScopeIO.Output(":MEASURE:DEFINE TOPBASE," + 150E-3 + ",50E-3," + Channelstring);
                         ScopeIO.Output(":MEASURE:DEFINE THResholds,PERCent,100,50,0," + Channelstring);
 
                         PreviousTimeStamp =
@@ -458,7 +458,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                         //Setting up the top base and mid level along the requested channel
                         // Falling Edge
-                        ScopeIO.Output(":MEASURE:DEFINE TOPBASE," + 150E-3 + ",50E-3," + Channelstring);
+                        ScopeIO.Output(":MEASURE:DEFINE TOPBASE,-50E-3," + -150E-3 + "," + Channelstring);
                         ScopeIO.Output(":MEASURE:DEFINE THResholds,PERCent,100,50,0," + Channelstring);
 
                         // Measurement of Last 

@@ -152,6 +152,14 @@ namespace SATA2.Tests
 			Near(last(5) - (float)start[0], Var("COMInitMaskScalingFactor"));
 			Near(last(0), float.Parse(Values(Scope.Log, ":MARKER:X1POSITION").Last()));
 			Near((float)start[1], float.Parse(Values(Scope.Log, ":MARKER:X2POSITION").Last()));
+			// Issue 18 item 9, issue 19 item 22: rising edges (+n) are timed on the positive levels, falling ones on the
+			// negative.
+			string levels = "";
+			foreach (string command in Scope.Log)
+				if (command.StartsWith(":MEASURE:DEFINE TOPBASE"))
+					levels = command;
+				else if (command.StartsWith(":MEASURE:TEDGE?"))
+					Assert.Equal(command.Contains(", +"), !levels.Contains("TOPBASE,-"));
 			Assert.True(File.Exists(Path.Combine(dir, "report", "COMINITImage.png")));
 			Assert.EndsWith("COMINITImage.png", Cfg("COMINITImage"));
 		}
