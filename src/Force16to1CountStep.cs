@@ -121,11 +121,11 @@ namespace Agilent.Velmevio.Apps.SATA2
 						{
 							Data1 = 0;
 							count ++;
-							// After more than ten consecutive missing readings the loop stops
-							// without failing the step.
+							// More than ten consecutive missing readings fail the step.
 							if(count >10)
 							{
 								done = true;
+								throw new Exception("Scope failed to acquire required waveform !");
 							}
 						}
 						else if(Data2 <Data1)

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using System.Xml.Serialization;
 using System.Windows.Forms;
@@ -53,9 +54,9 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                     // A reading of 3E+21 or more is treated as the scope's invalid marker, so the
                     // query is retried.
-                    if (Convert.ToDouble(fieldRead) < 3E+21)
+                    if (Convert.ToDouble(fieldRead, CultureInfo.InvariantCulture) < 3E+21)
                     {
-                        base.Eval.SetVar(nbasevariable, Convert.ToDouble(fieldRead));
+                        base.Eval.SetVar(nbasevariable, Convert.ToDouble(fieldRead, CultureInfo.InvariantCulture));
                         success = true;
                     }
                     else

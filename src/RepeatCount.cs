@@ -1,6 +1,7 @@
 using System;
 using System.Xml.Serialization;
 using System.Threading;
+using System.Globalization;
 using TestStepLib;
 using AgtAppUtilClass;
 using AgilentATE.Framework;
@@ -50,9 +51,9 @@ namespace Agilent.Velmevio.Apps.SATA2
 			int hist_timeOut =  int.Parse(Eval.SubstituteVars(timeout));
 
 			// Reciprocals, so this is seconds per sample and the next is seconds per bit.
-			double SampleRate = (1.0/Convert.ToDouble(Eval.SubstituteVars(SamplingRate)));
-			double rate = (1.0/Convert.ToDouble(Eval.SubstituteVars(DataRate)));
-			double mem_dep = Convert.ToDouble( Eval.SubstituteVars(MemoryDepth));
+			double SampleRate = (1.0/Convert.ToDouble(Eval.SubstituteVars(SamplingRate), CultureInfo.InvariantCulture));
+			double rate = (1.0/Convert.ToDouble(Eval.SubstituteVars(DataRate), CultureInfo.InvariantCulture));
+			double mem_dep = Convert.ToDouble( Eval.SubstituteVars(MemoryDepth), CultureInfo.InvariantCulture);
 
 			string changeSetting = Eval.SubstituteVars(ChangeSetting);
 			
@@ -102,7 +103,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                 if (changeSetting == "true")
                 {
-                    ScopeIO.Output(":TIMebase:RANGe " + def_timerange);
+                    ScopeIO.Output(":TIMebase:RANGe " + def_timerange.ToString(CultureInfo.InvariantCulture));
                     ScopeIO.Output(":ACQuire:POINts " + def_mem_dep);
 
                 } // End If
@@ -126,7 +127,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                     if (histon)
                     { oldtemphisthit = temphisthit;
-                          temphisthit = Convert.ToDouble(MyUtils.ReturnQuery(":MEAS:HIST:HITS?", ScopeIO));
+                          temphisthit = Convert.ToDouble(MyUtils.ReturnQuery(":MEAS:HIST:HITS?", ScopeIO), CultureInfo.InvariantCulture);
                       }
                       else
                     {
@@ -135,12 +136,12 @@ namespace Agilent.Velmevio.Apps.SATA2
                         oldtemphisthit = temphisthit;
                         // The seventh comma-separated field of the measurement results is read as
                         // the hit count.
-                        temphisthit = Convert.ToDouble(subString[6]);
+                        temphisthit = Convert.ToDouble(subString[6], CultureInfo.InvariantCulture);
 
                     } // End If
 
                     // The scope reports this value when no result is ready; more than ten in a row
-                    // stops the loop without an exception.
+                    // fail the step.
                     if (temphisthit == 9.99999e37)
                     {
                         temphisthit = 0;
@@ -148,6 +149,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                         if (newtemphisthit > 10)
                         {
                             scopeError = true;
+                            throw new Exception("Scope failed to acquire required waveform !");
                         } // End If
                     } // End If
                     else

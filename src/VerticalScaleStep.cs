@@ -44,7 +44,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 				string nActiveChannel = base.Eval.SubstituteVars(ActiveChannel);
 				// VerticalScale is a fraction of full screen; for example 0.8 with a 0.4 V swing
-				// gives 0.4 * 0.8 / 8 = 0.04 V per division.
+				// gives 0.4 / 0.8 / 8 = 0.0625 V per division.
 				double adjustedVerticalScale = Convert.ToSingle(base.Eval.SubstituteVars(VerticalScale));
 
 				// The current sweep mode is saved and restored at the end, because auto sweep is
@@ -84,7 +84,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 					ManualScalling(siclScope, nActiveChannel, adjustedVerticalScale);
 
 				} else
-					siclScope.Output(nActiveChannel + ":SCAL " + ((Convert.ToDouble(TempResults[3]) / 8) * adjustedVerticalScale));
+					siclScope.Output(nActiveChannel + ":SCAL " + ((Convert.ToDouble(TempResults[3]) / 8) / adjustedVerticalScale));
 
 				//checking the validity of the measurement
 				siclScope.Output(":MEAS:VPP " + nActiveChannel);
@@ -180,10 +180,10 @@ namespace Agilent.Velmevio.Apps.SATA2
 					// For example, Vpp 0.4 V, scale 1, Vmax 0.4 V and Vmin 0 V give an offset of
 					// 0.2 - 0 = 0.2 V.
 					if (TempVmin >= -0.1) {
-						Scope.Output(nActiveChannel + ":SCAL " + ((TempVpeakToPeak * nVerticalScale) / 8));
+						Scope.Output(nActiveChannel + ":SCAL " + ((TempVpeakToPeak / nVerticalScale) / 8));
 						Scope.Output(nActiveChannel + ":OFFSET " + ((TempVpeakToPeak * nVerticalScale) / 2 - (((TempVpeakToPeak * nVerticalScale - (TempVmax + Math.Abs(TempVmin))) / 2))));
 					} else {
-						Scope.Output(nActiveChannel + ":SCAL " + ((TempVpeakToPeak * nVerticalScale) / 8));
+						Scope.Output(nActiveChannel + ":SCAL " + ((TempVpeakToPeak / nVerticalScale) / 8));
 						Scope.Output(nActiveChannel + ":OFFSET 0");
 					}
 

@@ -277,6 +277,15 @@ namespace SATA2.Tests
 			Assert.Equal(2, Count(":DIG"));
 		}
 
+		// Issue 19 item 36: eleven missed readings in a row fail the step (takes 11 s).
+		[Fact]
+		public void Force16to1CountStep_FailsAfterElevenMissedReadings()
+		{
+			Setup(":MEAS:RES? => V max(1),0.4,0.4,0.4,0.4,0," + Invalid + "\n");
+			Assert.Throws<Exception>(() => Step<Force16to1CountStep>("<Force16to1CountStep RepCount=\"1000\" MemoryDepth=\"7000\" />").ImplementPerformStep());
+			Assert.Equal(11, Count(":DIG"));
+		}
+
 		// Job 41
 		[Fact]
 		public void MaskRunSampleSizeStep_RunsTheMaskTestUntilTheSampleSize()
@@ -322,12 +331,23 @@ namespace SATA2.Tests
 				Assert.False(Step<MeasTJRJDJStep>("<MeasTJRJDJStep StepDescriptor=\"TJ = :MEASure:RJDJ:ALL?\" timeout=\"20000\" />").ImplementPerformStep());
 		}
 
-		// Job 43
-		[Fact]
-		public void ReadMeasurementWithTrialsStep_RetriesUntilTheValueIsValid()
+		// Job 43, issue 19 item 40: the reply's dot decimal is read as such under a comma culture too.
+		[Theory]
+		[InlineData("en-US")]
+		[InlineData("de-DE")]
+		public void ReadMeasurementWithTrialsStep_RetriesUntilTheValueIsValid(string culture)
 		{
 			Setup(":MEASure:VPP? CHAN1 => " + Invalid + " ; 0.45\n");
-			Step<ReadMeasurementWithTrialsStep>("<ReadMeasurementWithTrialsStep querystring=\":MEASure:VPP? CHAN1\" basevariable=\"VppTx\" />").ImplementPerformStep();
+			CultureInfo old = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo(culture);
+			try
+			{
+				Step<ReadMeasurementWithTrialsStep>("<ReadMeasurementWithTrialsStep querystring=\":MEASure:VPP? CHAN1\" basevariable=\"VppTx\" />").ImplementPerformStep();
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = old;
+			}
 			Assert.Equal(0.45, Var("VppTx"));
 			Assert.Equal(2, Count(":MEASure:VPP? CHAN1"));
 		}
@@ -357,6 +377,35 @@ namespace SATA2.Tests
 			Assert.Equal(7000 * 25e-12 * 1.02, Num(":TIMebase:RANGe"), 15);
 			Assert.Equal("7000", Scope.GetSetting(":ACQuire:POINts"));
 			Assert.Equal(2, Count(":DIG"));
+		}
+
+		// Issue 18 item 10: eleven missing counts in a row fail the step (takes 6 s).
+		[Fact]
+		public void RepeatCount_FailsAfterElevenMissingCounts()
+		{
+			Setup(":HISTogram:MODE? => WAVeforms\n:MEAS:HIST:HITS? => " + Invalid + "\n");
+			Assert.Throws<Exception>(() => Step<RepeatCount>("<RepeatCount RepCount=\"1000\" />").ImplementPerformStep());
+			Assert.Equal(11, Count(":DIG"));
+		}
+
+		// Issue 19 item 24: under a comma culture the plan's data rate, the time range sent and the no-result
+		// count read keep dot decimals: 500 UI at 1.5 Gb/s need two 7000-point records, after a missing count.
+		[Fact]
+		public void RepeatCount_KeepsDotDecimalsUnderACommaCulture()
+		{
+			Setup(":HISTogram:MODE? => WAVeforms\n:MEAS:HIST:HITS? => " + Invalid + " ; 1 ; 2\n");
+			CultureInfo old = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				Step<RepeatCount>("<RepeatCount RepCount=\"500\" ChangeSetting=\"true\" DataRate=\"1.5E+9\" MemoryDepth=\"7000\" />").ImplementPerformStep();
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = old;
+			}
+			Assert.Equal(7000 * 25e-12 * 1.02, Num(":TIMebase:RANGe"), 15);
+			Assert.Equal(3, Count(":DIG"));
 		}
 
 		// Job 45, issue 9 item 1: the data-rate measurement is set up with the nominal rate.
@@ -421,19 +470,19 @@ namespace SATA2.Tests
 		private const string ScaleResults = "V middle(1),0.3,0.3,0.3,0.3,0,15,V min(1),0.1,0.1,0.1,0.1,0,15," +
 			"V max(1),0.5,0.5,0.5,0.5,0,15,V p-p(1),0.40,0.39,0.42,0.405,0.01,15";
 
-		// Job 47: the channel scale is set to the fraction of 8 divisions from the Vpp maximum.
+		// Job 47, issue 18 item 12: the channel scale is set so the Vpp maximum spans the fraction of 8 divisions.
 		[Fact]
 		public void VerticalScaleStep_ScalesTheChannelFromTheVppMaximum()
 		{
 			Setup(ScaleState + ":MEAS:RES? => V p-p(1),0.40,0.39,0.42,0.405,0.01,15 ; " + ScaleResults + "\n");
 			Assert.True(Step<VerticalScaleStep>("<VerticalScaleStep ActiveChannel=\"CHAN1\" VerticalScale=\"0.8\" />").ImplementPerformStep());
-			Assert.Equal(0.042, Num("CHAN1:SCAL"), 6);
+			Assert.Equal(0.065625, Num("CHAN1:SCAL"), 6);
 			Assert.Equal("TRIGgered", Scope.GetSetting(":TRIGger:SWEep"));
 			Assert.Equal(19, Count(":DIG"));
 		}
 
-		// Without a Vpp maximum the scale and offset come from the four measurements; a signal reaching below
-		// -0.1 V is centred on 0.
+		// Without a Vpp maximum the scale and offset come from the four measurements (issue 19 item 25: the Vpp spans
+		// the fraction); a signal reaching below -0.1 V is centred on 0.
 		[Theory]
 		[InlineData("0.5", "0.1", 0.3)]
 		[InlineData("0.1", "-0.3", 0)]
@@ -442,7 +491,7 @@ namespace SATA2.Tests
 			Setup(ScaleState + ":MEAS:RES? => V p-p(1),0.40,0.39," + Invalid + ",0.405,0.01,15 ; " + ScaleResults + "\n" +
 				":MEAS:VPP? CHAN1 => 0.4\n:MEAS:VMAX? CHAN1 => " + vmax + "\n:MEAS:VMIN? CHAN1 => " + vmin + "\n:MEAS:VMIDDLE? CHAN1 => 0.3\n");
 			Assert.True(Step<VerticalScaleStep>("<VerticalScaleStep ActiveChannel=\"CHAN1\" VerticalScale=\"0.8\" />").ImplementPerformStep());
-			Assert.Equal(0.04, Num("CHAN1:SCAL"), 6);
+			Assert.Equal(0.0625, Num("CHAN1:SCAL"), 6);
 			Assert.Equal(offset, Num("CHAN1:OFFSET"), 6);
 			Assert.Equal(4, Count(":MEAS:VPP? CHAN1"));
 		}
