@@ -179,9 +179,9 @@ namespace Agilent.Velmevio.Apps.SATA2
                                     break;
                                 }
                             }
-                            // count is checked after the increment check, so about seven result
-                            // sets are tried before giving up.
-                            if (count++ > 5)
+                            // Only an invalid set is counted, so a valid set ends the loop and the
+                            // seventh invalid set gives up.
+                            if (keepMeas && count++ > 5)
                             {
                                 keepMeas = false;
                                 throw new Exception("No valid responses from DUT for measurement. Verify setup and try again.");

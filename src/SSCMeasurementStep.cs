@@ -65,21 +65,19 @@ namespace Agilent.Velmevio.Apps.SATA2
                     ManualSSCMeasurement(ref Scope, NumberOfCycles, ref SSCArray);
                 }
 				CalculateResults(ref SSCMean, SSCArray);
+				Eval.SetVar("SSC_Frequency", SSCMean);
+				Eval.SetVar("SSC_MinTrendUnitInterval_mean", Vmin_mean);
+				Eval.SetVar("SSC_MaxTrendUnitInterval_mean", Vmax_mean);
 			}
 			catch (Exception e)
 			{
-				// The finally block still disconnects and publishes whatever means were computed,
-				// even when a measurement throws.
+				// The finally block still disconnects when a measurement throws; nothing is
+				// published then.
 				throw e;
 			}
 			finally
 			{
 				Scope.Disconnect();
-				// If an error or cancellation stops the run before CalculateResults, the variables
-				// receive 0 or the stale means from an earlier run.
-				Eval.SetVar("SSC_Frequency", SSCMean);
-				Eval.SetVar("SSC_MinTrendUnitInterval_mean", Vmin_mean);
-				Eval.SetVar("SSC_MaxTrendUnitInterval_mean", Vmax_mean);
 			}
 			return base.ImplementPerformStep();
 		}
@@ -94,8 +92,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 			double maxSSC = 0;
 
 			PercentComplete = 0;
-			// A cancelled run leaves the remaining slots at 0, and those zeros are still counted
-			// in the means.
+			// A cancelled run leaves the remaining slots unfilled; they are cut off after the loop
+			// so that they are not counted in the means.
 			while ((k < NumberOfCycles) && (!CancelFlag))
 			{
 				bool SampleFound = false;
@@ -155,10 +153,12 @@ namespace Agilent.Velmevio.Apps.SATA2
 						Test.CancelTest();
 					}
 				}
-				k++;
+				if (SampleFound)
+					k++;
 				PercentComplete = (double)k * 1.0 / (double)NumberOfCycles;
 				CancelFlag = Test.IsCancelled();
 			}
+			Array.Resize(ref MeasArray, k);
 		}
  
 		private void ManualSSCMeasurement(ref AgtAppUtilClass.Sicl ScopeDevice, int NumberOfCycles, ref double[] MeasArray)
@@ -273,6 +273,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 				PercentComplete = (double)k * 1.0 / (double)NumberOfCycles;
 			}
+			Array.Resize(ref MeasArray, k);
 		}
 
 		private void CalculateResults(ref double MeanFrequency, double[] SSCArray)
@@ -288,11 +289,10 @@ namespace Agilent.Velmevio.Apps.SATA2
 				minTotal = minTotal + VminArray[i];
 				maxTotal = maxTotal + VmaxArray[i];
 			}
-			// The three arrays are assumed to have the same length. Unfilled slots count as 0 and
-			// pull the means down.
+			// SSCArray holds only the filled slots, so it gives the count for all three means.
 			MeanFrequency = freqTotal / SSCArray.Length;
-			Vmin_mean = minTotal / VminArray.Length;
-			Vmax_mean = maxTotal / VmaxArray.Length;
+			Vmin_mean = minTotal / SSCArray.Length;
+			Vmax_mean = maxTotal / SSCArray.Length;
 		}
 	}
 }
