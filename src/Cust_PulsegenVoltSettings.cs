@@ -91,7 +91,8 @@ namespace Agilent.Velmevio.Apps.SATA2
             else
                 throw (new Exception("\nFrom Cust_PulsegenVoltSettings->Cust_PulsegenVoltSettings: Unrecognized XML Attribute: \"attribFrXMLLoadPG\""));
  
-            useAttenuator = Convert.ToBoolean(Eval.SubstituteVars(attribUseAttenuator));
+            if (Eval.SubstituteVars(attribUseAttenuator) != "")
+                useAttenuator = Convert.ToBoolean(Eval.SubstituteVars(attribUseAttenuator));
            
         }
         #endregion
@@ -107,7 +108,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 Sicl IODevice = FW.IO.GetConnection("pulsegen");// PULSEGEN
 
                 // The extracted value in volts is scaled to millivolts. A failed calibration
-                // status returns -1 without throwing, which gives -1000 mV here.
+                // status throws, so nothing is written to the generator.
                 pulsegenGenericCal = PulsegenCalValuesExtraction(cfgVar.GetVariable("GenericScopeVppDiffSettings")) * 1000;
 
 
@@ -159,6 +160,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 {
                     pulsegenCalExtractValue = -1;
                     pulsegenCalExtractStatus = "Failed";
+                    throw (new CalibrationFailureException("The saved pulse generator calibration failed. Please run the automated pulse generator calibration process again."));
                 }
             }
             else

@@ -88,31 +88,38 @@ namespace SATA2.Tests
 			Assert.False(Test.Current.IsCancelled());
 		}
 
-		// Issue 9 item 5: a variable expanding to "true" programs both outputs with the calibrated level.
+		// Issue 9 item 5: a variable expanding to "true" programs both outputs with the calibrated level; the
+		// attenuator attribute may be left empty.
 		[Theory]
-		[InlineData("true", true)]
-		[InlineData("false", false)]
-		public void Cust_PulsegenVoltSettings_ProgramsCalibratedLevel(string load, bool programs)
+		[InlineData("true", "false", true)]
+		[InlineData("false", "false", false)]
+		[InlineData("true", "", true)]
+		public void Cust_PulsegenVoltSettings_ProgramsCalibratedLevel(string load, string attenuator, bool programs)
 		{
 			Setup("");
 			Evaluator.Instance.SetVar("LoadPG", load);
 			Config.GetInstance().SetVariable("GenericScopeVppDiffSettings", "0.21");
 			Config.GetInstance().SetVariable("PulsegenCalibrationStatus", "Success");
 			Globals.PulsegenCalValueStatic = new Dictionary<double, double> { { 0.04, 0.1 }, { 0.06, 0.15 }, { 0.21, 0.5 } };
-			Assert.True(Step<Cust_PulsegenVoltSettings>("<Cust_PulsegenVoltSettings attribFrXMLLoadPG=\"%EV:LoadPG%\" attribUseAttenuator=\"false\" />").ImplementPerformStep());
+			Assert.True(Step<Cust_PulsegenVoltSettings>("<Cust_PulsegenVoltSettings attribFrXMLLoadPG=\"%EV:LoadPG%\" attribUseAttenuator=\"" + attenuator + "\" />").ImplementPerformStep());
 			Assert.Equal(programs ? new[] { ":VOLT1 500mV", ":VOLT2 500mV" } : new string[0], Pulsegen.Log);
 		}
 
-		[Fact]
-		public void Cust_PulsegenVoltSettings_MissingCalibrationFails()
+		// A target missing from the table, or a saved calibration that failed, programs nothing.
+		[Theory]
+		[InlineData("Success", "Error retrieving calibration data")]
+		[InlineData("Failed", "calibration failed")]
+		public void Cust_PulsegenVoltSettings_MissingCalibrationFails(string status, string message)
 		{
 			Setup("");
-			Config.GetInstance().SetVariable("PulsegenCalibrationStatus", "Success");
+			Config.GetInstance().SetVariable("PulsegenCalibrationStatus", status);
 			Globals.PulsegenCalValueStatic = new Dictionary<double, double> { { 0.04, 0.1 }, { 0.21, 0.5 } };
+			if (status == "Failed")
+				Globals.PulsegenCalValueStatic.Add(0.06, 0.15);
 			using (Answerer answers = Answer("OK"))
 			{
 				Assert.False(Step<Cust_PulsegenVoltSettings>("<Cust_PulsegenVoltSettings attribFrXMLLoadPG=\"true\" attribUseAttenuator=\"false\" />").ImplementPerformStep());
-				Assert.Contains("Error retrieving calibration data", answers.Shown[0]);
+				Assert.Contains(message, answers.Shown[0]);
 			}
 			Assert.Empty(Pulsegen.Log);
 		}
