@@ -303,9 +303,9 @@ namespace Agilent.Velmevio.Apps.SATA2
             string key = "SOFTWARE\\Agilent\\Velmevio Apps\\SATA";
             
             RegistryKey RegKey1 = OpenCreateKey(key);
-            // This value name is read only here. An empty string comes back when it was never
-            // stored.
-            addr = GetKeyDefault(RegKey1, "81134SiclAddress", "");
+            // The SICL address that mSaveSettings stores (in IP mode "lan[<IP>]:lan0"). An empty
+            // string comes back when it was never stored.
+            addr = GetKeyDefault(RegKey1, "SiclAddress", "");
             RegKey1.Close();
             return addr;
         }
@@ -562,6 +562,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     Thread.Sleep(1000);
 
                     m_PulseGenStatus = mTestConnectionPulsegenCalibration();
+                    VerificationDoneFlag = true;
                     if (m_PulseGenStatus == "true")
                     {
                         lblPulsegenCalibration.Text = "Pulsegen Verification Done";

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
+using System.Globalization;
 using AgtAppUtilClass;
 
 namespace Agilent.Velmevio.Apps.SATA2
@@ -49,7 +50,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 	
 				// trim flag characters
 				sResult =sResult.Trim('\n');
-				PulseGeneratorAmplitudes = Convert.ToSingle(sResult);
+				PulseGeneratorAmplitudes = Convert.ToSingle(sResult, CultureInfo.InvariantCulture);
 			}
 			catch (System.Exception)
 			{
@@ -155,11 +156,11 @@ namespace Agilent.Velmevio.Apps.SATA2
 				cmdIncrease.Enabled = false;
 				Cursor.Current = Cursors.WaitCursor;
 				PulseGeneratorAmplitudes = PulseGeneratorAmplitudes + 0.001f;
-				m_PulseDev.Output(":SOUR:VOLT1:AMPL " + PulseGeneratorAmplitudes);
+				m_PulseDev.Output(":SOUR:VOLT1:AMPL " + PulseGeneratorAmplitudes.ToString(CultureInfo.InvariantCulture));
 				// The delays space out the two channel writes and give the DUT response time to
 				// show on the scope before the next step.
 				System.Threading.Thread.Sleep ((int)250);
-				m_PulseDev.Output(":SOUR:VOLT2:AMPL " + PulseGeneratorAmplitudes);
+				m_PulseDev.Output(":SOUR:VOLT2:AMPL " + PulseGeneratorAmplitudes.ToString(CultureInfo.InvariantCulture));
 				System.Threading.Thread.Sleep ((int)500);
 				Cursor.Current = Cursors.Default;
 				cmdIncrease.Enabled = true; 
@@ -181,9 +182,9 @@ namespace Agilent.Velmevio.Apps.SATA2
 				cmdDecrease.Enabled = false;
 				Cursor.Current = Cursors.WaitCursor;
 				PulseGeneratorAmplitudes = PulseGeneratorAmplitudes - 0.001f;
-				m_PulseDev.Output(":SOUR:VOLT1:AMPL " + PulseGeneratorAmplitudes);
+				m_PulseDev.Output(":SOUR:VOLT1:AMPL " + PulseGeneratorAmplitudes.ToString(CultureInfo.InvariantCulture));
 				System.Threading.Thread.Sleep ((int)250);
-				m_PulseDev.Output(":SOUR:VOLT2:AMPL " + PulseGeneratorAmplitudes);
+				m_PulseDev.Output(":SOUR:VOLT2:AMPL " + PulseGeneratorAmplitudes.ToString(CultureInfo.InvariantCulture));
 				System.Threading.Thread.Sleep ((int)500);
 				Cursor.Current = Cursors.Default;
 				cmdDecrease.Enabled = true; 

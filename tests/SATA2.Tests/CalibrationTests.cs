@@ -113,6 +113,35 @@ namespace SATA2.Tests
 			Assert.Null(Registry.CurrentUser.OpenSubKey(CalKey + @"\Target"));
 		}
 
+		// Calibrate's check of the generator counts as the dialog's check: failed, Close asks for a valid address.
+		[Fact]
+		public void frmConfigureDevices_CalibrateWithAnUnreachableGeneratorLeavesItUnconfigured()
+		{
+			Start("");
+			SATADeviceDescription panel = ShowPanel();
+			Choose(panel, "optPulseGen", "Yes");
+			using (User user = new User(u =>
+			{
+				frmConfigureDevices dialog = u.Next<frmConfigureDevices>();
+				u.Do(dialog, () => Get<TextBox>(dialog, "txtIPAddress").Text = "localhost");
+				u.Click(dialog, "btnCalibratePulsegen");
+				u.Click(u.Next<CalibrationOptionsDialog>(), "CalOptionsOK");
+				Form error = u.Next<Form>(f => f.GetType().Name == "MessageBoxForm");
+				u.Do(error, error.Close);
+				u.Until(() => Label(dialog) == "Pulsegen Verification Failed, Calibration Aborted");
+				u.Click(dialog, "btnClose");
+				u.Press("Cancel");
+				u.Press("OK");
+			}))
+			{
+				Get<Button>(panel, "btnConfigureDevices").PerformClick();
+				user.Dispose();
+				Assert.Contains("valid IP address", user.Messages[0]);
+			}
+			Assert.False(Get<CheckBox>(panel, "ckBoxPulseGen").Checked);
+			panel.FindForm().Close();
+		}
+
 		[Fact]
 		public void Cust_CalInterpolation_DebugInterpolationFillsTheTableBetweenTheBoundaries()
 		{

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -201,6 +202,7 @@ namespace SATA2.Tests
 			Assert.Equal(new[] { "*IDN?" }, Pulsegen.Log);
 			Assert.Equal(new[] { "localhost", "lan[localhost]:lan0", "IpAddress" },
 				new[] { RegValue("IpAddress"), RegValue("SiclAddress"), RegValue("AddressMode") });
+			Assert.Equal("lan[localhost]:lan0", frmConfigureDevices.Get81134Address());
 			Assert.Equal("lan[localhost]:lan0", SiclDevices.GetDevice("pulsegen").FullAddress);
 			Assert.Equal("True", Cfg("PulseGenStatus"));
 			Assert.Equal("pulsegen", Cfg("optConnection"));
@@ -308,6 +310,31 @@ namespace SATA2.Tests
 				foreach (Form dialog in dialogs)
 					dialog.Close();
 			panel.FindForm().Close();
+		}
+
+		// Under a comma-decimal culture the fine-tune window reads the amplitude and steps it with dot decimals.
+		[Fact]
+		public void frmFineTunePulseGenAmpl_StepsTheAmplitudeWithDotDecimalsUnderACommaCulture()
+		{
+			Setup("", ":SOUR:VOLT1:AMPL? => 0.4\n");
+			Sicl scope = FW.IO.Scope, pulsegen = FW.IO.GetConnection("pulsegen");
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			try
+			{
+				CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+				using (frmFineTunePulseGenAmpl window = new frmFineTunePulseGenAmpl(ref scope, ref pulsegen))
+				{
+					window.Show();
+					Get<Button>(window, "cmdIncrease").PerformClick();
+					Get<Button>(window, "cmdDecrease").PerformClick();
+				}
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
+			Assert.Equal(new[] { ":SOUR:VOLT1:AMPL?", ":SOUR:VOLT1:AMPL 0.401", ":SOUR:VOLT2:AMPL 0.401", ":SOUR:VOLT1:AMPL 0.4", ":SOUR:VOLT2:AMPL 0.4" },
+				Pulsegen.Log);
 		}
 		}
 
