@@ -252,7 +252,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 
         /// <summary>
         /// Selects IP mode, takes the given address or falls back to the registry when it is empty
-        /// or the placeholder text, tests the connection and enables pulse generator use.
+        /// or the placeholder text, tests the connection and enables pulse generator use when it
+        /// succeeds.
         /// </summary>
         public void GetConnectionIP(String IPaddress)
         {
@@ -276,9 +277,10 @@ namespace Agilent.Velmevio.Apps.SATA2
             Microsoft.Win32.RegistryKey Key = OpenCreateKey(keyName);
             Key.SetValue("IpAddress", txtIPAddress);
             Key.SetValue("AddressMode", AddressMode.IpAddress.ToString());
+            m_PulseGenStatus = "false";
             GetIDN();
-            // "UsePG" is set to TRUE even when the connection test failed.
-            TestStepLib.Config.GetInstance().SetVariable("UsePG", "TRUE", true);            
+            // "UsePG" is TRUE only when the connection test succeeded.
+            TestStepLib.Config.GetInstance().SetVariable("UsePG", m_PulseGenStatus == "true" ? "TRUE" : "FALSE", true);            
             mHandleSettingChange();
         }
 
@@ -303,8 +305,9 @@ namespace Agilent.Velmevio.Apps.SATA2
             Microsoft.Win32.RegistryKey Key = OpenCreateKey(keyName);
             Key.SetValue("SiclAddress", txtSICLAddress);
             Key.SetValue("AddressMode", AddressMode.SiclAddress.ToString());
+            m_PulseGenStatus = "false";
             GetIDN();
-            TestStepLib.Config.GetInstance().SetVariable("UsePG", "TRUE", true);            
+            TestStepLib.Config.GetInstance().SetVariable("UsePG", m_PulseGenStatus == "true" ? "TRUE" : "FALSE", true);            
             mHandleSettingChange();
         }      
 

@@ -1352,12 +1352,12 @@ namespace Agilent.Velmevio.Apps.SATA2
         {
           btnConfigureDevices.Enabled = false;
           // The instrument is reset and disconnected only when the remote connection reported
-          // success. After that the dialog's flag is cleared, so the two stay in step.
+          // success. After that its flag is cleared, so a later switch does not reset it again.
           if (remoteConnection.SucessFlag == "true")
           {
             Sicl remoteSICL = AgilentATE.Framework.FW.IO.GetConnection("pulsegen");
             remoteSICL.Output("*RST");
-            Dialog.SucessFlag = "false";
+            remoteConnection.SucessFlag = "false";
             remoteSICL.Disconnect();
           }
 
