@@ -106,8 +106,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             offsetCount = 0;
             screenOffset = 0;
             throwOOBError = true;
-            // Fixed capacity of 150 entries; a window with more trigger pulses or COMINIT groups
-            // than that runs past the end of these arrays.
+            // 150 entries to start with; the scan grows the arrays it fills when they are full.
             oobSignalCOMINIT = new Cust_OOBSignal[150];
             oobSignalCOMWAKE = new Cust_OOBSignal[150];
             speedNegotiation = new SpeedNegotiation[150];
@@ -180,6 +179,13 @@ namespace Agilent.Velmevio.Apps.SATA2
                     ScopeIO.Output(":MARKER:Y2POSITION 0");
                     ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge);
 
+                    // The arrays grow by 150 entries whenever the scan has filled them, so every
+                    // trigger pulse before the 2 ms limit fits.
+                    if (totalTriggerEdgeCounter == triggerPulse.Length)
+                    {
+                        Array.Resize(ref triggerPulse, triggerPulse.Length + 150);
+                        Array.Resize(ref oobSignalCOMINIT, oobSignalCOMINIT.Length + 150);
+                    }
                     //Spawn class to store TriggerPulse Information 
                     triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, totalTriggerEdgeCounter, triggerPulseTimeTarget);
 

@@ -108,8 +108,8 @@ namespace Agilent.Velmevio.Apps.SATA2
         }
         #region InitializeVariables
         /// <summary>
-        /// Must run before each scan. The result arrays are fixed at 150 entries, so more than 150
-        /// trigger pulses in one scan would overflow them.
+        /// Must run before each scan. The result arrays start at 150 entries; the scan grows them
+        /// when they are full.
         /// </summary>
         public void InitializeVariables()
         {
@@ -232,6 +232,15 @@ namespace Agilent.Velmevio.Apps.SATA2
                     DutTriggerPreviousEdge = DutTriggerCurrentEdge;
 
                     this.DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? 0," + triggerPolarity + runningTriggerEdgeCounter + ",CHAN4"));
+                    // The arrays grow by 150 entries whenever the scan has filled them, so every
+                    // trigger pulse before the 2 ms limit fits.
+                    if (totalTriggerEdgeCounter == triggerPulse.Length)
+                    {
+                        Array.Resize(ref triggerPulse, triggerPulse.Length + 150);
+                        Array.Resize(ref oobSignalCOMINIT, oobSignalCOMINIT.Length + 150);
+                        Array.Resize(ref oobSignalCOMWAKE, oobSignalCOMWAKE.Length + 150);
+                        Array.Resize(ref speedNegotiation, speedNegotiation.Length + 150);
+                    }
                     triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, totalTriggerEdgeCounter, triggerPulseTimeTarget);
 
                     ScopeIO.Output(":MARKer:X2Y2source CHAN4");

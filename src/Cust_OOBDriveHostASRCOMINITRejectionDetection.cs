@@ -95,8 +95,8 @@ namespace Agilent.Velmevio.Apps.SATA2
             oobSignalCounterThreshold = Convert.ToInt32(cfgVar.GetVariable("AsyncCOMINITTol"));
             offsetCount = 0;
             screenOffset = 0;                        
-            // Holds at most 150 detections. Because the count check follows each store, a
-            // tolerance of 150 or more could index past the end.
+            // 150 detections to start with; the scan grows the array when it is full, so a
+            // tolerance of 150 or more fits too.
             oobSignal = new Cust_OOBSignal[150];            
             triggerPulse = new TriggerPulse[150];            
         }
@@ -176,6 +176,12 @@ namespace Agilent.Velmevio.Apps.SATA2
                         targetOOBResponse = "COMINIT";
                         BurstGapVerification();
 
+                        // The array grows by 150 entries whenever the scan has filled it, so every
+                        // COMINIT before the 2 ms limit fits.
+                        if (oobSignalCounterCOMINIT == oobSignal.Length)
+                        {
+                            Array.Resize(ref oobSignal, oobSignal.Length + 150);
+                        }
                         //Setting object
                         oobSignal[oobSignalCounterCOMINIT] = new Cust_OOBSignal(oobSignalCounterCOMINIT, targetOOBResponse, oobBurst, oobGap);
                         

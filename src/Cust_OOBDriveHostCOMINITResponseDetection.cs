@@ -132,8 +132,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 			offsetCount = 0;			
 			screenOffset = 0;			
 			throwOOBError = true;
-			// Fixed capacity of 150 signals and trigger pulses per run; more than 150 loop passes
-			// would overrun these arrays.
+			// 150 signals and trigger pulses to start with; the scan grows the arrays it fills when
+			// they are full.
 			oobSignal = new Cust_OOBSignal[150];
 			speedNegotiation = new SpeedNegotiation[150];
 			triggerPulse = new TriggerPulse[150];			
@@ -187,6 +187,13 @@ namespace Agilent.Velmevio.Apps.SATA2
 					ScopeIO.Output(":MARKer:X2Y2source CHAN4");	
 					ScopeIO.Output(":MARKER:Y2POSITION 0");
 					ScopeIO.Output(":MARKER:X2POSITION "+DutTriggerCurrentEdge);
+					// The arrays grow by 150 entries whenever the scan has filled them, so every
+					// trigger pulse before the 2 ms limit fits.
+					if (totalTriggerEdgeCounter == triggerPulse.Length)
+					{
+						Array.Resize(ref triggerPulse, triggerPulse.Length + 150);
+						Array.Resize(ref oobSignal, oobSignal.Length + 150);
+					}
 					triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, totalTriggerEdgeCounter, triggerPulseTimeTarget);					
 					BurstGapVerification();
 					oobSignal[oobSignalCounter] = new Cust_OOBSignal(oobSignalCounter,targetOOBResponse,oobBurst,oobGap);					

@@ -170,8 +170,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 			screenOffset = 0;			
 			throwOOBError = true;
 
-			// Fixed at 150 entries; a capture with more trigger pulses before the 2 ms limit would
-			// run past the end.
+			// 150 entries to start with; the scan grows the arrays it fills when they are full.
 			oobSignal = new Cust_OOBSignal[150];
 			speedNegotiation = new SpeedNegotiation[150];
 			triggerPulse = new TriggerPulse[150];
@@ -252,6 +251,13 @@ namespace Agilent.Velmevio.Apps.SATA2
 					ScopeIO.Output(":MARKER:Y2POSITION 0");
 					ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge);					
 			
+					// The arrays grow by 150 entries whenever the scan has filled them, so every
+					// trigger pulse before the 2 ms limit fits.
+					if (totalTriggerEdgeCounter == triggerPulse.Length)
+					{
+						Array.Resize(ref triggerPulse, triggerPulse.Length + 150);
+						Array.Resize(ref oobSignal, oobSignal.Length + 150);
+					}
 					// Obtain pulse value
 					triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge,DutTriggerCurrentEdge, totalTriggerEdgeCounter, triggerPulseTimeTarget);
 								

@@ -128,8 +128,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             offsetCount = 0;
             screenOffset = 0.0f;
             throwOOBError = true;
-            // Fixed size 150 caps the number of trigger pulses the loop may record; indexing past
-            // it throws IndexOutOfRangeException, which the OOB catch does not handle.
+            // 150 entries to start with; the scan grows the arrays it fills when they are full.
             oobSignal = new Cust_OOBSignal[150];
             speedNegotiation = new SpeedNegotiation[150];
             triggerPulse = new TriggerPulse[150];
@@ -182,6 +181,13 @@ namespace Agilent.Velmevio.Apps.SATA2
                     ScopeIO.Output(":MARKER:Y2POSITION 0");
                     ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge);
 
+                    // The arrays grow by 150 entries whenever the scan has filled them, so every
+                    // trigger pulse before the 2 ms limit fits.
+                    if (totalTriggerEdgeCounter == triggerPulse.Length)
+                    {
+                        Array.Resize(ref triggerPulse, triggerPulse.Length + 150);
+                        Array.Resize(ref oobSignal, oobSignal.Length + 150);
+                    }
                     triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, totalTriggerEdgeCounter, triggerPulseTimeTarget);
                     
                     // Before analysis: toggles the expected response for every signal after the

@@ -188,7 +188,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 			    Thread.Sleep(3000);
 
 		        // Counters must be reset before InitializeDisplay derives the threshold and pulse
-		        // target; the arrays hold at most 150 entries.
+		        // target; the arrays start at 150 entries and grow when the scan has filled them.
 		        InitializeVariables();
 		        InitializeDisplay();	
 				
@@ -205,6 +205,14 @@ namespace Agilent.Velmevio.Apps.SATA2
                     ScopeIO.Output(":MARKer:X2Y2source CHAN4");
                     ScopeIO.Output(":MARKER:Y2POSITION 0");
                     ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge);
+                    // The arrays grow by 150 entries whenever the scan has filled them, so every
+                    // trigger pulse before the 2 ms limit fits.
+                    if (totalTriggerEdgeCounter == triggerPulse.Length)
+                    {
+                        Array.Resize(ref triggerPulse, triggerPulse.Length + 150);
+                        Array.Resize(ref oobSignal, oobSignal.Length + 150);
+                        Array.Resize(ref speedNegotiation, speedNegotiation.Length + 150);
+                    }
                     triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, totalTriggerEdgeCounter, triggerPulseTimeTarget);
                     // Resets the flag on every signal, so gap errors are raised unless something
                     // clears the flag.

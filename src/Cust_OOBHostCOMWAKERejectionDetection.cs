@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading;
 using TestStepLib;
 using AgtAppUtilClass;
@@ -186,17 +187,22 @@ namespace Agilent.Velmevio.Apps.SATA2
                     // Finds the first edge of the chosen polarity crossing 0 V on channel 4 in the
                     // current view; the edge from the previous pass becomes the start of this
                     // trigger pulse.
-                    DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? 0," + triggerPolarity + runningTriggerEdgeCounter + ",CHAN4"));
+                    DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? 0," + triggerPolarity + runningTriggerEdgeCounter + ",CHAN4"), CultureInfo.InvariantCulture);
 
                     ///since both measure are beginning point in their respective trigger pulse, 
                     ///subtracts them will gives the trigger pulse length in between
 
                     ScopeIO.Output(":MARKer:X2Y2source CHAN4");
                     ScopeIO.Output(":MARKER:Y2POSITION " + 0);
-                    ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge);
+                    ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge.ToString(CultureInfo.InvariantCulture));
 
-                    // The trigger array holds 150 entries, so more than 150 passes before the
-                    // position reaches 2 ms would overrun it.
+                    // The arrays grow by 150 entries whenever the scan has filled them, so every
+                    // trigger pulse before the 2 ms limit fits.
+                    if (totalTriggerEdgeCounter == triggerPulse.Length)
+                    {
+                        Array.Resize(ref triggerPulse, triggerPulse.Length + 150);
+                        Array.Resize(ref oobSignalCOMWAKE, oobSignalCOMWAKE.Length + 150);
+                    }
                     triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, totalTriggerEdgeCounter, triggerPulseTimeTarget);
 
                     // Set before DetermineOOBCountType so that the COMWAKE counter is the one
@@ -221,8 +227,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                     // Moves the view 300 ns past the end of this trigger pulse, so the next pass
                     // measures edges from there and edge index 1 is once more the first edge on
                     // screen.
-                    ScopeIO.Output(":TIMebase:POSition " + (triggerPulse[totalTriggerEdgeCounter].endTrigEdge + 300E-9));
-                    screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"));
+                    ScopeIO.Output(":TIMebase:POSition " + (triggerPulse[totalTriggerEdgeCounter].endTrigEdge + 300E-9).ToString(CultureInfo.InvariantCulture));
+                    screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"), CultureInfo.InvariantCulture);
 
                     runningTriggerEdgeCounter = 1;
                     totalTriggerEdgeCounter++;
@@ -268,13 +274,13 @@ namespace Agilent.Velmevio.Apps.SATA2
         {
             ScopeIO.Output(":MARKer:X1Y1source FUNC4");
 
-            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
+            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
 
-            DutTxDiffFirstPosEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+1,FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstPosEdgeScreen);
+            DutTxDiffFirstPosEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+1,FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstPosEdgeScreen.ToString(CultureInfo.InvariantCulture));
 
-            DutTxDiffFirstNegEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-1,FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstNegEdgeScreen);
+            DutTxDiffFirstNegEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-1,FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstNegEdgeScreen.ToString(CultureInfo.InvariantCulture));
 
             if (DutTxDiffFirstPosEdgeScreen > IllegalValue || DutTxDiffFirstNegEdgeScreen > IllegalValue)
                 throw new OOBInconsistencyException("First positive edge and negative edge not detected on screen. Possible Failure, exiting!");
@@ -282,11 +288,11 @@ namespace Agilent.Velmevio.Apps.SATA2
 
         public void VerifyNoEdgeOccurence()
         {
-            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
+            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
 
-            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 
             // Any edge that falls before the end of the trigger pulse means an unexpected extra
             // signal followed the one just checked.
@@ -310,13 +316,13 @@ namespace Agilent.Velmevio.Apps.SATA2
             runningEdgeMultiplier = oobSignalCounterOnScreen * 6;
             runningEdgeCounter = (runningEdgeMultiplier + burstCounter + 1);
             
-            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
+            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
 
-            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
+            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
 
-            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
             
             DutTxDiffBurstStart = DutTxDiffStartEdge;
             DutTxDiffBurstEnd = DutTxDiffEndEdge;
@@ -327,11 +333,11 @@ namespace Agilent.Velmevio.Apps.SATA2
             {
                 runningEdgeCounter = (runningEdgeMultiplier + burstCounter + 1);
 
-                DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
+                DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
 
-                DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+                DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 
                 DutTxDiffBurstStart = DutTxDiffStartEdge;
                 DutTxDiffBurstEnd = DutTxDiffEndEdge;

@@ -117,8 +117,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 			offsetCount = 0;
 			screenOffset = 0;
 			throwOOBError = true;
-			// Each sweep pass fills one slot in these arrays, so a sweep can hold at most 150
-			// passes. The arrays are trimmed to the used count after the sweep.
+			// Each sweep pass fills one slot in these arrays; they start at 150 slots, grow when
+			// the sweep has filled them and are trimmed to the used count after the sweep.
 			oobSignalCOMINIT = new Cust_OOBSignal[150];
 			oobSignalCOMWAKE = new Cust_OOBSignal[150];
 			speedNegotiation = new SpeedNegotiation[150];
@@ -195,6 +195,14 @@ namespace Agilent.Velmevio.Apps.SATA2
 					ScopeIO.Output(":MARKer:X2Y2source CHAN4");
 					ScopeIO.Output(":MARKER:Y2POSITION 0");
 					ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge);
+					// The arrays grow by 150 entries whenever the scan has filled them, so every
+					// trigger pulse before the 2 ms limit fits.
+					if (totalTriggerEdgeCounter == triggerPulse.Length)
+					{
+						Array.Resize(ref triggerPulse, triggerPulse.Length + 150);
+						Array.Resize(ref oobSignalCOMWAKE, oobSignalCOMWAKE.Length + 150);
+						Array.Resize(ref speedNegotiation, speedNegotiation.Length + 150);
+					}
 					triggerPulse[totalTriggerEdgeCounter] = new TriggerPulse(DutTriggerPreviousEdge, DutTriggerCurrentEdge, totalTriggerEdgeCounter, triggerPulseTimeTarget);
 					throwOOBError = true;
 

@@ -81,11 +81,12 @@ namespace SATA2.Tests
 		}
 
 		// Host side of a detection run: tolerances, the trigger divisor the orchestrators publish, a cleared error text.
-		static void Prepare(string scopeReplies, int divisor)
+		static void Prepare(string scopeReplies, int divisor, int speedNegotiationTolUs = 0)
 		{
 			Setup(scopeReplies);
-			foreach (string tol in new[] { "OOBResTestBurstTol", "OOBResTestGapTol", "OOBSpeedNegotiationGapTol" })
+			foreach (string tol in new[] { "OOBResTestBurstTol", "OOBResTestGapTol" })
 				Config.GetInstance().SetVariable(tol, "0");
+			Config.GetInstance().SetVariable("OOBSpeedNegotiationGapTol", speedNegotiationTolUs.ToString());
 			Config.GetInstance().SetVariable("OOBGapVthreshErrorMesssage", "");
 			Evaluator.Instance.SetVar("CurrentTriggerOutDivisor", divisor);
 		}
@@ -100,6 +101,12 @@ namespace SATA2.Tests
 		static int Asked(string query)
 		{
 			return Scope.Log.Count(c => c.StartsWith(query));
+		}
+
+		// Trigger pulses a step walks (one per screen) until its screen passes 2 ms.
+		static int Walked(int periodUs)
+		{
+			return (int)Math.Ceiling(2000.0 / periodUs);
 		}
 
 		// ---- Job 53: Cust_AskUserPutDUTIntoOOBMode ----
@@ -205,19 +212,21 @@ namespace SATA2.Tests
 
 		static readonly int[] ComInitAsks = Edges(1, 1).Concat(Edges(1, 6)).ToArray();
 
-		// The drive answers COMINIT with COMINIT; a host without ASR answers with COMWAKE (the orchestrators' two uses).
+		// The drive answers COMINIT with COMINIT; a host without ASR answers with COMWAKE (the orchestrators' two uses);
+		// a trigger every 10 us gives more trigger pulses than the 150 the arrays start with.
 		[Theory]
-		[InlineData("COMINIT", ComInitGap)]
-		[InlineData("COMWAKE", ComWakeGap)]
-		public void Cust_OOBDriveHostCOMINITResponseDetection_OneSequencePerTriggerPulsePasses(string type, double gapUs)
+		[InlineData("COMINIT", ComInitGap, 45)]
+		[InlineData("COMWAKE", ComWakeGap, 45)]
+		[InlineData("COMINIT", ComInitGap, 10)]
+		public void Cust_OOBDriveHostCOMINITResponseDetection_OneSequencePerTriggerPulsePasses(string type, double gapUs, int periodUs)
 		{
-			Prepare(Replies(Triggers(45), k => Cat(new[] { 2.0 }, Seq(gapUs)), 5, ComInitAsks), 67500);
+			Prepare(Replies(Triggers(periodUs), k => Cat(new[] { 2.0 }, Seq(gapUs)), 5, ComInitAsks), periodUs * 1500);
 			Cust_OOBDriveHostCOMINITResponseDetection step = Joined(new Cust_OOBDriveHostCOMINITResponseDetection(Vpp, type));
 			Assert.Equal(0, step.OOBResponseStatus);
 			Assert.Equal("", Cfg("OOBGapVthreshErrorMesssage"));
-			// 45 trigger pulses walked until the screen passed 2 ms, then the wide view restored.
-			Assert.Equal(45, Asked(":MEASure:TVOLt? 0,+1,CHAN4"));
-			Assert.Equal(45, Asked(":MEASure:TVOLt? " + Vt + ",-6,FUNC4"));
+			// Every trigger pulse walked until the screen passed 2 ms, then the wide view restored.
+			Assert.Equal(Walked(periodUs), Asked(":MEASure:TVOLt? 0,+1,CHAN4"));
+			Assert.Equal(Walked(periodUs), Asked(":MEASure:TVOLt? " + Vt + ",-6,FUNC4"));
 			Assert.Equal(new[] { ":TIMebase:POSition 0", ":TIMebase:scale 200E-6" }, Scope.Log.Skip(Scope.Log.Count - 2));
 		}
 
@@ -243,19 +252,23 @@ namespace SATA2.Tests
 			return k => Cat(new[] { 2.0 }, first, new[] { 1.0 }, second, new[] { 1.0, snUs });
 		}
 
-		static Cust_OOBDriveCOMWAKEResponseDetection RunComWakeResponse(Func<int, double[]> dut)
+		static Cust_OOBDriveCOMWAKEResponseDetection RunComWakeResponse(Func<int, double[]> dut, int periodUs = 80, int speedNegotiationTolUs = 0)
 		{
-			Prepare(Replies(Triggers(80), dut, 14, Edges(1, 1).Concat(Edges(1, 13)).ToArray()), 120000);
+			Prepare(Replies(Triggers(periodUs), dut, 14, Edges(1, 1).Concat(Edges(1, 13)).ToArray()), periodUs * 1500, speedNegotiationTolUs);
 			return Joined(new Cust_OOBDriveCOMWAKEResponseDetection(Vpp, ""));
 		}
 
-		[Fact]
-		public void Cust_OOBDriveCOMWAKEResponseDetection_CominitComwakeAndSpeedNegotiationPass()
+		// A trigger every 13 us (speed negotiation 5 us, within a 50 us tolerance) gives more trigger pulses than the
+		// 150 the arrays start with.
+		[Theory]
+		[InlineData(80, 60, 0)]
+		[InlineData(13, 5, 50)]
+		public void Cust_OOBDriveCOMWAKEResponseDetection_CominitComwakeAndSpeedNegotiationPass(int periodUs, double snUs, int speedNegotiationTolUs)
 		{
-			Cust_OOBDriveCOMWAKEResponseDetection step = RunComWakeResponse(ComInitComWakeSn(60));
+			Cust_OOBDriveCOMWAKEResponseDetection step = RunComWakeResponse(ComInitComWakeSn(snUs), periodUs, speedNegotiationTolUs);
 			Assert.Equal(0, step.OOBResponseStatus);
-			Assert.Equal(25, Asked(":MEASure:TVOLt? 0,+1,CHAN4"));
-			Assert.Equal(25, Asked(":MEASure:TVOLt? " + Vt + ",-13,FUNC4"));
+			Assert.Equal(Walked(periodUs), Asked(":MEASure:TVOLt? 0,+1,CHAN4"));
+			Assert.Equal(Walked(periodUs), Asked(":MEASure:TVOLt? " + Vt + ",-13,FUNC4"));
 		}
 
 		[Theory]
@@ -271,17 +284,19 @@ namespace SATA2.Tests
 
 		// ---- Job 58: Cust_OOBDriveCOMWAKERejectionDetection (15 us/div, trigger every 80 us) ----
 
+		// A trigger every 10 us gives more trigger pulses than the 150 the arrays start with.
 		[Theory]
-		[InlineData(false, 0, "")]
-		[InlineData(true, 1, "No Rising or Falling Edge should be detected after COMINIT verification. Possible occurence of COMWAKE or Speed Negotiation Sequence")]
-		public void Cust_OOBDriveCOMWAKERejectionDetection_PassesOnlyWhenNothingFollowsCominit(bool wakesInPeriod2, double status, string error)
+		[InlineData(80, false, 0, "")]
+		[InlineData(80, true, 1, "No Rising or Falling Edge should be detected after COMINIT verification. Possible occurence of COMWAKE or Speed Negotiation Sequence")]
+		[InlineData(10, false, 0, "")]
+		public void Cust_OOBDriveCOMWAKERejectionDetection_PassesOnlyWhenNothingFollowsCominit(int periodUs, bool wakesInPeriod2, double status, string error)
 		{
-			Prepare(Replies(Triggers(80), k => Cat(new[] { 2.0 }, Seq(ComInitGap), wakesInPeriod2 && k == 2 ? Cat(new[] { 1.0 }, Seq(ComWakeGap)) : new double[0]),
-				15, Edges(1, 1).Concat(Edges(1, 7)).ToArray(), 1), 120000);
+			Prepare(Replies(Triggers(periodUs), k => Cat(new[] { 2.0 }, Seq(ComInitGap), wakesInPeriod2 && k == 2 ? Cat(new[] { 1.0 }, Seq(ComWakeGap)) : new double[0]),
+				15, Edges(1, 1).Concat(Edges(1, 7)).ToArray(), 1), periodUs * 1500);
 			Cust_OOBDriveCOMWAKERejectionDetection step = Joined(new Cust_OOBDriveCOMWAKERejectionDetection(Vpp, ""));
 			Assert.Equal(status, step.OOBRejectStatus);
 			Assert.Equal(error, Cfg("OOBGapVthreshErrorMesssage"));
-			Assert.Equal(wakesInPeriod2 ? 3 : 25, Asked(":MEASure:TVOLt? 0,+1,CHAN4"));
+			Assert.Equal(wakesInPeriod2 ? 3 : Walked(periodUs), Asked(":MEASure:TVOLt? 0,+1,CHAN4"));
 		}
 	}
 }

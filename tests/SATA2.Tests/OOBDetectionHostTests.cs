@@ -148,13 +148,15 @@ namespace SATA2.Tests
 			return r.Text;
 		}
 
-		// Runs a detection step with the given scope replies and trigger-out divisor, tolerances 0.
-		static T Run<T>(T step, string replies, int divisor = 45000) where T : TestStep
+		// Runs a detection step with the given scope replies and trigger-out divisor, tolerances 0 but the speed
+		// negotiation's given one.
+		static T Run<T>(T step, string replies, int divisor = 45000, int speedNegotiationTolUs = 0) where T : TestStep
 		{
 			Setup(replies);
 			Config cfg = Config.GetInstance();
-			foreach (string tol in new[] { "OOBResTestBurstTol", "OOBResTestGapTol", "OOBSpeedNegotiationGapTol" })
+			foreach (string tol in new[] { "OOBResTestBurstTol", "OOBResTestGapTol" })
 				cfg.SetVariable(tol, "0");
+			cfg.SetVariable("OOBSpeedNegotiationGapTol", speedNegotiationTolUs.ToString());
 			cfg.SetVariable("OOBGapVthreshErrorMesssage", "");
 			Evaluator.Instance.SetVar("CurrentTriggerOutDivisor", divisor);
 			step.SetObjRefs(Evaluator.Instance, Test.Current);
@@ -165,6 +167,12 @@ namespace SATA2.Tests
 		static int Count(string prefix)
 		{
 			return Scope.Log.Count(c => c.StartsWith(prefix));
+		}
+
+		// Trigger pulses a trigger-walk step walks (one per screen) until its screen passes 2 ms.
+		static int Walked(int periodUs)
+		{
+			return (int)Math.Ceiling(2000.0 / periodUs);
 		}
 
 		const string SixBursts = "+1 -1 +2 -2 +3 -3 +4 -4 +5 -5 +6 -6";
@@ -186,6 +194,19 @@ namespace SATA2.Tests
 			Assert.Contains(":TIMebase:POSition " + (1200e-6 - 5e-6), Scope.Log);
 			if (status == 0)
 				Assert.Contains(":TIMebase:POSition " + (dut.Fall[5] + 5e-6), Scope.Log);
+		}
+
+		// 160 COMINITs 12 µs apart within a tolerance of 200, more than the 150 the array starts with: all are read.
+		[Fact]
+		public void Cust_OOBDriveHostASRCOMINITRejectionDetection_CountsMoreThan150COMINITsWithinTolerance()
+		{
+			Config.GetInstance().SetVariable("AsyncCOMINITTol", "200");
+			Dut dut = new Dut();
+			for (int k = 0; k < 160; k++)
+				dut.Seq(10e-6 + k * 12e-6, Gaps(Cominit));
+			var step = Run(new Cust_OOBDriveHostASRCOMINITRejectionDetection(Vpp, "COMINIT"), WindowScan(dut, 1e-6));
+			Assert.Equal(0, step.OOBRejectStatus);
+			Assert.Contains(":TIMebase:POSition " + (dut.Fall[6 * 160 - 1] + 5e-6), Scope.Log);
 		}
 
 		// Job 60 (issue 13): the gap-window orchestrator checks a non-ASR host's COMINIT rejection: a flat FUNC4 passes
@@ -213,74 +234,106 @@ namespace SATA2.Tests
 		}
 
 		// Job 61 (and issue 9 item 18): types must alternate per trigger period; a trigger pulse of the wrong width
-		// names the pulse's number.
+		// names the pulse's number. A trigger every 10 µs gives more trigger pulses than the 150 the arrays start with.
 		[Theory]
-		[InlineData(true, 0, 0, "")]
-		[InlineData(false, 0, 1, "expecting COMWAKE Gap0 at OOB index count 1")]
-		[InlineData(true, 2e-6, 1, "Inconsistency detected at trigger pulse number 2")]
-		public void Cust_OOBHostASRCOMINITResponseDetection_NeedsAlternatingTypesPerTriggerPulse(bool alternate, double trig3Late, int status, string message)
+		[InlineData(30, true, 0, 0, "")]
+		[InlineData(30, false, 0, 1, "expecting COMWAKE Gap0 at OOB index count 1")]
+		[InlineData(30, true, 2e-6, 1, "Inconsistency detected at trigger pulse number 2")]
+		[InlineData(10, true, 0, 0, "")]
+		public void Cust_OOBHostASRCOMINITResponseDetection_NeedsAlternatingTypesPerTriggerPulse(int periodUs, bool alternate, double trig3Late, int status, string message)
 		{
-			Dut dut = Periodic(30e-6, k => Gaps(alternate && k % 2 == 1 ? Comwake : Cominit));
+			Dut dut = Periodic(periodUs * 1e-6, k => Gaps(alternate && k % 2 == 1 ? Comwake : Cominit));
 			dut.Trigs[3] += trig3Late;
-			var step = Run(new Cust_OOBHostASRCOMINITResponseDetection(Vpp, "ALTERNATE"), TriggerWalk(dut, 5e-6, 1e-6, "+1 -1 T " + SixBursts));
+			var step = Run(new Cust_OOBHostASRCOMINITResponseDetection(Vpp, "ALTERNATE"), TriggerWalk(dut, 5e-6, 1e-6, "+1 -1 T " + SixBursts), periodUs * 1500);
 			Assert.Equal(status, step.OOBResponseStatus);
 			Assert.Contains(message, Cfg("OOBGapVthreshErrorMesssage"));
 			if (status == 0)
-				Assert.Equal(67, Count(":MEASure:TVOLt? 0,+1,CHAN4"));
+				Assert.Equal(Walked(periodUs), Count(":MEASure:TVOLt? 0,+1,CHAN4"));
 		}
 
-		// Job 62: alternation from a first COMWAKE passes; a first sequence of mixed gap types fails.
+		// Job 62: alternation from a first COMWAKE passes; a first sequence of mixed gap types fails. A trigger every
+		// 10 µs gives more trigger pulses than the 150 the arrays start with.
 		[Theory]
-		[InlineData(106.67, 0, "")]
-		[InlineData(320, 1, "Detected different Gap Types for first Host ASR OOB response\nGap 0 1 Gap 1 0 Gap 2 1")]
-		public void Cust_OOBHostASRCOMWAKERejectionDetection_TakesFirstTypeFromItsGaps(double firstGap1Ns, int status, string message)
+		[InlineData(30, 106.67, 0, "")]
+		[InlineData(30, 320, 1, "Detected different Gap Types for first Host ASR OOB response\nGap 0 1 Gap 1 0 Gap 2 1")]
+		[InlineData(10, 106.67, 0, "")]
+		public void Cust_OOBHostASRCOMWAKERejectionDetection_TakesFirstTypeFromItsGaps(int periodUs, double firstGap1Ns, int status, string message)
 		{
-			Dut dut = Periodic(30e-6, k => k == 0 ? new[] { Comwake, firstGap1Ns * 1e-9, Comwake, Comwake, Comwake } : Gaps(k % 2 == 0 ? Comwake : Cominit));
-			var step = Run(new Cust_OOBHostASRCOMWAKERejectionDetection(Vpp, "ALTERNATE"), TriggerWalk(dut, 15e-6, 0, "+1 -1 T " + SixBursts));
+			Dut dut = Periodic(periodUs * 1e-6, k => k == 0 ? new[] { Comwake, firstGap1Ns * 1e-9, Comwake, Comwake, Comwake } : Gaps(k % 2 == 0 ? Comwake : Cominit));
+			var step = Run(new Cust_OOBHostASRCOMWAKERejectionDetection(Vpp, "ALTERNATE"), TriggerWalk(dut, 15e-6, 0, "+1 -1 T " + SixBursts), periodUs * 1500);
 			Assert.Equal(status, step.OOBRejectStatus);
 			Assert.StartsWith(message, Cfg("OOBGapVthreshErrorMesssage"));
-			Assert.Equal(status == 0 ? 67 : 1, Count(":MEASure:TVOLt? 0,+1,CHAN4"));
+			Assert.Equal(status == 0 ? Walked(periodUs) : 1, Count(":MEASure:TVOLt? 0,+1,CHAN4"));
 		}
 
-		// Job 63: COMWAKE then speed negotiation of at least 54.6 µs per trigger period.
+		// Job 63: COMWAKE then speed negotiation of at least 54.6 µs per trigger period. A trigger every 10 µs (speed
+		// negotiation 5 µs, within a 50 µs tolerance) gives more trigger pulses than the 150 the arrays start with.
 		[Theory]
-		[InlineData(60e-6, 0, "")]
-		[InlineData(50e-6, 1, "Inconsistency detected at Speed Negotiation pulse number 0")]
-		public void Cust_OOBHostASRCOMWAKEResponseDetection_NeedsCOMWAKEThenSpeedNegotiation(double sn, int status, string message)
+		[InlineData(90, 60e-6, 0, 0, "")]
+		[InlineData(90, 50e-6, 0, 1, "Inconsistency detected at Speed Negotiation pulse number 0")]
+		[InlineData(10, 5e-6, 50, 0, "")]
+		public void Cust_OOBHostASRCOMWAKEResponseDetection_NeedsCOMWAKEThenSpeedNegotiation(int periodUs, double sn, int speedNegotiationTolUs, int status, string message)
 		{
-			Dut dut = Periodic(90e-6, k => Gaps(Comwake), sn);
-			var step = Run(new Cust_OOBHostASRCOMWAKEResponseDetection(Vpp, "COMWAKE"), TriggerWalk(dut, 15e-6, 0, "+1 -1 T " + SixBursts + " +7 -7"), 135000);
+			Dut dut = Periodic(periodUs * 1e-6, k => Gaps(Comwake), sn);
+			var step = Run(new Cust_OOBHostASRCOMWAKEResponseDetection(Vpp, "COMWAKE"), TriggerWalk(dut, 15e-6, 0, "+1 -1 T " + SixBursts + " +7 -7"),
+				periodUs * 1500, speedNegotiationTolUs);
 			Assert.Equal(status, step.OOBResponseStatus);
 			Assert.StartsWith(message, Cfg("OOBGapVthreshErrorMesssage"));
 			if (status == 0)
-				Assert.Equal(23, Count(":MEASure:TVOLt? 0,+1,CHAN4"));
+				Assert.Equal(Walked(periodUs), Count(":MEASure:TVOLt? 0,+1,CHAN4"));
 		}
 
-		// Job 64: passes on COMWAKE + speed negotiation; a gap outside the COMWAKE window (150 ns) fails.
+		// Job 64: passes on COMWAKE + speed negotiation; a gap outside the COMWAKE window (150 ns) fails. A trigger every
+		// 10 µs (speed negotiation 5 µs, within a 50 µs tolerance) gives more trigger pulses than the 150 the arrays
+		// start with.
 		[Theory]
-		[InlineData(106.67, 0, "")]
-		[InlineData(150, 1, "Inconsistency detected while expecting COMWAKE Gap3 at OOB index count 2 with after Low Passed Filter detected gap width of 150.00e-09s")]
-		public void Cust_OOBHostCOMWAKEResponseDetection_ChecksEachGapOfEachPeriod(double period2Gap3Ns, int status, string message)
+		[InlineData(90, 60e-6, 0, 106.67, 0, "")]
+		[InlineData(90, 60e-6, 0, 150, 1, "Inconsistency detected while expecting COMWAKE Gap3 at OOB index count 2 with after Low Passed Filter detected gap width of 150.00e-09s")]
+		[InlineData(10, 5e-6, 50, 106.67, 0, "")]
+		public void Cust_OOBHostCOMWAKEResponseDetection_ChecksEachGapOfEachPeriod(int periodUs, double sn, int speedNegotiationTolUs, double period2Gap3Ns, int status, string message)
 		{
-			Dut dut = Periodic(90e-6, k => k == 2 ? new[] { Comwake, Comwake, Comwake, period2Gap3Ns * 1e-9, Comwake } : Gaps(Comwake), 60e-6);
-			var step = Run(new Cust_OOBHostCOMWAKEResponseDetection(Vpp, "COMWAKE"), TriggerWalk(dut, 15e-6, 1e-6, "+1 -1 T " + SixBursts + " +7 -7"), 135000);
+			Dut dut = Periodic(periodUs * 1e-6, k => k == 2 ? new[] { Comwake, Comwake, Comwake, period2Gap3Ns * 1e-9, Comwake } : Gaps(Comwake), sn);
+			var step = Run(new Cust_OOBHostCOMWAKEResponseDetection(Vpp, "COMWAKE"), TriggerWalk(dut, 15e-6, 1e-6, "+1 -1 T " + SixBursts + " +7 -7"),
+				periodUs * 1500, speedNegotiationTolUs);
 			Assert.Equal(status, step.OOBResponseStatus);
 			Assert.Equal(message, Cfg("OOBGapVthreshErrorMesssage"));
-			Assert.Equal(status == 0 ? 23 : 3, Count(":MEASure:TVOLt? 0,+1,CHAN4"));
+			Assert.Equal(status == 0 ? Walked(periodUs) : 3, Count(":MEASure:TVOLt? 0,+1,CHAN4"));
 		}
 
 		// Job 65 (and issue 9 item 17): COMWAKE alone per period passes; an edge after it before the trigger pulse ends
-		// fails with a text speaking of COMWAKE.
+		// fails with a text speaking of COMWAKE. A trigger every 10 µs gives more trigger pulses than the 150 the arrays
+		// start with.
 		[Theory]
-		[InlineData(0, 0, "")]
-		[InlineData(10e-6, 1, "No Rising or Falling Edge should be detected after COMWAKE verification. Possible occurence of COMWAKE or Speed Negotiation Sequence")]
-		public void Cust_OOBHostCOMWAKERejectionDetection_AllowsNoEdgeAfterCOMWAKE(double extra, int status, string message)
+		[InlineData(30, 0, 0, "")]
+		[InlineData(30, 10e-6, 1, "No Rising or Falling Edge should be detected after COMWAKE verification. Possible occurence of COMWAKE or Speed Negotiation Sequence")]
+		[InlineData(10, 0, 0, "")]
+		public void Cust_OOBHostCOMWAKERejectionDetection_AllowsNoEdgeAfterCOMWAKE(int periodUs, double extra, int status, string message)
 		{
-			Dut dut = Periodic(30e-6, k => Gaps(Comwake), extra);
-			var step = Run(new Cust_OOBHostCOMWAKERejectionDetection(Vpp, "COMWAKE"), TriggerWalk(dut, 15e-6, 1e-6, "+1 -1 T " + SixBursts + " +7 -7"));
+			Dut dut = Periodic(periodUs * 1e-6, k => Gaps(Comwake), extra);
+			var step = Run(new Cust_OOBHostCOMWAKERejectionDetection(Vpp, "COMWAKE"), TriggerWalk(dut, 15e-6, 1e-6, "+1 -1 T " + SixBursts + " +7 -7"), periodUs * 1500);
 			Assert.Equal(status, step.OOBRejectStatus);
 			Assert.Equal(message, Cfg("OOBGapVthreshErrorMesssage"));
-			Assert.Equal(status == 0 ? 67 : 1, Count(":MEASure:TVOLt? 0,+1,CHAN4"));
+			Assert.Equal(status == 0 ? Walked(periodUs) : 1, Count(":MEASure:TVOLt? 0,+1,CHAN4"));
+		}
+
+		// Issue 19 item 30: under a comma-decimal culture the step still writes and reads the scope's dot decimals.
+		[Fact]
+		public void Cust_OOBHostCOMWAKERejectionDetection_SendsAndReadsDotDecimalsUnderCommaCulture()
+		{
+			string replies = TriggerWalk(Periodic(30e-6, k => Gaps(Comwake)), 15e-6, 1e-6, "+1 -1 T " + SixBursts + " +7 -7");
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				var step = Run(new Cust_OOBHostCOMWAKERejectionDetection(Vpp, "COMWAKE"), replies);
+				Assert.Equal(0, step.OOBRejectStatus);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
+			Assert.Contains(":MEASure:TVOLt? 0.108,+1,FUNC4", Scope.Log);
+			Assert.Contains(":TIMebase:POSition " + (30e-6 - 5e-9 + 300e-9).ToString(CultureInfo.InvariantCulture), Scope.Log);
 		}
 	}
 }
