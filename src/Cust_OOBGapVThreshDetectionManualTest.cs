@@ -116,10 +116,10 @@ namespace Agilent.Velmevio.Apps.SATA2
 				}
 			}	
 
-			catch (Exception)
+			catch (Exception e)
 			{
-				// The exception detail is dropped; only the class name is shown.
-				UserMsg.Tell("Error From: Cust_OOBGapDetectionManualTest", UserMsg.EMsgType.Error);
+				UserMsg.Tell(e.Message + "\nError From: Cust_OOBGapDetectionManualTest", UserMsg.EMsgType.Error);
+				CancelTest();
 			}          
 		}//End ManualVerificationDialog				
 	}//End Cust_OOBGapVThreshDetectionManualTest

@@ -226,14 +226,13 @@ namespace Agilent.Velmevio.Apps.SATA2
                 DutTriggerVmin = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? Chan4"));
                 DutTriggerVmax = Convert.ToDouble(ScopeIO.Query(":MEAS:VMAX? Chan4"));
                 // Gives channel 4 four times its swing as range, i.e. half a division per Vpp/8
-                // step. The values are written to FUNC1, which is redefined and re-ranged below
-                // anyway.
+                // step, centred on the swing.
                 DutTriggerRange = (DutTriggerVpp * 4);
                 DutTriggerScale = DutTriggerRange / 8;
                 DutTriggerOffset = (DutTriggerVpp / 2) + DutTriggerVmin;
 
-                ScopeIO.Output(":FUNC1:RANGE " + DutTriggerRange);
-                ScopeIO.Output(":FUNC1:OFFSET " + DutTriggerOffset);
+                ScopeIO.Output(":CHAN4:RANGE " + DutTriggerRange);
+                ScopeIO.Output(":CHAN4:OFFSET " + DutTriggerOffset);
 
                 base.CheckForCancel();
                 ScopeIO.Output(":MEASURE:Scratch");

@@ -107,7 +107,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 		public double OOBSignalEndTime
 		{
 			get{return oobGap[4].endTime;}
-			set{this.oobStartTime = value;}
+			set{this.oobEndTime = value;}
 		}
 	}
 

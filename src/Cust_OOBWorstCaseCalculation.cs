@@ -67,6 +67,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             catch (Exception e)
             {
                 UserMsg.Tell("Error thrown: \n" + e.Message + "\nfrom Cust_OOBWorstCaseCalculation", UserMsg.EMsgType.MsgError);
+                CancelTest();
             }
 
            return base.ImplementPerformStep();
