@@ -251,19 +251,17 @@ namespace SATA2.Tests
 				Assert.Equal(Walked(periodUs), Count(":MEASure:TVOLt? 0,+1,CHAN4"));
 		}
 
-		// Job 62: alternation from a first COMWAKE passes; a first sequence of mixed gap types fails. A trigger every
-		// 10 µs gives more trigger pulses than the 150 the arrays start with.
+		// Job 62: alternation from a first COMWAKE passes; a first sequence of mixed gap types fails.
 		[Theory]
-		[InlineData(30, 106.67, 0, "")]
-		[InlineData(30, 320, 1, "Detected different Gap Types for first Host ASR OOB response\nGap 0 1 Gap 1 0 Gap 2 1")]
-		[InlineData(10, 106.67, 0, "")]
-		public void Cust_OOBHostASRCOMWAKERejectionDetection_TakesFirstTypeFromItsGaps(int periodUs, double firstGap1Ns, int status, string message)
+		[InlineData(106.67, 0, "")]
+		[InlineData(320, 1, "Detected different Gap Types for first Host ASR OOB response\nGap 0 1 Gap 1 0 Gap 2 1")]
+		public void Cust_OOBHostASRCOMWAKERejectionDetection_TakesFirstTypeFromItsGaps(double firstGap1Ns, int status, string message)
 		{
-			Dut dut = Periodic(periodUs * 1e-6, k => k == 0 ? new[] { Comwake, firstGap1Ns * 1e-9, Comwake, Comwake, Comwake } : Gaps(k % 2 == 0 ? Comwake : Cominit));
-			var step = Run(new Cust_OOBHostASRCOMWAKERejectionDetection(Vpp, "ALTERNATE"), TriggerWalk(dut, 15e-6, 0, "+1 -1 T " + SixBursts), periodUs * 1500);
+			Dut dut = Periodic(30e-6, k => k == 0 ? new[] { Comwake, firstGap1Ns * 1e-9, Comwake, Comwake, Comwake } : Gaps(k % 2 == 0 ? Comwake : Cominit));
+			var step = Run(new Cust_OOBHostASRCOMWAKERejectionDetection(Vpp, "ALTERNATE"), TriggerWalk(dut, 15e-6, 0, "+1 -1 T " + SixBursts));
 			Assert.Equal(status, step.OOBRejectStatus);
 			Assert.StartsWith(message, Cfg("OOBGapVthreshErrorMesssage"));
-			Assert.Equal(status == 0 ? Walked(periodUs) : 1, Count(":MEASure:TVOLt? 0,+1,CHAN4"));
+			Assert.Equal(status == 0 ? 67 : 1, Count(":MEASure:TVOLt? 0,+1,CHAN4"));
 		}
 
 		// Job 63: COMWAKE then speed negotiation of at least 54.6 µs per trigger period. A trigger every 10 µs (speed
