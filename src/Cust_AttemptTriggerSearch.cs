@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading;
 using System.Windows.Forms;
 using TestStepLib;
@@ -198,7 +199,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 PulseIO.Connect();
 
                 RepeatPulsegenFire(ref PulseIO);
-                PulseIO.Output(":FREQ " + PulseGeneratorFrequency + "Hz");
+                PulseIO.Output(":FREQ " + PulseGeneratorFrequency.ToString(CultureInfo.InvariantCulture) + "Hz");
                 PulseIO.Output(":ARM:Stop");
                 PulseIO.Output(":ARM:Start");
 
@@ -214,7 +215,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                         RepeatPulsegenFire(ref PulseIO);
 
                         pulsegenCurrentFrequency += PulseGeneratorSearchStepResInFreq;
-                        PulseIO.Output(":FREQ " + pulsegenCurrentFrequency + "Hz");
+                        PulseIO.Output(":FREQ " + pulsegenCurrentFrequency.ToString(CultureInfo.InvariantCulture) + "Hz");
                         PulseIO.Output(":ARM:Stop");
                         PulseIO.Output(":ARM:Start");
                     }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows.Forms;
 using AgtAppUtilClass;		// for Device IO
 using System.Xml.Serialization;		// for code serialization, required for step lib
@@ -127,8 +128,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 			// The current vertical scales are read first; the positive-channel scale sets the
 			// first differential range below.
-			DutTxVertScalePos = Convert.ToDouble( ScopeIO.Query(":" + cfgVar.GetVariable("DutTxPos") + ":scale?") );
-			DutTxVertScaleNeg = Convert.ToDouble( ScopeIO.Query(":" + cfgVar.GetVariable("DutTxNeg") + ":scale?") );
+			DutTxVertScalePos = Convert.ToDouble( ScopeIO.Query(":" + cfgVar.GetVariable("DutTxPos") + ":scale?"), CultureInfo.InvariantCulture );
+			DutTxVertScaleNeg = Convert.ToDouble( ScopeIO.Query(":" + cfgVar.GetVariable("DutTxNeg") + ":scale?"), CultureInfo.InvariantCulture );
 
 			// Full screen is eight divisions, doubled because the difference of two legs can swing
 			// twice as far, e.g. 100mV/div gives 1.6V.
@@ -142,9 +143,9 @@ namespace Agilent.Velmevio.Apps.SATA2
 			ScopeIO.Output(":MEAS:VMIN " + cfgVar.GetVariable("DutTxPos"));
 			ScopeIO.Output(":MEAS:VMIN " + cfgVar.GetVariable("DutTxNeg"));
 
-			DutTxPosVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? " + cfgVar.GetVariable("DutTxPos")));
-			DutTxPosVBase = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? " + cfgVar.GetVariable("DutTxPos")));
-			DutTxNegVBase = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? " + cfgVar.GetVariable("DutTxNeg")));
+			DutTxPosVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? " + cfgVar.GetVariable("DutTxPos")), CultureInfo.InvariantCulture);
+			DutTxPosVBase = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? " + cfgVar.GetVariable("DutTxPos")), CultureInfo.InvariantCulture);
+			DutTxNegVBase = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? " + cfgVar.GetVariable("DutTxNeg")), CultureInfo.InvariantCulture);
 
 			// Spreads the measured swing over 80% of the eight divisions, e.g. 400mV Vpp gives
 			// 62.5mV/div.
@@ -163,16 +164,16 @@ namespace Agilent.Velmevio.Apps.SATA2
 			ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":DISPLAY OFF");
 
 			// Both legs get the positive-leg scale and offset so they overlay on one grid.
-			ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":SCAL " + DutTxVertScalePos);
-			ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":OFFSET " + DutTxOffset);
+			ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":SCAL " + DutTxVertScalePos.ToString(CultureInfo.InvariantCulture));
+			ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":OFFSET " + DutTxOffset.ToString(CultureInfo.InvariantCulture));
 
-			ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":SCAL " + DutTxVertScalePos);
-			ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":OFFSET " + DutTxOffset);
+			ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":SCAL " + DutTxVertScalePos.ToString(CultureInfo.InvariantCulture));
+			ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":OFFSET " + DutTxOffset.ToString(CultureInfo.InvariantCulture));
 
 			// Recomputed with the same inputs, so the values match those above.
 			DutTxOffset = (DutTxPosVpp + DutTxPosVBase + DutTxPosVBase) / 2;
 			DutTxTriggerLevel = DutTxVertScalePos * 8 * 0.2 + DutTxOffset;
-			ScopeIO.Output(":TRIGger:LEVEL " + cfgVar.GetVariable("DutTxPos") + "," + DutTxTriggerLevel);
+			ScopeIO.Output(":TRIGger:LEVEL " + cfgVar.GetVariable("DutTxPos") + "," + DutTxTriggerLevel.ToString(CultureInfo.InvariantCulture));
 
 			ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":DISPLAY ON");
 			ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":DISPLAY ON");
@@ -186,16 +187,16 @@ namespace Agilent.Velmevio.Apps.SATA2
 			ScopeIO.Output(":FUNC4:SUBT " + cfgVar.GetVariable("DutTxPos") + "," + cfgVar.GetVariable("DutTxNeg") );
 			ScopeIO.Output(":FUNC4:OFFSET 0");
 			ScopeIO.Output(":FUNC4:VERTICAL MANUAL");
-			ScopeIO.Output(":FUNC4:VERTICAL:RANGE " + DutTxDiffRange);
+			ScopeIO.Output(":FUNC4:VERTICAL:RANGE " + DutTxDiffRange.ToString(CultureInfo.InvariantCulture));
 			ScopeIO.Output(":FUNC4:DISPLAY ON");
 			ScopeIO.Output(":DIG");
 
 			ScopeIO.Output(":MEAS:VPP Func4");
 			ScopeIO.Output(":MEAS:VMIN Func4");
 			ScopeIO.Output(":MEAS:VMAX Func4");
-			DutTxDiffVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? Func4"));
-			DutTxDiffVmin = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? Func4"));
-			DutTxDiffVMax = Convert.ToDouble(ScopeIO.Query(":MEAS:VMAX? Func4"));
+			DutTxDiffVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? Func4"), CultureInfo.InvariantCulture);
+			DutTxDiffVmin = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? Func4"), CultureInfo.InvariantCulture);
+			DutTxDiffVMax = Convert.ToDouble(ScopeIO.Query(":MEAS:VMAX? Func4"), CultureInfo.InvariantCulture);
 
 
 			// 30% headroom over the measured differential swing, spread across eight divisions.
@@ -205,8 +206,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 			DutTxDiffOffset = (DutTxDiffVpp/2) + DutTxDiffVmin;
 
 
-			ScopeIO.Output(":FUNC4:RANGE " + DutTxDiffRange);
-			ScopeIO.Output(":FUNC4:OFFSET " + DutTxDiffOffset);
+			ScopeIO.Output(":FUNC4:RANGE " + DutTxDiffRange.ToString(CultureInfo.InvariantCulture));
+			ScopeIO.Output(":FUNC4:OFFSET " + DutTxDiffOffset.ToString(CultureInfo.InvariantCulture));
 			ScopeIO.Output(":FUNC4:DISPLAY OFF");
 			ScopeIO.Output(":MEAS:CLEAR");
 		}

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml.Serialization;
 using System.Collections.Generic;
 
@@ -115,8 +116,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                 if (loadToPulsegen == "true")
                 {
                     // Both outputs are programmed with the same level.
-                    IODevice.Output(":VOLT1 " + pulsegenGenericCal + "mV");
-                    IODevice.Output(":VOLT2 " + pulsegenGenericCal + "mV");
+                    IODevice.Output(":VOLT1 " + pulsegenGenericCal.ToString(CultureInfo.InvariantCulture) + "mV");
+                    IODevice.Output(":VOLT2 " + pulsegenGenericCal.ToString(CultureInfo.InvariantCulture) + "mV");
                 }
                 // There is a one-second pause whether or not the generator was written to.
                 System.Threading.Thread.Sleep(1000);   

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml.Serialization;
 
 using TestStepLib;
@@ -146,14 +147,14 @@ namespace Agilent.Velmevio.Apps.SATA2
 				ScopeIO.Output(":DISPLAY:GRATicule:NUMBer 2");   //2 grat showing, using partial screen coordinates
 				ScopeIO.Output(":DISPLAY:GRATicule:SETGrat FN4,2");
 				ScopeIO.Output(":DISPLAY:GRATicule:SETGrat IFN3,1");
-				ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":SCALe " + Eval.GetVar("DutTxPosScale"));
-				ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":OFFSet " + Eval.GetVar("DutTxPosOffset"));
-				ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":SCALe " + Eval.GetVar("DutTxPosScale"));
-				ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":OFFSet " + Eval.GetVar("DutTxPosOffset"));
+				ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":SCALe " + Eval.GetVar("DutTxPosScale").ToString(CultureInfo.InvariantCulture));
+				ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":OFFSet " + Eval.GetVar("DutTxPosOffset").ToString(CultureInfo.InvariantCulture));
+				ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":SCALe " + Eval.GetVar("DutTxPosScale").ToString(CultureInfo.InvariantCulture));
+				ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":OFFSet " + Eval.GetVar("DutTxPosOffset").ToString(CultureInfo.InvariantCulture));
 				ScopeIO.Output(":FUNC4:SUBT " + cfgVar.GetVariable("DutTxPos") + "," + cfgVar.GetVariable("DutTxNeg"));
 				ScopeIO.Output(":FUNC4:VERTICAL MANUAL");
-				ScopeIO.Output(":FUNC4:RANGE " + Eval.GetVar("DutTxDiffRange"));
-				ScopeIO.Output(":FUNC4:OFFSET " + Eval.GetVar("DutTxDiffOffset"));
+				ScopeIO.Output(":FUNC4:RANGE " + Eval.GetVar("DutTxDiffRange").ToString(CultureInfo.InvariantCulture));
+				ScopeIO.Output(":FUNC4:OFFSET " + Eval.GetVar("DutTxDiffOffset").ToString(CultureInfo.InvariantCulture));
 				ScopeIO.Output(":FUNC4:DISPLAY ON");
 				ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":DISPLAY OFF");
 				ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":DISPLAY OFF");
@@ -168,13 +169,13 @@ namespace Agilent.Velmevio.Apps.SATA2
 				ScopeIO.Output(":TRIGger:MODE EDGE");
 				ScopeIO.Output(":TRIGger:EDGE:SOURCE " + cfgVar.GetVariable("DutTxPos"));
 				ScopeIO.Output(":TRIGger:EDGE:SLOPE POSITIVE");
-				ScopeIO.Output(":TRIGGER:LEVEL " + cfgVar.GetVariable("DutTxPos") + "," + Eval.GetVar("DutTriggerLevel"));
+				ScopeIO.Output(":TRIGGER:LEVEL " + cfgVar.GetVariable("DutTxPos") + "," + Eval.GetVar("DutTriggerLevel").ToString(CultureInfo.InvariantCulture));
 				ScopeIO.Output(":TIMEBASE:SCALE 20E-6");
 				ScopeIO.Output(":TIMEBASE:POSITION 0");
 				ScopeIO.Output(":TIMEBASE:REFERENCE CENTER");
 				ScopeIO.Output(":MARKer:MODE MEASurement");
-				ScopeIO.Output(":MEASURE:UNITinterval FUNC4,semi," + Eval.GetVar("Nominal_DUT_DataRate"));
-				ScopeIO.Output(":MEASure:JITTer:TRENd:SMOoth:POINts " + Eval.GetVar("TrendSmooth"));
+				ScopeIO.Output(":MEASURE:UNITinterval FUNC4,semi," + Eval.GetVar("Nominal_DUT_DataRate").ToString(CultureInfo.InvariantCulture));
+				ScopeIO.Output(":MEASure:JITTer:TRENd:SMOoth:POINts " + Eval.GetVar("TrendSmooth").ToString(CultureInfo.InvariantCulture));
 				ScopeIO.Output(":MEASure:JITTer:TRENd:SMOoth ON");
 				ScopeIO.Output(":MEASure:JITTer:TRENd:VERTical AUTo");
 				ScopeIO.Output(":MEASure:JITTer:TRENd ON");
@@ -196,8 +197,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 				SSCVertScale = SSCVertRange/8;
 				SSCVertOffset = ((SSC_MaxTrendUnitInterval - SSC_MinTrendUnitInterval)/2)+SSC_MinTrendUnitInterval;
 				ScopeIO.Output(":MEASure:JITTer:TRENd:VERTical MANual");
-				ScopeIO.Output(":MEASure:JITTer:TRENd:VERTical:OFFSet " + SSCVertOffset);
-				ScopeIO.Output(":MEASure:JITTER:TRENd:VERTical:RANGe " + SSCVertRange);
+				ScopeIO.Output(":MEASure:JITTer:TRENd:VERTical:OFFSet " + SSCVertOffset.ToString(CultureInfo.InvariantCulture));
+				ScopeIO.Output(":MEASure:JITTER:TRENd:VERTical:RANGe " + SSCVertRange.ToString(CultureInfo.InvariantCulture));
 				ScopeIO.Output(":MEASure:CLOCK:METHOD FIXED, AUTo");
 			}
 			catch (System.Exception e)
@@ -243,7 +244,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 				}
 				ScopeIO.Output(":ACQuire:POINts " + optimizedAcqPts);
 				optimizedNewTimeBase = OptimizedTimeBase(timeBtwSamples, optimizedAcqPts);
-				ScopeIO.Output(":TIMebase:RANGe " + optimizedNewTimeBase);
+				ScopeIO.Output(":TIMebase:RANGe " + optimizedNewTimeBase.ToString(CultureInfo.InvariantCulture));
 				long accumulatedSamples = (long)0;
 				long oldAccumulatedSamples = (long)0;
 
@@ -277,20 +278,20 @@ namespace Agilent.Velmevio.Apps.SATA2
 					optimizedAcqPts = ((int)neededSamples);
 					ScopeIO.Output(":ACQuire:POINts " + optimizedAcqPts);
 					optimizedNewTimeBase = OptimizedTimeBase(timeBtwSamples, optimizedAcqPts);
-					ScopeIO.Output(":TIMebase:RANGe " + optimizedNewTimeBase);
+					ScopeIO.Output(":TIMebase:RANGe " + optimizedNewTimeBase.ToString(CultureInfo.InvariantCulture));
 					ScopeIO.Output(":DIG");
 					CheckForCancel();
 
 					// Saving the trend to memory 4 lets the frequency measurement run on a stored
 					// trace with a fixed vertical window instead of the live auto-scaled trend.
 					ScopeIO.Output(":WMEMORY4:SAVE MTREND");
-					ScopeIO.Output(":WMEMORY4:YOFFSET " + SSCVertOffset);
-					ScopeIO.Output(":WMEMORY4:YRANGE " + SSCVertRange);
+					ScopeIO.Output(":WMEMORY4:YOFFSET " + SSCVertOffset.ToString(CultureInfo.InvariantCulture));
+					ScopeIO.Output(":WMEMORY4:YRANGE " + SSCVertRange.ToString(CultureInfo.InvariantCulture));
 					// Offset 0 aligns the start of the memory trace with the start of the
 					// acquisition.
 					ScopeIO.Output(":WMEMORY4:XOFFSET " + 0); //0 for now, since start of memory will be at start
 					//of the time domain signal.
-					ScopeIO.Output(":WMEMORY4:XRANGE " + optimizedNewTimeBase);
+					ScopeIO.Output(":WMEMORY4:XRANGE " + optimizedNewTimeBase.ToString(CultureInfo.InvariantCulture));
 					ScopeIO.Output(":DISPLAY:GRATicule:SETGrat MEM4,1");
 					ScopeIO.Output(":WMEMORY4:DISPLAY ON");
 					ScopeIO.Output(":MEASure:JITTer:STATistics ON");
@@ -298,9 +299,9 @@ namespace Agilent.Velmevio.Apps.SATA2
 					ScopeIO.Output(":MEASure:JITTer:MEASurement measurement4");
 
 					ScopeIO.Output(":MEASure:JITTer:TRENd:VERTical MANual");
-					ScopeIO.Output(":MEASure:JITTer:TRENd:VERTical:OFFSet " + SSCVertOffset);
-					ScopeIO.Output(":MEASure:JITTER:TRENd:VERTical:RANGe " + SSCVertRange);
-                    ScopeIO.Output(":MEASure:JITTer:TRENd:SMOoth:POINts " + Eval.GetVar("TrendSmooth"));
+					ScopeIO.Output(":MEASure:JITTer:TRENd:VERTical:OFFSet " + SSCVertOffset.ToString(CultureInfo.InvariantCulture));
+					ScopeIO.Output(":MEASure:JITTER:TRENd:VERTical:RANGe " + SSCVertRange.ToString(CultureInfo.InvariantCulture));
+                    ScopeIO.Output(":MEASure:JITTer:TRENd:SMOoth:POINts " + Eval.GetVar("TrendSmooth").ToString(CultureInfo.InvariantCulture));
 					ScopeIO.Output(":MEASure:JITTer:TRENd:SMOoth ON");
 					ScopeIO.Output(":MEASure:JITTer:TRENd ON");
 					CheckForCancel();
@@ -430,13 +431,13 @@ namespace Agilent.Velmevio.Apps.SATA2
 				// Fields are read by position in the :meas:res? reply. Field 4 is the mean
 				// frequency and decides validity; 18, 11 and 6 are taken as Vmax, Vmin and the
 				// cycle count.
-				double maxIntel = System.Convert.ToDouble(tokens[4]);
+				double maxIntel = System.Convert.ToDouble(tokens[4], CultureInfo.InvariantCulture);
 				if (maxIntel < IllegalValue)
 				{
-					SSCVmax[SSCVmaxCounter] = System.Convert.ToDouble(tokens[18]);
-					SSCVmin[SSCVminCounter] = System.Convert.ToDouble(tokens[11]);
-					SSCFrequencyNumberOfMeas = SSCFrequencyNumberOfMeas + (int)System.Convert.ToDouble(tokens[6]);
-					SSCFrequency[SSCFrequencyCounter] = System.Convert.ToDouble(tokens[4]);
+					SSCVmax[SSCVmaxCounter] = System.Convert.ToDouble(tokens[18], CultureInfo.InvariantCulture);
+					SSCVmin[SSCVminCounter] = System.Convert.ToDouble(tokens[11], CultureInfo.InvariantCulture);
+					SSCFrequencyNumberOfMeas = SSCFrequencyNumberOfMeas + (int)System.Convert.ToDouble(tokens[6], CultureInfo.InvariantCulture);
+					SSCFrequency[SSCFrequencyCounter] = System.Convert.ToDouble(tokens[4], CultureInfo.InvariantCulture);
 					SSCVmaxCounter ++;
 					SSCVminCounter ++;
 					SSCFrequencyCounter ++;
@@ -496,22 +497,22 @@ namespace Agilent.Velmevio.Apps.SATA2
 						ScopeIO.Output(":ACQuire:POINts 2.05E+6");
 						ScopeIO.Output(":ACQUIRE:SRATE 20E+9");
 						optimizedNewTimeBase = OptimizedTimeBase(5E-11, (int)2050000);
-						ScopeIO.Output(":TIMebase:RANGe " + optimizedNewTimeBase);
+						ScopeIO.Output(":TIMebase:RANGe " + optimizedNewTimeBase.ToString(CultureInfo.InvariantCulture));
 						ScopeIO.Output(":MEASURE:FREQuency MTREND,RISing");
 						ScopeIO.Output(":MARKer:MODE MEASurement");
 						ScopeIO.Output(":DIG");
 						// Vmin and Vmax of the latest try go in this sample's slot, so their counters
 						// stay in step with the frequency counter.
-						this.SSCVmin[this.SSCFrequencyCounter] = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmin? MTREND", ScopeIO));
+						this.SSCVmin[this.SSCFrequencyCounter] = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmin? MTREND", ScopeIO), CultureInfo.InvariantCulture);
 						this.SSCVminCounter = this.SSCFrequencyCounter + 1;
-						this.SSCVmax[this.SSCFrequencyCounter] = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmax? MTREND", ScopeIO));
+						this.SSCVmax[this.SSCFrequencyCounter] = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmax? MTREND", ScopeIO), CultureInfo.InvariantCulture);
 						this.SSCVmaxCounter = this.SSCFrequencyCounter + 1;
-						AxBx = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,RISing", ScopeIO));
+						AxBx = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,RISing", ScopeIO), CultureInfo.InvariantCulture);
 						// A frequency above 300 kHz, or the no-result value, counts as a failed
 						// edge. The rising edge is tried first, then the falling edge.
 						if (AxBx == System.Convert.ToDouble(9.99999E+37) || (AxBx > 300000))
 						{
-							AxBx = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,FALLing", ScopeIO));
+							AxBx = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,FALLing", ScopeIO), CultureInfo.InvariantCulture);
 							if (AxBx == System.Convert.ToDouble(9.99999E+37) || (AxBx > 300000))
 								null2decWarning++;
 							else
@@ -535,24 +536,24 @@ namespace Agilent.Velmevio.Apps.SATA2
 					}
 					if (waveFound)
 					{
-						abx = System.Convert.ToDouble(MyUtils.ReturnQuery(":MARKer:X1Position?", ScopeIO));
-						abx2 = System.Convert.ToDouble(MyUtils.ReturnQuery(":MARKer:X2Position?", ScopeIO));
+						abx = System.Convert.ToDouble(MyUtils.ReturnQuery(":MARKer:X1Position?", ScopeIO), CultureInfo.InvariantCulture);
+						abx2 = System.Convert.ToDouble(MyUtils.ReturnQuery(":MARKer:X2Position?", ScopeIO), CultureInfo.InvariantCulture);
 					}
 					else
 					{
 						abx = 0;
 						abx2 = 0;
 					}
-					double tmpVMax = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:VMAX? MTREnd", ScopeIO));
-					double tmpVMin = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:VMIN? MTREnd", ScopeIO));
+					double tmpVMax = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:VMAX? MTREnd", ScopeIO), CultureInfo.InvariantCulture);
+					double tmpVMin = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:VMIN? MTREnd", ScopeIO), CultureInfo.InvariantCulture);
 					// Both Y markers are put on the trend midpoint, which is where the operator
 					// aligns the crossing edges.
 					middleY = tmpVMin + ((tmpVMax-tmpVMin)/2);
 					ScopeIO.Output(":MARKer:MODE MANual");
-					ScopeIO.Output(":MARKer:X1Position " + abx);
-					ScopeIO.Output(":MARKer:X2Position " + abx2);
-					ScopeIO.Output(":MARKer:Y1Position " + middleY);
-					ScopeIO.Output(":MARKer:Y2Position " + middleY);
+					ScopeIO.Output(":MARKer:X1Position " + abx.ToString(CultureInfo.InvariantCulture));
+					ScopeIO.Output(":MARKer:X2Position " + abx2.ToString(CultureInfo.InvariantCulture));
+					ScopeIO.Output(":MARKer:Y1Position " + middleY.ToString(CultureInfo.InvariantCulture));
+					ScopeIO.Output(":MARKer:Y2Position " + middleY.ToString(CultureInfo.InvariantCulture));
 					System.Windows.Forms.DialogResult result = 	UserMsg.Ask("The oscilloscope has identified the potential measurement points." +
 						"\nPlease manually adjust Ax and Bx if neccessary." +
 						"\nWhen finish, click on the OK button to proceed." +
@@ -566,7 +567,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 					}
 					// The frequency is taken from the operator's final marker spacing, F = 1/|dX|;
 					// a zero spacing is stored as 0 Hz.
-					double ax2mBx2 = Math.Abs(System.Convert.ToDouble(MyUtils.ReturnQuery(":MARKer:XDELta?", ScopeIO)));
+					double ax2mBx2 = Math.Abs(System.Convert.ToDouble(MyUtils.ReturnQuery(":MARKer:XDELta?", ScopeIO), CultureInfo.InvariantCulture));
 					if (ax2mBx2 == (double)0)
 					{
 						this.SSCFrequency[this.SSCFrequencyCounter] = 0;

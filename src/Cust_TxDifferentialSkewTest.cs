@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using TestStepLib;
 using TestStepLib.Steps;
 using AutomatedTestEngine;
@@ -60,7 +61,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             ScopeIO.Output(":ACQ:SRATE 40e+9");
             ScopeIO.Output(":ACQ:INT OFF");
             
-            double period = Convert.ToDouble(ScopeIO.Query(":MEAS:PERIOD? " + cfgVar.GetVariable("DutTxPos")));
+            double period = Convert.ToDouble(ScopeIO.Query(":MEAS:PERIOD? " + cfgVar.GetVariable("DutTxPos")), CultureInfo.InvariantCulture);
             
             // A period over 3.5 ns means the input is not one of the expected HFTP or MFTP
             // patterns.
@@ -82,7 +83,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             
             // Record length covers the sample size in half-periods at 40 GSa/s. For example, a 1
             // ns period with a sample size of 100 gives 0.5e-9 * 40e9 * 105 = 2100 points.
-            ScopeIO.Output(":ACQ:POINTS " + ((period / 2) * 40e9 * nsampleSize));
+            ScopeIO.Output(":ACQ:POINTS " + ((period / 2) * 40e9 * nsampleSize).ToString(CultureInfo.InvariantCulture));
             
             // Captures again until the skew is at or below 100 ps, up to three attempts; the
             // values from the last attempt are kept either way.
@@ -166,13 +167,13 @@ namespace Agilent.Velmevio.Apps.SATA2
                 // Triggers at the midpoint between the positive leg's top and base levels.
                 double DutTxPosMid = (DutTxPosVTop + DutTxPosVBase) / 2;
 
-                ScopeIO.Output(":TRIGGER:LEVEL " + cfgVar.GetVariable("DutTxPos") + "," + DutTxPosMid);
-                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":SCALe " + base.Eval.GetVar("DutTxPosScale"));
-                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":OFFSet " + base.Eval.GetVar("DutTxPosOffset"));
+                ScopeIO.Output(":TRIGGER:LEVEL " + cfgVar.GetVariable("DutTxPos") + "," + DutTxPosMid.ToString(CultureInfo.InvariantCulture));
+                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":SCALe " + base.Eval.GetVar("DutTxPosScale").ToString(CultureInfo.InvariantCulture));
+                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":OFFSet " + base.Eval.GetVar("DutTxPosOffset").ToString(CultureInfo.InvariantCulture));
                 // Both legs use the positive leg's scale and offset, so the two channels share one
                 // vertical setting.
-                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":SCALe " + base.Eval.GetVar("DutTxPosScale"));
-                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":OFFSet " + base.Eval.GetVar("DutTxPosOffset"));
+                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":SCALe " + base.Eval.GetVar("DutTxPosScale").ToString(CultureInfo.InvariantCulture));
+                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":OFFSet " + base.Eval.GetVar("DutTxPosOffset").ToString(CultureInfo.InvariantCulture));
 
                 // Timebase depends on pattern and generation; any other value leaves the timebase
                 // unchanged.
@@ -287,8 +288,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                     // Fields 8 and 1 of the result list are taken as the two delta-time values,
                     // and a value of 9.99999E+37 marks no result. Only captures where both values
                     // are valid count toward the sample size.
-                    resultsFromFlightTimeMid2Rise1 = Convert.ToDouble(RawResults[8]);
-                    resultsFromFlightTimeFall1toMid2 = Convert.ToDouble(RawResults[1]);
+                    resultsFromFlightTimeMid2Rise1 = Convert.ToDouble(RawResults[8], CultureInfo.InvariantCulture);
+                    resultsFromFlightTimeFall1toMid2 = Convert.ToDouble(RawResults[1], CultureInfo.InvariantCulture);
                     
                     if (RawResults[1] != "9.99999E+37" && RawResults[8] != "9.99999E+37")
                     {
@@ -344,8 +345,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                 string[] RawResults = TempResults.Split(new Char[] { ',' });
                 // Fields 11 and 4 are read as the statistics for the two delta-time measurements;
                 // this depends on the measurement order and on the scope's result layout.
-                deltaPosRise1MidNegFall1MidMean = Convert.ToDouble(RawResults[11]);
-                deltaPosFall2MidNegRise2MidMean = Convert.ToDouble(RawResults[4]);
+                deltaPosRise1MidNegFall1MidMean = Convert.ToDouble(RawResults[11], CultureInfo.InvariantCulture);
+                deltaPosFall2MidNegRise2MidMean = Convert.ToDouble(RawResults[4], CultureInfo.InvariantCulture);
             }
 
             catch (Exception _exception)
@@ -361,9 +362,9 @@ namespace Agilent.Velmevio.Apps.SATA2
 		/// </summary>
 		public void ThresholdSettings()
         {
-            ScopeIO.Output(":MEASure:DEFine TOPBase," + DutTxPosVTop + "," + DutTxPosVBase + "," + cfgVar.GetVariable("DutTxPos"));
+            ScopeIO.Output(":MEASure:DEFine TOPBase," + DutTxPosVTop.ToString(CultureInfo.InvariantCulture) + "," + DutTxPosVBase.ToString(CultureInfo.InvariantCulture) + "," + cfgVar.GetVariable("DutTxPos"));
 			ScopeIO.Output(":MEASure:DEFine THResholds,percent,80,50,20," + cfgVar.GetVariable("DutTxPos"));
-			ScopeIO.Output(":MEASure:DEFine TOPBase," + DutTxNegVTop + "," + DutTxNegVBase + "," + cfgVar.GetVariable("DutTxNeg"));
+			ScopeIO.Output(":MEASure:DEFine TOPBase," + DutTxNegVTop.ToString(CultureInfo.InvariantCulture) + "," + DutTxNegVBase.ToString(CultureInfo.InvariantCulture) + "," + cfgVar.GetVariable("DutTxNeg"));
 			ScopeIO.Output(":MEASure:DEFine THResholds,percent,80,50,20," + cfgVar.GetVariable("DutTxNeg"));
         }
     }

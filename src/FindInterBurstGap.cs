@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using TestStepLib;
 using TestStepLib.Steps;
 using System.Xml.Serialization;
@@ -222,18 +223,18 @@ namespace Agilent.Velmevio.Apps.SATA2
                         //Setting up the top base and mid level along the requested channel
                         //RISING EDGE DETECTION
                         // Detection of first 1st edge of OOB
-                        ScopeIO.Output(":MEASURE:DEFINE TOPBASE," + 150E-3 + ",50E-3," + Channelstring);
+                        ScopeIO.Output(":MEASURE:DEFINE TOPBASE,0.15,50E-3," + Channelstring);
                         // Rising edges are measured with a top of 150 mV and a base of 50 mV.
                         // Falling edges use -50 mV and -150 mV, so each polarity of the OOB signal
                         // gets its own middle threshold.
                         ScopeIO.Output(":MEASURE:DEFINE THResholds,PERCent,100,50,0," + Channelstring);
-                        FirstRisingEdge = Convert.ToSingle(ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, +1," + Channelstring));
+                        FirstRisingEdge = Convert.ToSingle(ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, +1," + Channelstring), CultureInfo.InvariantCulture);
 
                         //FALLING EDGE DETECTION
                         // Detection of first 1st edge of OOB
-                        ScopeIO.Output(":MEASURE:DEFINE TOPBASE,-50E-3," + -150E-3 + "," + Channelstring);
+                        ScopeIO.Output(":MEASURE:DEFINE TOPBASE,-50E-3,-0.15," + Channelstring);
                         ScopeIO.Output(":MEASURE:DEFINE THResholds,PERCent,100,50,0," + Channelstring);
-                        FirstFallingEdge = Convert.ToSingle(ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, -1," + Channelstring));
+                        FirstFallingEdge = Convert.ToSingle(ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, -1," + Channelstring), CultureInfo.InvariantCulture);
 
                         // The step continues if either polarity returned an edge. Only when both
                         // replies are the no-edge value is the channel treated as empty and the
@@ -262,7 +263,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                             //Added this to display the team mates of markers
                             //so that ii can be easily used for GGJ measurement
 
-                            ScopeIO.Output( ":MARKER:X1POSITION "+ FirstRisingEdge);
+                            ScopeIO.Output( ":MARKER:X1POSITION "+ FirstRisingEdge.ToString(CultureInfo.InvariantCulture));
 
                         }
                         else
@@ -286,13 +287,13 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                         //Setting up the top base and mid level along the requested channel
                         //Rising Edge
-                        ScopeIO.Output(":MEASURE:DEFINE TOPBASE," + 150E-3 + ",50E-3," + Channelstring);
+                        ScopeIO.Output(":MEASURE:DEFINE TOPBASE,0.15,50E-3," + Channelstring);
                         ScopeIO.Output(":MEASURE:DEFINE THResholds,PERCent,100,50,0," + Channelstring);
 
                         //Faking to be in the consitent situation with the old logic
                         PreviousTimeStamp =
                             Convert.ToSingle(
-                                ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, +" + (NumberOfEdge - 1) + "," + Channelstring));
+                                ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, +" + (NumberOfEdge - 1) + "," + Channelstring), CultureInfo.InvariantCulture);
                         FirstRisingEdgeDetectionFlag = false;
 
                         // The edge number is capped at 600, so a record with no qualifying gap
@@ -301,7 +302,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                         {
                             CurrentTimeStamp =
                                 Convert.ToSingle(
-                                    ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, +" + NumberOfEdge + "," + Channelstring));
+                                    ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, +" + NumberOfEdge + "," + Channelstring), CultureInfo.InvariantCulture);
 
                             // A missing edge cancels the test only for bursts 0 to 4. For the
                             // sixth burst the no-edge value is allowed through: its huge
@@ -334,7 +335,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                             // The marker follows the search on screen. It is moved on every edge
                             // tested.
-                            ScopeIO.Output( ":MARKER:X1POSITION "+CurrentTimeStamp);
+                            ScopeIO.Output( ":MARKER:X1POSITION "+CurrentTimeStamp.ToString(CultureInfo.InvariantCulture));
                             PreviousTimeStamp = CurrentTimeStamp;
                             NumberOfEdge++;
                         }
@@ -347,19 +348,19 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                         //Setting up the top base and mid level along the requested channel
                         //Falling Edge
-                        ScopeIO.Output(":MEASURE:DEFINE TOPBASE,-50E-3," + -150E-3 + "," + Channelstring);
+                        ScopeIO.Output(":MEASURE:DEFINE TOPBASE,-50E-3,-0.15," + Channelstring);
                         ScopeIO.Output(":MEASURE:DEFINE THResholds,PERCent,100,50,0," + Channelstring);
 
                         //Faking to be in the consitent situation with the old logic
                         PreviousTimeStamp =
                             Convert.ToSingle(
-                                ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, -" + (NumberOfEdge - 1) + "," + Channelstring));
+                                ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, -" + (NumberOfEdge - 1) + "," + Channelstring), CultureInfo.InvariantCulture);
                         FirstFallingEdgeDetectionFlag = false;
                         while (NumberOfEdge < 600 && !FirstFallingEdgeDetectionFlag)
                         {
                             CurrentTimeStamp =
                                 Convert.ToSingle(
-                                    ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, -" + NumberOfEdge + "," + Channelstring));
+                                    ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, -" + NumberOfEdge + "," + Channelstring), CultureInfo.InvariantCulture);
 
                             if (CurrentTimeStamp == IllegalValue && i <= 4)
                             {
@@ -378,7 +379,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                                 PreviousFallingEdgeNo = NumberOfEdge;
                             }
 
-                            ScopeIO.Output( ":MARKER:X1POSITION "+CurrentTimeStamp);
+                            ScopeIO.Output( ":MARKER:X1POSITION "+CurrentTimeStamp.ToString(CultureInfo.InvariantCulture));
                             PreviousTimeStamp = CurrentTimeStamp;
                             NumberOfEdge++;
                         }
@@ -408,12 +409,12 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                         //Setting up the top base and mid level along the requested channel
                         // Rising Edge
-                        ScopeIO.Output(":MEASURE:DEFINE TOPBASE," + 150E-3 + ",50E-3," + Channelstring);
+                        ScopeIO.Output(":MEASURE:DEFINE TOPBASE,0.15,50E-3," + Channelstring);
                         ScopeIO.Output(":MEASURE:DEFINE THResholds,PERCent,100,50,0," + Channelstring);
 
                         PreviousTimeStamp =
                             Convert.ToSingle(
-                                ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, +" + (NumberOfEdge - 1) + "," + Channelstring));
+                                ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, +" + (NumberOfEdge - 1) + "," + Channelstring), CultureInfo.InvariantCulture);
 
 
                         //Searching last edge of OOB on Rising Edge from previous rising
@@ -423,7 +424,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                         {
                             CurrentTimeStamp =
                                 Convert.ToSingle(
-                                    ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, +" + NumberOfEdge + "," + Channelstring));
+                                    ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, +" + NumberOfEdge + "," + Channelstring), CultureInfo.InvariantCulture);
 
                             if (CurrentTimeStamp == IllegalValue && i <= 4)
                             {
@@ -447,7 +448,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                             }
                             // X2 is placed on the previous edge, not the current one, so it ends
                             // on the last edge inside the burst.
-                            ScopeIO.Output(":MARKER:X2POSITION "+PreviousTimeStamp);
+                            ScopeIO.Output(":MARKER:X2POSITION "+PreviousTimeStamp.ToString(CultureInfo.InvariantCulture));
                             PreviousTimeStamp = CurrentTimeStamp;
                             NumberOfEdge++;
                         }
@@ -458,13 +459,13 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                         //Setting up the top base and mid level along the requested channel
                         // Falling Edge
-                        ScopeIO.Output(":MEASURE:DEFINE TOPBASE,-50E-3," + -150E-3 + "," + Channelstring);
+                        ScopeIO.Output(":MEASURE:DEFINE TOPBASE,-50E-3,-0.15," + Channelstring);
                         ScopeIO.Output(":MEASURE:DEFINE THResholds,PERCent,100,50,0," + Channelstring);
 
                         // Measurement of Last 
                         PreviousTimeStamp =
                             Convert.ToSingle(
-                                ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, -" + (NumberOfEdge - 1) + "," + Channelstring));
+                                ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, -" + (NumberOfEdge - 1) + "," + Channelstring), CultureInfo.InvariantCulture);
 
                         LastFallingEdgeDetectionFlag = false;
 
@@ -475,7 +476,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                         {
                             CurrentTimeStamp =
                                 Convert.ToSingle(
-                                    ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, -" + NumberOfEdge + "," + Channelstring));
+                                    ScopeIO.Query(":MEASURE:TEDGE? MIDDLE, -" + NumberOfEdge + "," + Channelstring), CultureInfo.InvariantCulture);
 
                             if (CurrentTimeStamp == IllegalValue && i <= 4)
                             {
@@ -495,7 +496,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                                 PreviousFallingEdgeNo = NumberOfEdge;
                             }
 
-                            ScopeIO.Output(":MARKER:X2POSITION "+PreviousTimeStamp);
+                            ScopeIO.Output(":MARKER:X2POSITION "+PreviousTimeStamp.ToString(CultureInfo.InvariantCulture));
                             PreviousTimeStamp = CurrentTimeStamp;
                             NumberOfEdge++;
                         }
@@ -584,8 +585,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                     }
 
                     // Set markers for GGJ results first
-                    ScopeIO.Output(":MARKER:X1POSITION " + OOBBurstProperty[ArrayIndex].TimeStampOfLastEdge);
-                    ScopeIO.Output(":MARKER:X2POSITION " + OOBBurstProperty[ArrayIndex + 1].TimeStampOfFirstEdge);
+                    ScopeIO.Output(":MARKER:X1POSITION " + OOBBurstProperty[ArrayIndex].TimeStampOfLastEdge.ToString(CultureInfo.InvariantCulture));
+                    ScopeIO.Output(":MARKER:X2POSITION " + OOBBurstProperty[ArrayIndex + 1].TimeStampOfFirstEdge.ToString(CultureInfo.InvariantCulture));
 
                     //Finding the difference between the first edge of the first burst and the last edge of the sixth Burst
                     float COMInitMeasuerdSpec = Math.Abs(OOBBurstProperty[5].TimeStampOfLastEdge - OOBBurstProperty[0].TimeStampOfFirstEdge);

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows.Forms;
 using System.Xml.Serialization;		// for code serialization, required for step lib
 
@@ -94,7 +95,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 					// set memory depth
 					theIO.Output(":FUNC4:HORizontal:MANual");
-					theIO.Output(":FUNC4:HORizontal:RANGe " + Scaler_Range);
+					theIO.Output(":FUNC4:HORizontal:RANGe " + Scaler_Range.ToString(CultureInfo.InvariantCulture));
 			
 					theIO.Output(":ACQuire:POINts " + OrgMemoryDepth);
 			
@@ -114,7 +115,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 						Data2 = Data1;
 						// Field index 6 of the comma-separated result list is used as the running
 						// count; a shorter reply throws here.
-						Data1 = Convert.ToDouble(final[6]);
+						Data1 = Convert.ToDouble(final[6], CultureInfo.InvariantCulture);
 
 						// Missed strobe, need to recapture
 						if(Data1 == 9.99999E+37)

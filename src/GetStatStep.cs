@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using TestStepLib.Expressions;
@@ -189,12 +190,12 @@ namespace Agilent.Velmevio.Apps.SATA2
                         }
                     }
                     //Finaly set the variables to the Results Table
-                    Eval.SetVar("GetStatResult_cur", Convert.ToDouble(results[1]));
-                    Eval.SetVar("GetStatResult_min", Convert.ToDouble(results[2]));
-                    Eval.SetVar("GetStatResult_max", Convert.ToDouble(results[3]));
-                    Eval.SetVar("GetStatResult_mean", Convert.ToDouble(results[4]));
-                    Eval.SetVar("GetStatResult_std", Convert.ToDouble(results[5]));
-                    Eval.SetVar("GetStatResult_count", Convert.ToDouble(results[6]));
+                    Eval.SetVar("GetStatResult_cur", Convert.ToDouble(results[1], CultureInfo.InvariantCulture));
+                    Eval.SetVar("GetStatResult_min", Convert.ToDouble(results[2], CultureInfo.InvariantCulture));
+                    Eval.SetVar("GetStatResult_max", Convert.ToDouble(results[3], CultureInfo.InvariantCulture));
+                    Eval.SetVar("GetStatResult_mean", Convert.ToDouble(results[4], CultureInfo.InvariantCulture));
+                    Eval.SetVar("GetStatResult_std", Convert.ToDouble(results[5], CultureInfo.InvariantCulture));
+                    Eval.SetVar("GetStatResult_count", Convert.ToDouble(results[6], CultureInfo.InvariantCulture));
                 }
                 else if (newBaseVariable == "Unit Int" || newBaseVariable == "Data rate")
                 {
@@ -229,12 +230,12 @@ namespace Agilent.Velmevio.Apps.SATA2
                                 Exception("No valid responses from DUT for measurement. Verify setup and try again.");
                         }
 
-                        Eval.SetVar("GetStatResult_cur", Convert.ToDouble(results[1]));
-                        Eval.SetVar("GetStatResult_min", Convert.ToDouble(results[2]));
-                        Eval.SetVar("GetStatResult_max", Convert.ToDouble(results[3]));
-                        Eval.SetVar("GetStatResult_mean", Convert.ToDouble(results[4]));
-                        Eval.SetVar("GetStatResult_std", Convert.ToDouble(results[5]));
-                        Eval.SetVar("GetStatResult_count", Convert.ToDouble(results[6]));
+                        Eval.SetVar("GetStatResult_cur", Convert.ToDouble(results[1], CultureInfo.InvariantCulture));
+                        Eval.SetVar("GetStatResult_min", Convert.ToDouble(results[2], CultureInfo.InvariantCulture));
+                        Eval.SetVar("GetStatResult_max", Convert.ToDouble(results[3], CultureInfo.InvariantCulture));
+                        Eval.SetVar("GetStatResult_mean", Convert.ToDouble(results[4], CultureInfo.InvariantCulture));
+                        Eval.SetVar("GetStatResult_std", Convert.ToDouble(results[5], CultureInfo.InvariantCulture));
+                        Eval.SetVar("GetStatResult_count", Convert.ToDouble(results[6], CultureInfo.InvariantCulture));
                     }
                 }
                 else
@@ -269,12 +270,12 @@ namespace Agilent.Velmevio.Apps.SATA2
                                     Exception("No valid responses from DUT for measurement. Verify setup and try again.");
                             }
                         }
-                        Eval.SetVar("GetStatResult_cur", Convert.ToDouble(results[1]));
-                        Eval.SetVar("GetStatResult_min", Convert.ToDouble(results[2]));
-                        Eval.SetVar("GetStatResult_max", Convert.ToDouble(results[3]));
-                        Eval.SetVar("GetStatResult_mean", Convert.ToDouble(results[4]));
-                        Eval.SetVar("GetStatResult_std", Convert.ToDouble(results[5]));
-                        Eval.SetVar("GetStatResult_count", Convert.ToDouble(results[6]));
+                        Eval.SetVar("GetStatResult_cur", Convert.ToDouble(results[1], CultureInfo.InvariantCulture));
+                        Eval.SetVar("GetStatResult_min", Convert.ToDouble(results[2], CultureInfo.InvariantCulture));
+                        Eval.SetVar("GetStatResult_max", Convert.ToDouble(results[3], CultureInfo.InvariantCulture));
+                        Eval.SetVar("GetStatResult_mean", Convert.ToDouble(results[4], CultureInfo.InvariantCulture));
+                        Eval.SetVar("GetStatResult_std", Convert.ToDouble(results[5], CultureInfo.InvariantCulture));
+                        Eval.SetVar("GetStatResult_count", Convert.ToDouble(results[6], CultureInfo.InvariantCulture));
                     }
                 }                  
             }

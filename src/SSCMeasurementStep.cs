@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Security;
 using System.Windows.Forms;
 
@@ -102,18 +103,18 @@ namespace Agilent.Velmevio.Apps.SATA2
 				while ((!SampleFoundWithError) && (!Test.IsCancelled()) && (!SampleFound))
 				{
 					ScopeDevice.Output(":DIG");
-					SSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,RISing",ScopeDevice));
-					minSSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmin? MTREND",ScopeDevice));
-					maxSSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmax? MTREND",ScopeDevice));
+					SSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,RISing",ScopeDevice), CultureInfo.InvariantCulture);
+					minSSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmin? MTREND",ScopeDevice), CultureInfo.InvariantCulture);
+					maxSSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmax? MTREND",ScopeDevice), CultureInfo.InvariantCulture);
 
 					// The value 9.99999E+37 is treated as "no result". Any reading above 300 kHz
 					// is also rejected as not being a valid modulation frequency. In either case
 					// the falling-edge measurement is tried next.
 					if (SSC == 9.9999900000000005E+37 || SSC > 3E+05)
 					{
-						SSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,FALLing",ScopeDevice));
-						minSSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmin? MTREND",ScopeDevice));
-						maxSSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmax? MTREND",ScopeDevice));
+						SSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,FALLing",ScopeDevice), CultureInfo.InvariantCulture);
+						minSSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmin? MTREND",ScopeDevice), CultureInfo.InvariantCulture);
+						maxSSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmax? MTREND",ScopeDevice), CultureInfo.InvariantCulture);
 
 						if (SSC == 9.9999900000000005E+37 || SSC > 3E+05)
 						{
@@ -187,18 +188,18 @@ namespace Agilent.Velmevio.Apps.SATA2
 					
 				
 
-					minSSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmin? MTREND",ScopeDevice));
-					maxSSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmax? MTREND",ScopeDevice));
+					minSSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmin? MTREND",ScopeDevice), CultureInfo.InvariantCulture);
+					maxSSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmax? MTREND",ScopeDevice), CultureInfo.InvariantCulture);
 
 					// Vmin and Vmax are stored before the frequency is checked, so they come from
 					// the last acquisition even when no good reading was found.
 					VminArray[k] = minSSC;
 					VmaxArray[k] = maxSSC;
 
-					SSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,RISing",ScopeDevice));
+					SSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,RISing",ScopeDevice), CultureInfo.InvariantCulture);
 					if (SSC == 9.9999900000000005E+37 || SSC > 3E+05)
 					{
-						SSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,FALLing",ScopeDevice));
+						SSC = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,FALLing",ScopeDevice), CultureInfo.InvariantCulture);
 						if (SSC == 9.9999900000000005E+37 || SSC > 3E+05)
 						{
 							iAlternateZero++;
@@ -229,8 +230,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 				if (SampleFound)
 				{
-					Ax = Convert.ToDouble(MyUtils.ReturnQuery(":MARKer:X1Position?",ScopeDevice));
-					Bx = Convert.ToDouble(MyUtils.ReturnQuery(":MARKer:X2Position?",ScopeDevice));
+					Ax = Convert.ToDouble(MyUtils.ReturnQuery(":MARKer:X1Position?",ScopeDevice), CultureInfo.InvariantCulture);
+					Bx = Convert.ToDouble(MyUtils.ReturnQuery(":MARKer:X2Position?",ScopeDevice), CultureInfo.InvariantCulture);
 				} 
 				else 
 				{
@@ -239,16 +240,16 @@ namespace Agilent.Velmevio.Apps.SATA2
 					Ax = 0;
 					Bx = 0;
 				} 
-				double tempMax = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:VMAX? MTREnd",ScopeDevice));
-				double tempMin = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:VMIN? MTREnd",ScopeDevice));
+				double tempMax = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:VMAX? MTREnd",ScopeDevice), CultureInfo.InvariantCulture);
+				double tempMin = Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:VMIN? MTREnd",ScopeDevice), CultureInfo.InvariantCulture);
 				// Sets the horizontal marker line halfway between the trend minimum and maximum.
 				y = tempMin + (tempMax - tempMin) / 2;
 
 				ScopeDevice.Output(":MARKer:MODE MANual");
-				ScopeDevice.Output(":MARKer:X1Position " + Ax);
-				ScopeDevice.Output(":MARKer:X2Position " + Bx);
-				ScopeDevice.Output(":MARKer:Y1Position " + y);
-				ScopeDevice.Output(":MARKer:Y2Position " + y);
+				ScopeDevice.Output(":MARKer:X1Position " + Ax.ToString(CultureInfo.InvariantCulture));
+				ScopeDevice.Output(":MARKer:X2Position " + Bx.ToString(CultureInfo.InvariantCulture));
+				ScopeDevice.Output(":MARKer:Y1Position " + y.ToString(CultureInfo.InvariantCulture));
+				ScopeDevice.Output(":MARKer:Y2Position " + y.ToString(CultureInfo.InvariantCulture));
 				DialogResult ret;
 				ret = UserMsg.Ask("The oscilloscope has identified the potential measurement points.\nPlease manually adjust Ax and Bx if neccessary.\nWhen finish, click on the OK button to proceed.\n\nCurrently taking sample " + (k + 1) + " of total " + NumberOfCycles, "", MessageBoxButtons.OKCancel, MessageBoxDefaultButton.Button1);
 				if (ret == DialogResult.Cancel) 
@@ -257,7 +258,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 					// its next check.
 					Test.CancelTest(); 
 				} 
-				double Tx = Math.Abs(Convert.ToDouble(MyUtils.ReturnQuery(":MARKer:XDELta?",ScopeDevice)));
+				double Tx = Math.Abs(Convert.ToDouble(MyUtils.ReturnQuery(":MARKer:XDELta?",ScopeDevice), CultureInfo.InvariantCulture));
 				if (Tx == 0) 
 				{
 					// A zero marker span stores 0 instead of dividing by zero.

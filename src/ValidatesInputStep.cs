@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml.Serialization;
 using System.Collections.Specialized;
 using System.Windows.Forms;
@@ -55,7 +56,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 {
                     // A peak-to-peak level of 0.1 V or less counts as no signal, and the data rate
                     // is then not checked on that channel.
-                    if (Convert.ToDouble(MyUtils.ReturnQuery(":MEAS:VPP? CHAN1", IODevice)) <= 0.1)
+                    if (Convert.ToDouble(MyUtils.ReturnQuery(":MEAS:VPP? CHAN1", IODevice), CultureInfo.InvariantCulture) <= 0.1)
                         errorMessageCollection.Add("No valid signal found at Channel 1 with Tx+.");
                     else
                     {
@@ -63,7 +64,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                         ValidatesDatarate(measuredDataRate, ref errorMessageCollection, realSpeed, realTestPattern, "Channel 1");
                     }
 
-                    if (Convert.ToDouble(MyUtils.ReturnQuery(":MEAS:VPP? CHAN3", IODevice)) <= 0.1)
+                    if (Convert.ToDouble(MyUtils.ReturnQuery(":MEAS:VPP? CHAN3", IODevice), CultureInfo.InvariantCulture) <= 0.1)
                         errorMessageCollection.Add("No valid signal found at Channel 3 with Tx-.");
                     else
                     {
@@ -127,7 +128,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             queryResult = queryResult.Trim('\n');
             queryResult = queryResult.Trim('\0');
             IODevice.Output(":MEASure:CLEAR");
-            return Convert.ToDouble(queryResult);
+            return Convert.ToDouble(queryResult, CultureInfo.InvariantCulture);
         }
         private void ValidatesDatarate(double MeasDataRate, ref StringCollection errorStringCol, string realSpeed, string realTestPattern, string Channel)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml.Serialization;
 using System.Windows.Forms;
 using TestStepLib;
@@ -59,10 +60,10 @@ namespace Agilent.Velmevio.Apps.SATA2
 				siclScope.Output(":RUN");
 
 				//overscale
-				double tempScale = Convert.ToDouble(siclScope.Query(nActiveChannel + ":SCAL?"));
+				double tempScale = Convert.ToDouble(siclScope.Query(nActiveChannel + ":SCAL?"), CultureInfo.InvariantCulture);
 				// Widens the autoscaled range by half, so a clipped waveform can still yield a
 				// real peak-to-peak.
-				siclScope.Output(nActiveChannel + ":SCAL " + (tempScale * 1.5));
+				siclScope.Output(nActiveChannel + ":SCAL " + (tempScale * 1.5).ToString(CultureInfo.InvariantCulture));
 
 				//trigger new scalling measurement
 				siclScope.Output(":MEAS:VPP " + nActiveChannel);
@@ -80,11 +81,11 @@ namespace Agilent.Velmevio.Apps.SATA2
 				// Field 3 of the result list is taken as the peak-to-peak value; a value above
 				// 1E+37 means the scope had no valid reading, so scaling falls back to the manual
 				// search.
-				if (Convert.ToSingle(TempResults[3]) > 1E+37F) {
+				if (Convert.ToSingle(TempResults[3], CultureInfo.InvariantCulture) > 1E+37F) {
 					ManualScalling(siclScope, nActiveChannel, adjustedVerticalScale);
 
 				} else
-					siclScope.Output(nActiveChannel + ":SCAL " + ((Convert.ToDouble(TempResults[3]) / 8) / adjustedVerticalScale));
+					siclScope.Output(nActiveChannel + ":SCAL " + ((Convert.ToDouble(TempResults[3], CultureInfo.InvariantCulture) / 8) / adjustedVerticalScale).ToString(CultureInfo.InvariantCulture));
 
 				//checking the validity of the measurement
 				siclScope.Output(":MEAS:VPP " + nActiveChannel);
@@ -108,7 +109,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 					string[] TempFields = TempVPP.Split(new Char[] { ',' });
 					// The scope reports an invalid measurement as a very large number, so only
 					// values below this bound count as valid.
-					if (Convert.ToDouble(TempFields[2]) < 99999999999.9999F)
+					if (Convert.ToDouble(TempFields[2], CultureInfo.InvariantCulture) < 99999999999.9999F)
 						bPerformStepInit = true;
 
 					else {
@@ -163,27 +164,27 @@ namespace Agilent.Velmevio.Apps.SATA2
 					Scope.Output(":DIG");
 					TempVPP = Scope.Query(":MEAS:VPP? " + nActiveChannel);
 					TempVPP = TempVPP.Trim(new char[] { '\0' });
-					TempVpeakToPeak = Convert.ToSingle(TempVPP.Trim());
+					TempVpeakToPeak = Convert.ToSingle(TempVPP.Trim(), CultureInfo.InvariantCulture);
 					TempVPP = Scope.Query(":MEAS:VMAX? " + nActiveChannel);
 					TempVPP = TempVPP.Trim(new char[] { '\0' });
-					TempVmax = Convert.ToSingle(TempVPP.Trim());
+					TempVmax = Convert.ToSingle(TempVPP.Trim(), CultureInfo.InvariantCulture);
 					TempVPP = Scope.Query(":MEAS:VMIN? " + nActiveChannel);
 					TempVPP = TempVPP.Trim(new char[] { '\0' });
-					TempVmin = Convert.ToSingle(TempVPP.Trim());
+					TempVmin = Convert.ToSingle(TempVPP.Trim(), CultureInfo.InvariantCulture);
 					TempVPP = Scope.Query(":MEAS:VMIDDLE? " + nActiveChannel);
 					TempVPP = TempVPP.Trim(new char[] { '\0' });
 					// The middle value is parsed only to make an unreadable reply throw; the
 					// result is not used.
-					Convert.ToSingle(TempVPP.Trim());
+					Convert.ToSingle(TempVPP.Trim(), CultureInfo.InvariantCulture);
 
 					// With a baseline near or above zero, the offset centres the swing on screen.
 					// For example, Vpp 0.4 V, scale 1, Vmax 0.4 V and Vmin 0 V give an offset of
 					// 0.2 - 0 = 0.2 V.
 					if (TempVmin >= -0.1) {
-						Scope.Output(nActiveChannel + ":SCAL " + ((TempVpeakToPeak / nVerticalScale) / 8));
-						Scope.Output(nActiveChannel + ":OFFSET " + ((TempVpeakToPeak * nVerticalScale) / 2 - (((TempVpeakToPeak * nVerticalScale - (TempVmax + Math.Abs(TempVmin))) / 2))));
+						Scope.Output(nActiveChannel + ":SCAL " + ((TempVpeakToPeak / nVerticalScale) / 8).ToString(CultureInfo.InvariantCulture));
+						Scope.Output(nActiveChannel + ":OFFSET " + ((TempVpeakToPeak * nVerticalScale) / 2 - (((TempVpeakToPeak * nVerticalScale - (TempVmax + Math.Abs(TempVmin))) / 2))).ToString(CultureInfo.InvariantCulture));
 					} else {
-						Scope.Output(nActiveChannel + ":SCAL " + ((TempVpeakToPeak / nVerticalScale) / 8));
+						Scope.Output(nActiveChannel + ":SCAL " + ((TempVpeakToPeak / nVerticalScale) / 8).ToString(CultureInfo.InvariantCulture));
 						Scope.Output(nActiveChannel + ":OFFSET 0");
 					}
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -27,25 +28,40 @@ namespace SATA2.Tests
 		}
 
 		// Jobs 7, 35 and issue 14 (items 4, 6, 7): the example plan's tests in the filter run with the plan's test
-		// variables, and the report header holds the panel's items.
-		[Fact]
-		public void ExamplePlan_RunsTheFilteredTestsToPrintedResults()
+		// variables, and the report header holds the panel's items; under a comma culture the instrument's dot-decimal
+		// replies give the same results (only the display texts follow the culture).
+		[Theory]
+		[InlineData("en-US")]
+		[InlineData("de-DE")]
+		public void ExamplePlan_RunsTheFilteredTestsToPrintedResults(string culture)
 		{
 			string example = Path.Combine(RepoDir, "example");
 			SimulatedInstrument.Reset();
 			StringWriter output = new StringWriter();
 			TestPlan plan = TestPlan.Load(Path.Combine(example, "plan.xml"));
-
-			int status = Program.RunPlan(plan, Program.Start(Path.Combine(example, "settings.txt"), plan, output), output);
+			CultureInfo old = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo(culture);
+			int status;
+			try
+			{
+				status = Program.RunPlan(plan, Program.Start(Path.Combine(example, "settings.txt"), plan, output), output);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = old;
+			}
 
 			string text = output.ToString();
 			Assert.Equal(0, status);
 			Assert.Contains("Startup filter SATADefaultFilter: 10,15,28,29,40,63,66,80,91", text);
 			Assert.Contains("Eval GetStatResult_mean = 0.4121", text);
-			Assert.Contains("Config VmaxText = 412.10mV", text);
-			Assert.Contains("Config RiseTimeText = 11.20ps", text);
-			Assert.Contains("Eval SSCFrequencyMean = 31500", text);
-			Assert.Contains("Eval SSCVminMean = 3.29E-10", text);
+			if (culture == "en-US")
+			{
+				Assert.Contains("Config VmaxText = 412.10mV", text);
+				Assert.Contains("Config RiseTimeText = 11.20ps", text);
+			}
+			Assert.Equal(31500, Var("SSCFrequencyMean"));
+			Assert.Equal(3.29E-10, Var("SSCVminMean"));
 			Assert.Contains("Test 330 Not offered without a pulse generator: not in filter", text);
 			Assert.Contains("Report header Device Description\n  optPulseGen: No".Replace("\n", System.Environment.NewLine), text);
 			Assert.Contains("  Device ID: SN-0042", text);
