@@ -145,6 +145,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 Decimal localSteps = Convert.ToDecimal(steps);
                 Decimal interpolationOutput = Convert.ToDecimal(upperBoundary);
                 int counter = 0;
+                interpolationInput = new Decimal[100];
                 // Steps down from the upper boundary, both ends included: 0.300 to 0.200 by 0.05
                 // gives 0.300, 0.250, 0.200. A zero or negative step never ends and overruns the
                 // 100-entry array.
@@ -189,6 +190,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                         RegistryKey SetKey = Registry.CurrentUser.CreateSubKey(keyName);
                         if (SetKey != null)
                         {
+                            xArray = new Decimal[100];
+                            yArray = new Decimal[100];
                             foreach (string name in SetKey.GetValueNames())
                             {
                                 // Each value name is an x coordinate and its data the y; both must
@@ -205,8 +208,11 @@ namespace Agilent.Velmevio.Apps.SATA2
                         SetKey.Close();
 
                     }
-                    else if (status == "Failed")
+                    else
                     {
+                        // A failed or unknown calibration status leaves no points to interpolate.
+                        OpenKey.Close();
+                        throw new CalibrationFailureException("Calibration values not found in Registry while interpolating, please run calibration procedure again!");
                     }
                 }
                 else
@@ -253,6 +259,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 
                 SetKey = Registry.CurrentUser.CreateSubKey(keyName);
 
+                debugInterpolationKeyValuePair = new Dictionary<Double, Double>();
                 for (int i = 0; i < interpolationInput.Length; i++)
                 {
                     SetKey.SetValue(interpolationInput[i].ToString(), estimatedArray[i]);
@@ -284,12 +291,12 @@ namespace Agilent.Velmevio.Apps.SATA2
         /// <returns></returns>
         private static RegistryKey OpenCreateKey(string KeyName)
         {
-            // DeleteSubKey throws if the key has subkeys, such as InterpolatedValues under
-            // DebugInterpolation.
+            // The whole tree is deleted, as the key may have subkeys, such as InterpolatedValues
+            // under DebugInterpolation.
             RegistryKey OpenKey = Registry.CurrentUser.OpenSubKey(KeyName, true);
 
             if (OpenKey != null)
-                Registry.CurrentUser.DeleteSubKey(KeyName);
+                Registry.CurrentUser.DeleteSubKeyTree(KeyName);
             OpenKey = Registry.CurrentUser.CreateSubKey(KeyName);
 
             return OpenKey;

@@ -148,6 +148,47 @@ namespace SATA2.Tests
 			Assert.Equal("Saved Calibration Status(includes Vthresh Debug): Success @ 5mV!", Label(new frmConfigureDevices()));
 		}
 
+		// Issue 18 items 1 and 19, issue 19 items 28 and 33: the same instance runs again, on a fourth point with a smaller
+		// step, while the debug key holds the values of the first run; then again after the calibration failed.
+		[Fact]
+		public void Cust_CalInterpolation_RunsAgainOnFreshPointsAndFailsAfterAFailedCalibration()
+		{
+			Start("");
+			using (RegistryKey k = Registry.CurrentUser.CreateSubKey(CalKey))
+			{
+				k.SetValue("PulsegenCalStatus", "Success");
+				using (RegistryKey t = k.CreateSubKey("Target"))
+					foreach (double x in new[] { 0.21, 0.06, 0.04 })
+						t.SetValue(x.ToString(), (x * 5).ToString());
+			}
+			CalibrationCompleteEventArgs result = null;
+			Cust_CalInterpolation interpolation = new Cust_CalInterpolation();
+			interpolation.InterpolateEventCompletion += (s, e) => result = e;
+			Config.GetInstance().SetVariable("VthreshDebugResponsetoInconsistentSteps", "0.01");
+			interpolation.PerformInterpolation(0.01m);
+			Assert.Equal(18, Globals.PulsegenCalValueStatic.Count);
+
+			using (RegistryKey t = Registry.CurrentUser.CreateSubKey(CalKey + @"\Target"))
+				t.SetValue(0.1.ToString(), 0.5.ToString());
+			Config.GetInstance().SetVariable("VthreshDebugResponsetoInconsistentSteps", "0.005");
+			result = null;
+			interpolation.PerformInterpolation(0.005m);
+			Assert.Equal("Success", result.InterpolationStatus);
+			Assert.Equal(35, Globals.PulsegenCalValueStatic.Count);
+			Assert.Equal(0.625, Globals.PulsegenCalValueStatic[0.125], 9);
+			using (RegistryKey values = Registry.CurrentUser.OpenSubKey(CalKey + @"\DebugInterpolation\InterpolatedValues"))
+				Assert.Equal(35, values.ValueCount);
+
+			using (RegistryKey k = Registry.CurrentUser.CreateSubKey(CalKey))
+				k.SetValue("PulsegenCalStatus", "Failed");
+			using (Answerer box = Answer("OK"))
+			{
+				interpolation.PerformInterpolation(0.005m);
+				Assert.Contains("Calibration values not found", box.Shown[0]);
+			}
+			Assert.Equal("Failed", result.InterpolationStatus);
+		}
+
 		[Fact]
 		public void Cust_CalInterpolation_FailureStoresNullStepsAndThePanelAndConfigureDevicesStillOpen()
 		{
