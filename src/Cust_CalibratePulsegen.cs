@@ -3,6 +3,7 @@ using System.IO;
 using System.Diagnostics;
 using System.Threading;
 using System.Collections.Generic;
+using System.Globalization;
 using Microsoft.Win32;
 using AgtAppUtilClass;
 using TestStepLib;
@@ -238,8 +239,8 @@ namespace Agilent.Velmevio.Apps.SATA2
             
             foreach (KeyValuePair<double, double> scopePulsegenVppPairs in this.scopePulsegenVppMatchPair)
             {
-                PulseIO.Output(":VOLT1 " + scopePulsegenVppPairs.Value.ToString());
-                PulseIO.Output(":VOLT2 " + scopePulsegenVppPairs.Value.ToString());
+                PulseIO.Output(":VOLT1 " + scopePulsegenVppPairs.Value.ToString(CultureInfo.InvariantCulture));
+                PulseIO.Output(":VOLT2 " + scopePulsegenVppPairs.Value.ToString(CultureInfo.InvariantCulture));
                 VerifyOPC(PulseIO);
                 this.SetupScopeAndPulsegen();
                 this.CalibratePulsegen(scopePulsegenVppPairs.Key);
@@ -264,8 +265,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                 ScopeIO.Output(":AUTOSCALE");
                 VerifyOPC(ScopeIO);
 
-                DutTxVertScalePos = Convert.ToDouble(ScopeIO.Query(":" + cfgVar.GetVariable("DutTxPos") + ":scale?"));
-                DutTxVertScaleNeg = Convert.ToDouble(ScopeIO.Query(":" + cfgVar.GetVariable("DutTxNeg") + ":scale?"));
+                DutTxVertScalePos = Convert.ToDouble(ScopeIO.Query(":" + cfgVar.GetVariable("DutTxPos") + ":scale?"), CultureInfo.InvariantCulture);
+                DutTxVertScaleNeg = Convert.ToDouble(ScopeIO.Query(":" + cfgVar.GetVariable("DutTxNeg") + ":scale?"), CultureInfo.InvariantCulture);
                 // Covers two channels over 8 divisions. At 50 mV/div this gives 0.05*2*8 = 0.8 V
                 // for Func4.
                 DutTxDiffRange = DutTxVertScalePos * 2 * 8;
@@ -281,9 +282,9 @@ namespace Agilent.Velmevio.Apps.SATA2
                 ScopeIO.Output(":TIMEBASE:POSITION 0");
                 ScopeIO.Output(":TIMEBASE:SCALE 250E-9");
                 //Update in case user did not reload PulseOutOBTestSettings.cfg
-                ScopeIO.Output(cfgVar.GetVariable("DutTxPos") + ":SCAL " + DutTxVertScalePos);
+                ScopeIO.Output(cfgVar.GetVariable("DutTxPos") + ":SCAL " + DutTxVertScalePos.ToString(CultureInfo.InvariantCulture));
                 ScopeIO.Output(cfgVar.GetVariable("DutTxPos") + ":OFFSET 0");
-                ScopeIO.Output(cfgVar.GetVariable("DutTxNeg") + ":SCAL " + DutTxVertScaleNeg);
+                ScopeIO.Output(cfgVar.GetVariable("DutTxNeg") + ":SCAL " + DutTxVertScaleNeg.ToString(CultureInfo.InvariantCulture));
                 ScopeIO.Output(cfgVar.GetVariable("DutTxNeg") + ":OFFSET 0");
 
                 ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":DISPLAY ON");
@@ -307,9 +308,9 @@ namespace Agilent.Velmevio.Apps.SATA2
                 ScopeIO.Output(":MEAS:VMIN " + cfgVar.GetVariable("DutTxNeg"));
 
 
-                DutTxPosVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? " + cfgVar.GetVariable("DutTxPos")));
-                DutTxPosVBase = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? " + cfgVar.GetVariable("DutTxPos")));
-                DutTxNegVBase = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? " + cfgVar.GetVariable("DutTxNeg")));
+                DutTxPosVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? " + cfgVar.GetVariable("DutTxPos")), CultureInfo.InvariantCulture);
+                DutTxPosVBase = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? " + cfgVar.GetVariable("DutTxPos")), CultureInfo.InvariantCulture);
+                DutTxNegVBase = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? " + cfgVar.GetVariable("DutTxNeg")), CultureInfo.InvariantCulture);
 
                 //Display Positive difference signal alone on scope
                 DutTxVertScalePos = DutTxPosVpp * 1.1 / 8;
@@ -321,14 +322,14 @@ namespace Agilent.Velmevio.Apps.SATA2
                 ScopeIO.Output(":MEAS:CLEAR");
                 ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":DISPLAY OFF");
                 ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":DISPLAY OFF");
-                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":SCAL " + DutTxVertScalePos);
-                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":OFFSET " + DutTxOffset);
+                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":SCAL " + DutTxVertScalePos.ToString(CultureInfo.InvariantCulture));
+                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":OFFSET " + DutTxOffset.ToString(CultureInfo.InvariantCulture));
 
 
                 // The negative channel takes the positive channel's scale and offset, so both
                 // halves of the subtraction share one vertical setting.
-                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":SCAL " + DutTxVertScalePos);
-                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":OFFSET " + DutTxOffset);
+                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":SCAL " + DutTxVertScalePos.ToString(CultureInfo.InvariantCulture));
+                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":OFFSET " + DutTxOffset.ToString(CultureInfo.InvariantCulture));
 
                 ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":DISPLAY ON");
                 ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":DISPLAY ON");
@@ -343,7 +344,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 ScopeIO.Output(":FUNC4:SUBT " + cfgVar.GetVariable("DutTxPos") + "," + cfgVar.GetVariable("DutTxNeg"));
                 ScopeIO.Output(":FUNC4:OFFSET 0");
                 ScopeIO.Output(":FUNC4:VERTICAL MANUAL");
-                ScopeIO.Output(":FUNC4:VERTICAL:RANGE " + DutTxDiffRange);
+                ScopeIO.Output(":FUNC4:VERTICAL:RANGE " + DutTxDiffRange.ToString(CultureInfo.InvariantCulture));
                 ScopeIO.Output(":FUNC4:DISPLAY ON");
                 ScopeIO.Output(":DIG");
                 VerifyOPC(ScopeIO);
@@ -353,17 +354,17 @@ namespace Agilent.Velmevio.Apps.SATA2
                 ScopeIO.Output(":MEAS:VMIN Func4");
                 ScopeIO.Output(":MEAS:VMAX Func4");
 
-                DutTxDiffVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? Func4"));
-                DutTxDiffVmin = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? Func4"));
-                DutTxDiffVMax = Convert.ToDouble(ScopeIO.Query(":MEAS:VMAX? Func4"));
+                DutTxDiffVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? Func4"), CultureInfo.InvariantCulture);
+                DutTxDiffVmin = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? Func4"), CultureInfo.InvariantCulture);
+                DutTxDiffVMax = Convert.ToDouble(ScopeIO.Query(":MEAS:VMAX? Func4"), CultureInfo.InvariantCulture);
                 // Func4 range is 130% of the differential Vpp, centered on its midpoint. For
                 // example, Vpp 0.2 and Vmin -0.1 give a range of 0.26 and an offset of 0.
                 DutTxDiffRange = DutTxDiffVpp * 1.3;
                 DutTxDiffScale = DutTxDiffRange / 8;
                 DutTxDiffOffset = (DutTxDiffVpp / 2) + DutTxDiffVmin;
 
-                ScopeIO.Output(":FUNC4:RANGE " + DutTxDiffRange);
-                ScopeIO.Output(":FUNC4:OFFSET " + DutTxDiffOffset);
+                ScopeIO.Output(":FUNC4:RANGE " + DutTxDiffRange.ToString(CultureInfo.InvariantCulture));
+                ScopeIO.Output(":FUNC4:OFFSET " + DutTxDiffOffset.ToString(CultureInfo.InvariantCulture));
 
                 VerifyOPC(ScopeIO);
 
@@ -417,7 +418,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 
                 //Starting at New Pulsegen Vpp
-                pulsegenPreVpp = Convert.ToDouble(PulseIO.Query(":VOLT1?"));
+                pulsegenPreVpp = Convert.ToDouble(PulseIO.Query(":VOLT1?"), CultureInfo.InvariantCulture);
                 DifferentialVampPrevious = DutTxDiffVampCurrent;
 
                 // The scope result is compared with the generator setting. A Vamp above the
@@ -443,8 +444,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                 
                 
 
-                PulseIO.Output(":VOLT1 " + measuredVpp);
-                PulseIO.Output(":VOLT2 " + measuredVpp);
+                PulseIO.Output(":VOLT1 " + measuredVpp.ToString(CultureInfo.InvariantCulture));
+                PulseIO.Output(":VOLT2 " + measuredVpp.ToString(CultureInfo.InvariantCulture));
                 VerifyOPC(PulseIO);
                 
                 ScopeIO.Output(":DIG"); VerifyOPC(ScopeIO);
@@ -454,10 +455,10 @@ namespace Agilent.Velmevio.Apps.SATA2
                 do
                 {
 
-                    double offsetScreenRange = Convert.ToDouble(ScopeIO.Query(":MEAS:Vpp? Func4"));
+                    double offsetScreenRange = Convert.ToDouble(ScopeIO.Query(":MEAS:Vpp? Func4"), CultureInfo.InvariantCulture);
                     VerifyOPC(ScopeIO);
 
-                    double currentScreenOffset = Convert.ToDouble(ScopeIO.Query(":Function4:Range?"));
+                    double currentScreenOffset = Convert.ToDouble(ScopeIO.Query(":Function4:Range?"), CultureInfo.InvariantCulture);
                     VerifyOPC(ScopeIO);
 
                     // Rescales when the Func4 Vpp falls outside 75% to 85% of the displayed range.
@@ -481,7 +482,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                     DutTxDiffVampCurrent = getCalibratedVamp();
                     deviation = scopeVppTarget - DutTxDiffVampCurrent;
-                    pulsegenPreVpp = Convert.ToDouble(PulseIO.Query(":VOLT1?"));
+                    pulsegenPreVpp = Convert.ToDouble(PulseIO.Query(":VOLT1?"), CultureInfo.InvariantCulture);
 
                     if (pulsegenPreVpp > 2) //if it exceedes 2000mv- cancel test because pulse gen cant output anymore than 2V
                     {
@@ -503,8 +504,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                     }
                     
 
-                    PulseIO.Output(":VOLT1 " + measuredVpp);
-                    PulseIO.Output(":VOLT2 " + measuredVpp);
+                    PulseIO.Output(":VOLT1 " + measuredVpp.ToString(CultureInfo.InvariantCulture));
+                    PulseIO.Output(":VOLT2 " + measuredVpp.ToString(CultureInfo.InvariantCulture));
                     // Waits for the new generator amplitude to settle before the scope measures
                     // again.
                     Thread.Sleep(3000);
@@ -545,8 +546,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                             this.DutTxDiffVampPrevious = this.DutTxDiffVampCurrent;
                             pulsegenPreVpp = measuredVpp;
                             measuredVpp = measuredVpp - 0.001;
-                            PulseIO.Output(":VOLT1 " + measuredVpp);
-                            PulseIO.Output(":VOLT2 " + measuredVpp);
+                            PulseIO.Output(":VOLT1 " + measuredVpp.ToString(CultureInfo.InvariantCulture));
+                            PulseIO.Output(":VOLT2 " + measuredVpp.ToString(CultureInfo.InvariantCulture));
                             ScopeIO.Output(":MEASURE:Scratch");
                             ScopeIO.Output(":MEAS:Vamp Func4");
                             this.MultipleDig();
@@ -573,8 +574,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                             this.DutTxDiffVampPrevious = this.DutTxDiffVampCurrent;
                             pulsegenPreVpp = measuredVpp;
                             measuredVpp = measuredVpp + 0.001;
-                            PulseIO.Output(":VOLT1 " + measuredVpp);
-                            PulseIO.Output(":VOLT2 " + measuredVpp);
+                            PulseIO.Output(":VOLT1 " + measuredVpp.ToString(CultureInfo.InvariantCulture));
+                            PulseIO.Output(":VOLT2 " + measuredVpp.ToString(CultureInfo.InvariantCulture));
                             ScopeIO.Output(":MEASURE:Scratch");
                             ScopeIO.Output(":MEAS:Vamp Func4");
                             this.MultipleDig();
@@ -596,7 +597,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     this.calibrationStatus = "Success";
                     // The key is the measured scope value, and Dictionary.Add throws if two
                     // targets end at the same measured value. That exception goes to the generic
-                    // catch below, which only shows a message.
+                    // catch below, which fails the calibration.
                     scopePulsegenVppMatchResults.Add(finalScopeVpp, finalPulsegenVpp);
                     scopePulsegenTargetMatchResults.Add(scopeVppTarget, finalPulsegenVpp);
                 }
@@ -617,8 +618,8 @@ namespace Agilent.Velmevio.Apps.SATA2
             }
             catch (CalibrationFailureException calFailureEx)
             {
-                // A calibration failure is thrown again to StartCalibrationProc. Other exceptions
-                // are only shown to the user and do not change calibrationStatus.
+                // A calibration failure is thrown again to StartCalibrationProc, which sets
+                // calibrationStatus to "Failed"; the generic catch below does so for the others.
                 throw new CalibrationFailureException(calFailureEx.Message);
             }
             catch (ThreadAbortException)
@@ -627,7 +628,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             }
             catch (Exception ex)
             {
-                UserMsg.Tell("Error thrown: \n" + ex.Message + "\n" + "from Cust_CalibratePulsegen->" + "CalibratePulsegen", UserMsg.EMsgType.Error);
+                throw new CalibrationFailureException("Error thrown: \n" + ex.Message + "\n" + "from Cust_CalibratePulsegen->" + "CalibratePulsegen");
             }
 
         }
@@ -806,8 +807,8 @@ namespace Agilent.Velmevio.Apps.SATA2
             ScopeIO.Output(":AUTOSCALE");
             VerifyOPC(ScopeIO);
 
-            DutTxVertScalePos = Convert.ToDouble(ScopeIO.Query(":" + cfgVar.GetVariable("DutTxPos") + ":scale?"));
-            DutTxVertScaleNeg = Convert.ToDouble(ScopeIO.Query(":" + cfgVar.GetVariable("DutTxNeg") + ":scale?"));
+            DutTxVertScalePos = Convert.ToDouble(ScopeIO.Query(":" + cfgVar.GetVariable("DutTxPos") + ":scale?"), CultureInfo.InvariantCulture);
+            DutTxVertScaleNeg = Convert.ToDouble(ScopeIO.Query(":" + cfgVar.GetVariable("DutTxNeg") + ":scale?"), CultureInfo.InvariantCulture);
             DutTxDiffRange = DutTxVertScalePos * 2 * 8;
 
             ScopeIO.Output(":CHANNEL1:DISPLAY OFF");
@@ -821,9 +822,9 @@ namespace Agilent.Velmevio.Apps.SATA2
             ScopeIO.Output(":TIMEBASE:POSITION 0");
             ScopeIO.Output(":TIMEBASE:SCALE 250E-9");
             //Update in case user did not reload PulseOutOBTestSettings.cfg
-            ScopeIO.Output(cfgVar.GetVariable("DutTxPos") + ":SCAL " + DutTxVertScalePos);
+            ScopeIO.Output(cfgVar.GetVariable("DutTxPos") + ":SCAL " + DutTxVertScalePos.ToString(CultureInfo.InvariantCulture));
             ScopeIO.Output(cfgVar.GetVariable("DutTxPos") + ":OFFSET 0");
-            ScopeIO.Output(cfgVar.GetVariable("DutTxNeg") + ":SCAL " + DutTxVertScaleNeg);
+            ScopeIO.Output(cfgVar.GetVariable("DutTxNeg") + ":SCAL " + DutTxVertScaleNeg.ToString(CultureInfo.InvariantCulture));
             ScopeIO.Output(cfgVar.GetVariable("DutTxNeg") + ":OFFSET 0");
 
             ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":DISPLAY ON");
@@ -835,9 +836,9 @@ namespace Agilent.Velmevio.Apps.SATA2
             ScopeIO.Output(":MEAS:VMIN " + cfgVar.GetVariable("DutTxNeg"));
 
 
-            DutTxPosVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? " + cfgVar.GetVariable("DutTxPos")));
-            DutTxPosVBase = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? " + cfgVar.GetVariable("DutTxPos")));
-            DutTxNegVBase = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? " + cfgVar.GetVariable("DutTxNeg")));
+            DutTxPosVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? " + cfgVar.GetVariable("DutTxPos")), CultureInfo.InvariantCulture);
+            DutTxPosVBase = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? " + cfgVar.GetVariable("DutTxPos")), CultureInfo.InvariantCulture);
+            DutTxNegVBase = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? " + cfgVar.GetVariable("DutTxNeg")), CultureInfo.InvariantCulture);
 
             //Display Positive difference signal alone on scope then calibrate
             //Update Vertical Scale, Re-adjust for potential large initial vertical scale
@@ -848,12 +849,12 @@ namespace Agilent.Velmevio.Apps.SATA2
             ScopeIO.Output(":MEAS:CLEAR");
             ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":DISPLAY OFF");
             ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":DISPLAY OFF");
-            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":SCAL " + DutTxVertScalePos);
-            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":OFFSET " + DutTxOffset);
+            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":SCAL " + DutTxVertScalePos.ToString(CultureInfo.InvariantCulture));
+            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":OFFSET " + DutTxOffset.ToString(CultureInfo.InvariantCulture));
 
 
-            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":SCAL " + DutTxVertScalePos);
-            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":OFFSET " + DutTxOffset);
+            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":SCAL " + DutTxVertScalePos.ToString(CultureInfo.InvariantCulture));
+            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":OFFSET " + DutTxOffset.ToString(CultureInfo.InvariantCulture));
 
             ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":DISPLAY ON");
             ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":DISPLAY ON");
@@ -868,7 +869,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             ScopeIO.Output(":FUNC4:SUBT " + cfgVar.GetVariable("DutTxPos") + "," + cfgVar.GetVariable("DutTxNeg"));
             ScopeIO.Output(":FUNC4:OFFSET 0");
             ScopeIO.Output(":FUNC4:VERTICAL MANUAL");
-            ScopeIO.Output(":FUNC4:VERTICAL:RANGE " + DutTxDiffRange);
+            ScopeIO.Output(":FUNC4:VERTICAL:RANGE " + DutTxDiffRange.ToString(CultureInfo.InvariantCulture));
             ScopeIO.Output(":FUNC4:DISPLAY ON");
 
             ScopeIO.Output(":DIG");
@@ -879,18 +880,18 @@ namespace Agilent.Velmevio.Apps.SATA2
             ScopeIO.Output(":MEAS:VMIN Func4");
             ScopeIO.Output(":MEAS:VMAX Func4");
 
-            DutTxDiffVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? Func4"));
-            DutTxDiffVmin = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? Func4"));
-            DutTxDiffVMax = Convert.ToDouble(ScopeIO.Query(":MEAS:VMAX? Func4"));
+            DutTxDiffVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? Func4"), CultureInfo.InvariantCulture);
+            DutTxDiffVmin = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? Func4"), CultureInfo.InvariantCulture);
+            DutTxDiffVMax = Convert.ToDouble(ScopeIO.Query(":MEAS:VMAX? Func4"), CultureInfo.InvariantCulture);
             DutTxDiffRange = DutTxDiffVpp * 1.3;
             DutTxDiffScale = DutTxDiffRange / 8;
             DutTxDiffOffset = (DutTxDiffVpp / 2) + DutTxDiffVmin;
 
-            ScopeIO.Output(":FUNC4:RANGE " + DutTxDiffRange);
+            ScopeIO.Output(":FUNC4:RANGE " + DutTxDiffRange.ToString(CultureInfo.InvariantCulture));
 
             VerifyOPC(ScopeIO);
 
-            ScopeIO.Output(":FUNC4:OFFSET " + DutTxDiffOffset);
+            ScopeIO.Output(":FUNC4:OFFSET " + DutTxDiffOffset.ToString(CultureInfo.InvariantCulture));
 
             VerifyOPC(ScopeIO);
             ScopeIO.Output(":MEAS:CLEAR");
@@ -926,7 +927,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                x = sx.Split(',');
            } while (ScopeIO.Query("*OPC?") == "+0");
 
-           value = Convert.ToDouble(x[4]);
+           value = Convert.ToDouble(x[4], CultureInfo.InvariantCulture);
            return value;
            
        }

@@ -87,6 +87,32 @@ namespace SATA2.Tests
 			Assert.Contains(":FUNC4:SUBT CHAN1,CHAN3", Scope.Log);
 		}
 
+		// Issue 18 item 15, issue 19 item 39: run as the dialog's thread runs it. Under a comma-decimal culture the generator
+		// and the scope still get and give dot decimals; a Vamp that does not parse at the second target fails the whole run.
+		[Theory]
+		[InlineData("de-DE", "0.066", "Success")]
+		[InlineData("en-US", "none", "Failed")]
+		public void Cust_CalibratePulsegen_SendsDotDecimalsAndFailsOnAnyTargetsError(string culture, string secondVamp, string status)
+		{
+			Start(CalibrationScope().Replace("0,0,0,0.066,", "0,0,0," + secondVamp + ","), "*IDN? => Simulated 81134A,0,0,1.0\n*OPC? => +1\n");
+			SetCfg("DutTxPos", "CHAN1", "DutTxNeg", "CHAN3");
+			CultureInfo old = CultureInfo.CurrentCulture;
+			try
+			{
+				CultureInfo.CurrentCulture = new CultureInfo(culture);
+				using (Answer("OK"))
+					new Cust_CalibratePulsegen(false).StartCalibrationProc();
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = old;
+			}
+			Assert.Equal(status, RegValue("PulsegenCalStatus", CalKey));
+			Assert.Contains(":VOLT1 1.155", Pulsegen.Log);
+			Assert.Contains(":VOLT1 1.05", Pulsegen.Log);
+			Assert.Contains(":FUNC4:VERTICAL:RANGE 0.8", Scope.Log);
+		}
+
 		[Fact]
 		public void frmConfigureDevices_AbortStopsTheCalibrationAndGivesTheAddressGroupBack()
 		{
