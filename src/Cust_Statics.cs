@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Windows.Forms;
 using System.Threading;
 using Microsoft.Win32;
@@ -75,8 +76,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             TestStepLib.Test test,
              string samplesize, string MaskTestSource, Thresh thresh)
         {
-            // Any exception in the mask setup or the sample step is swallowed, so the caller gets
-            // no error.
+            // Any exception in the mask setup or the sample step is passed on to the caller.
             try
             {
                 Sicl io = AgilentATE.Framework.FW.IO.Scope;
@@ -96,6 +96,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             }
             catch (Exception)
             {
+                throw;
             }
         }
         public delegate void Thresh();
@@ -438,8 +439,9 @@ namespace Agilent.Velmevio.Apps.SATA2
                     cfgVar.SetVariable("PulsegenCalibrationStatus", "Failed");
                     cfgVar.SetVariable("DebugCalibrationAndInterpolationStatus", "Failed");
                     cfgVar.SetVariable("VthreshDebugResponsetoInconsistentSteps", "null");             
-
+                    calDbgIntrplKey.Close();
                 }
+                calDataKey.Close();
             }
             else if ((calDbgIntrplKey == null) && (calDataKey != null))
             {
@@ -496,14 +498,13 @@ namespace Agilent.Velmevio.Apps.SATA2
                 Sicl io = AgilentATE.Framework.FW.IO.Scope;
                 //Send different commands
                 io.Output((":HISTOGRAM:MODE " + mode));
-                // Limits are formatted with the current culture, so a comma decimal separator
-                // would change the command text.
+                // Limits are formatted with a dot decimal separator whatever the culture.
                 io.Output((":HISTOGRAM:SCALE:SIZE " + histSize));
                 io.Output((":HISTOGRAM:WINDOW:SOURCE " + scaleSource));
-                io.Output((":HISTOGRAM:WINDOW:LLIMIT " + leftLimit));
-                io.Output((":HISTOGRAM:WINDOW:RLIMIT " + rightLimit));
-                io.Output((":HISTOGRAM:WINDOW:BLIMIT " + bottomLimit));
-                io.Output((":HISTOGRAM:WINDOW:TLIMIT " + topLimit));
+                io.Output((":HISTOGRAM:WINDOW:LLIMIT " + leftLimit.ToString(CultureInfo.InvariantCulture)));
+                io.Output((":HISTOGRAM:WINDOW:RLIMIT " + rightLimit.ToString(CultureInfo.InvariantCulture)));
+                io.Output((":HISTOGRAM:WINDOW:BLIMIT " + bottomLimit.ToString(CultureInfo.InvariantCulture)));
+                io.Output((":HISTOGRAM:WINDOW:TLIMIT " + topLimit.ToString(CultureInfo.InvariantCulture)));
                 io.Output((":HISTOGRAM:AXIS " + VertOrHorzAxis));
             }
             catch (Exception e)

@@ -304,6 +304,14 @@ namespace SATA2.Tests
 			Assert.True(Test.Current.IsCancelled());
 		}
 
+		// Issue 18 item 17: Cust_Statics' wrapper passes the step's error on to its caller.
+		[Fact]
+		public void Cust_Statics_MaskRunSampleSizeStepStaticPassesTheStepsErrorOn()
+		{
+			Setup(":MTESt:COUNt:WAVeforms? => none\n");
+			Assert.ThrowsAny<Exception>(() => Cust_Statics.MaskRunSampleSizeStepStatic(Evaluator.Instance, Test.Current, "10", "CHAN1", () => { }));
+		}
+
 		// Job 42
 		[Fact]
 		public void MeasTJRJDJStep_PublishesTotalAndDeterministicJitter()
