@@ -775,6 +775,10 @@ namespace Agilent.Velmevio.Apps.SATA2
                         testVoltage = badVoltage + (goodVoltage - badVoltage)/2;
                     }
                 }
+                // A negative error means no amplitude at or above the target was found (goodVoltage
+                // stayed 0), so there was nothing to bisect to.
+                if (error < 0)
+                    throw new Exception("No pulse generator amplitude gave the desired Vpp of " + desiredVpp + " V on " + channel);
 
             }
             catch(Exception ex)

@@ -46,6 +46,20 @@ namespace SATA2.Tests
 			Assert.StartsWith("0.0431", Scope.GetSetting(":CHAN1:SCAL"));
 		}
 
+		// Issue 18 item 18: at 0.22 V the scope shows 105 % of the target, short of the 110 % that gives the sweep an amplitude
+		// above the target, so there is none to bisect down from: the step fails instead of passing on 0.20 V.
+		[Fact]
+		public void CalibratePulseLevelStep_FailsWithoutAnAmplitudeAboveTarget()
+		{
+			Setup(":MEAS:VPP? CHAN1 => 0.42 ; 0.30", ":SOUR:VOLT1:AMPL? => 0.22");
+			using (Answerer box = Answer("OK"))
+			{
+				Assert.ThrowsAny<Exception>(() => Step<CalibratePulseLevelStep>("<CalibratePulseLevelStep VoltageLevel=\"0.4\" " +
+					"ActiveChannel=\"CHAN1\" DeviceName=\"pulsegen\" />").ImplementPerformStep());
+				Assert.Contains("0.4", box.Shown[0]);
+			}
+		}
+
 		[Theory]
 		[InlineData("+0 ; +1", new[] { "OK", "Retry" }, false)]
 		[InlineData("+0", new[] { "OK", "Retry", "Cancel", "OK" }, true)]
