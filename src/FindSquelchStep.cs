@@ -69,6 +69,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 string amplitude = siclPulseGen.Query(":SOUR:VOLT1:AMPL?");
                 amplitude = amplitude.Trim(new char[] { '\0' }).Trim(new char[] { '\n' });
                 float myAmplitude = Convert.ToSingle(amplitude);
+                stepUp = myAmplitude;
 
                 scope.Output(":MEAS:DEF TOPBASE, STANdard, FUNC4");
                 scope.Output(":MEAS:VPP FUNC4");
@@ -102,8 +103,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                     }
                 }
 
-                // If the coarse loop ended by leaving the amplitude range, stepUp and stepDown are
-                // both still 0 here.
+                // If the coarse loop ended by leaving the amplitude range, the bracket is still 0 V
+                // to the starting amplitude.
                 foundDifferent = false;
 
                 // Bisection until the bracket is narrower than 1 mV; from a 20 mV bracket that
@@ -147,6 +148,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             catch (Exception _exception)
             {
                 AppDebug.DoException(_exception, "Error Performing FindSquelchStep.");
+                throw;
             }
             finally
             {

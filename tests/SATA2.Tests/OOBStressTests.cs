@@ -119,6 +119,18 @@ namespace SATA2.Tests
 			Assert.Equal(":RUN", Scope.Log.Last());
 		}
 
+		// Issue 19 item 23: the walk down from 30 mV passes at 30 and 20 mV and leaves its range at 10 mV without a failing
+		// reading; the bisection brackets from the start down: 0.01 fails, then 0.02, 0.015, 0.0175, 0.01625, 0.015625.
+		[Fact]
+		public void FindSquelchStep_BisectsBelowTheStartWhenTheWalkFindsNoFailure()
+		{
+			Setup(":MEAS:VPP? FUNC4 => 0.4 ; 0.4 ; 0.3 ; 0.4 ; 0.3 ; 0.4 ; 0.4 ; 0.3", ":SOUR:VOLT1:AMPL? => 0.03");
+			using (new User(user => user.Click(user.Next<frmFineTunePulseGenAmpl>(), "cmdOK")))
+				Step<FindSquelchStep>("<FindSquelchStep DeviceName=\"pulsegen\" />").ImplementPerformStep();
+			Assert.Equal(8, Scope.Log.Count(c => c == ":MEAS:VPP? FUNC4"));
+			Assert.Equal(0.015625, double.Parse(Values(Pulsegen.Log, ":SOUR:VOLT1:AMPL").Last(), CultureInfo.InvariantCulture), 6);
+		}
+
 		// Job 49 with issue 9 items 11 and 12: a COMINIT on CHAN1, six bursts of 40 edges a polarity (rising every
 		// 2.667 ns, falling half a period later), gap 0 400 ns and the others 320 ns, then silence. With FirstEdgeOnly
 		// left at its default "" the results are published, and the markers mark gap 0, the largest.
