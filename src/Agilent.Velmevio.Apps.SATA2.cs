@@ -3,6 +3,7 @@ namespace Agilent.Velmevio.Apps.SATA2
     using System;
     using System.Windows.Forms;
     using System.Drawing;
+    using System.Globalization;
     using System.ComponentModel;
     using System.Threading;
     using System.Xml;
@@ -705,7 +706,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 float attemptedVoltage = desiredVpp * 1.1f;
                 float minAcceptableMeasuredVpp = desiredVpp * 0.9f;
 
-                float testVoltage = Convert.ToSingle(pulsegenObj.Query(":SOUR:VOLT1:AMPL?").Trim('\0').Trim('\n'));
+                float testVoltage = Convert.ToSingle(pulsegenObj.Query(":SOUR:VOLT1:AMPL?").Trim('\0').Trim('\n'), CultureInfo.InvariantCulture);
                 // Coarse pass: step the amplitude down 10 mV at a time while it stays inside 0.01
                 // V to 0.3 V, tracking the last setting whose measured Vpp was still at least 110%
                 // of target (good) and the last one within 90% (bad).
@@ -716,7 +717,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     System.Threading.Thread.Sleep(100);
                     siclScope.Output(":DIG");
                     System.Threading.Thread.Sleep(100);
-                    measuredVpp = Convert.ToSingle(siclScope.Query(":MEAS:VPP? " + channel).Trim('\0').Trim('\n'));
+                    measuredVpp = Convert.ToSingle(siclScope.Query(":MEAS:VPP? " + channel).Trim('\0').Trim('\n'), CultureInfo.InvariantCulture);
                     
                     if(measuredVpp >= attemptedVoltage)
                     {
@@ -735,13 +736,13 @@ namespace Agilent.Velmevio.Apps.SATA2
                     }
 
                     testVoltage = testVoltage - .01f;
-                    pulsegenObj.Output(":SOUR:VOLT1:AMPL " + testVoltage);
-                    pulsegenObj.Output(":SOUR:VOLT2:AMPL " + testVoltage);
+                    pulsegenObj.Output(":SOUR:VOLT1:AMPL " + testVoltage.ToString(CultureInfo.InvariantCulture));
+                    pulsegenObj.Output(":SOUR:VOLT2:AMPL " + testVoltage.ToString(CultureInfo.InvariantCulture));
                 }
 
                 // Sets the vertical scale so the measured Vpp fills about 8 divisions with 15%
                 // headroom, e.g. 0.4 V gives 0.4/8*1.15 = 0.0575 V/div.
-                siclScope.Output(":" + channel + ":SCAL " + (measuredVpp/8.0 * 1.15));
+                siclScope.Output(":" + channel + ":SCAL " + (measuredVpp/8.0 * 1.15).ToString(CultureInfo.InvariantCulture));
 
                 overLimit = false;
 
@@ -749,15 +750,15 @@ namespace Agilent.Velmevio.Apps.SATA2
                 // amplitudes until they are less than 1 mV apart.
                 while(error >= 0.001f)
                 {
-                    pulsegenObj.Output(":SOUR:VOLT1:AMPL " + testVoltage);
-                    pulsegenObj.Output(":SOUR:VOLT2:AMPL " + testVoltage);
+                    pulsegenObj.Output(":SOUR:VOLT1:AMPL " + testVoltage.ToString(CultureInfo.InvariantCulture));
+                    pulsegenObj.Output(":SOUR:VOLT2:AMPL " + testVoltage.ToString(CultureInfo.InvariantCulture));
 
                     // Get the Vpp
                     siclScope.Output(":CDIS");
                     System.Threading.Thread.Sleep(100);
                     siclScope.Output(":DIG");
                     System.Threading.Thread.Sleep(100);
-                    measuredVpp = Convert.ToSingle(siclScope.Query(":MEAS:VPP? " + channel).Trim('\0').Trim('\n'));
+                    measuredVpp = Convert.ToSingle(siclScope.Query(":MEAS:VPP? " + channel).Trim('\0').Trim('\n'), CultureInfo.InvariantCulture);
                     
                     if(measuredVpp >= desiredVpp)
                     {
@@ -945,14 +946,14 @@ namespace Agilent.Velmevio.Apps.SATA2
             Scope.Output(":wav:source " + strChan_p);
             Scope.Output(":WAV:BYT LSBF");
             Scope.Output(":WAV:FORM WORD");
-            double yorg = Convert.ToDouble(Scope.Query(":waveform:yor?"));
-            double yinc = Convert.ToDouble(Scope.Query(":waveform:yinc?"));
-            double yref = Convert.ToDouble(Scope.Query(":waveform:yref?"));
+            double yorg = Convert.ToDouble(Scope.Query(":waveform:yor?"), CultureInfo.InvariantCulture);
+            double yinc = Convert.ToDouble(Scope.Query(":waveform:yinc?"), CultureInfo.InvariantCulture);
+            double yref = Convert.ToDouble(Scope.Query(":waveform:yref?"), CultureInfo.InvariantCulture);
             // Together with yref and yorg these scale raw 16-bit codes to volts as (code - yref) *
             // yinc + yorg; the x values do the same for time per sample index.
-            double xorg = Convert.ToDouble(Scope.Query(":waveform:xor?"));
-            double xinc = Convert.ToDouble(Scope.Query(":waveform:xinc?"));
-            double xref = Convert.ToDouble(Scope.Query(":waveform:xref?"));
+            double xorg = Convert.ToDouble(Scope.Query(":waveform:xor?"), CultureInfo.InvariantCulture);
+            double xinc = Convert.ToDouble(Scope.Query(":waveform:xinc?"), CultureInfo.InvariantCulture);
+            double xref = Convert.ToDouble(Scope.Query(":waveform:xref?"), CultureInfo.InvariantCulture);
             arWaveform = new double[Convert.ToInt32(Scope.Query(":wav:poin?"))];
             Scope.Output(":WAVeform:DATA?");
             byte tByte = Scope.ReadByte();
@@ -1059,8 +1060,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 				if (cfgVar.GetVariable("UserDebugMode") == "True")
 				{
 					double dPPSource = Convert.ToDouble(cfgVar.GetVariable("81134OOBVpp"));
-					pulseObj.Output(":VOLT1 " + dPPSource + "mV");
-					pulseObj.Output(":VOLT2 " + dPPSource + "mV");
+					pulseObj.Output(":VOLT1 " + dPPSource.ToString(CultureInfo.InvariantCulture) + "mV");
+					pulseObj.Output(":VOLT2 " + dPPSource.ToString(CultureInfo.InvariantCulture) + "mV");
 				}
 
 				scope.Output(":CDISPLAY");

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using TestStepLib;
 using TestStepLib.Steps;
 using System.Windows.Forms;
@@ -68,7 +69,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                 string amplitude = siclPulseGen.Query(":SOUR:VOLT1:AMPL?");
                 amplitude = amplitude.Trim(new char[] { '\0' }).Trim(new char[] { '\n' });
-                float myAmplitude = Convert.ToSingle(amplitude);
+                float myAmplitude = Convert.ToSingle(amplitude, CultureInfo.InvariantCulture);
                 stepUp = myAmplitude;
 
                 scope.Output(":MEAS:DEF TOPBASE, STANdard, FUNC4");
@@ -82,15 +83,15 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                     amplitude = scope.Query(":MEAS:VPP? FUNC4");
                     amplitude = amplitude.Trim(new char[] { '\0' }).Trim(new char[] { '\n' });
-                    measuredRange = Convert.ToSingle(amplitude);
+                    measuredRange = Convert.ToSingle(amplitude, CultureInfo.InvariantCulture);
 
                     if (measuredRange >= 0.350)
                     {
                         myAmplitude -= 0.01F;
-                        siclPulseGen.Output(":SOUR:VOLT1:AMPL " + myAmplitude);
+                        siclPulseGen.Output(":SOUR:VOLT1:AMPL " + myAmplitude.ToString(CultureInfo.InvariantCulture));
                         System.Threading.Thread.Sleep(200);
                         
-                        siclPulseGen.Output(":SOUR:VOLT2:AMPL " + myAmplitude);
+                        siclPulseGen.Output(":SOUR:VOLT2:AMPL " + myAmplitude.ToString(CultureInfo.InvariantCulture));
                         System.Threading.Thread.Sleep(200);
                     }
                     else
@@ -113,17 +114,17 @@ namespace Agilent.Velmevio.Apps.SATA2
                 {
                     // Both generator outputs are set to the same amplitude, with a 200 ms wait
                     // after each, so the pair is driven together before the scope captures.
-                    siclPulseGen.Output(":SOUR:VOLT1:AMPL " + myAmplitude);
+                    siclPulseGen.Output(":SOUR:VOLT1:AMPL " + myAmplitude.ToString(CultureInfo.InvariantCulture));
                     System.Threading.Thread.Sleep(200);
                     
-                    siclPulseGen.Output(":SOUR:VOLT2:AMPL " + myAmplitude);
+                    siclPulseGen.Output(":SOUR:VOLT2:AMPL " + myAmplitude.ToString(CultureInfo.InvariantCulture));
                     System.Threading.Thread.Sleep(200);
 
                     scope.Output(":DIG");
                     
                     amplitude = scope.Query(":MEAS:VPP? FUNC4");
                     amplitude = amplitude.Trim(new char[] { '\0' }).Trim(new char[] { '\n' });
-                    measuredRange = Convert.ToSingle(amplitude);
+                    measuredRange = Convert.ToSingle(amplitude, CultureInfo.InvariantCulture);
                    
                     if (measuredRange >= 0.350F)
                     {

@@ -34,12 +34,24 @@ namespace SATA2.Tests
 		}
 
 		// Scope Vpp is twice the amplitude: the coarse sweep stops at 0.20 V (Vpp below 90 %), bisection ends within 1 mV.
-		[Fact]
-		public void CalibratePulseLevelStep_FindsAmplitudeForTargetVpp()
+		// Under a comma culture the instruments still get and give dot decimals (the plan's level is in the culture).
+		[Theory]
+		[InlineData("en-US", "0.4")]
+		[InlineData("de-DE", "0,4")]
+		public void CalibratePulseLevelStep_FindsAmplitudeForTargetVpp(string culture, string level)
 		{
 			Setup(":MEAS:VPP? CHAN1 => 0.45 ; 0.41 ; 0.30 ; 0.38 ; 0.41 ; 0.395 ; 0.4025 ; 0.39875 ; 0.400625",
 				":SOUR:VOLT1:AMPL? => 0.22");
-			Step<CalibratePulseLevelStep>("<CalibratePulseLevelStep VoltageLevel=\"0.4\" ActiveChannel=\"CHAN1\" DeviceName=\"pulsegen\" />").ImplementPerformStep();
+			CultureInfo old = CultureInfo.CurrentCulture;
+			try
+			{
+				CultureInfo.CurrentCulture = new CultureInfo(culture);
+				Step<CalibratePulseLevelStep>("<CalibratePulseLevelStep VoltageLevel=\"" + level + "\" ActiveChannel=\"CHAN1\" DeviceName=\"pulsegen\" />").ImplementPerformStep();
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = old;
+			}
 			Assert.Equal(0.2003125, double.Parse(Pulsegen.GetSetting(":SOUR:VOLT1:AMPL"), CultureInfo.InvariantCulture), 6);
 			Assert.Equal(Pulsegen.GetSetting(":SOUR:VOLT1:AMPL"), Pulsegen.GetSetting(":SOUR:VOLT2:AMPL"));
 			Assert.Equal(9, Scope.Log.Count(c => c == ":MEAS:VPP? CHAN1"));
