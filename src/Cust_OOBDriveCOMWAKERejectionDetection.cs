@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using AgtAppUtilClass;
 using AgilentATE.Framework;
 
@@ -121,13 +122,13 @@ namespace Agilent.Velmevio.Apps.SATA2
             // Threshold at 27% of peak-to-peak, for example 0.4 Vpp gives 0.108 V.
             DutTxDiffSquareLPF2TVolt = 0.27 * DutTxDiffSquareLPF2Vpp;    //Calculate VThreshold Value
             DutTxDiffBurstStart = DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "
-                                                                                                    + DutTxDiffSquareLPF2TVolt
-                                                                                                    + ",+" + runningEdgeCounter + ",FUNC4"));
+                                                                                                    + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)
+                                                                                                    + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
 
             //Set Marker
             ScopeIO.Output(":MARKer:X1Y1source FUNC4");
-            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffBurstStart);
+            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffBurstStart.ToString(CultureInfo.InvariantCulture));
 
             triggerOutDivisor = Convert.ToInt32(Eval.GetVar("CurrentTriggerOutDivisor"));    // Get from Trigger Out Divisor
             // Example: a divisor of 20 gives 20 * 0.667 ns, about 13.3 ns per trigger pulse.
@@ -173,11 +174,11 @@ namespace Agilent.Velmevio.Apps.SATA2
                     DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? 0,"     // Severwin 1772
                                                                                             + triggerPolarity
                                                                                             + runningTriggerEdgeCounter
-                                                                                            + ",CHAN4"));
+                                                                                            + ",CHAN4"), CultureInfo.InvariantCulture);
 
                     ScopeIO.Output(":MARKer:X2Y2source CHAN4");
                     ScopeIO.Output(":MARKER:Y2POSITION 0");
-                    ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge);
+                    ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge.ToString(CultureInfo.InvariantCulture));
 
                     // The arrays grow by 150 entries whenever the scan has filled them, so every
                     // trigger pulse before the 2 ms limit fits.
@@ -211,8 +212,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                     // Moves the window just past the end of this trigger pulse; the read-back
                     // position is what ends the loop.
-                    ScopeIO.Output(":TIMebase:POSition " + (vb + 0.3E-6));   //Set TIMebase Position
-                    screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"));
+                    ScopeIO.Output(":TIMebase:POSition " + (vb + 0.3E-6).ToString(CultureInfo.InvariantCulture));   //Set TIMebase Position
+                    screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"), CultureInfo.InvariantCulture);
                     // Edge numbering restarts at one because the screen has moved.
                     runningTriggerEdgeCounter = 1;
                     totalTriggerEdgeCounter++;
@@ -239,19 +240,19 @@ namespace Agilent.Velmevio.Apps.SATA2
         public void VerifyFirstEdgeExists()  // RD 1772 Doesn't support other EDge
         {
             ScopeIO.Output(":MARKer:X1Y1source FUNC4");
-            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
+            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
 
             DutTxDiffFirstPosEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "
-                                                                        + DutTxDiffSquareLPF2TVolt
-                                                                        + ",+1,FUNC4"));
+                                                                        + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)
+                                                                        + ",+1,FUNC4"), CultureInfo.InvariantCulture);
 
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstPosEdgeScreen);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstPosEdgeScreen.ToString(CultureInfo.InvariantCulture));
 
             DutTxDiffFirstNegEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "
-                                                                        + DutTxDiffSquareLPF2TVolt
-                                                                        + ",-1,FUNC4"));
+                                                                        + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)
+                                                                        + ",-1,FUNC4"), CultureInfo.InvariantCulture);
 
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstNegEdgeScreen);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstNegEdgeScreen.ToString(CultureInfo.InvariantCulture));
 
             // Both a rising and a falling edge must be on screen, otherwise burst measurements
             // would read the not-found value.
@@ -264,19 +265,19 @@ namespace Agilent.Velmevio.Apps.SATA2
         public void VerifyNoEdgeOccurence()
         {
             DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "
-                                                                                                + DutTxDiffSquareLPF2TVolt
-                                                                                                + ",+" + runningEdgeCounter + ",FUNC4"));
+                                                                                                + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)
+                                                                                                + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
 
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
 
             DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "
-                                                                                            + DutTxDiffSquareLPF2TVolt
-                                                                                            + ",-" + runningEdgeCounter + ",FUNC4"));
+                                                                                            + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)
+                                                                                            + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
 
 
 
 
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 
 
             // Any edge found before the trigger pulse ends, after the COMINIT bursts, counts as a
@@ -306,19 +307,19 @@ namespace Agilent.Velmevio.Apps.SATA2
             runningEdgeCounter = runningEdgeMultiplier + x + 1;
 
             //Set Marker
-            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
+            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
 
             DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "
-                                                                                                + DutTxDiffSquareLPF2TVolt
-                                                                                                + ",+" + runningEdgeCounter + ",FUNC4"));
+                                                                                                + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)
+                                                                                                + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
 
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
 
             DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "
-                                                                                            + DutTxDiffSquareLPF2TVolt
-                                                                                            + ",-" + runningEdgeCounter + ",FUNC4"));
+                                                                                            + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)
+                                                                                            + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
 
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 
 
             DutTxDiffBurstStart = DutTxDiffStartEdge;
@@ -332,16 +333,16 @@ namespace Agilent.Velmevio.Apps.SATA2
                 runningEdgeCounter = runningEdgeMultiplier + x + 1;
 
                 DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "
-                                                                                                    + DutTxDiffSquareLPF2TVolt
-                                                                                                    + ",+" + runningEdgeCounter + ",FUNC4"));
+                                                                                                    + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)
+                                                                                                    + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
 
-                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
+                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
 
                 DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "
-                                                                                                + DutTxDiffSquareLPF2TVolt
-                                                                                                + ",-" + runningEdgeCounter + ",FUNC4"));
+                                                                                                + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)
+                                                                                                + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
 
-                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 
 
                 DutTxDiffBurstStart = DutTxDiffStartEdge;

@@ -3,6 +3,7 @@
 /// </summary>
 ///
 using System;
+using System.Globalization;
 using System.Security.Cryptography;
 using AgilentATE.Framework;
 using MathWorksLib10;
@@ -161,21 +162,21 @@ namespace Agilent.Velmevio.Apps.SATA2
             // turn on horizontal marker X1 and make it the source for FUNC4
             ScopeIO.Output(":MARKer:X1Y1source FUNC4");
             // position horizontal marker X1 at tvolt
-            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
+            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
 
             // find the first edge that is currently on the screen
-            DutTxDiffFirstPosEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+1,FUNC4"));
+            DutTxDiffFirstPosEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+1,FUNC4"), CultureInfo.InvariantCulture);
 
 
             // position horizontal marker X1 at first positive edge of mulitplied diff path  
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstPosEdgeScreen);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstPosEdgeScreen.ToString(CultureInfo.InvariantCulture));
 
             // see if the first negative edge is before or after then first positive edge, if the positive edge is first, then position will scroll a little
-            DutTxDiffFirstNegEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-1,FUNC4"));
+            DutTxDiffFirstNegEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-1,FUNC4"), CultureInfo.InvariantCulture);
 
 
             // position horizontal marker X1 at first negative edge of mulitplied diff path  
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstNegEdgeScreen);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstNegEdgeScreen.ToString(CultureInfo.InvariantCulture));
 
             // A missing positive or negative edge ends the whole scan through the catch in
             // OOBResponseDetection. Nothing is recorded for the current screen.
@@ -192,7 +193,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 if (DutTxDiffFirstNegEdgeScreen < DutTxDiffFirstPosEdgeScreen)
                 // delay timebase to be within the first pargraph of screen and match the markers
                 {
-                    ScopeIO.Output(":TIMebase:POSition " + (DutTxDiffFirstNegEdgeScreen + .00000010));
+                    ScopeIO.Output(":TIMebase:POSition " + (DutTxDiffFirstNegEdgeScreen + .00000010).ToString(CultureInfo.InvariantCulture));
                 }
             }
         }
@@ -231,7 +232,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     // is 0, so the first TriggerPulse starts at time zero.
                     DutTriggerPreviousEdge = DutTriggerCurrentEdge;
 
-                    this.DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? 0," + triggerPolarity + runningTriggerEdgeCounter + ",CHAN4"));
+                    this.DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? 0," + triggerPolarity + runningTriggerEdgeCounter + ",CHAN4"), CultureInfo.InvariantCulture);
                     // The arrays grow by 150 entries whenever the scan has filled them, so every
                     // trigger pulse before the 2 ms limit fits.
                     if (totalTriggerEdgeCounter == triggerPulse.Length)
@@ -245,7 +246,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                     ScopeIO.Output(":MARKer:X2Y2source CHAN4");
                     ScopeIO.Output(":MARKER:Y1POSITION 0");
-                    ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge);
+                    ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge.ToString(CultureInfo.InvariantCulture));
 
                     // COMINIT: find signal
                     targetOOBResponse = "COMINIT";
@@ -278,8 +279,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                     // Timebase
                     double triggerEdge1 = triggerPulse[totalTriggerEdgeCounter].endTrigEdge;
-                    ScopeIO.Output(":TIMebase:POSition " + (triggerEdge1 + .00000030));
-                    screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"));
+                    ScopeIO.Output(":TIMebase:POSition " + (triggerEdge1 + .00000030).ToString(CultureInfo.InvariantCulture));
+                    screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"), CultureInfo.InvariantCulture);
 
                     // The timebase has moved, so edge numbering restarts from the first trigger
                     // edge on the new screen.
@@ -315,11 +316,11 @@ namespace Agilent.Velmevio.Apps.SATA2
         public void SpeedNegotiationVerification()
         {
             // Speed Negotiation Burst: Locate Burst
-            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query((":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4")));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
+            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query((":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4")), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
 
-            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query((":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4")));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query((":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4")), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 
             speedNegotiation[speedNegotiationCounter] = new SpeedNegotiation(DutTxDiffStartEdge, DutTxDiffEndEdge, speedNegotiationCounter);
             speedNegotiationCounter++;
@@ -354,15 +355,15 @@ namespace Agilent.Velmevio.Apps.SATA2
             runningEdgeCounter = runningEdgeMultiplier + burstCounter + 1;
 
             // position horizontal marker X1 at tvolt 
-            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
+            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
 
             //  find first edge of diff x 1.3 measurement going positive and position marker 1 at that edge (this is the first edge of the burst)
-            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query((":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4")));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
+            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query((":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4")), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
 
             //  find first edge of diff x 1.3 measurement going negative and position marker 1 at that edge (this is the last edge of the burst)
-            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query((":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4")));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query((":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4")), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 
             DutTxDiffBurstStart = DutTxDiffStartEdge;
             DutTxDiffBurstEnd = DutTxDiffEndEdge;
@@ -375,12 +376,12 @@ namespace Agilent.Velmevio.Apps.SATA2
                 runningEdgeCounter = runningEdgeMultiplier + burstCounter + 1;
 
                 //Find the first edge of diff x 1.3 measurement going positive and position marker 1 at that edge (this is the first edge of the burst)
-                DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query((":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4")));
-                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
+                DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query((":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4")), CultureInfo.InvariantCulture);
+                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
 
                 // find the first edge of diff x 1.3 measurement going negative and position marker 1 at that edge (this is the second edge of the burst)         
-                DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query((":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4")));
-                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+                DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query((":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4")), CultureInfo.InvariantCulture);
+                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 
                 // calculate the height, width and distance between the interested burst
                 DutTxDiffBurstStart = DutTxDiffStartEdge;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using TestStepLib;
 using TestStepLib.Steps;
 using AgtAppUtilClass;
@@ -111,20 +112,20 @@ namespace Agilent.Velmevio.Apps.SATA2
                 DutTxDiffSquareLPF2TVolt = 0.27 * DutTxDiffSquareLPF2Vpp;
                 // Time of the first rising crossing of the threshold on FUNC4 in the current
                 // window. It holds the no-edge sentinel when there is none.
-                DutTxDiffStartEdge = DutTxDiffBurstStart = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
+                DutTxDiffStartEdge = DutTxDiffBurstStart = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
 
            
 
                 ScopeIO.Output(":MARKer:X1Y1source FUNC4");
-                ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
-                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffBurstStart);
+                ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
+                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffBurstStart.ToString(CultureInfo.InvariantCulture));
 
                 DutTriggerPreviousEdge = 0;
-                DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + "0," + triggerPolarity + runningTriggerEdgeCounter + ",CHAN4"));//CHAN4
+                DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + "0," + triggerPolarity + runningTriggerEdgeCounter + ",CHAN4"), CultureInfo.InvariantCulture);//CHAN4
 
                 ScopeIO.Output(":MARKer:X2Y2source CHAN4");
                 ScopeIO.Output(":MARKER:Y2POSITION " + 0);
-                ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge);
+                ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge.ToString(CultureInfo.InvariantCulture));
 
         }
         public void OOBRejectDetection()
@@ -149,7 +150,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 {
                     if (DutTxDiffBurstStart > IllegalValue)//No edges
                     {
-                        double funcVpp = Convert.ToDouble(ScopeIO.Query(":Measure:Vpp? " + "FUNC4"));
+                        double funcVpp = Convert.ToDouble(ScopeIO.Query(":Measure:Vpp? " + "FUNC4"), CultureInfo.InvariantCulture);
                         // With no threshold crossing, more than 8 mV of envelope swing still
                         // points to an out-of-band signal that is too small or malformed. That
                         // fails the scan.
@@ -158,19 +159,19 @@ namespace Agilent.Velmevio.Apps.SATA2
                             throw new OOBInconsistencyException("Possible OOB Signal Presence Detected");
                         }
 
-                        double screenoffsetinit = Convert.ToDouble(ScopeIO.Query(":TIMebase:POSition?"));
-                        double timebaseval = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:RANGE?"));
+                        double screenoffsetinit = Convert.ToDouble(ScopeIO.Query(":TIMebase:POSition?"), CultureInfo.InvariantCulture);
+                        double timebaseval = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:RANGE?"), CultureInfo.InvariantCulture);
                         // Advances by a full window minus 10 µs so a burst straddling the window
                         // edge is seen again in the next window.
                         double screenoffsetdelta = screenoffsetinit + timebaseval - 0.00001;
-                        ScopeIO.Output(":TIMebase:POSition " + screenoffsetdelta);
+                        ScopeIO.Output(":TIMebase:POSition " + screenoffsetdelta.ToString(CultureInfo.InvariantCulture));
                     }  
                     else
                     {
                         // Starts the window 5 µs before the first edge so the whole six-burst
                         // COMINIT fits in the 50 µs view set by InitializeDisplay.
                         double screenOffsetCOMINIT = DutTxDiffStartEdge - 0.000005;
-                        ScopeIO.Output(":TIMebase:POSition " + screenOffsetCOMINIT);//Set the screen to read only one COMINIT signal
+                        ScopeIO.Output(":TIMebase:POSition " + screenOffsetCOMINIT.ToString(CultureInfo.InvariantCulture));//Set the screen to read only one COMINIT signal
 
                         //Setting the OOB Signal Response to COMINIT 
                         targetOOBResponse = "COMINIT";
@@ -199,16 +200,16 @@ namespace Agilent.Velmevio.Apps.SATA2
                         // Resumes 5 µs past the sixth burst's end so the same COMINIT is not
                         // counted again.
                         double screenOffsetOOB = oobBurst[5].endTime + 0.000005;
-                        ScopeIO.Output(":TIMebase:POSition " + screenOffsetOOB);
+                        ScopeIO.Output(":TIMebase:POSition " + screenOffsetOOB.ToString(CultureInfo.InvariantCulture));
                     }
                     
                     runningEdgeCounter = 1;//Reset the counter to 1
                     // Re-reads the first edge in the moved window. That value decides the next
                     // branch and is where the next COMINIT's window will start.
-                    DutTxDiffStartEdge = DutTxDiffBurstStart = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-                    ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
-                    ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffBurstStart);
-                    screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"));
+                    DutTxDiffStartEdge = DutTxDiffBurstStart = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+                    ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
+                    ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffBurstStart.ToString(CultureInfo.InvariantCulture));
+                    screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"), CultureInfo.InvariantCulture);
             }
 
                 //Resizing the array of COMINIT Signals to count
@@ -241,12 +242,12 @@ namespace Agilent.Velmevio.Apps.SATA2
             base.CheckForCancel();
             runningEdgeCounter = tempBurstCounter + 1;
 
-            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
+            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
 
-            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
-            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
+            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 
             DutTxDiffBurstStart = DutTxDiffStartEdge;
             DutTxDiffBurstEnd = DutTxDiffEndEdge;
@@ -262,10 +263,10 @@ namespace Agilent.Velmevio.Apps.SATA2
             {
                 runningEdgeCounter = tempBurstCounter + 1;
 
-                DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
-                DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+                DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
+                DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 
                 DutTxDiffBurstStart = DutTxDiffStartEdge;
                 DutTxDiffBurstEnd = DutTxDiffEndEdge;

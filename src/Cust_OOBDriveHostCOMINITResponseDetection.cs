@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using TestStepLib.Steps;
 using TestStepLib;
 using System.Windows.Forms;
@@ -183,10 +184,10 @@ namespace Agilent.Velmevio.Apps.SATA2
 					oobSignalCounterOnScreen = 0;
 					//Query the trigger edge time
 					DutTriggerPreviousEdge = DutTriggerCurrentEdge;  
-					DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? 0,"+triggerPolarity+runningTriggerEdgeCounter+",CHAN4"));						
+					DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? 0,"+triggerPolarity+runningTriggerEdgeCounter+",CHAN4"), CultureInfo.InvariantCulture);						
 					ScopeIO.Output(":MARKer:X2Y2source CHAN4");	
 					ScopeIO.Output(":MARKER:Y2POSITION 0");
-					ScopeIO.Output(":MARKER:X2POSITION "+DutTriggerCurrentEdge);
+					ScopeIO.Output(":MARKER:X2POSITION "+DutTriggerCurrentEdge.ToString(CultureInfo.InvariantCulture));
 					// The arrays grow by 150 entries whenever the scan has filled them, so every
 					// trigger pulse before the 2 ms limit fits.
 					if (totalTriggerEdgeCounter == triggerPulse.Length)
@@ -205,10 +206,10 @@ namespace Agilent.Velmevio.Apps.SATA2
 					DutTriggerOffsetEdge = triggerPulse[totalTriggerEdgeCounter].endTrigEdge;
 					// Moves the window 300 ns past the end of this trigger pulse, so the next pass
 					// measures the following signal from edge 1.
-					ScopeIO.Output(":TIMebase:POSition " + (DutTriggerOffsetEdge+300e-9));
+					ScopeIO.Output(":TIMebase:POSition " + (DutTriggerOffsetEdge+300e-9).ToString(CultureInfo.InvariantCulture));
 					// The position is read back from the scope rather than computed, so the loop
 					// ends on the value the scope actually applied.
-					screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"));
+					screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"), CultureInfo.InvariantCulture);
 					runningTriggerEdgeCounter = 1;
 					totalTriggerEdgeCounter++;
 
@@ -237,10 +238,10 @@ namespace Agilent.Velmevio.Apps.SATA2
 		/// </summary>
 		public void SpeedNegotiationVerification()
 		{
-			DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt+",+"+runningEdgeCounter+",FUNC4"));		
-			ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffStartEdge);
-			DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt+",-"+runningEdgeCounter+",FUNC4"));			
-			ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffEndEdge);
+			DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)+",+"+runningEdgeCounter+",FUNC4"), CultureInfo.InvariantCulture);		
+			ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
+			DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)+",-"+runningEdgeCounter+",FUNC4"), CultureInfo.InvariantCulture);			
+			ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 			speedNegotiation[speedNegotiationCounter] = new SpeedNegotiation(DutTxDiffStartEdge, DutTxDiffEndEdge, speedNegotiationCounter);
 			speedNegotiationCounter++;
 		}
@@ -251,11 +252,11 @@ namespace Agilent.Velmevio.Apps.SATA2
 		public void VerifyFirstEdgeExists()
 		{
 			ScopeIO.Output(":MARKer:X1Y1source FUNC4");	
-			ScopeIO.Output(":MARKER:Y1POSITION "+DutTxDiffSquareLPF2TVolt);			
-			DutTxDiffFirstPosEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt+",+1,FUNC4"));						
-			ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffFirstPosEdgeScreen);
-			DutTxDiffFirstNegEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt+",-1,FUNC4"));			
-			ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffFirstNegEdgeScreen);		
+			ScopeIO.Output(":MARKER:Y1POSITION "+DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));			
+			DutTxDiffFirstPosEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)+",+1,FUNC4"), CultureInfo.InvariantCulture);						
+			ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffFirstPosEdgeScreen.ToString(CultureInfo.InvariantCulture));
+			DutTxDiffFirstNegEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)+",-1,FUNC4"), CultureInfo.InvariantCulture);			
+			ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffFirstNegEdgeScreen.ToString(CultureInfo.InvariantCulture));		
 			// Either edge missing fails the check, because both are needed to frame the first
 			// burst.
 			if(DutTxDiffFirstPosEdgeScreen>IllegalValue || DutTxDiffFirstNegEdgeScreen>IllegalValue)
@@ -267,10 +268,10 @@ namespace Agilent.Velmevio.Apps.SATA2
 		/// </summary>
 		public void VerifyNoEdgeOccurence()
 		{
-			DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt+",+"+runningEdgeCounter+",FUNC4"));
-			ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffStartEdge);
-			DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt+",-"+runningEdgeCounter+",FUNC4"));	
-			ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffEndEdge);
+			DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)+",+"+runningEdgeCounter+",FUNC4"), CultureInfo.InvariantCulture);
+			ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
+			DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)+",-"+runningEdgeCounter+",FUNC4"), CultureInfo.InvariantCulture);	
+			ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 			// Any edge found before the end of the current trigger pulse counts as unexpected
 			// activity after COMINIT.
 			if(DutTxDiffStartEdge < triggerPulse[totalTriggerEdgeCounter].endTrigEdge || DutTxDiffEndEdge < triggerPulse[totalTriggerEdgeCounter].endTrigEdge)  
@@ -294,11 +295,11 @@ namespace Agilent.Velmevio.Apps.SATA2
 			//6 is the number of edges in each signal
 			runningEdgeMultiplier = (oobSignalCounterOnScreen*6);			
 			runningEdgeCounter = runningEdgeMultiplier+burstCounter+1;
-			ScopeIO.Output(":MARKER:Y1POSITION "+DutTxDiffSquareLPF2TVolt);
-			DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt+",+"+runningEdgeCounter+",FUNC4"));
-			ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffStartEdge);
-			DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt+",-"+runningEdgeCounter+",FUNC4"));			
-			ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffEndEdge);
+			ScopeIO.Output(":MARKER:Y1POSITION "+DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
+			DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)+",+"+runningEdgeCounter+",FUNC4"), CultureInfo.InvariantCulture);
+			ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
+			DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)+",-"+runningEdgeCounter+",FUNC4"), CultureInfo.InvariantCulture);			
+			ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 			DutTxDiffBurstStart = DutTxDiffStartEdge; DutTxDiffBurstEnd = DutTxDiffEndEdge;
 			oobBurst[burstCounter] = new OOBBurst(burstCounter, DutTxDiffBurstStart, DutTxDiffBurstEnd, targetOOBResponse, oobSignalCounter);
 			burstCounter++;
@@ -307,10 +308,10 @@ namespace Agilent.Velmevio.Apps.SATA2
 			for(;burstCounter < 6;burstCounter++)
 			{
 				runningEdgeCounter = runningEdgeMultiplier+burstCounter+1;
-				DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt+",+"+runningEdgeCounter+",FUNC4"));						
-				ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffStartEdge);
-				DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt+",-"+runningEdgeCounter+",FUNC4"));			
-				ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffEndEdge);
+				DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)+",+"+runningEdgeCounter+",FUNC4"), CultureInfo.InvariantCulture);						
+				ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
+				DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? "+DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)+",-"+runningEdgeCounter+",FUNC4"), CultureInfo.InvariantCulture);			
+				ScopeIO.Output(":MARKER:X1POSITION "+DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 				DutTxDiffBurstStart = DutTxDiffStartEdge; DutTxDiffBurstEnd = DutTxDiffEndEdge;
 				oobBurst[burstCounter] = new OOBBurst(burstCounter, DutTxDiffBurstStart, DutTxDiffBurstEnd, targetOOBResponse, oobSignalCounter);
 				if (gapCounter < 5)

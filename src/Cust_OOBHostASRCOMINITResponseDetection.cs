@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Agilent.AgilentATE;
 using Agilent.AgilentATE.AgtLib;
 using Agilent.AgilentATE.Framework;
@@ -244,12 +245,12 @@ namespace Agilent.Velmevio.Apps.SATA2
 					DutTriggerPreviousEdge = DutTriggerCurrentEdge;
 					// Measures at 0 V on the trigger channel, using the edge number set for this
 					// pass.
-					DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? 0," + triggerPolarity + runningTriggerEdgeCounter + ",CHAN4"));
+					DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? 0," + triggerPolarity + runningTriggerEdgeCounter + ",CHAN4"), CultureInfo.InvariantCulture);
 
 					// Set Marker on X2 for trigger
 					ScopeIO.Output(":MARKer:X2Y2source CHAN4");
 					ScopeIO.Output(":MARKER:Y2POSITION 0");
-					ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge);					
+					ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge.ToString(CultureInfo.InvariantCulture));					
 			
 					// The arrays grow by 150 entries whenever the scan has filled them, so every
 					// trigger pulse before the 2 ms limit fits.
@@ -282,8 +283,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 					triggerOffset = triggerPulse[totalTriggerEdgeCounter].endTrigEdge;		
 					// Places the next screen 300 ns past the end trigger edge so the next read
 					// starts on a new pulse.
-					ScopeIO.Output(":TIMebase:POSition " + (triggerOffset + 3e-7));
-					screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"));
+					ScopeIO.Output(":TIMebase:POSition " + (triggerOffset + 3e-7).ToString(CultureInfo.InvariantCulture));
+					screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"), CultureInfo.InvariantCulture);
 					
 					// Edges are counted from the new screen start, so the counter goes back to 1
 					// each pass.
@@ -327,12 +328,12 @@ namespace Agilent.Velmevio.Apps.SATA2
 		public void SpeedNegotiationVerification()
 		{
 			//Measures the Start time of the Speed Negotiation Sequence
-			DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
+			DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
 
 			//Measures the End time of the Speed Negotiation Sequence
-			DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+			DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 
 			//Instantiate the speedNegotiation[] object for the next speed negotiation sequence
 			speedNegotiation[speedNegotiationCounter] = new SpeedNegotiation(DutTxDiffStartEdge,DutTxDiffEndEdge, speedNegotiationCounter);		
@@ -352,11 +353,11 @@ namespace Agilent.Velmevio.Apps.SATA2
 		public void VerifyFirstEdgeExists()
 		{
 			ScopeIO.Output(":MARKer:X1Y1source FUNC4");
-			ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
-			DutTxDiffFirstPosEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+1,FUNC4"));
-			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstPosEdgeScreen);
-			DutTxDiffFirstNegEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-1,FUNC4"));
-			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstNegEdgeScreen);
+			ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
+			DutTxDiffFirstPosEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+1,FUNC4"), CultureInfo.InvariantCulture);
+			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstPosEdgeScreen.ToString(CultureInfo.InvariantCulture));
+			DutTxDiffFirstNegEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-1,FUNC4"), CultureInfo.InvariantCulture);
+			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstNegEdgeScreen.ToString(CultureInfo.InvariantCulture));
 
 			// Both a rising and a falling threshold crossing must exist on screen, or the scan
 			// stops as a failure.
@@ -379,12 +380,12 @@ namespace Agilent.Velmevio.Apps.SATA2
 		public void VerifyNoEdgeOccurence()
 		{
 			//Measures the Start time of the Speed Negotiation Sequence
-			DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
+			DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
 
 			//Measures the End time of the Speed Negotiation Sequence
-			DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+			DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 
 			//Error is the COMINIT sequence in incorrect
 			if ((DutTxDiffStartEdge < triggerPulse[totalTriggerEdgeCounter].endTrigEdge) || (DutTxDiffEndEdge < triggerPulse[totalTriggerEdgeCounter].endTrigEdge))
@@ -465,11 +466,11 @@ namespace Agilent.Velmevio.Apps.SATA2
 			runningEdgeMultiplier = oobSignalCounterOnScreen * 6;
 			runningEdgeCounter = runningEdgeMultiplier + intBurstCounter + 1;
 
-			ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
-			DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);	
-			DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+			ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
+			DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));	
+			DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 			
 			//Set oobBurst[] start and end times						
 			DutTxDiffBurstStart = DutTxDiffStartEdge;
@@ -482,10 +483,10 @@ namespace Agilent.Velmevio.Apps.SATA2
 				runningEdgeCounter = runningEdgeMultiplier + intBurstCounter + 1;					
 
 				//Set oobBurst[] start and end times
-				DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-				ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
-				DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-				ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+				DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+				ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
+				DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+				ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 
 				DutTxDiffBurstStart = DutTxDiffStartEdge;
 				DutTxDiffBurstEnd = DutTxDiffEndEdge;

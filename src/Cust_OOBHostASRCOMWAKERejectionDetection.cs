@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using TestStepLib;
 using TestStepLib.Steps;
 using TestStepLib.TestEnumerations;
@@ -176,10 +177,10 @@ namespace Agilent.Velmevio.Apps.SATA2
                     DutTriggerPreviousEdge = DutTriggerCurrentEdge;
                     // First trigger edge on CHAN4 at 0 V; runningTriggerEdgeCounter is reset to 1
                     // each pass because the screen has moved past the previous pulse.
-                    DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? 0," + triggerPolarity + runningTriggerEdgeCounter + ",CHAN4"));
+                    DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? 0," + triggerPolarity + runningTriggerEdgeCounter + ",CHAN4"), CultureInfo.InvariantCulture);
                     ScopeIO.Output(":MARKer:X2Y2source CHAN4");
                     ScopeIO.Output(":MARKER:Y2POSITION 0");
-                    ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge);
+                    ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge.ToString(CultureInfo.InvariantCulture));
 
                     // The arrays grow by 150 entries whenever the scan has filled them, so every
                     // trigger pulse before the 2 ms limit fits.
@@ -210,8 +211,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                     double offset = triggerPulse[totalTriggerEdgeCounter].endTrigEdge;
                     // Moves the view 300 ns past the pulse end so the next search starts with the
                     // next pulse's edges.
-                    ScopeIO.Output(":TIMebase:POSition " + (offset + 300e-9));
-                    screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"));
+                    ScopeIO.Output(":TIMebase:POSition " + (offset + 300e-9).ToString(CultureInfo.InvariantCulture));
+                    screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"), CultureInfo.InvariantCulture);
                     runningTriggerEdgeCounter = 1;
                     totalTriggerEdgeCounter++;
                 }
@@ -237,12 +238,12 @@ namespace Agilent.Velmevio.Apps.SATA2
         /// </summary>
         public void SpeedNegotiationVerification()
         {
-            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
+            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
             //Start EdgeCounter Marker
 
-            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
             //End EdgeCounter Marker
 
             speedNegotiation[speedNegotiationCounter] = new SpeedNegotiation(DutTxDiffStartEdge, DutTxDiffEndEdge, speedNegotiationCounter);
@@ -252,11 +253,11 @@ namespace Agilent.Velmevio.Apps.SATA2
         public void VerifyFirstEdgeExists() 
         {
             ScopeIO.Output(":MARKer:X1Y1source FUNC4");
-            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
-            DutTxDiffFirstPosEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+1,FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstPosEdgeScreen);
-            DutTxDiffFirstNegEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-1,FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstNegEdgeScreen);
+            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
+            DutTxDiffFirstPosEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+1,FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstPosEdgeScreen.ToString(CultureInfo.InvariantCulture));
+            DutTxDiffFirstNegEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-1,FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstNegEdgeScreen.ToString(CultureInfo.InvariantCulture));
             // Either search failing to find an edge means no OOB activity on screen, so the run
             // stops.
             if ((DutTxDiffFirstPosEdgeScreen > IllegalValue || DutTxDiffFirstNegEdgeScreen > IllegalValue))
@@ -267,11 +268,11 @@ namespace Agilent.Velmevio.Apps.SATA2
 
         public void VerifyNoEdgeOccurence()
         {
-            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
+            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
             //Start EdgeCounter Marker
-            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
             //End EdgeCounter Marker
 
             if (DutTxDiffStartEdge < triggerPulse[totalTriggerEdgeCounter].endTrigEdge || DutTxDiffEndEdge < triggerPulse[totalTriggerEdgeCounter].endTrigEdge)
@@ -334,14 +335,14 @@ namespace Agilent.Velmevio.Apps.SATA2
             runningEdgeMultiplier = (oobSignalCounterOnScreen * 6);
             runningEdgeCounter = runningEdgeMultiplier + burstCounter + 1;
 
-            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
+            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
 
-            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
+            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
             //Start EdgeCounter Marker
 
-            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
             //End EdgeCounter Marker
 
 
@@ -355,12 +356,12 @@ namespace Agilent.Velmevio.Apps.SATA2
             while (burstCounter < 6)
             {
                 runningEdgeCounter = runningEdgeMultiplier + burstCounter + 1;
-                DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
+                DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
                 //Start EdgeCounter Marker
 
-                DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+                DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
                 //End EdgeCounter Marker
                 DutTxDiffBurstStart = DutTxDiffStartEdge;
                 DutTxDiffBurstEnd = DutTxDiffEndEdge;

@@ -1,6 +1,7 @@
 namespace Agilent.Velmevio.Apps.SATA2
 {
     using System;
+    using System.Globalization;
     using System.Windows.Forms;
     using System.Threading;
     using System.Xml.Serialization;
@@ -151,14 +152,14 @@ namespace Agilent.Velmevio.Apps.SATA2
         public void FirstResponsePolarityScrollScreen()
         {
             ScopeIO.Output(":MARKer:X1Y1source FUNC4");    //for SATA3 function4 is usedd for source waveform
-            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
+            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
             // Finds the first rising crossing of FUNC4 at the threshold; the markers only show
             // where each edge was found.
-            DutTxDiffFirstPosEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+1,FUNC4"));
+            DutTxDiffFirstPosEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+1,FUNC4"), CultureInfo.InvariantCulture);
 
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstPosEdgeScreen);
-            DutTxDiffFirstNegEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-1,FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstNegEdgeScreen);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstPosEdgeScreen.ToString(CultureInfo.InvariantCulture));
+            DutTxDiffFirstNegEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-1,FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstNegEdgeScreen.ToString(CultureInfo.InvariantCulture));
 
             if ((DutTxDiffFirstPosEdgeScreen > IllegalValue) || (DutTxDiffFirstNegEdgeScreen > IllegalValue))
             {
@@ -169,7 +170,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             // mid-burst, so the view shifts 100 ns past that falling edge.
             if (DutTxDiffFirstNegEdgeScreen < DutTxDiffFirstPosEdgeScreen)
             {
-				ScopeIO.Output(":TIMebase:POSition " + (DutTxDiffFirstNegEdgeScreen + 0.0000001));
+				ScopeIO.Output(":TIMebase:POSition " + (DutTxDiffFirstNegEdgeScreen + 0.0000001).ToString(CultureInfo.InvariantCulture));
             }
         }
 
@@ -201,10 +202,10 @@ namespace Agilent.Velmevio.Apps.SATA2
                     // The previous trigger edge is saved before it is overwritten, so each
                     // TriggerPulse spans two consecutive trigger edges.
                     DutTriggerPreviousEdge = DutTriggerCurrentEdge;
-                    DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? 0," + triggerPolarity + runningTriggerEdgeCounter + ",CHAN4"));
+                    DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? 0," + triggerPolarity + runningTriggerEdgeCounter + ",CHAN4"), CultureInfo.InvariantCulture);
                     ScopeIO.Output(":MARKer:X2Y2source CHAN4");
                     ScopeIO.Output(":MARKER:Y2POSITION 0");
-                    ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge);
+                    ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge.ToString(CultureInfo.InvariantCulture));
                     // The arrays grow by 150 entries whenever the scan has filled them, so every
                     // trigger pulse before the 2 ms limit fits.
                     if (totalTriggerEdgeCounter == triggerPulse.Length)
@@ -231,8 +232,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                     oobSignalTime = triggerPulse[totalTriggerEdgeCounter].endTrigEdge;
 					// Moves the view 300 ns past the pulse end so the next search starts on the
 					// next signal.
-					ScopeIO.Output(":TIMebase:POSition " + (oobSignalTime + 0.0000003));
-                    screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"));
+					ScopeIO.Output(":TIMebase:POSition " + (oobSignalTime + 0.0000003).ToString(CultureInfo.InvariantCulture));
+                    screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"), CultureInfo.InvariantCulture);
                     runningTriggerEdgeCounter = 1;
                     totalTriggerEdgeCounter = totalTriggerEdgeCounter + 1;
                 }
@@ -263,10 +264,10 @@ namespace Agilent.Velmevio.Apps.SATA2
         {
             // Uses the edge index left by BurstGapVerification plus one, so this finds the edge
             // after the sixth burst.
-            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));     
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
-            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);     
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
+            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
             speedNegotiation[speedNegotiationCounter] = new SpeedNegotiation(DutTxDiffStartEdge, DutTxDiffEndEdge, speedNegotiationCounter);
             speedNegotiationCounter++;
         }
@@ -286,11 +287,11 @@ namespace Agilent.Velmevio.Apps.SATA2
             // at edge 7.
             runningEdgeMultiplier = oobSignalCounterOnScreen * 6; 
             runningEdgeCounter = runningEdgeMultiplier + burstCounter + 1;
-            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
-            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
-            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+            ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
+            DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
+            DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+            ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 
             DutTxDiffBurstStart = DutTxDiffStartEdge;
             DutTxDiffBurstEnd = DutTxDiffEndEdge;
@@ -299,10 +300,10 @@ namespace Agilent.Velmevio.Apps.SATA2
 	        for (; burstCounter < 6; burstCounter++)
             {
                 runningEdgeCounter = runningEdgeMultiplier + burstCounter + 1;
-                DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4")); 
-                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
-                DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+                DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture); 
+                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
+                DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+                ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 
                 DutTxDiffBurstStart = DutTxDiffStartEdge;
                 DutTxDiffBurstEnd = DutTxDiffEndEdge;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using TestStepLib;
 using TestStepLib.Steps;
 using TestStepLib.Measurements;
@@ -135,13 +136,13 @@ namespace Agilent.Velmevio.Apps.SATA2
 			this.DutTxDiffStartEdge
 				= this.DutTxDiffBurstStart
 				= System.Convert.ToDouble(this.ScopeIO.Query(":MEASure:TVOLt? "
-					+ this.DutTxDiffSquareLPF2TVolt
+					+ this.DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)
 					+ ",+"
 					+ this.runningEdgeCounter
-					+ ",FUNC4"));
+					+ ",FUNC4"), CultureInfo.InvariantCulture);
 			this.ScopeIO.Output(":MARKer:X1Y1source FUNC4");
-			this.ScopeIO.Output(":MARKER:Y1POSITION " + this.DutTxDiffSquareLPF2TVolt);
-			this.ScopeIO.Output(":MARKER:X1POSITION " + this.DutTxDiffBurstStart);
+			this.ScopeIO.Output(":MARKER:Y1POSITION " + this.DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
+			this.ScopeIO.Output(":MARKER:X1POSITION " + this.DutTxDiffBurstStart.ToString(CultureInfo.InvariantCulture));
 
 			// Find the rising trigger pulse edge
 			this.DutTriggerPreviousEdge=0.0;
@@ -151,10 +152,10 @@ namespace Agilent.Velmevio.Apps.SATA2
 					+ "0,"
 					+ this.triggerPolarity
 					+ this.runningTriggerEdgeCounter
-					+ ",CHAN4"));
+					+ ",CHAN4"), CultureInfo.InvariantCulture);
 			this.ScopeIO.Output(":MARKer:X2Y2source CHAN4");
 			this.ScopeIO.Output(":MARKER:Y2POSITION 0");
-			this.ScopeIO.Output(":MARKER:X2POSITION " + this.DutTriggerCurrentEdge);
+			this.ScopeIO.Output(":MARKER:X2POSITION " + this.DutTriggerCurrentEdge.ToString(CultureInfo.InvariantCulture));
 		}
 
 		/// <summary>
@@ -193,7 +194,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 					{
 						//First Measure Vpp of the measured Channel.  If value is greater than 8mV 
 						//an OOB signal is present.
-						double vpp = System.Convert.ToDouble(this.ScopeIO.Query(":Measure:Vpp? FUNC4"));
+						double vpp = System.Convert.ToDouble(this.ScopeIO.Query(":Measure:Vpp? FUNC4"), CultureInfo.InvariantCulture);
 						// With no edge at the threshold, a peak-to-peak above 8 mV still counts as
 						// a signal that did not reach the 27% crossing. Raising this limit makes
 						// the check less sensitive.
@@ -203,15 +204,15 @@ namespace Agilent.Velmevio.Apps.SATA2
 						}
 						else
 						{
-							double timePosition = System.Convert.ToDouble(this.ScopeIO.Query(":TIMebase:POSition?"));
-							double timeRange = System.Convert.ToDouble(this.ScopeIO.Query(":TIMEBASE:RANGE?")); 
+							double timePosition = System.Convert.ToDouble(this.ScopeIO.Query(":TIMebase:POSition?"), CultureInfo.InvariantCulture);
+							double timeRange = System.Convert.ToDouble(this.ScopeIO.Query(":TIMEBASE:RANGE?"), CultureInfo.InvariantCulture); 
 							double timebaseOffset = timePosition+timeRange;
 							// The next position is the current position plus one full range, less
 							// 10 us. The windows overlap slightly so an edge on the boundary is
 							// not missed. For example, position 0 with a range of 50 us gives a
 							// next position of 40 us.
 							double updatedTimeOffset = timebaseOffset-.00001;
-							this.ScopeIO.Output(":TIMebase:POSition " + updatedTimeOffset);
+							this.ScopeIO.Output(":TIMebase:POSition " + updatedTimeOffset.ToString(CultureInfo.InvariantCulture));
 						}
 					}
 					else
@@ -224,16 +225,16 @@ namespace Agilent.Velmevio.Apps.SATA2
 					this.DutTxDiffStartEdge
 					    = this.DutTxDiffBurstStart
 					    = System.Convert.ToDouble(this.ScopeIO.Query(":MEASure:TVOLt? "
-						    + this.DutTxDiffSquareLPF2TVolt
+						    + this.DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)
 						    + ",+"
 						    + this.runningEdgeCounter
-						    + ",FUNC4"));
-					this.ScopeIO.Output(":MARKER:Y1POSITION " + this.DutTxDiffSquareLPF2TVolt);
-					this.ScopeIO.Output(":MARKER:X1POSITION " + this.DutTxDiffBurstStart);
+						    + ",FUNC4"), CultureInfo.InvariantCulture);
+					this.ScopeIO.Output(":MARKER:Y1POSITION " + this.DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
+					this.ScopeIO.Output(":MARKER:X1POSITION " + this.DutTxDiffBurstStart.ToString(CultureInfo.InvariantCulture));
 					// The position is read back from the scope, not computed, so the loop test
 					// uses whatever value the instrument actually accepted.
 					this.screenOffset
-						= System.Convert.ToDouble(this.ScopeIO.Query(":TIMEBASE:POSITION?"));
+						= System.Convert.ToDouble(this.ScopeIO.Query(":TIMEBASE:POSITION?"), CultureInfo.InvariantCulture);
 				}
 
 				// oobSignalCounterCOMINIT is never incremented here, so the array is resized to
@@ -273,20 +274,20 @@ namespace Agilent.Velmevio.Apps.SATA2
 			    this.CheckForCancel();
 			    // TVOLt edge indices are 1-based, while burstCount is 0-based.
 			    this.runningEdgeCounter=burstCount+1;
-			    this.ScopeIO.Output(":MARKER:Y1POSITION " + this.DutTxDiffSquareLPF2TVolt);
+			    this.ScopeIO.Output(":MARKER:Y1POSITION " + this.DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
 			    this.DutTxDiffStartEdge =  System.Convert.ToDouble(this.ScopeIO.Query(":MEASure:TVOLt? " 
-				    + this.DutTxDiffSquareLPF2TVolt 
+				    + this.DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) 
 				    + ",+"
 				    + this.runningEdgeCounter 
-				    + ",FUNC4"));
-			    this.ScopeIO.Output(":MARKER:X1POSITION " + this.DutTxDiffStartEdge);
+				    + ",FUNC4"), CultureInfo.InvariantCulture);
+			    this.ScopeIO.Output(":MARKER:X1POSITION " + this.DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
 			    // Find the initial falling burst edge
 			    this.DutTxDiffEndEdge = System.Convert.ToDouble(this.ScopeIO.Query(":MEASure:TVOLt? " 
-				    + this.DutTxDiffSquareLPF2TVolt
+				    + this.DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)
 				    + ",-"
 				    + this.runningEdgeCounter
-				    + ",FUNC4"));
-			    this.ScopeIO.Output(":MARKER:X1POSITION " + this.DutTxDiffEndEdge);
+				    + ",FUNC4"), CultureInfo.InvariantCulture);
+			    this.ScopeIO.Output(":MARKER:X1POSITION " + this.DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 			    // Create the burst length in terms of start and end times
 			    this.DutTxDiffBurstStart=this.DutTxDiffStartEdge;
 			    this.DutTxDiffBurstEnd=this.DutTxDiffEndEdge;
@@ -299,18 +300,18 @@ namespace Agilent.Velmevio.Apps.SATA2
 				    this.runningEdgeCounter=burstCount+1;
 				    // Find the rising burst edge
 				    this.DutTxDiffStartEdge = System.Convert.ToDouble(this.ScopeIO.Query(":MEASure:TVOLt? " 
-					    + this.DutTxDiffSquareLPF2TVolt 
+					    + this.DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) 
 					    + ",+"
 					    + this.runningEdgeCounter 
-					    + ",FUNC4"));
-				    this.ScopeIO.Output(":MARKER:X1POSITION " + this.DutTxDiffStartEdge);
+					    + ",FUNC4"), CultureInfo.InvariantCulture);
+				    this.ScopeIO.Output(":MARKER:X1POSITION " + this.DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
 				    // Find the falling burst edge
 				    this.DutTxDiffEndEdge = System.Convert.ToDouble(this.ScopeIO.Query(":MEASure:TVOLt? " 
-					    + this.DutTxDiffSquareLPF2TVolt
+					    + this.DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture)
 					    + ",-"
 					    + this.runningEdgeCounter
-					    + ",FUNC4"));
-				    this.ScopeIO.Output(":MARKER:X1POSITION " + this.DutTxDiffEndEdge);
+					    + ",FUNC4"), CultureInfo.InvariantCulture);
+				    this.ScopeIO.Output(":MARKER:X1POSITION " + this.DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 				    // Create the burst length in terms of start and end times
 				    this.DutTxDiffBurstStart=this.DutTxDiffStartEdge;
 				    this.DutTxDiffBurstEnd=this.DutTxDiffEndEdge;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using TestStepLib;
 using TestStepLib.Steps;
 using AgilentATE.SATA.Utils;
@@ -141,11 +142,11 @@ namespace Agilent.Velmevio.Apps.SATA2
 		public void FirstResponsePolarityScrollScreen()
 		{
 			ScopeIO.Output(":MARKer:X1Y1source FUNC4");
-			ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
-			DutTxDiffFirstPosEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+1,FUNC4"));
-			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstPosEdgeScreen);
-			DutTxDiffFirstNegEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-1,FUNC4"));
-			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstNegEdgeScreen);
+			ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
+			DutTxDiffFirstPosEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+1,FUNC4"), CultureInfo.InvariantCulture);
+			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstPosEdgeScreen.ToString(CultureInfo.InvariantCulture));
+			DutTxDiffFirstNegEdgeScreen = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-1,FUNC4"), CultureInfo.InvariantCulture);
+			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffFirstNegEdgeScreen.ToString(CultureInfo.InvariantCulture));
 			// This throws if either edge is missing, so later edge queries never run on an empty
 			// screen.
 			if (DutTxDiffFirstPosEdgeScreen > IllegalValue || DutTxDiffFirstNegEdgeScreen > IllegalValue)
@@ -157,7 +158,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 			// of the next full burst, so edge index 1 is a rising edge.
 			if (DutTxDiffFirstNegEdgeScreen < DutTxDiffFirstPosEdgeScreen)
 			{
-				ScopeIO.Output(":TIMebase:POSition " + (DutTxDiffFirstNegEdgeScreen + 1E-07));
+				ScopeIO.Output(":TIMebase:POSition " + (DutTxDiffFirstNegEdgeScreen + 1E-07).ToString(CultureInfo.InvariantCulture));
 			}
 		}
 
@@ -191,10 +192,10 @@ namespace Agilent.Velmevio.Apps.SATA2
 					// The trigger pulse spans from the previous pass's trigger edge to this one.
 					// On the first pass it starts at 0.
 					DutTriggerPreviousEdge = DutTriggerCurrentEdge;
-					DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? 0," + triggerPolarity + runningTriggerEdgeCounter + ",CHAN4"));
+					DutTriggerCurrentEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? 0," + triggerPolarity + runningTriggerEdgeCounter + ",CHAN4"), CultureInfo.InvariantCulture);
 					ScopeIO.Output(":MARKer:X2Y2source CHAN4");
 					ScopeIO.Output(":MARKER:Y2POSITION 0");
-					ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge);
+					ScopeIO.Output(":MARKER:X2POSITION " + DutTriggerCurrentEdge.ToString(CultureInfo.InvariantCulture));
 					// The arrays grow by 150 entries whenever the scan has filled them, so every
 					// trigger pulse before the 2 ms limit fits.
 					if (totalTriggerEdgeCounter == triggerPulse.Length)
@@ -222,8 +223,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 					SpeedNegotiationVerification();
 
 					double tempCalcVal = triggerPulse[totalTriggerEdgeCounter].endTrigEdge;
-					ScopeIO.Output(":TIMebase:POSition " + (tempCalcVal + 3E-07));
-					screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"));
+					ScopeIO.Output(":TIMebase:POSition " + (tempCalcVal + 3E-07).ToString(CultureInfo.InvariantCulture));
+					screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"), CultureInfo.InvariantCulture);
 					// After the scroll the next trigger edge is again the first edge on screen.
 					runningTriggerEdgeCounter = 1;
 					totalTriggerEdgeCounter++;
@@ -248,10 +249,10 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 		public void SpeedNegotiationVerification()
 		{
-			DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
-			DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+			DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
+			DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 			speedNegotiation[speedNegotiationCounter] = new SpeedNegotiation(DutTxDiffStartEdge, DutTxDiffEndEdge, speedNegotiationCounter);
 			speedNegotiationCounter++;
 		}
@@ -270,11 +271,11 @@ namespace Agilent.Velmevio.Apps.SATA2
 			// 1 to 6.
 			runningEdgeMultiplier = oobSignalCounterOnScreen * 6;
 			runningEdgeCounter = runningEdgeMultiplier + burstCntr + 1;
-			ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt);
-			DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
-			DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+			ScopeIO.Output(":MARKER:Y1POSITION " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture));
+			DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
+			DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+			ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 
 			DutTxDiffBurstStart = DutTxDiffStartEdge;
 			DutTxDiffBurstEnd = DutTxDiffEndEdge;
@@ -285,10 +286,10 @@ namespace Agilent.Velmevio.Apps.SATA2
 			for (; burstCntr < 6; burstCntr++)
 			{
 				runningEdgeCounter = runningEdgeMultiplier + burstCntr + 1;
-				DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",+" + runningEdgeCounter + ",FUNC4"));
-				ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge);
-				DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt + ",-" + runningEdgeCounter + ",FUNC4"));
-				ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge);
+				DutTxDiffStartEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",+" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+				ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffStartEdge.ToString(CultureInfo.InvariantCulture));
+				DutTxDiffEndEdge = Convert.ToDouble(ScopeIO.Query(":MEASure:TVOLt? " + DutTxDiffSquareLPF2TVolt.ToString(CultureInfo.InvariantCulture) + ",-" + runningEdgeCounter + ",FUNC4"), CultureInfo.InvariantCulture);
+				ScopeIO.Output(":MARKER:X1POSITION " + DutTxDiffEndEdge.ToString(CultureInfo.InvariantCulture));
 				DutTxDiffBurstStart = DutTxDiffStartEdge;
 				DutTxDiffBurstEnd = DutTxDiffEndEdge;
 				oobBurst[burstCntr] = new OOBBurst(burstCntr, DutTxDiffBurstStart, DutTxDiffBurstEnd, targetOOBResponse, currentOOBCountRespectToType);

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using TestStepLib;
 using TestStepLib.Steps;
 using AgtAppUtilClass;
@@ -134,8 +135,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                 ScopeIO.Output(":CHANNEL3:DISPLAY OFF");
                 ScopeIO.Output(":CHANNEL4:DISPLAY OFF");
                
-                DutTxVertScalePos = Convert.ToDouble(ScopeIO.Query(":" + cfgVar.GetVariable("DutTxPos") + ":scale?"));
-                DutTxVertScaleNeg = Convert.ToDouble(ScopeIO.Query(":" + cfgVar.GetVariable("DutTxNeg") + ":scale?"));
+                DutTxVertScalePos = Convert.ToDouble(ScopeIO.Query(":" + cfgVar.GetVariable("DutTxPos") + ":scale?"), CultureInfo.InvariantCulture);
+                DutTxVertScaleNeg = Convert.ToDouble(ScopeIO.Query(":" + cfgVar.GetVariable("DutTxNeg") + ":scale?"), CultureInfo.InvariantCulture);
                 // Starting vertical range for the differential math: twice the single-ended volts
                 // per division over 8 divisions. For example, a 50 mV scale gives 0.8 V.
                 DutTxDiffRange = (DutTxVertScalePos * 2) * 8;
@@ -151,9 +152,9 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                 base.CheckForCancel();
                 ScopeIO.Output(":MEASURE:Scratch");
-                ScopeIO.Output(cfgVar.GetVariable("DutTxPos") + ":SCAL " + DutTxVertScalePos);
+                ScopeIO.Output(cfgVar.GetVariable("DutTxPos") + ":SCAL " + DutTxVertScalePos.ToString(CultureInfo.InvariantCulture));
                 ScopeIO.Output(cfgVar.GetVariable("DutTxPos") + ":OFFSET 0");
-                ScopeIO.Output(cfgVar.GetVariable("DutTxNeg") + ":SCAL " + DutTxVertScaleNeg);
+                ScopeIO.Output(cfgVar.GetVariable("DutTxNeg") + ":SCAL " + DutTxVertScaleNeg.ToString(CultureInfo.InvariantCulture));
                 ScopeIO.Output(cfgVar.GetVariable("DutTxNeg") + ":OFFSET 0");
                 ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":DISPLAY ON");
                 ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":DISPLAY ON");
@@ -167,9 +168,9 @@ namespace Agilent.Velmevio.Apps.SATA2
                 ScopeIO.Output(":TRIGger:SWEEP SINGLE");
                 ScopeIO.Output(":DIG");
 
-                DutTxPosVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? " + cfgVar.GetVariable("DutTxPos")));
-                DutTxPosVBase = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? " + cfgVar.GetVariable("DutTxPos")));
-                DutTxNegVBase = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? " + cfgVar.GetVariable("DutTxNeg")));
+                DutTxPosVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? " + cfgVar.GetVariable("DutTxPos")), CultureInfo.InvariantCulture);
+                DutTxPosVBase = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? " + cfgVar.GetVariable("DutTxPos")), CultureInfo.InvariantCulture);
+                DutTxNegVBase = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? " + cfgVar.GetVariable("DutTxNeg")), CultureInfo.InvariantCulture);
 
                 // Rescales so the measured swing fills about 83% of the 8 divisions. For example,
                 // a 400 mV Vpp gives 0.06 V/div, i.e. 0.48 V full scale.
@@ -185,13 +186,13 @@ namespace Agilent.Velmevio.Apps.SATA2
                 ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":DISPLAY OFF");
                 ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":DISPLAY OFF");
                
-                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":SCAL " + DutTxVertScalePos);
-                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":OFFSET " + DutTxOffset);
+                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":SCAL " + DutTxVertScalePos.ToString(CultureInfo.InvariantCulture));
+                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":OFFSET " + DutTxOffset.ToString(CultureInfo.InvariantCulture));
 
                 // The negative leg gets the positive leg's scale and offset so both legs share one
                 // vertical setup before they are subtracted.
-                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":SCAL " + DutTxVertScalePos);
-                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":OFFSET " + DutTxOffset);
+                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":SCAL " + DutTxVertScalePos.ToString(CultureInfo.InvariantCulture));
+                ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":OFFSET " + DutTxOffset.ToString(CultureInfo.InvariantCulture));
 
                 ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":DISPLAY ON");
                 ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":DISPLAY ON");
@@ -200,7 +201,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 
 
-                DutTxPosVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? " + cfgVar.GetVariable("DutTxPos")));
+                DutTxPosVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? " + cfgVar.GetVariable("DutTxPos")), CultureInfo.InvariantCulture);
                 // A swing under 10 mV or the no-result sentinel means no out-of-band activity was
                 // captured. The outer catch turns this into a cancelled test.
                 if (DutTxPosVpp < 0.01 || DutTxPosVpp > IllegalValue)
@@ -222,17 +223,17 @@ namespace Agilent.Velmevio.Apps.SATA2
                
 
 
-                DutTriggerVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? Chan4"));
-                DutTriggerVmin = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? Chan4"));
-                DutTriggerVmax = Convert.ToDouble(ScopeIO.Query(":MEAS:VMAX? Chan4"));
+                DutTriggerVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? Chan4"), CultureInfo.InvariantCulture);
+                DutTriggerVmin = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? Chan4"), CultureInfo.InvariantCulture);
+                DutTriggerVmax = Convert.ToDouble(ScopeIO.Query(":MEAS:VMAX? Chan4"), CultureInfo.InvariantCulture);
                 // Gives channel 4 four times its swing as range, i.e. half a division per Vpp/8
                 // step, centred on the swing.
                 DutTriggerRange = (DutTriggerVpp * 4);
                 DutTriggerScale = DutTriggerRange / 8;
                 DutTriggerOffset = (DutTriggerVpp / 2) + DutTriggerVmin;
 
-                ScopeIO.Output(":CHAN4:RANGE " + DutTriggerRange);
-                ScopeIO.Output(":CHAN4:OFFSET " + DutTriggerOffset);
+                ScopeIO.Output(":CHAN4:RANGE " + DutTriggerRange.ToString(CultureInfo.InvariantCulture));
+                ScopeIO.Output(":CHAN4:OFFSET " + DutTriggerOffset.ToString(CultureInfo.InvariantCulture));
 
                 base.CheckForCancel();
                 ScopeIO.Output(":MEASURE:Scratch");
@@ -243,21 +244,21 @@ namespace Agilent.Velmevio.Apps.SATA2
                 ScopeIO.Output(":FUNC1:SUBT " + cfgVar.GetVariable("DutTxPos") + "," + cfgVar.GetVariable("DutTxNeg"));
                 ScopeIO.Output(":FUNC1:OFFSET 0");
                 ScopeIO.Output(":FUNC1:VERTICAL MANUAL");
-                ScopeIO.Output(":FUNC1:VERTICAL:RANGE " + (DutTxDiffRange));
+                ScopeIO.Output(":FUNC1:VERTICAL:RANGE " + (DutTxDiffRange).ToString(CultureInfo.InvariantCulture));
                 ScopeIO.Output(":FUNC1:DISPLAY ON");
                 ScopeIO.Output(":DIG");
 
-                DutTxDiffVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? Func1"));
-                DutTxDiffVmin = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? Func1"));
-                DutTxDiffVMax = Convert.ToDouble(ScopeIO.Query(":MEAS:VMAX? Func1"));
+                DutTxDiffVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? Func1"), CultureInfo.InvariantCulture);
+                DutTxDiffVmin = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? Func1"), CultureInfo.InvariantCulture);
+                DutTxDiffVMax = Convert.ToDouble(ScopeIO.Query(":MEAS:VMAX? Func1"), CultureInfo.InvariantCulture);
                 // Range is 1.3 × Vpp so the differential trace keeps about 15% headroom on each
                 // side once centred.
                 DutTxDiffRange = DutTxDiffVpp * 1.3;
                 DutTxDiffScale = DutTxDiffRange / 8;
                 DutTxDiffOffset = (DutTxDiffVpp / 2) + DutTxDiffVmin;
 
-                ScopeIO.Output(":FUNC1:RANGE " + DutTxDiffRange);
-                ScopeIO.Output(":FUNC1:OFFSET " + DutTxDiffOffset);
+                ScopeIO.Output(":FUNC1:RANGE " + DutTxDiffRange.ToString(CultureInfo.InvariantCulture));
+                ScopeIO.Output(":FUNC1:OFFSET " + DutTxDiffOffset.ToString(CultureInfo.InvariantCulture));
 
                 base.CheckForCancel();
                 ScopeIO.Output(":MEASURE:Scratch");
@@ -272,15 +273,15 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                 // No :DIG precedes this block, so these readings come from the record acquired for
                 // FUNC1.
-                DutTxDiffSquareVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? Func2"));
-                DutTxDiffSquareVmin = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? Func2"));
-                DutTxDiffSquareVMax = Convert.ToDouble(ScopeIO.Query(":MEAS:VMAX? Func2"));
+                DutTxDiffSquareVpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? Func2"), CultureInfo.InvariantCulture);
+                DutTxDiffSquareVmin = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? Func2"), CultureInfo.InvariantCulture);
+                DutTxDiffSquareVMax = Convert.ToDouble(ScopeIO.Query(":MEAS:VMAX? Func2"), CultureInfo.InvariantCulture);
                 // A 2.67× range puts the Vpp in about 3 of the 8 divisions.
                 DutTxDiffSquareRange = (DutTxDiffSquareVpp) * 2.67;
                 DutTxDiffSquareScale = DutTxDiffSquareRange / 8;
                 DutTxDiffSquareOffset = (DutTxDiffSquareVpp / 2) + DutTxDiffSquareVmin;
 
-                ScopeIO.Output(":FUNC2:RANGE " + DutTxDiffSquareRange);
+                ScopeIO.Output(":FUNC2:RANGE " + DutTxDiffSquareRange.ToString(CultureInfo.InvariantCulture));
 
                 base.CheckForCancel();
                 ScopeIO.Output(":MEASURE:Scratch");
@@ -293,14 +294,14 @@ namespace Agilent.Velmevio.Apps.SATA2
                 ScopeIO.Output(":FUNC3:VERTICAL MANUAL");
                 ScopeIO.Output(":FUNC3:DISPLAY ON");
 
-                DutTxDiffSquareLPF1Vpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? Func3"));
-                DutTxDiffSquareLPF1Vmin = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? Func3"));
-                DutTxDiffSquareLPF1VMax = Convert.ToDouble(ScopeIO.Query(":MEAS:VMAX? Func3"));
+                DutTxDiffSquareLPF1Vpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? Func3"), CultureInfo.InvariantCulture);
+                DutTxDiffSquareLPF1Vmin = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? Func3"), CultureInfo.InvariantCulture);
+                DutTxDiffSquareLPF1VMax = Convert.ToDouble(ScopeIO.Query(":MEAS:VMAX? Func3"), CultureInfo.InvariantCulture);
                 DutTxDiffSquareLPF1Range = (DutTxDiffSquareLPF1Vpp) * 2.67;
                 DutTxDiffSquareLPF1Scale = DutTxDiffSquareLPF1Range / 8;
                 DutTxDiffSquareLPF1Offset = (DutTxDiffSquareLPF1Vpp / 2) + DutTxDiffSquareLPF1Vmin;
 
-                ScopeIO.Output(":FUNC3:RANGE " + DutTxDiffSquareLPF1Range);
+                ScopeIO.Output(":FUNC3:RANGE " + DutTxDiffSquareLPF1Range.ToString(CultureInfo.InvariantCulture));
 
                 base.CheckForCancel();
                 ScopeIO.Output(":MEASURE:Scratch");
@@ -311,14 +312,14 @@ namespace Agilent.Velmevio.Apps.SATA2
                 ScopeIO.Output(":FUNC4:VERTICAL MANUAL");
                 ScopeIO.Output(":FUNC4:DISPLAY ON");
 
-                DutTxDiffSquareLPF2Vpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? Func4"));
-                DutTxDiffSquareLPF2Vmin = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? Func4"));
-                DutTxDiffSquareLPF2VMax = Convert.ToDouble(ScopeIO.Query(":MEAS:VMAX? Func4"));
+                DutTxDiffSquareLPF2Vpp = Convert.ToDouble(ScopeIO.Query(":MEAS:VPP? Func4"), CultureInfo.InvariantCulture);
+                DutTxDiffSquareLPF2Vmin = Convert.ToDouble(ScopeIO.Query(":MEAS:VMIN? Func4"), CultureInfo.InvariantCulture);
+                DutTxDiffSquareLPF2VMax = Convert.ToDouble(ScopeIO.Query(":MEAS:VMAX? Func4"), CultureInfo.InvariantCulture);
                 DutTxDiffSquareLPF2Range = (DutTxDiffSquareLPF2Vpp) * 2.67;
                 DutTxDiffSquareLPF2Scale = DutTxDiffSquareLPF2Range / 8;
                 DutTxDiffSquareLPF2Offset = (DutTxDiffSquareLPF2Vpp / 2) + DutTxDiffSquareLPF2Vmin;
 
-                ScopeIO.Output(":FUNC4:RANGE " + DutTxDiffSquareLPF2Range);
+                ScopeIO.Output(":FUNC4:RANGE " + DutTxDiffSquareLPF2Range.ToString(CultureInfo.InvariantCulture));
                 ScopeIO.Output(":MEASURE:Scratch");
                 ScopeIO.Output(":Func4:DISPLAY OFF");
 

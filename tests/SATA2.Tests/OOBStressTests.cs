@@ -58,7 +58,7 @@ namespace SATA2.Tests
 		/// </summary>
 		private static string DriveCominitAnswers(double vpp, int badAnswer, int badGap, double badWidth)
 		{
-			string vt = (0.27 * vpp).ToString();
+			string vt = (0.27 * vpp).ToString(CultureInfo.InvariantCulture);
 			Dictionary<string, List<string>> replies = new Dictionary<string, List<string>>();
 			double position = 1e-6;
 			for (int k = 0; position < 2e-3; k++)
@@ -190,22 +190,35 @@ namespace SATA2.Tests
 
 		// Job 50: amplitude stress of a drive at 0.25 V: DUT prompt (OK), setup with the ideal COMINIT stimulus at the
 		// generic 500 mV, manual test (the user picks Cancel = automated), then the COMINIT response detection over
-		// 2 ms of trigger periods, each answered with a good COMINIT.
-		[Fact]
-		public void Cust_OOBSignalDetectionThreshold_RunsSetupManualAndDetectionToPass()
+		// 2 ms of trigger periods, each answered with a good COMINIT. Under a comma-decimal culture the instruments
+		// still get and give dot decimals, and the plan's amplitude comes from a test variable.
+		[Theory]
+		[InlineData("en-US")]
+		[InlineData("de-DE")]
+		public void Cust_OOBSignalDetectionThreshold_RunsSetupManualAndDetectionToPass(string cultureName)
 		{
 			Setup(SetupReplies + DriveCominitAnswers(0.4, -1, 0, 0), "*IDN? => 81134A\n");
 			SetCfg("StartedNonOOBTest", "false", "DoneStartedNonOOBTestEqualsFalseResetDUTForOOB", "false",
 				"StartedOOBResponseDetectionSetup", "false", "OOBGapVThreshDetectionMode", "manual", "UserDebugMode", "False",
 				"GenericScopeVppDiffSettings", "500", "DutTxPos", "CHAN1", "DutTxNeg", "CHAN3", "OOBResTestBurstTol", "0",
 				"OOBResTestGapTol", "0", "VthreshDebugResponsetoInconsistent", "Disable", "OOBGapVthreshErrorMesssage", "old");
-			using (Answerer user = Answer("OK", "Cancel"))
+			Evaluator.Instance.SetVar("StressVampt", 0.25);
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo(cultureName);
+			try
 			{
-				Step<Cust_OOBSignalDetectionThreshold>("<Cust_OOBSignalDetectionThreshold attribDesiredScopeVampt=\"0.25\" " +
-					"attribOOBStimulus=\"COMINIT\" attribResponseReject=\"RESPONSE\" attribDevice=\"DRIVE\" attribUseAttenuator=\"false\" />")
-					.ImplementPerformStep();
-				Assert.Contains("Built In Selftest", user.Shown[0]);
-				Assert.Contains("DRIVE responded consistently to In-Specification COMINIT", user.Shown[1]);
+				using (Answerer user = Answer("OK", "Cancel"))
+				{
+					Step<Cust_OOBSignalDetectionThreshold>("<Cust_OOBSignalDetectionThreshold attribDesiredScopeVampt=\"%StressVampt%\" " +
+						"attribOOBStimulus=\"COMINIT\" attribResponseReject=\"RESPONSE\" attribDevice=\"DRIVE\" attribUseAttenuator=\"false\" />")
+						.ImplementPerformStep();
+					Assert.Contains("Built In Selftest", user.Shown[0]);
+					Assert.Contains("DRIVE responded consistently to In-Specification COMINIT", user.Shown[1]);
+				}
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
 			}
 			Assert.Equal(0, Var("OOBVThreshResponseRejectStatus"));
 			Assert.Equal(0.4, Var("tVoltVoltagePoint"));
@@ -216,7 +229,7 @@ namespace SATA2.Tests
 			Assert.Equal(new[] { "500mV", "500mV", "500mV", "250mV" }, Values(Pulsegen.Log, ":VOLT1"));
 			Assert.Equal(":ARM:STOP", Pulsegen.Log.Last());
 			Assert.Equal(98, Scope.Log.Count(c => c == ":MEASure:TVOLt? 0,+1,CHAN4"));
-			Assert.Contains(":MEASure:TVOLt? " + (0.27 * 0.4) + ",+6,FUNC4", Scope.Log);
+			Assert.Contains(":MEASure:TVOLt? 0.108,+6,FUNC4", Scope.Log);
 		}
 
 		// Job 51: gap stress with the ideal stimulus file, for a drive whose fourth COMINIT answer has a 400 ns
