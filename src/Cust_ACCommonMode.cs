@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Security.Cryptography;
 using AgilentATE.Framework;
 using MathWorksLib10;
@@ -30,10 +31,10 @@ namespace Agilent.Velmevio.Apps.SATA2
         {
             ScopeIO = AgilentATE.Framework.FW.IO.Scope;
             // Set vertical scale and offset of both transmitter channels
-            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":SCALe " + Eval.GetVar("DutTxPosScale"));
-            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":OFFSet " + Eval.GetVar("DutTxPosOffset"));
-            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":SCALe " + Eval.GetVar("DutTxPosScale"));
-            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":OFFSet " + Eval.GetVar("DutTxPosOffset"));
+            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":SCALe " + Eval.GetVar("DutTxPosScale").ToString(CultureInfo.InvariantCulture));
+            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":OFFSet " + Eval.GetVar("DutTxPosOffset").ToString(CultureInfo.InvariantCulture));
+            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":SCALe " + Eval.GetVar("DutTxPosScale").ToString(CultureInfo.InvariantCulture));
+            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":OFFSet " + Eval.GetVar("DutTxPosOffset").ToString(CultureInfo.InvariantCulture));
         }
 
         public void ACCommonModeMeasurement()
@@ -60,8 +61,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                 // of 0.
                 double RangeVar = (VMax - VMin) * 1.35;
                 double OffsetVar = ((VMax - VMin) / 2) + VMin;
-                ScopeIO.Output(":FUNC1:OFFSET " + OffsetVar);
-                ScopeIO.Output(":FUNC1:RANGE " + RangeVar);
+                ScopeIO.Output(":FUNC1:OFFSET " + OffsetVar.ToString(CultureInfo.InvariantCulture));
+                ScopeIO.Output(":FUNC1:RANGE " + RangeVar.ToString(CultureInfo.InvariantCulture));
 
                 // divide FUNC1 by two
                 ScopeIO.Output(":FUNC2:DIVide FUNC1,2.0");
@@ -81,8 +82,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                 VMin = Eval.GetVar("GetStatResult_mean");
                 double RangeVar1 = (VMax - VMin) * 1.35;
                 double OffsetVar1 = ((VMax - VMin) / 2) + VMin;
-                ScopeIO.Output(":FUNC2:OFFSET " + OffsetVar1);
-                ScopeIO.Output(":FUNC2:RANGE " + RangeVar1);
+                ScopeIO.Output(":FUNC2:OFFSET " + OffsetVar1.ToString(CultureInfo.InvariantCulture));
+                ScopeIO.Output(":FUNC2:RANGE " + RangeVar1.ToString(CultureInfo.InvariantCulture));
 
                 // low pass filter at 1.5 GHz to remove high frequency content
                 ScopeIO.Output(":FUNC3:LOWpass FUNC2,1.5E+9");
@@ -100,8 +101,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                 VMin = Eval.GetVar("GetStatResult_mean");
                 double RangeVar2 = (VMax - VMin) * 1.35;
                 double OffsetVar2 = ((VMax - VMin) / 2) + VMin;
-                ScopeIO.Output(":FUNC3:OFFSET " + OffsetVar2);
-                ScopeIO.Output(":FUNC3:RANGE " + RangeVar2);
+                ScopeIO.Output(":FUNC3:OFFSET " + OffsetVar2.ToString(CultureInfo.InvariantCulture));
+                ScopeIO.Output(":FUNC3:RANGE " + RangeVar2.ToString(CultureInfo.InvariantCulture));
 
                 ScopeIO.Output(":MEAS:CLEAR");
                 ScopeIO.Output(":MEASure:VPP FUNC3");

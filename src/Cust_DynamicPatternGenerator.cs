@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Xml;
@@ -699,7 +700,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 			// The string is rebuilt from empty, so a second call does not add a second header.
 			FullTestPatternReady = "";
 			FullTestPatternReady += "*RST\n";
-			FullTestPatternReady += ":FREQ " + PulseGeneratorFrequency + "Ghz\n";
+			FullTestPatternReady += ":FREQ " + PulseGeneratorFrequency.ToString(CultureInfo.InvariantCulture) + "Ghz\n";
 			FullTestPatternReady += ":DIG:SIGN:FORM NRZ\n";
 			FullTestPatternReady += ":FUNC:MOD1 DAT\n";
 			FullTestPatternReady += ":FUNC:MOD2 DAT\n";

@@ -2,6 +2,7 @@
 //	Cust_PreTriggerScaling: to verify pretrigger pulse scaling and offset
 // ----------------------------------------------------------------------------------
 using System;
+using System.Globalization;
 using TestStepLib.Steps;
 using TestStepLib;
 using AutomatedTestEngine;
@@ -77,7 +78,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 			//perform vertical scale
 			ScopeIO.Output(":"+cfgVar.GetVariable("DutTxPos")+":SCALE 200E-3");
 			ScopeIO.Output(":"+cfgVar.GetVariable("DutTxNeg")+":SCALE 200E-3");
-			dutPulseMeasureValue1 = Convert.ToDouble(ScopeIO.Query(":MEASURE:VPP? "+cfgVar.GetVariable("DutTxPos")+""));
+			dutPulseMeasureValue1 = Convert.ToDouble(ScopeIO.Query(":MEASURE:VPP? "+cfgVar.GetVariable("DutTxPos")+""), CultureInfo.InvariantCulture);
 			// Below 0.2 V peak-to-peak the signal is shown at 100 mV/div for resolution.
 			if(dutPulseMeasureValue1<0.2)
 			{

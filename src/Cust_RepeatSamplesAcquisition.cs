@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml.Serialization;
 
 using TestStepLib.Steps;
@@ -146,7 +147,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     // The timebase is set only when the evaluated attribute is exactly "true"; any
                     // other text leaves the scope's current range in place.
                     newTimeBase = OptimizedTimeBase(TimeBtwSamples, optimizedAcqPts);
-                    IODevice.Output(":TIMebase:RANGe " + newTimeBase);
+                    IODevice.Output(":TIMebase:RANGe " + newTimeBase.ToString(CultureInfo.InvariantCulture));
                 }
 
                 IODevice.Output(":ACQuire:POINts " + optimizedAcqPts);
@@ -171,7 +172,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     y = x;
                     // The seventh comma-separated field of the measurement results is read as the
                     // amplitude; a shorter reply throws, and the catch below cancels the test.
-                    x = Convert.ToDouble(STEResults[6]); // Vamp result
+                    x = Convert.ToDouble(STEResults[6], CultureInfo.InvariantCulture); // Vamp result
 
                     // 9.99999E+37 is how the scope reports a failed measurement; after more than
                     // 10 of them in a row, the loop ends without raising an error.

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading;
 using System.Resources;
 using System.Windows.Forms;
@@ -81,12 +82,12 @@ namespace Agilent.Velmevio.Apps.SATA2
             ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":DISPLAY OFF");
             ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":DISPLAY OFF");
 
-            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":SCALe " + Eval.GetVar("DutTxPosScale"));
-            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":OFFSet " + Eval.GetVar("DutTxPosOffset"));
+            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":SCALe " + Eval.GetVar("DutTxPosScale").ToString(CultureInfo.InvariantCulture));
+            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":OFFSet " + Eval.GetVar("DutTxPosOffset").ToString(CultureInfo.InvariantCulture));
             // The negative leg reuses the positive leg's scale and offset, so both histograms are
             // taken on the same vertical setup.
-            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":SCALe " + Eval.GetVar("DutTxPosScale"));
-            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":OFFSet " + Eval.GetVar("DutTxPosOffset"));
+            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":SCALe " + Eval.GetVar("DutTxPosScale").ToString(CultureInfo.InvariantCulture));
+            ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":OFFSet " + Eval.GetVar("DutTxPosOffset").ToString(CultureInfo.InvariantCulture));
 
             ScopeIO.Output(":ACQuire:SRATe 40G");
              // sampleSize is set only for HFTP or MFTP; any other pattern keeps whatever value an
@@ -100,7 +101,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 sampleSize = Convert.ToInt32(cfgVar.GetVariable("AmplitudeImbalanceSampleSizeMFTP"));
             }
             double numberOfPoints = Cust_Statics.RealTimeEyeNumberOfPointsRequirements(cfgVar.GetVariable("CurrentTestPattern"), sampleSize, Eval.GetVar("ScopeMaxSamplingRate"), Eval.GetVar("Nominal_DUT_DataRate"));
-            ScopeIO.Output(":ACQuire:POINts " + numberOfPoints);
+            ScopeIO.Output(":ACQuire:POINts " + numberOfPoints.ToString(CultureInfo.InvariantCulture));
 
             ScopeIO.Output(":TRIGger:EDGE:SOURce " + cfgVar.GetVariable("DutTxPos"));
             ScopeIO.Output(":TRIGger:EDGE:SLOPe POS");
@@ -131,7 +132,7 @@ namespace Agilent.Velmevio.Apps.SATA2
         {
             ScopeIO = FW.IO.Scope;
 
-            ScopeIO.Output(":MEASure:CLOCK:METHOD SOPLL, " + Eval.GetVar("Nominal_DUT_DataRate") + "," + cfgVar.GetVariable("JTF") + "," + cfgVar.GetVariable("DampingFactor"));
+            ScopeIO.Output(":MEASure:CLOCK:METHOD SOPLL, " + Eval.GetVar("Nominal_DUT_DataRate").ToString(CultureInfo.InvariantCulture) + "," + cfgVar.GetVariable("JTF") + "," + cfgVar.GetVariable("DampingFactor"));
             ScopeIO.Output(":DISPLAY:CGRADE ON");
 
             if (cfgVar.GetVariable("CurrentTestPattern") == "HFTP")
@@ -155,17 +156,17 @@ namespace Agilent.Velmevio.Apps.SATA2
             // The first histogram takes the upper mode, the second the lower mode; the
             // peak-to-peak amplitude is their difference.
             Cust_Statics.HistogramSetup("WAVEFORMS", "VERTICAL", 3, cfgVar.GetVariable("DutTxPos"), 1, 0, 0, 0);
-            TxPosModeHigh = Convert.ToDouble(ScopeIO.Query(":MEAS:HIST:MODE?"));
+            TxPosModeHigh = Convert.ToDouble(ScopeIO.Query(":MEAS:HIST:MODE?"), CultureInfo.InvariantCulture);
             Cust_Statics.HistogramSetup("WAVEFORMS", "VERTICAL", 3, cfgVar.GetVariable("DutTxPos"), 0, -1, 0, 0);
-            TxPosModeLow = Convert.ToDouble(ScopeIO.Query(":MEAS:HIST:MODE?"));
+            TxPosModeLow = Convert.ToDouble(ScopeIO.Query(":MEAS:HIST:MODE?"), CultureInfo.InvariantCulture);
 
             ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":DISPLAY OFF");
             ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":DISPLAY ON");
 
             Cust_Statics.HistogramSetup("WAVEFORMS", "VERTICAL", 3, cfgVar.GetVariable("DutTxNeg"), 1, 0, 0, 0);
-            TxNegModeHigh = Convert.ToDouble(ScopeIO.Query(":MEAS:HIST:MODE?"));
+            TxNegModeHigh = Convert.ToDouble(ScopeIO.Query(":MEAS:HIST:MODE?"), CultureInfo.InvariantCulture);
             Cust_Statics.HistogramSetup("WAVEFORMS", "VERTICAL", 3, cfgVar.GetVariable("DutTxNeg"), 0, -1, 0, 0);
-            TxNegModeLow = Convert.ToDouble(ScopeIO.Query(":MEAS:HIST:MODE?"));
+            TxNegModeLow = Convert.ToDouble(ScopeIO.Query(":MEAS:HIST:MODE?"), CultureInfo.InvariantCulture);
 
             ScopeIO.Output(":" + cfgVar.GetVariable("DutTxPos") + ":DISPLAY ON");
             ScopeIO.Output(":" + cfgVar.GetVariable("DutTxNeg") + ":DISPLAY ON");

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Serialization;
@@ -49,14 +50,14 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 				// The scope's mask-test run mode takes a whole waveform count.
 				sampleValue=System.Math.Round(sampleValue,0);
-				MyIO.Output(":MTEST:RUMode Waveforms,"+sampleValue);
+				MyIO.Output(":MTEST:RUMode Waveforms,"+sampleValue.ToString(CultureInfo.InvariantCulture));
 
 				MyIO.Output(":MTEST:STARt");
 
 
 
 				// Polls until the mask test has counted the requested number of waveforms.
-				while ((Convert.ToDouble(MyUtils.ReturnQuery(":MTESt:COUNt:WAVeforms?",MyIO))<sampleValue) && !cancelTest)
+				while ((Convert.ToDouble(MyUtils.ReturnQuery(":MTESt:COUNt:WAVeforms?",MyIO), CultureInfo.InvariantCulture)<sampleValue) && !cancelTest)
 				{
 					CheckForCancel();
 					System.Threading.Thread.Sleep(250);
@@ -100,7 +101,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 							}
 						}
 					}
-					curWF = Convert.ToDouble(MyUtils.ReturnQuery(":MTESt:COUNt:WAVeforms?",MyIO));
+					curWF = Convert.ToDouble(MyUtils.ReturnQuery(":MTESt:COUNt:WAVeforms?",MyIO), CultureInfo.InvariantCulture);
 					// Only real progress that stays within the target resets the stall counter.
 					if ((curWF>lastWF)&&(curWF<=sampleValue))
 					{

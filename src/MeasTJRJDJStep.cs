@@ -1,6 +1,7 @@
 namespace Agilent.Velmevio.Apps.SATA2
 {
     using System;
+    using System.Globalization;
     using System.Text.RegularExpressions;
     using System.Xml.Serialization;
     using TestStepLib;
@@ -83,8 +84,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                 // Any parse or index failure lands in the catch, leaves the result false and skips
                 // setting both variables.
-                base.Eval.SetVar("Jitter_TJ", Convert.ToDouble(messageSplit[1]));
-                base.Eval.SetVar("JItter_DJ", Convert.ToDouble(messageSplit[7]));
+                base.Eval.SetVar("Jitter_TJ", Convert.ToDouble(messageSplit[1], CultureInfo.InvariantCulture));
+                base.Eval.SetVar("JItter_DJ", Convert.ToDouble(messageSplit[7], CultureInfo.InvariantCulture));
 
                 bReturnVal = true;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml.Serialization;
 using TestStepLib;
 using AgtAppUtilClass;
@@ -53,8 +54,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                     // depth then goes back to AUTO.
                     ScopeIO.Output(":ACQuire:POINts 10050000");
 
-                    Sample_Rate = Convert.ToDouble(MyUtils.ReturnQuery(":ACQuire:SRATE?", ScopeIO));
-                    Mem_Dep = Convert.ToDouble(MyUtils.ReturnQuery("ACQuire:POINts?", ScopeIO));
+                    Sample_Rate = Convert.ToDouble(MyUtils.ReturnQuery(":ACQuire:SRATE?", ScopeIO), CultureInfo.InvariantCulture);
+                    Mem_Dep = Convert.ToDouble(MyUtils.ReturnQuery("ACQuire:POINts?", ScopeIO), CultureInfo.InvariantCulture);
 
                     //Set Min Time
                     Min_Time = 1.0 / Sample_Rate;

@@ -342,12 +342,23 @@ namespace SATA2.Tests
 			Assert.ThrowsAny<Exception>(() => Cust_Statics.MaskRunSampleSizeStepStatic(Evaluator.Instance, Test.Current, "10", "CHAN1", () => { }));
 		}
 
-		// Job 42
-		[Fact]
-		public void MeasTJRJDJStep_PublishesTotalAndDeterministicJitter()
+		// Job 42; the reply's dot decimals are read as such under a comma culture too.
+		[Theory]
+		[InlineData("en-US")]
+		[InlineData("de-DE")]
+		public void MeasTJRJDJStep_PublishesTotalAndDeterministicJitter(string culture)
 		{
 			Setup("*OPC? => 1\n:MEASure:RJDJ:ALL? => TJ(1E-12),2.51E-11,0,RJ(rms),1.2E-12,0,DJ(d-d),8.3E-12,0,PJ(rms),5E-13,0\n");
-			Assert.True(Step<MeasTJRJDJStep>("<MeasTJRJDJStep StepDescriptor=\"TJ = :MEASure:RJDJ:ALL?\" timeout=\"20000\" />").ImplementPerformStep());
+			CultureInfo old = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo(culture);
+			try
+			{
+				Assert.True(Step<MeasTJRJDJStep>("<MeasTJRJDJStep StepDescriptor=\"TJ = :MEASure:RJDJ:ALL?\" timeout=\"20000\" />").ImplementPerformStep());
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = old;
+			}
 			Assert.Equal(25.1, Var("Jitter_TJ") * 1e12, 9);
 			Assert.Equal(8.3, Var("JItter_DJ") * 1e12, 9);
 		}
