@@ -56,6 +56,18 @@ namespace SATA2.Tests
 			panel.FindForm().Close();
 		}
 
+		/// <summary>Stores a successful calibration of three targets, each reached at five times its level.</summary>
+		private static void SaveSuccessfulCalibration()
+		{
+			using (RegistryKey k = Registry.CurrentUser.CreateSubKey(CalKey))
+			{
+				k.SetValue("PulsegenCalStatus", "Success");
+				using (RegistryKey t = k.CreateSubKey("Target"))
+					foreach (double x in new[] { 0.21, 0.06, 0.04 })
+						t.SetValue(x.ToString(), (x * 5).ToString());
+			}
+		}
+
 		private static string Label(frmConfigureDevices dialog)
 		{
 			return Get<Label>(dialog, "lblPulsegenCalibration").Text;
@@ -96,17 +108,11 @@ namespace SATA2.Tests
 		{
 			Start(CalibrationScope().Replace("0,0,0,0.066,", "0,0,0," + secondVamp + ","), "*IDN? => Simulated 81134A,0,0,1.0\n*OPC? => +1\n");
 			SetCfg("DutTxPos", "CHAN1", "DutTxNeg", "CHAN3");
-			CultureInfo old = CultureInfo.CurrentCulture;
-			try
+			InCulture(culture, () =>
 			{
-				CultureInfo.CurrentCulture = new CultureInfo(culture);
 				using (Answer("OK"))
 					new Cust_CalibratePulsegen(false).StartCalibrationProc();
-			}
-			finally
-			{
-				CultureInfo.CurrentCulture = old;
-			}
+			});
 			Assert.Equal(status, RegValue("PulsegenCalStatus", CalKey));
 			Assert.Contains(":VOLT1 1.155", Pulsegen.Log);
 			Assert.Contains(":VOLT1 1.05", Pulsegen.Log);
@@ -172,13 +178,7 @@ namespace SATA2.Tests
 		public void Cust_CalInterpolation_DebugInterpolationFillsTheTableBetweenTheBoundaries()
 		{
 			Start("");
-			using (RegistryKey k = Registry.CurrentUser.CreateSubKey(CalKey))
-			{
-				k.SetValue("PulsegenCalStatus", "Success");
-				using (RegistryKey t = k.CreateSubKey("Target"))
-					foreach (double x in new[] { 0.21, 0.06, 0.04 })
-						t.SetValue(x.ToString(), (x * 5).ToString());
-			}
+			SaveSuccessfulCalibration();
 			Config.GetInstance().SetVariable("VthreshDebugResponsetoInconsistentSteps", "0.005");  // "5" mV in the options dialog
 			CalibrationCompleteEventArgs result = null;
 			Cust_CalInterpolation interpolation = new Cust_CalInterpolation();
@@ -209,13 +209,7 @@ namespace SATA2.Tests
 		public void Cust_CalInterpolation_RunsAgainOnFreshPointsAndFailsAfterAFailedCalibration()
 		{
 			Start("");
-			using (RegistryKey k = Registry.CurrentUser.CreateSubKey(CalKey))
-			{
-				k.SetValue("PulsegenCalStatus", "Success");
-				using (RegistryKey t = k.CreateSubKey("Target"))
-					foreach (double x in new[] { 0.21, 0.06, 0.04 })
-						t.SetValue(x.ToString(), (x * 5).ToString());
-			}
+			SaveSuccessfulCalibration();
 			CalibrationCompleteEventArgs result = null;
 			Cust_CalInterpolation interpolation = new Cust_CalInterpolation();
 			interpolation.InterpolateEventCompletion += (s, e) => result = e;

@@ -39,17 +39,8 @@ namespace SATA2.Tests
 			SimulatedInstrument.Reset();
 			StringWriter output = new StringWriter();
 			TestPlan plan = TestPlan.Load(Path.Combine(example, "plan.xml"));
-			CultureInfo old = CultureInfo.CurrentCulture;
-			CultureInfo.CurrentCulture = new CultureInfo(culture);
-			int status;
-			try
-			{
-				status = Program.RunPlan(plan, Program.Start(Path.Combine(example, "settings.txt"), plan, output), output);
-			}
-			finally
-			{
-				CultureInfo.CurrentCulture = old;
-			}
+			int status = -1;
+			InCulture(culture, () => status = Program.RunPlan(plan, Program.Start(Path.Combine(example, "settings.txt"), plan, output), output));
 
 			string text = output.ToString();
 			Assert.Equal(0, status);

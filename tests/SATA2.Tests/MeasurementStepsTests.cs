@@ -63,17 +63,8 @@ namespace SATA2.Tests
 		public void Cust_InfiniiscanOptSetup_SendsTheClockRecoveryWithDotDecimals(string method, string sent)
 		{
 			Setup("*OPT? => 001,EZJ,SWT\n:ISCan:MODE? => OFF\n:MEASure:CLOCk:METHod? => FIXED,AUTO\n");
-			CultureInfo old = CultureInfo.CurrentCulture;
-			try
-			{
-				CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-				Step<Cust_InfiniiscanOptSetup>("<Cust_InfiniiscanOptSetup attribTestPattern=\"HFTP\" attribInfiniiscanSerialSwitch=\"ON\" " +
-					"attribTriggerSource=\"CHAN1\" attribGeneration=\"Gen II\" attribMemoryDepth=\"2050000\" attribClockRecovery=\"" + method + "\" />").ImplementPerformStep();
-			}
-			finally
-			{
-				CultureInfo.CurrentCulture = old;
-			}
+			InCulture("de-DE", () => Step<Cust_InfiniiscanOptSetup>("<Cust_InfiniiscanOptSetup attribTestPattern=\"HFTP\" attribInfiniiscanSerialSwitch=\"ON\" " +
+				"attribTriggerSource=\"CHAN1\" attribGeneration=\"Gen II\" attribMemoryDepth=\"2050000\" attribClockRecovery=\"" + method + "\" />").ImplementPerformStep());
 			Assert.Equal(sent, Scope.GetSetting(":MEASure:CLOCk:METHod"));
 		}
 
@@ -349,16 +340,7 @@ namespace SATA2.Tests
 		public void MeasTJRJDJStep_PublishesTotalAndDeterministicJitter(string culture)
 		{
 			Setup("*OPC? => 1\n:MEASure:RJDJ:ALL? => TJ(1E-12),2.51E-11,0,RJ(rms),1.2E-12,0,DJ(d-d),8.3E-12,0,PJ(rms),5E-13,0\n");
-			CultureInfo old = CultureInfo.CurrentCulture;
-			CultureInfo.CurrentCulture = new CultureInfo(culture);
-			try
-			{
-				Assert.True(Step<MeasTJRJDJStep>("<MeasTJRJDJStep StepDescriptor=\"TJ = :MEASure:RJDJ:ALL?\" timeout=\"20000\" />").ImplementPerformStep());
-			}
-			finally
-			{
-				CultureInfo.CurrentCulture = old;
-			}
+			InCulture(culture, () => Assert.True(Step<MeasTJRJDJStep>("<MeasTJRJDJStep StepDescriptor=\"TJ = :MEASure:RJDJ:ALL?\" timeout=\"20000\" />").ImplementPerformStep()));
 			Assert.Equal(25.1, Var("Jitter_TJ") * 1e12, 9);
 			Assert.Equal(8.3, Var("JItter_DJ") * 1e12, 9);
 		}
@@ -378,16 +360,7 @@ namespace SATA2.Tests
 		public void ReadMeasurementWithTrialsStep_RetriesUntilTheValueIsValid(string culture)
 		{
 			Setup(":MEASure:VPP? CHAN1 => " + Invalid + " ; 0.45\n");
-			CultureInfo old = CultureInfo.CurrentCulture;
-			CultureInfo.CurrentCulture = new CultureInfo(culture);
-			try
-			{
-				Step<ReadMeasurementWithTrialsStep>("<ReadMeasurementWithTrialsStep querystring=\":MEASure:VPP? CHAN1\" basevariable=\"VppTx\" />").ImplementPerformStep();
-			}
-			finally
-			{
-				CultureInfo.CurrentCulture = old;
-			}
+			InCulture(culture, () => Step<ReadMeasurementWithTrialsStep>("<ReadMeasurementWithTrialsStep querystring=\":MEASure:VPP? CHAN1\" basevariable=\"VppTx\" />").ImplementPerformStep());
 			Assert.Equal(0.45, Var("VppTx"));
 			Assert.Equal(2, Count(":MEASure:VPP? CHAN1"));
 		}
@@ -434,16 +407,7 @@ namespace SATA2.Tests
 		public void RepeatCount_KeepsDotDecimalsUnderACommaCulture()
 		{
 			Setup(":HISTogram:MODE? => WAVeforms\n:MEAS:HIST:HITS? => " + Invalid + " ; 1 ; 2\n");
-			CultureInfo old = CultureInfo.CurrentCulture;
-			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-			try
-			{
-				Step<RepeatCount>("<RepeatCount RepCount=\"500\" ChangeSetting=\"true\" DataRate=\"1.5E+9\" MemoryDepth=\"7000\" />").ImplementPerformStep();
-			}
-			finally
-			{
-				CultureInfo.CurrentCulture = old;
-			}
+			InCulture("de-DE", () => Step<RepeatCount>("<RepeatCount RepCount=\"500\" ChangeSetting=\"true\" DataRate=\"1.5E+9\" MemoryDepth=\"7000\" />").ImplementPerformStep());
 			Assert.Equal(7000 * 25e-12 * 1.02, Num(":TIMebase:RANGe"), 15);
 			Assert.Equal(3, Count(":DIG"));
 		}

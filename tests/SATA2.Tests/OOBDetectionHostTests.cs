@@ -319,17 +319,7 @@ namespace SATA2.Tests
 		public void Cust_OOBHostCOMWAKERejectionDetection_SendsAndReadsDotDecimalsUnderCommaCulture()
 		{
 			string replies = TriggerWalk(Periodic(30e-6, k => Gaps(Comwake)), 15e-6, 1e-6, "+1 -1 T " + SixBursts + " +7 -7");
-			CultureInfo culture = CultureInfo.CurrentCulture;
-			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-			try
-			{
-				var step = Run(new Cust_OOBHostCOMWAKERejectionDetection(Vpp, "COMWAKE"), replies);
-				Assert.Equal(0, step.OOBRejectStatus);
-			}
-			finally
-			{
-				CultureInfo.CurrentCulture = culture;
-			}
+			InCulture("de-DE", () => Assert.Equal(0, Run(new Cust_OOBHostCOMWAKERejectionDetection(Vpp, "COMWAKE"), replies).OOBRejectStatus));
 			Assert.Contains(":MEASure:TVOLt? 0.108,+1,FUNC4", Scope.Log);
 			Assert.Contains(":TIMebase:POSition " + (30e-6 - 5e-9 + 300e-9).ToString(CultureInfo.InvariantCulture), Scope.Log);
 		}

@@ -215,9 +215,7 @@ namespace SATA2.Tests
 				"GenericScopeVppDiffSettings", "500", "DutTxPos", "CHAN1", "DutTxNeg", "CHAN3", "OOBResTestBurstTol", "0",
 				"OOBResTestGapTol", "0", "VthreshDebugResponsetoInconsistent", "Disable", "OOBGapVthreshErrorMesssage", "old");
 			Evaluator.Instance.SetVar("StressVampt", 0.25);
-			CultureInfo culture = CultureInfo.CurrentCulture;
-			CultureInfo.CurrentCulture = new CultureInfo(cultureName);
-			try
+			InCulture(cultureName, () =>
 			{
 				using (Answerer user = Answer("OK", "Cancel"))
 				{
@@ -227,11 +225,7 @@ namespace SATA2.Tests
 					Assert.Contains("Built In Selftest", user.Shown[0]);
 					Assert.Contains("DRIVE responded consistently to In-Specification COMINIT", user.Shown[1]);
 				}
-			}
-			finally
-			{
-				CultureInfo.CurrentCulture = culture;
-			}
+			});
 			Assert.Equal(0, Var("OOBVThreshResponseRejectStatus"));
 			Assert.Equal(0.4, Var("tVoltVoltagePoint"));
 			Assert.Equal(30720, Var("CurrentTriggerOutDivisor"));

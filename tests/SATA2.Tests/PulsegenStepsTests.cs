@@ -42,16 +42,7 @@ namespace SATA2.Tests
 		{
 			Setup(":MEAS:VPP? CHAN1 => 0.45 ; 0.41 ; 0.30 ; 0.38 ; 0.41 ; 0.395 ; 0.4025 ; 0.39875 ; 0.400625",
 				":SOUR:VOLT1:AMPL? => 0.22");
-			CultureInfo old = CultureInfo.CurrentCulture;
-			try
-			{
-				CultureInfo.CurrentCulture = new CultureInfo(culture);
-				Step<CalibratePulseLevelStep>("<CalibratePulseLevelStep VoltageLevel=\"" + level + "\" ActiveChannel=\"CHAN1\" DeviceName=\"pulsegen\" />").ImplementPerformStep();
-			}
-			finally
-			{
-				CultureInfo.CurrentCulture = old;
-			}
+			InCulture(culture, () => Step<CalibratePulseLevelStep>("<CalibratePulseLevelStep VoltageLevel=\"" + level + "\" ActiveChannel=\"CHAN1\" DeviceName=\"pulsegen\" />").ImplementPerformStep());
 			Assert.Equal(0.2003125, double.Parse(Pulsegen.GetSetting(":SOUR:VOLT1:AMPL"), CultureInfo.InvariantCulture), 6);
 			Assert.Equal(Pulsegen.GetSetting(":SOUR:VOLT1:AMPL"), Pulsegen.GetSetting(":SOUR:VOLT2:AMPL"));
 			Assert.Equal(9, Scope.Log.Count(c => c == ":MEAS:VPP? CHAN1"));

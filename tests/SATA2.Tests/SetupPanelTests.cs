@@ -318,21 +318,15 @@ namespace SATA2.Tests
 		{
 			Setup("", ":SOUR:VOLT1:AMPL? => 0.4\n");
 			Sicl scope = FW.IO.Scope, pulsegen = FW.IO.GetConnection("pulsegen");
-			CultureInfo culture = CultureInfo.CurrentCulture;
-			try
+			InCulture("de-DE", () =>
 			{
-				CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 				using (frmFineTunePulseGenAmpl window = new frmFineTunePulseGenAmpl(ref scope, ref pulsegen))
 				{
 					window.Show();
 					Get<Button>(window, "cmdIncrease").PerformClick();
 					Get<Button>(window, "cmdDecrease").PerformClick();
 				}
-			}
-			finally
-			{
-				CultureInfo.CurrentCulture = culture;
-			}
+			});
 			Assert.Equal(new[] { ":SOUR:VOLT1:AMPL?", ":SOUR:VOLT1:AMPL 0.401", ":SOUR:VOLT2:AMPL 0.401", ":SOUR:VOLT1:AMPL 0.4", ":SOUR:VOLT2:AMPL 0.4" },
 				Pulsegen.Log);
 		}

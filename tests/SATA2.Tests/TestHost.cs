@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -64,6 +65,21 @@ namespace SATA2.Tests
 		{
 			for (int i = 0; i < nameValues.Length; i += 2)
 				Config.GetInstance().SetVariable(nameValues[i], nameValues[i + 1]);
+		}
+
+		/// <summary>Runs the action with the named culture as the test thread's current culture, then restores it.</summary>
+		public static void InCulture(string name, Action action)
+		{
+			CultureInfo old = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo(name);
+			try
+			{
+				action();
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = old;
+			}
 		}
 
 		public static double Var(string name)
