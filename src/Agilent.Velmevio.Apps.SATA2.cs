@@ -45,6 +45,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             key.SetValue("LastY", mForm.Location.Y);
             key.SetValue("LastH", mForm.Height);
             key.SetValue("LastW", mForm.Width); 
+            key.Close();
         }
 
         //GetKeyName - Generates the name of the key in the registry section
@@ -130,6 +131,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                         mForm.Location = new Point(DefaultX,DefaultY);
                     }
                 }
+                key.Close();
                 Console.WriteLine("Restoring Form (" + 
                     mForm.Name + ") Position to : " + mForm.Location);
                 mForm.Update();

@@ -208,8 +208,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                     decimal pulsegenCurrentFrequencyInSearchRange = PulseGeneratorFrequency + PulseGeneratorTrigSearchRangeInFreq;
                     decimal pulsegenCurrentFrequency = PulseGeneratorFrequency;
                     // Each VerifyTrigger call can take several seconds, and it leaves
-                    // isTriggerRegistered true once a trigger is found. The sweep only goes upward
-                    // and stops at the edge of the range even when no trigger is found.
+                    // isTriggerRegistered true once a trigger is found. The sweep only goes upward;
+                    // reaching the edge of the range without a trigger cancels the test.
                     while (pulsegenCurrentFrequency < pulsegenCurrentFrequencyInSearchRange && VerifyTrigger() == false)
                     {
                         RepeatPulsegenFire(ref PulseIO);
@@ -218,6 +218,10 @@ namespace Agilent.Velmevio.Apps.SATA2
                         PulseIO.Output(":FREQ " + pulsegenCurrentFrequency.ToString(CultureInfo.InvariantCulture) + "Hz");
                         PulseIO.Output(":ARM:Stop");
                         PulseIO.Output(":ARM:Start");
+                    }
+                    if (isTriggerRegistered == false)
+                    {
+                        throw new TriggerNotFoundException("From Cust_AttemptTriggerSearch->AttemptTriggerSearch: Trigger Not Found. Test will be cancelled.");
                     }
                     currentPulsegenFrequency = pulsegenCurrentFrequency;
                 }

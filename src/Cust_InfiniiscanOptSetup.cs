@@ -186,9 +186,9 @@ namespace Agilent.Velmevio.Apps.SATA2
             }
             catch (Exception except)
             {
-                // Errors are reported and swallowed, so the caller goes on and enables the serial
-                // trigger even if clock recovery was not set.
-                UserMsg.Tell("Error thrown: \n" + except.Message + "\nfrom Cust_InfiniiscanOptSetup->ClockRecoverySettings", UserMsg.EMsgType.Error); 	
+                // Rethrown so the caller reports it and cancels the test instead of enabling the
+                // serial trigger without clock recovery.
+                throw new Exception("Error thrown: \n" + except.Message + "\nfrom Cust_InfiniiscanOptSetup->ClockRecoverySettings");
             }
         }
         // End of ClockRecoverySettings

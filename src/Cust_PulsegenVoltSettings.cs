@@ -147,13 +147,19 @@ namespace Agilent.Velmevio.Apps.SATA2
                 {
                     foreach (KeyValuePair<double, double> kspairs in Globals.PulsegenCalValueStatic)
                     {
-                        // Keys are matched through their default string form, so the target text
-                        // must be formatted the same way. If nothing matches, the value left from
-                        // the previous call is returned with a "Success" status.
-                        if (kspairs.Key.ToString() == targetScopeVamp)
+                        // Keys are matched by value, so "0.210" finds the key 0.21.
+                        if (kspairs.Key == Convert.ToDouble(targetScopeVamp))
                         {
                             pulsegenCalExtractValue = Globals.PulsegenCalValueStatic[kspairs.Key];
                         }
+                    }
+                    // A target with no calibrated value fails rather than returning the value
+                    // left from the previous call.
+                    if (!Globals.PulsegenCalValueStatic.ContainsKey(Convert.ToDouble(targetScopeVamp)))
+                    {
+                        pulsegenCalExtractStatus = "Failed";
+                        pulsegenCalExtractValue = -1;
+                        throw (new CalibrationFailureException("No pulse generator calibration value for " + targetScopeVamp + ". Please run the automated pulse generator calibration process again."));
                     }
                     pulsegenCalExtractStatus = "Success";
                 }

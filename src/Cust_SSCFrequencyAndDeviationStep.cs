@@ -273,9 +273,9 @@ namespace Agilent.Velmevio.Apps.SATA2
 					{
 						break;
 					}
-					// Each pass asks for only the remaining samples. OptimizedTimeBase clamps the
-					// time base to scope memory, but the point count sent here is not clamped.
-					optimizedAcqPts = ((int)neededSamples);
+					// Each pass asks for only the remaining samples, clamped to scope memory like
+					// the first setting above.
+					optimizedAcqPts = (int)Math.Min(neededSamples, this.scopeMaxMemory);
 					ScopeIO.Output(":ACQuire:POINts " + optimizedAcqPts);
 					optimizedNewTimeBase = OptimizedTimeBase(timeBtwSamples, optimizedAcqPts);
 					ScopeIO.Output(":TIMebase:RANGe " + optimizedNewTimeBase.ToString(CultureInfo.InvariantCulture));

@@ -365,9 +365,9 @@ namespace Agilent.Velmevio.Apps.SATA2
 
               foreach (KeyValuePair<Double, Double> entry in Globals.PulsegenCalValueStatic)
               {
-                 // Matches by the key's string form, so "0.04" matches but "0.040" does not;
-                 // returns 0 when no key matches.
-                 if (entry.Key.ToString() == targetScopeVamp)
+                 // Matches by value, so "0.04" and "0.040" both match; returns 0 when no key
+                 // matches.
+                 if (entry.Key == Convert.ToDouble(targetScopeVamp))
                   {
                      pulsegenCmnd = entry.Value;
                   }

@@ -351,8 +351,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 
             catch (Exception _exception)
             {
-                UserMsg.Tell("Error thrown: \n" + _exception.Message + "\nfrom Cust_TxDifferentialSkewTest->SpecialGetStatFunc", UserMsg.EMsgType.msgStop);
-                Test.CancelTest();
+                // Rethrown so the caller reports it, cancels the test and publishes no skew.
+                throw new Exception("Error thrown: \n" + _exception.Message + "\nfrom Cust_TxDifferentialSkewTest->SpecialGetStatFunc");
             }
         }
 

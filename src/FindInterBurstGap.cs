@@ -341,7 +341,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                         }
 
                         //Subtract 20 Edges from Falling Edge. Subtract 20 edges only if it is not the second burst.
-                        NumberOfEdge = PreviousRisingEdgeNo - 20;
+                        NumberOfEdge = PreviousFallingEdgeNo - 20;
                         if (i == 0)
                             NumberOfEdge = 20;
 

@@ -43,7 +43,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 		int genericPulsegenVpp=0;                           // User set Vpp Values
 		double DutTxDiffSquareLPF2VppSetup;					// Output of the From Cust_OOBRespondDetectionSetup-Setup
-		double OOBResponseRejectStatus;						// Output to determine if the designated test has passed
+		double OOBResponseRejectStatus = 1;					// Output to determine if the designated test has passed; 1 (fail) until a detection runs
 		#endregion
 		#region OOB Test Step Objects
 
