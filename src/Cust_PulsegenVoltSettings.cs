@@ -145,17 +145,18 @@ namespace Agilent.Velmevio.Apps.SATA2
             {
                 if (cfgVar.GetVariable("PulsegenCalibrationStatus") == "Success")
                 {
+                    // Keys are matched by value, so "0.210" finds the key 0.21.
+                    double target = Convert.ToDouble(targetScopeVamp);
                     foreach (KeyValuePair<double, double> kspairs in Globals.PulsegenCalValueStatic)
                     {
-                        // Keys are matched by value, so "0.210" finds the key 0.21.
-                        if (kspairs.Key == Convert.ToDouble(targetScopeVamp))
+                        if (kspairs.Key == target)
                         {
                             pulsegenCalExtractValue = Globals.PulsegenCalValueStatic[kspairs.Key];
                         }
                     }
                     // A target with no calibrated value fails rather than returning the value
                     // left from the previous call.
-                    if (!Globals.PulsegenCalValueStatic.ContainsKey(Convert.ToDouble(targetScopeVamp)))
+                    if (!Globals.PulsegenCalValueStatic.ContainsKey(target))
                     {
                         pulsegenCalExtractStatus = "Failed";
                         pulsegenCalExtractValue = -1;
