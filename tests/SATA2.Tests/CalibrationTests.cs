@@ -29,6 +29,16 @@ namespace SATA2.Tests
 				":MEAS:VMIN? CHAN3 => -0.2\n:MEAS:VPP? FUNC4 => 0.2\n:MEAS:VMIN? FUNC4 => -0.1\n:MEAS:VMAX? FUNC4 => 0.1\n:MEAS:RES? => " + res + "\n";
 		}
 
+		/// <summary>In the Configure Devices dialog: the generator at localhost, Calibrate, and the options accepted.</summary>
+		private static frmConfigureDevices StartCalibration(User u)
+		{
+			frmConfigureDevices dialog = u.Next<frmConfigureDevices>();
+			u.Do(dialog, () => Get<TextBox>(dialog, "txtIPAddress").Text = "localhost");
+			u.Click(dialog, "btnCalibratePulsegen");
+			u.Click(u.Next<CalibrationOptionsDialog>(), "CalOptionsOK");
+			return dialog;
+		}
+
 		/// <summary>
 		/// The example host's panel window opened with a plan that names the legs (issue 14 item 2), the pulse generator
 		/// chosen, Configure Devices opened by its button while the user works it.
@@ -41,10 +51,7 @@ namespace SATA2.Tests
 			Choose(panel, "optPulseGen", "Yes");
 			using (User user = new User(u =>
 			{
-				frmConfigureDevices dialog = u.Next<frmConfigureDevices>();
-				u.Do(dialog, () => Get<TextBox>(dialog, "txtIPAddress").Text = "localhost");
-				u.Click(dialog, "btnCalibratePulsegen");
-				u.Click(u.Next<CalibrationOptionsDialog>(), "CalOptionsOK");
+				frmConfigureDevices dialog = StartCalibration(u);
 				u.Until(() => Get<Button>(dialog, "btnCalibratePulsegen").Text == "Abort");
 				afterStart(u, dialog);
 				u.Click(dialog, "btnClose");
@@ -154,10 +161,7 @@ namespace SATA2.Tests
 			Choose(panel, "optPulseGen", "Yes");
 			using (User user = new User(u =>
 			{
-				frmConfigureDevices dialog = u.Next<frmConfigureDevices>();
-				u.Do(dialog, () => Get<TextBox>(dialog, "txtIPAddress").Text = "localhost");
-				u.Click(dialog, "btnCalibratePulsegen");
-				u.Click(u.Next<CalibrationOptionsDialog>(), "CalOptionsOK");
+				frmConfigureDevices dialog = StartCalibration(u);
 				Form error = u.Next<Form>(f => f.GetType().Name == "MessageBoxForm");
 				u.Do(error, error.Close);
 				u.Until(() => Label(dialog) == "Pulsegen Verification Failed, Calibration Aborted");
