@@ -49,7 +49,7 @@ namespace Agilent.Velmevio.Apps.SATA2
         /// </summary>
         static string originalInfiniiscanMode = "";
         static string originalClockRecoveryMethod = "";
-        string originalMemoryDepth = "";
+        static string originalMemoryDepth = "";
         //External I/O Resource
         AgtAppUtilClass.Sicl ScopeIO;
         //Constructor
@@ -301,6 +301,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     // The clock method is saved before ClockRecoverySettings changes it so
                     // "RECOVERY" can send it back verbatim.
                     originalClockRecoveryMethod = ScopeIO.Query(":measure:clock:method?");
+                    originalMemoryDepth = ScopeIO.Query(":ACQuire:POINts?");
                     //Set-up the clock recovery to current Gen
                     ClockRecoverySettings();
                     //Set the memory depth
@@ -330,6 +331,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     // The saved query replies are sent back unchanged, including any trailing
                     // newline they carry.
                     ScopeIO.Output(":MEASure:CLOCK:METHOD " + originalClockRecoveryMethod);
+                    ScopeIO.Output(":ACQuire:POINts " + originalMemoryDepth);
                 }
             }
             catch (Exception except)

@@ -383,8 +383,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 				Eval.SetVar("SSCVmaxMean", SSCVmaxMean);
 				Eval.SetVar("SSCVminMean", SSCVminMean);
 				Eval.SetVar("SSCFrequencyMean", SSCFrequencyMean);
-				// The cycle total reported by the scope is exported rather than the number of
-				// stored readings.
+				// The cycle total reported by the scope (one a marker reading in manual mode) is
+				// exported rather than the number of stored readings.
 				Eval.SetVar("SSCCycles", (double)SSCFrequencyNumberOfMeas);
 			}
 			catch (System.Exception e)
@@ -577,6 +577,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 						this.SSCFrequency[this.SSCFrequencyCounter] = 1/ax2mBx2;
 					}
 					this.SSCFrequencyCounter ++;
+					this.SSCFrequencyNumberOfMeas ++;
 					PercentComplete = ((double)(this.SSCFrequencyCounter)*1/this.NumberofSSCCyclesNeeded);
 				}
 			}

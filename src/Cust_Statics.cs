@@ -425,9 +425,6 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                         calDbgIntrplValKey.Close();
 
-                        //Close the registy keys we no longer need
-                        calDbgIntrplKey.Close();
-
                         //Replace the calibration values with the interpolated values read from the registry.
                         Globals.PulsegenCalValueStatic = interpolatedEntries;
                     }
@@ -439,8 +436,9 @@ namespace Agilent.Velmevio.Apps.SATA2
                     cfgVar.SetVariable("PulsegenCalibrationStatus", "Failed");
                     cfgVar.SetVariable("DebugCalibrationAndInterpolationStatus", "Failed");
                     cfgVar.SetVariable("VthreshDebugResponsetoInconsistentSteps", "null");             
-                    calDbgIntrplKey.Close();
                 }
+                //Close the registy keys we no longer need
+                calDbgIntrplKey.Close();
                 calDataKey.Close();
             }
             else if ((calDbgIntrplKey == null) && (calDataKey != null))
@@ -472,14 +470,13 @@ namespace Agilent.Velmevio.Apps.SATA2
                     // Called outside the null check, so a null key throws here.
                     regPulsegenTargetKey.Close();
 
-                    //Close the registy keys we no longer need
-                    calDataKey.Close();
-
                 }
                 else if (regPulsegenStatus == "Failed")
                 {
                     cfgVar.SetVariable("PulsegenCalibrationStatus", "Failed");
                 }
+                //Close the registy keys we no longer need
+                calDataKey.Close();
                 // These are reset after either status, overwriting the values just set in the
                 // success case.
                 cfgVar.SetVariable("DebugCalibrationAndInterpolationStatus", "null");

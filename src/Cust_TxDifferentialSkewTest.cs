@@ -242,9 +242,9 @@ namespace Agilent.Velmevio.Apps.SATA2
                 ScopeIO.Output(":MEASure:DEFine DELTatime,RISING,1,MIDDLE,FALLING,1,MIDDLE");
                 // The two delta-time measurements pair the rising and falling edges of the two
                 // channels, so each leg's opposite transitions are compared.
-                ScopeIO.Output(":MEASure:DELTatime channel1,channel3");
+                ScopeIO.Output(":MEASure:DELTatime " + cfgVar.GetVariable("DutTxPos") + "," + cfgVar.GetVariable("DutTxNeg"));
                 ScopeIO.Output(":MEASure:DEFine DELTatime,FALLING,2,MIDDLE,RISING,2,MIDDLE");
-                ScopeIO.Output(":MEASure:DELTatime channel1,channel3");
+                ScopeIO.Output(":MEASure:DELTatime " + cfgVar.GetVariable("DutTxPos") + "," + cfgVar.GetVariable("DutTxNeg"));
 
                 Cust_Statics.MaskRunSampleSizeStepStatic(this.Evaluator, Test, cfgVar.GetVariable("DifferentialSkew_SampleSize"), cfgVar.GetVariable("DutTxPos"), new Cust_Statics.Thresh(ThresholdSettings));
             }
@@ -266,9 +266,9 @@ namespace Agilent.Velmevio.Apps.SATA2
                 ScopeIO.Output(":ACQuire:SRATe 40G");
                 ScopeIO.Output(":ACQuire:POINts 200");
                 ScopeIO.Output(":MEASure:DEFine DELTatime,RISING,1,MIDDLE,FALLING,1,MIDDLE");
-                ScopeIO.Output(":MEASure:DELTatime channel1,channel3");
+                ScopeIO.Output(":MEASure:DELTatime " + cfgVar.GetVariable("DutTxPos") + "," + cfgVar.GetVariable("DutTxNeg"));
                 ScopeIO.Output(":MEASure:DEFine DELTatime,FALLING,2,MIDDLE,RISING,2,MIDDLE");
-                ScopeIO.Output(":MEASure:DELTatime channel1,channel3");
+                ScopeIO.Output(":MEASure:DELTatime " + cfgVar.GetVariable("DutTxPos") + "," + cfgVar.GetVariable("DutTxNeg"));
 
                 int i = 0;
                 double TempFromFlightTimeMid2Rise1 = 0;

@@ -272,11 +272,11 @@ namespace Agilent.Velmevio.Apps.SATA2
             // Need to update registry so Velmevio apps gets the know about this instrument
             // Velmevio Apps do not handle other than one SATA so
             System.String keyName = "SOFTWARE\\Agilent\\Velmevio Apps\\SATA";
-            // This key is never closed here; mHandleSettingChange later writes the same values
-            // again through its own key.
+            // mHandleSettingChange later writes the same values again through its own key.
             Microsoft.Win32.RegistryKey Key = OpenCreateKey(keyName);
             Key.SetValue("IpAddress", txtIPAddress);
             Key.SetValue("AddressMode", AddressMode.IpAddress.ToString());
+            Key.Close();
             m_PulseGenStatus = "false";
             GetIDN();
             // "UsePG" is TRUE only when the connection test succeeded.
@@ -305,6 +305,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             Microsoft.Win32.RegistryKey Key = OpenCreateKey(keyName);
             Key.SetValue("SiclAddress", txtSICLAddress);
             Key.SetValue("AddressMode", AddressMode.SiclAddress.ToString());
+            Key.Close();
             m_PulseGenStatus = "false";
             GetIDN();
             TestStepLib.Config.GetInstance().SetVariable("UsePG", m_PulseGenStatus == "true" ? "TRUE" : "FALSE", true);            

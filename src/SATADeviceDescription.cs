@@ -1249,6 +1249,7 @@ namespace Agilent.Velmevio.Apps.SATA2
           string ipaddress = Convert.ToString(rootKey.GetValue("IpAddress", ""));
           string siclAddress = Convert.ToString(rootKey.GetValue("SiclAddress", ""));
           string mode = Convert.ToString(rootKey.GetValue("AddressMode", ""));
+          rootKey.Close();
 
           // In IP mode only the IP address counts. Any other mode, including a missing one, is
           // judged by the SICL address alone.

@@ -121,7 +121,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 				siclScope.Output(":MEAS:CLEAR");
 				//allow  trigger to be described by another step
 				siclScope.Output(":Trigger:Sweep " + oTriggerSweep);
-				} catch (Exception _exception) { bPerformStepInit = false; UserMsg.Tell("Errors occurred when performing Vertical Scale for " + nActiveChannel + "\n" + _exception.Message, UserMsg.EMsgType.msgStop); Test.CancelTest(); }
+				} catch (Exception _exception) { bPerformStepInit = false; UserMsg.Tell("Errors occurred when performing Vertical Scale for " + nActiveChannel + "\n" + _exception.Message, UserMsg.EMsgType.msgStop); Test.CancelTest(); siclScope.Output(":Trigger:Sweep " + oTriggerSweep); }
             } catch (Sicl.SiclIOException _exception) {
 		    // I/O failures are only shown to the user; the step then returns false.
 		    MessageBox.Show("Error Sending Commands to device.\nError: " + _exception.Message, "Error");

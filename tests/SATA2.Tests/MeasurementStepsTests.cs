@@ -38,7 +38,7 @@ namespace SATA2.Tests
 		[Fact]
 		public void Cust_InfiniiscanOptSetup_OnSetsSerialTriggerAndRecoveryRestoresTheBackups()
 		{
-			Setup("*OPT? => 001,EZJ,SWT\n:ISCan:MODE? => OFF\n:MEASure:CLOCk:METHod? => FIXED,AUTO\n");
+			Setup("*OPT? => 001,EZJ,SWT\n:ISCan:MODE? => OFF\n:MEASure:CLOCk:METHod? => FIXED,AUTO\n:ACQuire:POINts? => 1000000\n");
 			Cust_InfiniiscanOptSetup step = Step<Cust_InfiniiscanOptSetup>("<Cust_InfiniiscanOptSetup attribTestPattern=\"HFTP\" " +
 				"attribInfiniiscanSerialSwitch=\"ON\" attribTriggerSource=\"CHAN3\" attribGeneration=\"Gen II\" " +
 				"attribMemoryDepth=\"2050000\" attribClockRecovery=\"CONST\" />");
@@ -62,7 +62,7 @@ namespace SATA2.Tests
 		[InlineData("CONST", "fixed,semi,3000000000.0")]
 		public void Cust_InfiniiscanOptSetup_SendsTheClockRecoveryWithDotDecimals(string method, string sent)
 		{
-			Setup("*OPT? => 001,EZJ,SWT\n:ISCan:MODE? => OFF\n:MEASure:CLOCk:METHod? => FIXED,AUTO\n");
+			Setup("*OPT? => 001,EZJ,SWT\n:ISCan:MODE? => OFF\n:MEASure:CLOCk:METHod? => FIXED,AUTO\n:ACQuire:POINts? => 1000000\n");
 			InCulture("de-DE", () => Step<Cust_InfiniiscanOptSetup>("<Cust_InfiniiscanOptSetup attribTestPattern=\"HFTP\" attribInfiniiscanSerialSwitch=\"ON\" " +
 				"attribTriggerSource=\"CHAN1\" attribGeneration=\"Gen II\" attribMemoryDepth=\"2050000\" attribClockRecovery=\"" + method + "\" />").ImplementPerformStep());
 			Assert.Equal(sent, Scope.GetSetting(":MEASure:CLOCk:METHod"));
