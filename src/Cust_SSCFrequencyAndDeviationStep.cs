@@ -383,8 +383,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 				Eval.SetVar("SSCVmaxMean", SSCVmaxMean);
 				Eval.SetVar("SSCVminMean", SSCVminMean);
 				Eval.SetVar("SSCFrequencyMean", SSCFrequencyMean);
-				// The cycle total reported by the scope (one a marker reading in manual mode) is
-				// exported rather than the number of stored readings.
+				// The cycle total is exported rather than the number of stored readings: the
+				// scope's count in auto mode, one per marker reading in manual mode.
 				Eval.SetVar("SSCCycles", (double)SSCFrequencyNumberOfMeas);
 			}
 			catch (System.Exception e)
