@@ -125,7 +125,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 double val;
                 foreach (Choice choice in oneOfNCombo.Choices)
                 {
-                    val = Double.Parse((choice as Choice).Value);
+                    val = Double.Parse(choice.Value);
                     // Choices outside the range are hidden, not removed, and a choice value that
                     // is not numeric throws here.
                     if ((val > max) || (val < min))
