@@ -697,8 +697,8 @@ namespace Agilent.Velmevio.Apps.SATA2
             SiclDevice pulsegenDevice;
             Sicl pulsegenObj; 
             siclScope = FW.IO.Scope;
-            pulsegenDevice = (SiclDevice)SiclDevices.GetDevice(DeviceName);
-            pulsegenObj = (Sicl)FW.IO.GetConnection(pulsegenDevice.DeviceName);
+            pulsegenDevice = SiclDevices.GetDevice(DeviceName);
+            pulsegenObj = FW.IO.GetConnection(pulsegenDevice.DeviceName);
 
             try
             {
@@ -984,7 +984,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 {
                     // BitConverter.ToInt16 reads the platform byte order, which matches the LSBF
                     // setting on little-endian Windows.
-                    arWaveform[(i / 2)] = (double)BitConverter.ToInt16(buff, i);
+                    arWaveform[(i / 2)] = BitConverter.ToInt16(buff, i);
                     arWaveform[(i / 2)] = ((arWaveform[(i / 2)] - yref) * yinc) + yorg;
                     arTime[(i / 2)] = (((i / 2) - xref) * xinc) + xorg;
                 }
@@ -1046,7 +1046,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 		public void AskUserResetDUT()
 		{
-			Sicl pulseObj = (Sicl)FW.IO.GetConnection("pulsegen");
+			Sicl pulseObj = FW.IO.GetConnection("pulsegen");
 			Sicl scope = FW.IO.Scope;
 
 			UserMsg.Tell("The following sequence is recommended to capture a COMRESET signal from the Host DUT: \n" +
@@ -1116,7 +1116,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 				if (sPulseGenOK == "1.0")
 				{
 					SiclDevice pulsegen = SiclDevices.GetDevice("pulsegen");
-					Sicl pulseObj = (Sicl)FW.IO.GetConnection(pulsegen.DeviceName);
+					Sicl pulseObj = FW.IO.GetConnection(pulsegen.DeviceName);
 
 					
 				}
