@@ -823,23 +823,23 @@ namespace Agilent.Velmevio.Apps.SATA2
         {
             try
             {
-                double done = Convert.ToDouble(Eval.SubstituteVars(ActualValue));
-                String doneString;
+                double value = Convert.ToDouble(Eval.SubstituteVars(ActualValue));
+                String valueString;
                 if (Notation == "ON")
                 {
                     // The value is divided by the multiplier for its decade prefix, so 1.12E-11
                     // becomes "11.20p" plus Unit.
-                    String SN = GetScientificNotation(done);
-                    done /= SNToMultiplier(SN);
-                    doneString = done.ToString("0.00");
-                    doneString += SN;
+                    String SN = GetScientificNotation(value);
+                    value /= SNToMultiplier(SN);
+                    valueString = value.ToString("0.00");
+                    valueString += SN;
                 }
                 else
                 {
-                    doneString = done.ToString("0.00");
+                    valueString = value.ToString("0.00");
                 }
-                doneString += Unit;
-                Config.GetInstance().SetVariable(BaseVariable, doneString);
+                valueString += Unit;
+                Config.GetInstance().SetVariable(BaseVariable, valueString);
             }
             catch (Exception e)
             {
