@@ -705,7 +705,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 siclScope.Connect();
                 pulsegenObj.Connect();
 
-                float attemptedVoltage = desiredVpp * 1.1f;
+                float minGoodMeasuredVpp = desiredVpp * 1.1f;
                 float minAcceptableMeasuredVpp = desiredVpp * 0.9f;
 
                 float testVoltage = Convert.ToSingle(pulsegenObj.Query(":SOUR:VOLT1:AMPL?").Trim('\0').Trim('\n'), CultureInfo.InvariantCulture);
@@ -721,7 +721,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     System.Threading.Thread.Sleep(100);
                     measuredVpp = Convert.ToSingle(siclScope.Query(":MEAS:VPP? " + channel).Trim('\0').Trim('\n'), CultureInfo.InvariantCulture);
                     
-                    if(measuredVpp >= attemptedVoltage)
+                    if(measuredVpp >= minGoodMeasuredVpp)
                     {
                         goodVoltage = testVoltage;
                     }
