@@ -596,14 +596,14 @@ namespace Agilent.Velmevio.Apps.SATA2
       //get a handle to the target key
       RegistryKey rootKey = Registry.CurrentUser.OpenSubKey(subKeyPath);
         
-      Dictionary<double, double> intDict = new Dictionary<double, double>();
+      Dictionary<double, double> targetValueDict = new Dictionary<double, double>();
 
       string subKeyPath2 = @"SOFTWARE\Agilent\Velmevio Apps\SATA\PulsegenCal\DebugInterpolation";
 
       //get a handle to the target key
       RegistryKey rootKey2 = Registry.CurrentUser.OpenSubKey(subKeyPath2);
 
-      Dictionary<double, double> targetDict = new Dictionary<double, double>();
+      Dictionary<double, double> interpolatedValueDict = new Dictionary<double, double>();
       
       if (rootKey2 != null && subKeyPath != null)
       {
@@ -645,7 +645,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
               // add to the Dictionary - 
               // this has to be readdded to the dictionary everytime the socket connection disconnects
-              targetDict.Add(Convert.ToDouble(value), Convert.ToDouble(val));
+              interpolatedValueDict.Add(Convert.ToDouble(value), Convert.ToDouble(val));
             }
             // close key 3 
             rootKey3.Close();
@@ -654,7 +654,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             rootKey2.Close();
             // static dictionary variable for interpolation info
             
-            Globals.PulsegenCalValueStatic = targetDict;
+            Globals.PulsegenCalValueStatic = interpolatedValueDict;
 
             // Returns only when the interpolated-values key opened. Otherwise execution falls to
             // the end of the method without publishing a dictionary.
@@ -694,10 +694,10 @@ namespace Agilent.Velmevio.Apps.SATA2
               // write the config variable to set the value in the dictionary so that it doesnt read from memory
               Config.GetInstance().SetVariable(value, val);
               // add to the Dictionary
-              intDict.Add(Convert.ToDouble(value), Convert.ToDouble(val));
+              targetValueDict.Add(Convert.ToDouble(value), Convert.ToDouble(val));
             }
             // static dictionary needs to reset everytime the socket needs to disconnect
-            Globals.PulsegenCalValueStatic = intDict;
+            Globals.PulsegenCalValueStatic = targetValueDict;
           }
           // close key 4
           rootKey4.Close();
