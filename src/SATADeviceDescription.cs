@@ -853,9 +853,7 @@ namespace Agilent.Velmevio.Apps.SATA2
       // DC off entry ("DriveGen IiNoFalseFalse"), whatever the persisted settings are.
       key = DriveString + GenIString + InterfaceIString + PulseGenBad + SSCUnChecked + DCModeUnChecked;
       tests = mTestFilters[key] as int[];
-      TestFilter retval = new TestFilter(tests, filterName);
-
-      return retval;
+      return new TestFilter(tests, filterName);
     }
 
     #endregion
@@ -1327,8 +1325,7 @@ namespace Agilent.Velmevio.Apps.SATA2
           // set pulsegen status to "yes" forcing the choice and disabling the option set
           foreach (RadioButton rb in optPulseGen.Controls)
           {
-            string text = rb.Text;
-            if (text == "Yes")
+            if (rb.Text == "Yes")
             {
               rb.Checked = true;
             } 
@@ -1384,8 +1381,7 @@ namespace Agilent.Velmevio.Apps.SATA2
       btnConfigureDevices.Enabled = true;
       foreach (RadioButton rb in optPulseGen.Controls)
       {
-        string text = rb.Text;
-        if (text == "No")
+        if (rb.Text == "No")
         {
           rb.Checked = true;
         }
