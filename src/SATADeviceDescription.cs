@@ -1287,9 +1287,9 @@ namespace Agilent.Velmevio.Apps.SATA2
       // message.
       for (int i = 0; i < mDeepMemoryTests.Length; i++)
       {
-        Test szTest = mTestList.GetTest(mDeepMemoryTests[i]);
-        if (!testNamesUsed.Contains(szTest.Header.Name))
-          testNamesUsed.Add(szTest.Header.Name);
+        Test test = mTestList.GetTest(mDeepMemoryTests[i]);
+        if (!testNamesUsed.Contains(test.Header.Name))
+          testNamesUsed.Add(test.Header.Name);
       }
 
       foreach (string testName in testNamesUsed)
