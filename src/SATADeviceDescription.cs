@@ -1053,7 +1053,7 @@ namespace Agilent.Velmevio.Apps.SATA2
     /// </summary>
     private int[] mRemoveDeepMemoryTests(int[] tests)
     {
-      ArrayList mdMemArray = new ArrayList(mDeepMemoryTests);
+      ArrayList deepMemArray = new ArrayList(mDeepMemoryTests);
       ArrayList testsArray = new ArrayList(tests);
 
       // The loop runs over the original array and removes from the copy, so the collection being
@@ -1061,7 +1061,7 @@ namespace Agilent.Velmevio.Apps.SATA2
       // because no ID is listed twice within one filter.
       foreach (int num in tests)
       {
-        if(mdMemArray.Contains(num))
+        if(deepMemArray.Contains(num))
          testsArray.Remove(num);
       }
 
