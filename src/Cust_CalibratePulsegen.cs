@@ -399,7 +399,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                 //zero out measurement buffer
                 ScopeIO.Output(":MEASURE:Scratch");
-                double measuredVpp = 0;
+                double pulsegenVpp = 0;
                 double pulsegenPreVpp;
                 double deviation = 0;
                 double DifferentialVampPrevious = 0;
@@ -433,19 +433,19 @@ namespace Agilent.Velmevio.Apps.SATA2
                 // Vamp 0.05 at 0.3 V gives a gain of 0.1667, so a target of 0.06 needs 0.06/0.1667
                 // = 0.36 V. A measured Vamp of 0 makes this infinite, which the 2 V check below
                 // then rejects.
-                measuredVpp = scopeVppTarget / (DifferentialVampPrevious/pulsegenPreVpp);
+                pulsegenVpp = scopeVppTarget / (DifferentialVampPrevious/pulsegenPreVpp);
 
                 // The generator can output at most 2 V per channel, so a larger computed setting
                 // stops calibration.
-                if(measuredVpp > 2)
+                if(pulsegenVpp > 2)
                 {
-                    throw new CalibrationFailureException("Please configure according to the calibration connection diagram. Pulsegen Vpp can go up to only 2V per channel. \nCurrent Pulsegen Vpp is " + Math.Round(measuredVpp,3) + " Volts");
+                    throw new CalibrationFailureException("Please configure according to the calibration connection diagram. Pulsegen Vpp can go up to only 2V per channel. \nCurrent Pulsegen Vpp is " + Math.Round(pulsegenVpp,3) + " Volts");
                 }
                 
                 
 
-                PulseIO.Output(":VOLT1 " + measuredVpp.ToString(CultureInfo.InvariantCulture));
-                PulseIO.Output(":VOLT2 " + measuredVpp.ToString(CultureInfo.InvariantCulture));
+                PulseIO.Output(":VOLT1 " + pulsegenVpp.ToString(CultureInfo.InvariantCulture));
+                PulseIO.Output(":VOLT2 " + pulsegenVpp.ToString(CultureInfo.InvariantCulture));
                 VerifyOPC(PulseIO);
                 
                 ScopeIO.Output(":DIG"); VerifyOPC(ScopeIO);
@@ -496,16 +496,16 @@ namespace Agilent.Velmevio.Apps.SATA2
                     }
 
 
-                    measuredVpp = scopeVppTarget / (DifferentialVampPrevious/pulsegenPreVpp);
+                    pulsegenVpp = scopeVppTarget / (DifferentialVampPrevious/pulsegenPreVpp);
                     
-                    if(measuredVpp > 2)
+                    if(pulsegenVpp > 2)
                     {
-                        throw new CalibrationFailureException("Please configure according to the calibration connection diagram. Pulsegen Vpp can go up to only 2V per channel. \nCurrent Pulsegen Vpp is " + Math.Round(measuredVpp,3) + " Volts");
+                        throw new CalibrationFailureException("Please configure according to the calibration connection diagram. Pulsegen Vpp can go up to only 2V per channel. \nCurrent Pulsegen Vpp is " + Math.Round(pulsegenVpp,3) + " Volts");
                     }
                     
 
-                    PulseIO.Output(":VOLT1 " + measuredVpp.ToString(CultureInfo.InvariantCulture));
-                    PulseIO.Output(":VOLT2 " + measuredVpp.ToString(CultureInfo.InvariantCulture));
+                    PulseIO.Output(":VOLT1 " + pulsegenVpp.ToString(CultureInfo.InvariantCulture));
+                    PulseIO.Output(":VOLT2 " + pulsegenVpp.ToString(CultureInfo.InvariantCulture));
                     // Waits for the new generator amplitude to settle before the scope measures
                     // again.
                     Thread.Sleep(3000);
@@ -528,7 +528,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     // without a fresh acquisition.
                     if (deviation == 0)
                     {
-                        this.finalPulsegenVpp = measuredVpp;
+                        this.finalPulsegenVpp = pulsegenVpp;
                         ScopeIO.Output(":MEASURE:Scratch");
                         ScopeIO.Output(":MEAS:Vamp Func4");
                         finalScopeVpp = getCalibratedVamp();
@@ -544,10 +544,10 @@ namespace Agilent.Velmevio.Apps.SATA2
                         while (deviation < 0)
                         {
                             this.DutTxDiffVampPrevious = this.DutTxDiffVampCurrent;
-                            pulsegenPreVpp = measuredVpp;
-                            measuredVpp = measuredVpp - 0.001;
-                            PulseIO.Output(":VOLT1 " + measuredVpp.ToString(CultureInfo.InvariantCulture));
-                            PulseIO.Output(":VOLT2 " + measuredVpp.ToString(CultureInfo.InvariantCulture));
+                            pulsegenPreVpp = pulsegenVpp;
+                            pulsegenVpp = pulsegenVpp - 0.001;
+                            PulseIO.Output(":VOLT1 " + pulsegenVpp.ToString(CultureInfo.InvariantCulture));
+                            PulseIO.Output(":VOLT2 " + pulsegenVpp.ToString(CultureInfo.InvariantCulture));
                             ScopeIO.Output(":MEASURE:Scratch");
                             ScopeIO.Output(":MEAS:Vamp Func4");
                             this.MultipleDig();
@@ -562,7 +562,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                         // The generator value and the scope value are chosen by the same rule, so
                         // the stored pair comes from the same step.
-                        finalPulsegenVpp = vMarginSelection(pulsegenPreVpp, measuredVpp, scopeVppTarget);
+                        finalPulsegenVpp = vMarginSelection(pulsegenPreVpp, pulsegenVpp, scopeVppTarget);
                         finalScopeVpp = vMarginSelection(DutTxDiffVampPrevious, DutTxDiffVampCurrent, scopeVppTarget);
                     }
                     else if(deviation > 0)
@@ -572,10 +572,10 @@ namespace Agilent.Velmevio.Apps.SATA2
                         while (deviation > 0)
                         {
                             this.DutTxDiffVampPrevious = this.DutTxDiffVampCurrent;
-                            pulsegenPreVpp = measuredVpp;
-                            measuredVpp = measuredVpp + 0.001;
-                            PulseIO.Output(":VOLT1 " + measuredVpp.ToString(CultureInfo.InvariantCulture));
-                            PulseIO.Output(":VOLT2 " + measuredVpp.ToString(CultureInfo.InvariantCulture));
+                            pulsegenPreVpp = pulsegenVpp;
+                            pulsegenVpp = pulsegenVpp + 0.001;
+                            PulseIO.Output(":VOLT1 " + pulsegenVpp.ToString(CultureInfo.InvariantCulture));
+                            PulseIO.Output(":VOLT2 " + pulsegenVpp.ToString(CultureInfo.InvariantCulture));
                             ScopeIO.Output(":MEASURE:Scratch");
                             ScopeIO.Output(":MEAS:Vamp Func4");
                             this.MultipleDig();
@@ -586,7 +586,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                         CheckCalibratedErrorRange(deviation);
 
-                        finalPulsegenVpp = vMarginSelection(pulsegenPreVpp, measuredVpp, scopeVppTarget);
+                        finalPulsegenVpp = vMarginSelection(pulsegenPreVpp, pulsegenVpp, scopeVppTarget);
                         finalScopeVpp = vMarginSelection(DutTxDiffVampPrevious, DutTxDiffVampCurrent, scopeVppTarget);
                     }
                     
