@@ -455,19 +455,19 @@ namespace Agilent.Velmevio.Apps.SATA2
                 do
                 {
 
-                    double offsetScreenRange = Convert.ToDouble(ScopeIO.Query(":MEAS:Vpp? Func4"), CultureInfo.InvariantCulture);
+                    double func4Vpp = Convert.ToDouble(ScopeIO.Query(":MEAS:Vpp? Func4"), CultureInfo.InvariantCulture);
                     VerifyOPC(ScopeIO);
 
-                    double currentScreenOffset = Convert.ToDouble(ScopeIO.Query(":Function4:Range?"), CultureInfo.InvariantCulture);
+                    double func4Range = Convert.ToDouble(ScopeIO.Query(":Function4:Range?"), CultureInfo.InvariantCulture);
                     VerifyOPC(ScopeIO);
 
                     // Rescales when the Func4 Vpp falls outside 75% to 85% of the displayed range.
                     // With a range of 0.26 the window is 0.195 to 0.221 V. Clipping or a tiny
                     // trace would distort Vamp.
-                    double upperScreenMargin = 0.85 * currentScreenOffset;
-                    double lowerScreenMargin = 0.75 * currentScreenOffset;
+                    double upperScreenMargin = 0.85 * func4Range;
+                    double lowerScreenMargin = 0.75 * func4Range;
 
-                    if ((offsetScreenRange > upperScreenMargin) || (offsetScreenRange < lowerScreenMargin))
+                    if ((func4Vpp > upperScreenMargin) || (func4Vpp < lowerScreenMargin))
                     {
                         RescaleScreen();
                         VerifyOPC(ScopeIO);
