@@ -918,16 +918,16 @@ namespace Agilent.Velmevio.Apps.SATA2
        public double getCalibratedVamp()
        {
            ScopeIO = AgilentATE.Framework.FW.IO.Scope;
-           string[] x;
+           string[] results;
            double value;
            do
            {
-               string sx = ScopeIO.Query(":meas:res?");
+               string reply = ScopeIO.Query(":meas:res?");
                Thread.Sleep(1500);
-               x = sx.Split(',');
+               results = reply.Split(',');
            } while (ScopeIO.Query("*OPC?") == "+0");
 
-           value = Convert.ToDouble(x[4], CultureInfo.InvariantCulture);
+           value = Convert.ToDouble(results[4], CultureInfo.InvariantCulture);
            return value;
            
        }
