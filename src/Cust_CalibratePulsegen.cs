@@ -919,7 +919,6 @@ namespace Agilent.Velmevio.Apps.SATA2
        {
            ScopeIO = AgilentATE.Framework.FW.IO.Scope;
            string[] results;
-           double value;
            do
            {
                string reply = ScopeIO.Query(":meas:res?");
@@ -927,8 +926,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                results = reply.Split(',');
            } while (ScopeIO.Query("*OPC?") == "+0");
 
-           value = Convert.ToDouble(results[4], CultureInfo.InvariantCulture);
-           return value;
+           return Convert.ToDouble(results[4], CultureInfo.InvariantCulture);
            
        }
 
