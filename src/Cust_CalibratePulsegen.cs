@@ -20,7 +20,7 @@ namespace Agilent.Velmevio.Apps.SATA2
         //Set Vpp calibration status to false by Default
         private string calibrationStatus = "Failed";
         string testConfigDirectory = Settings.GetInstance().GetTestConfigDir();
-        string patternOutputPath = "";
+        string cmdFilePath = "";
 
         private Sicl PulseIO;
         private Sicl ScopeIO;
@@ -770,14 +770,14 @@ namespace Agilent.Velmevio.Apps.SATA2
             {
                 // The pulse generator setup comes from this command file in the test config
                 // directory. Errors while running it are reported through PulsegenCmdFileError.
-                patternOutputPath = testConfigDirectory + "\\app\\81134\\OOB\\" + "DRIVEHOSTCOMINIT320nsIDEAL.CMD";
+                cmdFilePath = testConfigDirectory + "\\app\\81134\\OOB\\" + "DRIVEHOSTCOMINIT320nsIDEAL.CMD";
 
                 PulseIO = AgilentATE.Framework.FW.IO.GetConnection("pulsegen");
                 PulseIO.Connect();
                 // *IDN? is queried before and after the command file, which checks that the
                 // instrument still answers after loading.
                 PulseIO.Query("*IDN?");
-                PulseIO.RunCmdFile(patternOutputPath, PulsegenCmdFileError);
+                PulseIO.RunCmdFile(cmdFilePath, PulsegenCmdFileError);
                 PulseIO.Query("*IDN?");
                 
             }
