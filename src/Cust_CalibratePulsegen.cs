@@ -792,7 +792,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             
         }
 
-        private void PulsegenCmdFileError(int something, string anotherthing)
+        private void PulsegenCmdFileError(int code, string message)
         {
             UserMsg.Tell("Error in Pulsegen Command File Creation in Cust_CalibratePulsegen", UserMsg.EMsgType.Error);
         }
