@@ -159,9 +159,9 @@ namespace Agilent.Velmevio.Apps.SATA2
 				m_PulseDev.Output(":SOUR:VOLT1:AMPL " + PulseGeneratorAmplitudes.ToString(CultureInfo.InvariantCulture));
 				// The delays space out the two channel writes and give the DUT response time to
 				// show on the scope before the next step.
-				System.Threading.Thread.Sleep ((int)250);
+				System.Threading.Thread.Sleep (250);
 				m_PulseDev.Output(":SOUR:VOLT2:AMPL " + PulseGeneratorAmplitudes.ToString(CultureInfo.InvariantCulture));
-				System.Threading.Thread.Sleep ((int)500);
+				System.Threading.Thread.Sleep (500);
 				Cursor.Current = Cursors.Default;
 				cmdIncrease.Enabled = true; 
 			}
@@ -183,9 +183,9 @@ namespace Agilent.Velmevio.Apps.SATA2
 				Cursor.Current = Cursors.WaitCursor;
 				PulseGeneratorAmplitudes = PulseGeneratorAmplitudes - 0.001f;
 				m_PulseDev.Output(":SOUR:VOLT1:AMPL " + PulseGeneratorAmplitudes.ToString(CultureInfo.InvariantCulture));
-				System.Threading.Thread.Sleep ((int)250);
+				System.Threading.Thread.Sleep (250);
 				m_PulseDev.Output(":SOUR:VOLT2:AMPL " + PulseGeneratorAmplitudes.ToString(CultureInfo.InvariantCulture));
-				System.Threading.Thread.Sleep ((int)500);
+				System.Threading.Thread.Sleep (500);
 				Cursor.Current = Cursors.Default;
 				cmdDecrease.Enabled = true; 
 			}
