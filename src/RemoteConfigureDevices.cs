@@ -206,7 +206,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     SiclDevice Device = TestStepLib.SiclDevices.GetDevice("pulsegen");
                     Device.Address = txtSICLAddress;
                 }
-                Sicl sicl = (Sicl)AgilentATE.Framework.FW.IO.GetConnection("pulsegen");
+                Sicl sicl = AgilentATE.Framework.FW.IO.GetConnection("pulsegen");
                 String result = "";
                 result = sicl.Query(QUERY_COMMAND);
                 // Resets the pulse generator only after the identification query has succeeded.
