@@ -287,17 +287,17 @@ namespace Agilent.Velmevio.Apps.SATA2
         /// <summary>
         /// Same flow as GetConnectionIP but in SICL mode: the query goes to the SICL address.
         /// </summary>
-        public void GetConnectionSicl(String SiclC)
+        public void GetConnectionSicl(String SiclAddr)
         {
             radioIP = false;
             radioSICL = true;
-            if (SiclC == "" || SiclC == "(Select or Type)") // When no Address, load from registry
+            if (SiclAddr == "" || SiclAddr == "(Select or Type)") // When no Address, load from registry
             {
                 mLoadSettings();
             }
-            else if (SiclC != "")
+            else if (SiclAddr != "")
             {
-                txtSICLAddress = SiclC;
+                txtSICLAddress = SiclAddr;
             }
             // Need to update registry so Velmevio apps gets the know about this instrument
             // Velmevio Apps do not handle other than one SATA so
