@@ -43,7 +43,7 @@ namespace Agilent.Velmevio.Apps.SATA2
         /// <summary>
         /// Parameters are not used; the message only names the caller from the last load.
         /// </summary>
-        private static void PulsegenCmdFileError(int something, string anotherthing)
+        private static void PulsegenCmdFileError(int code, string message)
         {
             UserMsg.Tell("Error in Pulsegen Command File Creation in " + callerLocation, UserMsg.EMsgType.msgError);
         }
