@@ -781,7 +781,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 		/// Called by RunCmdFile on a command error; it reports the error and cancels the test. Its
 		/// arguments are not used.
 		/// </summary>
-		private void PulsegenCmdFileError(int something, string anotherthing)
+		private void PulsegenCmdFileError(int code, string message)
 		{
 			UserMsg.Tell("Error in Pulsegen Command File Creation", UserMsg.EMsgType.Error);
 			Test.CancelTest();
