@@ -20,7 +20,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 Sicl ScopeIO = AgilentATE.Framework.FW.IO.Scope;
 
                 callerLocation = caller;
-                string currentDirectory = TestStepLib.Settings.GetInstance().GetTestConfigDir() + fileToLoad;
+                string cmdFilePath = TestStepLib.Settings.GetInstance().GetTestConfigDir() + fileToLoad;
 
                 PulseIO = AgilentATE.Framework.FW.IO.GetConnection("pulsegen");
                 PulseIO.Connect();
@@ -28,7 +28,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 // answering.
                 PulseIO.Query("*IDN?");
 
-                PulseIO.RunCmdFile(currentDirectory, new Sicl.ErrorCallback(PulsegenCmdFileError));
+                PulseIO.RunCmdFile(cmdFilePath, new Sicl.ErrorCallback(PulsegenCmdFileError));
                 PulseIO.Query("*IDN?");
 
             }
