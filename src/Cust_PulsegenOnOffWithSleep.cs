@@ -21,11 +21,11 @@ namespace Agilent.Velmevio.Apps.SATA2
 		private Sicl PulseIO;
 		private Sicl ScopeIO;
 		/// <summary>
-		/// Despite the prefix, these hold whole milliseconds as int.
+		/// These hold whole milliseconds.
 		/// </summary>
-		int dblSleepTimeBeforeStart;
-		int dblSleepTimeBetweenStartStop;
-		int dblSleepTimeAfterStop;
+		int sleepTimeBeforeStart;
+		int sleepTimeBetweenStartStop;
+		int sleepTimeAfterStop;
 
 		[XmlAttribute]
 		public string attribSleepTimeBeforeStart = "";
@@ -43,20 +43,20 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 		public int SleepTimeBeforeStart
 		{
-			get{return dblSleepTimeBeforeStart;}
-			set{dblSleepTimeBeforeStart = value;}
+			get{return sleepTimeBeforeStart;}
+			set{sleepTimeBeforeStart = value;}
 		}
 
 		public int SleepTimeBetweenStartStop
 		{
-			get{return dblSleepTimeBetweenStartStop;}
-			set{dblSleepTimeBetweenStartStop = value;}
+			get{return sleepTimeBetweenStartStop;}
+			set{sleepTimeBetweenStartStop = value;}
 		}
 
 		public int SleepTimeAfterStop
 		{
-			get{return dblSleepTimeAfterStop;}
-			set{dblSleepTimeAfterStop = value;}
+			get{return sleepTimeAfterStop;}
+			set{sleepTimeAfterStop = value;}
 		}
 
 
@@ -113,19 +113,19 @@ namespace Agilent.Velmevio.Apps.SATA2
 			// Blank attributes default to 2000, 2000 and 500 ms; a non-numeric value throws and is
 			// reported by the caller.
 			if(this.attribSleepTimeBeforeStart == "")
-				this.dblSleepTimeBeforeStart = 2000;
+				this.sleepTimeBeforeStart = 2000;
 			else
-				this.dblSleepTimeBeforeStart = int.Parse( Eval.SubstituteVars(attribSleepTimeBeforeStart) );
+				this.sleepTimeBeforeStart = int.Parse( Eval.SubstituteVars(attribSleepTimeBeforeStart) );
 
 			if(this.attribSleepTimeBetweenStartStop == "")
-				this.dblSleepTimeBetweenStartStop = 2000;
+				this.sleepTimeBetweenStartStop = 2000;
 			else
-				this.dblSleepTimeBetweenStartStop = int.Parse( Eval.SubstituteVars(attribSleepTimeBetweenStartStop) );
+				this.sleepTimeBetweenStartStop = int.Parse( Eval.SubstituteVars(attribSleepTimeBetweenStartStop) );
 
 			if(this.attribSleepTimeAfterStop == "")
-				this.dblSleepTimeAfterStop = 500;
+				this.sleepTimeAfterStop = 500;
 			else
-				this.dblSleepTimeAfterStop = int.Parse( Eval.SubstituteVars(attribSleepTimeAfterStop) );
+				this.sleepTimeAfterStop = int.Parse( Eval.SubstituteVars(attribSleepTimeAfterStop) );
 		}
 	}
 }
