@@ -70,11 +70,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 ParseUserConfigVars();
             }
 
-            bool extractionStatus = false;
-
-            extractionStatus = LoadPulsegenCalSettings();
-
-            return extractionStatus;
+            return LoadPulsegenCalSettings();
         }
      
         public void InitializeVars()
