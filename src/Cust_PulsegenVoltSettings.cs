@@ -143,11 +143,11 @@ namespace Agilent.Velmevio.Apps.SATA2
                 {
                     // Keys are matched by value, so "0.210" finds the key 0.21.
                     double target = Convert.ToDouble(targetScopeVamp);
-                    foreach (KeyValuePair<double, double> kspairs in Globals.PulsegenCalValueStatic)
+                    foreach (KeyValuePair<double, double> entry in Globals.PulsegenCalValueStatic)
                     {
-                        if (kspairs.Key == target)
+                        if (entry.Key == target)
                         {
-                            pulsegenCalExtractValue = Globals.PulsegenCalValueStatic[kspairs.Key];
+                            pulsegenCalExtractValue = Globals.PulsegenCalValueStatic[entry.Key];
                         }
                     }
                     // A target with no calibrated value fails rather than returning the value
