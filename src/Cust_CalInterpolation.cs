@@ -122,16 +122,16 @@ namespace Agilent.Velmevio.Apps.SATA2
         private Decimal LagrangeInterpolationAlgorithm(Decimal targetX, Decimal[] x, Decimal[] y, int order)
         {
             Decimal targetY = 0;
-            Decimal interpolatedOutput = 0;
-            for (int interpolation = 0; interpolation <= order; interpolation++)
+            Decimal term = 0;
+            for (int i = 0; i <= order; i++)
             {
-                interpolatedOutput = y[interpolation];
-                for (int targetX_Position = 0; targetX_Position <= order; targetX_Position++)
+                term = y[i];
+                for (int j = 0; j <= order; j++)
                 {
-                    if (interpolation != targetX_Position)
-                        interpolatedOutput = interpolatedOutput * (targetX - x[targetX_Position]) / (x[interpolation] - x[targetX_Position]);
+                    if (i != j)
+                        term = term * (targetX - x[j]) / (x[i] - x[j]);
                 }
-                targetY = targetY + interpolatedOutput;
+                targetY = targetY + term;
             }
             return targetY;
         }
