@@ -142,8 +142,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             {
                 Decimal upperBoundary = Math.Round(Convert.ToDecimal(Evaluator.Instance.GetVar("VthreshDebugResponsetoInconsistentStepsUpperBoundary")), 3);
                 Decimal lowerBoundary = Math.Round(Convert.ToDecimal(Evaluator.Instance.GetVar("VthreshDebugResponsetoInconsistentStepsLowerBoundary")), 3);
-                Decimal localSteps = Convert.ToDecimal(steps);
-                Decimal interpolationOutput = Convert.ToDecimal(upperBoundary);
+                Decimal interpolationOutput = upperBoundary;
                 int counter = 0;
                 interpolationInput = new Decimal[100];
                 // Steps down from the upper boundary, both ends included: 0.300 to 0.200 by 0.05
@@ -152,7 +151,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 while (interpolationOutput >= lowerBoundary)
                 {
                     interpolationInput[counter] = Math.Round(interpolationOutput, 3);
-                    interpolationOutput = interpolationOutput - localSteps;
+                    interpolationOutput = interpolationOutput - steps;
                     counter += 1;
                 }
                 System.Array.Resize(ref interpolationInput, counter);
