@@ -142,16 +142,16 @@ namespace Agilent.Velmevio.Apps.SATA2
             {
                 Decimal upperBoundary = Math.Round(Convert.ToDecimal(Evaluator.Instance.GetVar("VthreshDebugResponsetoInconsistentStepsUpperBoundary")), 3);
                 Decimal lowerBoundary = Math.Round(Convert.ToDecimal(Evaluator.Instance.GetVar("VthreshDebugResponsetoInconsistentStepsLowerBoundary")), 3);
-                Decimal interpolationOutput = upperBoundary;
+                Decimal currentInput = upperBoundary;
                 int counter = 0;
                 interpolationInput = new Decimal[100];
                 // Steps down from the upper boundary, both ends included: 0.300 to 0.200 by 0.05
                 // gives 0.300, 0.250, 0.200. A zero or negative step never ends and overruns the
                 // 100-entry array.
-                while (interpolationOutput >= lowerBoundary)
+                while (currentInput >= lowerBoundary)
                 {
-                    interpolationInput[counter] = Math.Round(interpolationOutput, 3);
-                    interpolationOutput = interpolationOutput - steps;
+                    interpolationInput[counter] = Math.Round(currentInput, 3);
+                    currentInput = currentInput - steps;
                     counter += 1;
                 }
                 System.Array.Resize(ref interpolationInput, counter);
