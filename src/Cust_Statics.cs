@@ -204,13 +204,12 @@ namespace Agilent.Velmevio.Apps.SATA2
                                            int sleepTimeBeforeCheckOPC, int sleepTimeAfterCheckOPC)
         {
             int count = 0;
-            string opcValue = "";
 
             Thread.Sleep(sleepTimeBeforeCheckOPC);
 
             // Polls *OPC? while the reply is exactly "+0"; any other reply, including a different
             // format, ends the wait.
-            while ((opcValue = IO.Query("*OPC?")) == "+0")
+            while (IO.Query("*OPC?") == "+0")
             {
                 count++;
                 Thread.Sleep(sleepTimeAfterCheckOPC);
