@@ -238,8 +238,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             // "+1" restarts the scope without asking.
             while (dResult == DialogResult.Retry && success != true)
             {
-                string trigResult = "";
-                trigResult = ScopeIO.Query(":TER?");
+                string trigResult = ScopeIO.Query(":TER?");
                 trigResult = trigResult.Trim('\0');
                 trigResult = trigResult.Trim('\n');
                 if (trigResult.Equals("+1"))
