@@ -518,7 +518,6 @@ namespace Agilent.Velmevio.Apps.SATA2
         public static double RealTimeEyeNumberOfPointsRequirements(string TestPattern, int samplesNeeded, double samplingRate, double dataRate)
         {
             Double size = 0;
-            Double total = 0;
             // HFTP needs seven samples per required sample and MFTP fourteen; any other pattern
             // gives size 0.
             if ((TestPattern == "HFTP"))
@@ -527,8 +526,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 size = 7 * samplesNeeded * 2;
             // Example: HFTP with 1000 samples gives 7000 + 130000 = 137000. The sampling and data
             // rates are not used.
-            total = size + 130000;
-            return total;
+            return size + 130000;
         }
 
     }
