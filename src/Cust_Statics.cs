@@ -382,11 +382,11 @@ namespace Agilent.Velmevio.Apps.SATA2
         public static void
              LoadRegistryPulsegenCalibrationToConfigVarStatic()
         {
-            String pulsegenCal_keyA = "SOFTWARE\\Agilent\\Velmevio Apps\\SATA\\PulsegenCal";
-            RegistryKey calDataKey = Registry.CurrentUser.OpenSubKey(pulsegenCal_keyA);
+            String pulsegenCalKeyName = "SOFTWARE\\Agilent\\Velmevio Apps\\SATA\\PulsegenCal";
+            RegistryKey calDataKey = Registry.CurrentUser.OpenSubKey(pulsegenCalKeyName);
             Dictionary<Double, Double> targets = new Dictionary<Double, Double>();
-            String pulsegenCal_keyB = "SOFTWARE\\Agilent\\Velmevio Apps\\SATA\\PulsegenCal\\DebugInterpolation";
-            RegistryKey calDbgIntrplKey = Registry.CurrentUser.OpenSubKey(pulsegenCal_keyB);
+            String debugInterpolationKeyName = "SOFTWARE\\Agilent\\Velmevio Apps\\SATA\\PulsegenCal\\DebugInterpolation";
+            RegistryKey calDbgIntrplKey = Registry.CurrentUser.OpenSubKey(debugInterpolationKeyName);
             Dictionary<Double, Double> interpolatedEntries = new Dictionary<Double, Double>();
 
             //If we're doing a full parametrized calibration sweep with debug enabled this is where we'll detect that and act accordingly
@@ -405,10 +405,10 @@ namespace Agilent.Velmevio.Apps.SATA2
                     cfgVar.SetVariable("VthreshDebugResponsetoInconsistentSteps",calSteps.ToString());
 
                     //We know it exists so let's get the data we need, put it in the config variables and save it in the run local dictionary.
-                    String pulsegenCal_keyC = "SOFTWARE\\Agilent\\Velmevio Apps\\SATA\\PulsegenCal\\DebugInterpolation\\InterpolatedValues";
+                    String interpolatedValuesKeyName = "SOFTWARE\\Agilent\\Velmevio Apps\\SATA\\PulsegenCal\\DebugInterpolation\\InterpolatedValues";
                     // CreateSubKey creates an empty key when it is missing, which leaves an empty
                     // dictionary as the calibration set.
-                    RegistryKey calDbgIntrplValKey = Registry.CurrentUser.CreateSubKey(pulsegenCal_keyC);
+                    RegistryKey calDbgIntrplValKey = Registry.CurrentUser.CreateSubKey(interpolatedValuesKeyName);
 
                     if (calDbgIntrplValKey != null)
                     {
@@ -451,9 +451,9 @@ namespace Agilent.Velmevio.Apps.SATA2
                     cfgVar.SetVariable("DebugCalibrationAndInterpolationStatus", "null"); 
 
                     //Get the keyName and open the CurrentUser's registry to build my reading from the standard calibration, then read the targets in.
-                    String pulsegenCal_keyD = "SOFTWARE\\Agilent\\Velmevio Apps\\SATA\\PulsegenCal\\Target";
+                    String targetKeyName = "SOFTWARE\\Agilent\\Velmevio Apps\\SATA\\PulsegenCal\\Target";
                     // As above, a missing Target key is created, giving an empty target set.
-                    RegistryKey regPulsegenTargetKey = Registry.CurrentUser.CreateSubKey(pulsegenCal_keyD);
+                    RegistryKey regPulsegenTargetKey = Registry.CurrentUser.CreateSubKey(targetKeyName);
 
                     if (regPulsegenTargetKey != null)
                     {
