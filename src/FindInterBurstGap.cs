@@ -39,7 +39,7 @@ namespace Agilent.Velmevio.Apps.SATA2
         /// </summary>
         private int PreviousRisingEdgeNo = 0;
         private int PreviousFallingEdgeNo = 0;
-        private int ArrayIndex;
+        private int LargestGapIndex;
         bool FirstEdgeDetectedFlag = false;
         bool FirstRisingEdgeDetectionFlag = false;
         bool FirstFallingEdgeDetectionFlag = false;
@@ -158,7 +158,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
             ScopeIO = AgilentATE.Framework.FW.IO.Scope;
             // Exactly six bursts are measured. Later index arithmetic (gaps 0..4, bursts 0..5,
-            // [ArrayIndex + 1]) depends on this length.
+            // [LargestGapIndex + 1]) depends on this length.
             BurstProperty[] OOBBurstProperty = new BurstProperty[6];
             for (int BurstIndex = 0; BurstIndex < OOBBurstProperty.Length; BurstIndex++)
             {
@@ -538,9 +538,9 @@ namespace Agilent.Velmevio.Apps.SATA2
                     LargestOOBBurst = Math.Abs(OOBBurstProperty[0].TimeStampOfLastEdge - OOBBurstProperty[0].TimeStampOfFirstEdge);
                     SmallestOOBBurst = Math.Abs(OOBBurstProperty[0].TimeStampOfLastEdge - OOBBurstProperty[0].TimeStampOfFirstEdge);
                     SmallestOOBGap = Math.Abs(OOBBurstProperty[0].TimeStampOfLastEdge - OOBBurstProperty[1].TimeStampOfFirstEdge);
-                    // ArrayIndex marks the gap whose end bursts receive the markers. It must stay
-                    // at 4 or below, because burst [ArrayIndex + 1] is read later.
-                    ArrayIndex = 0;
+                    // LargestGapIndex marks the gap whose end bursts receive the markers. It must stay
+                    // at 4 or below, because burst [LargestGapIndex + 1] is read later.
+                    LargestGapIndex = 0;
                     temporaryOOBGaps = 0;
                     temporaryOOBValue = 0;
 
@@ -554,7 +554,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                             LargestOOBGap = temporaryOOBGaps;
                             // Only a strictly larger gap moves the index, so on a tie the earlier
                             // gap keeps it.
-                            ArrayIndex = i;
+                            LargestGapIndex = i;
                         }
                         // Finding the smallest OOB Gap
                         if (temporaryOOBGaps < SmallestOOBGap)
@@ -585,8 +585,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                     }
 
                     // Set markers for GGJ results first
-                    ScopeIO.Output(":MARKER:X1POSITION " + OOBBurstProperty[ArrayIndex].TimeStampOfLastEdge.ToString(CultureInfo.InvariantCulture));
-                    ScopeIO.Output(":MARKER:X2POSITION " + OOBBurstProperty[ArrayIndex + 1].TimeStampOfFirstEdge.ToString(CultureInfo.InvariantCulture));
+                    ScopeIO.Output(":MARKER:X1POSITION " + OOBBurstProperty[LargestGapIndex].TimeStampOfLastEdge.ToString(CultureInfo.InvariantCulture));
+                    ScopeIO.Output(":MARKER:X2POSITION " + OOBBurstProperty[LargestGapIndex + 1].TimeStampOfFirstEdge.ToString(CultureInfo.InvariantCulture));
 
                     //Finding the difference between the first edge of the first burst and the last edge of the sixth Burst
                     float COMInitMeasuerdSpec = Math.Abs(OOBBurstProperty[5].TimeStampOfLastEdge - OOBBurstProperty[0].TimeStampOfFirstEdge);
