@@ -279,7 +279,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     else if (firstEdgeOnly != "true")
                     {
                         //Subtract 20 Edges from Previous Rising Edge. Subtract 20 edges only if it is not the second burst.
-                        //The reason of tbracketsracting 20 edges is to save Calculation time. 
+                        //The reason of subtracting 20 edges is to save Calculation time. 
 
                         NumberOfEdge = PreviousRisingEdgeNo - 20;
                         if (i == 0)
