@@ -368,8 +368,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 		public void AssertAlignDword()
 		{
-			SATAPatternPos = InsertAlignDWORDToSATAPattern(Convert.ToInt32(nNumberOfAlignInAlignSequence),SATAPatternPos,"pos");
-			SATAPatternNeg = InsertAlignDWORDToSATAPattern(Convert.ToInt32(nNumberOfAlignInAlignSequence), SATAPatternNeg, "neg");
+			SATAPatternPos = InsertAlignDWORDToSATAPattern(nNumberOfAlignInAlignSequence,SATAPatternPos,"pos");
+			SATAPatternNeg = InsertAlignDWORDToSATAPattern(nNumberOfAlignInAlignSequence, SATAPatternNeg, "neg");
 		}
 
 		/*************************Update Pattern***************************************************/
