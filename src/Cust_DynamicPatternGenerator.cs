@@ -23,7 +23,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 		private StreamWriter sATAStreamWriter;
 		private FileStream OutputFile;
 		private int BitCount;
-		private int HexBitCount;
+		private int HexDigitCount;
 
 		//Variable from config - if this step is not being run as a standalone
 		private Config cfgVar = Config.GetInstance();
@@ -268,7 +268,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 					SATAPatternNegHex = ConvertBinToHex(SATAPatternNeg);
 					// Each hex digit holds 4 bits, so this is a quarter of BitCount (82560 bits
 					// give 20640 digits).
-					HexBitCount = SATAPatternPosHex.Length;
+					HexDigitCount = SATAPatternPosHex.Length;
 					AssertHeader();
 					OutputSATAPatternToFile();
 					LoadToPulsegen();
@@ -721,15 +721,15 @@ namespace Agilent.Velmevio.Apps.SATA2
 				// This is a definite-length block: "#", then the digit count of the length, then
 				// the length, then the data. 20640 hex digits become "#520640" followed by the
 				// digits.
-				FullTestPatternReady += ":DIG1:PATT:LDAT #" + System.Convert.ToString(HexBitCount).Length + System.Convert.ToString(HexBitCount) + SATAPatternPosHex + "\n";
-				FullTestPatternReady += ":DIG2:PATT:LDAT #" + System.Convert.ToString(HexBitCount).Length + System.Convert.ToString(HexBitCount) + SATAPatternNegHex + "\n";
+				FullTestPatternReady += ":DIG1:PATT:LDAT #" + System.Convert.ToString(HexDigitCount).Length + System.Convert.ToString(HexDigitCount) + SATAPatternPosHex + "\n";
+				FullTestPatternReady += ":DIG2:PATT:LDAT #" + System.Convert.ToString(HexDigitCount).Length + System.Convert.ToString(HexDigitCount) + SATAPatternNegHex + "\n";
 			}
 			else if (TestPatternLength == "Short")
 			{
 				// Short patterns also send the pattern length in bits before the data blocks.
 				FullTestPatternReady += ":DIG:PATT:LENG 5120\n";
-				FullTestPatternReady += ":DIG1:PATT #" + System.Convert.ToString(HexBitCount).Length + System.Convert.ToString(HexBitCount) + SATAPatternPosHex + "\n";
-				FullTestPatternReady += ":DIG2:PATT #" + System.Convert.ToString(HexBitCount).Length + System.Convert.ToString(HexBitCount) + SATAPatternNegHex + "\n";
+				FullTestPatternReady += ":DIG1:PATT #" + System.Convert.ToString(HexDigitCount).Length + System.Convert.ToString(HexDigitCount) + SATAPatternPosHex + "\n";
+				FullTestPatternReady += ":DIG2:PATT #" + System.Convert.ToString(HexDigitCount).Length + System.Convert.ToString(HexDigitCount) + SATAPatternNegHex + "\n";
 			}
 			FullTestPatternReady += ":OUTPUT0:STATE ON\n";
 			FullTestPatternReady += ":OUTPUT1:STATE ON\n";
