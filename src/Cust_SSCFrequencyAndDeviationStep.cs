@@ -108,7 +108,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 			SSCFrequencyNumberOfMeas = 0;
 			NumberofSSCCyclesNeeded = 10;
 			scopeMaxMemory = 0;
-			NumberOfSamplesPerSSCCycle = (int)0;
+			NumberOfSamplesPerSSCCycle = 0;
 			specialGetStatInvalidCount = 0;
 		}
 
@@ -222,16 +222,16 @@ namespace Agilent.Velmevio.Apps.SATA2
 				bool resultGood = false;
 				// One SSC cycle is taken as 33.33 us, about a 30 kHz modulation. At 0.1 ns between
 				// samples (10 GSa/s) that is 333,333 intervals, so 333,334 samples per cycle.
-				double timeRange = (double)3.3333333333333335E-05;
-				double timeBtwSamples = (double)1E-10;
-				NumberOfSamplesPerSSCCycle = (System.Convert.ToInt32(System.Math.Round(timeRange/timeBtwSamples)) + (int)1);
+				double timeRange = 3.3333333333333335E-05;
+				double timeBtwSamples = 1E-10;
+				NumberOfSamplesPerSSCCycle = (System.Convert.ToInt32(System.Math.Round(timeRange/timeBtwSamples)) + 1);
 				// Three spare cycles are added so that a record which starts mid-cycle still holds
 				// the required number of complete cycles.
-				int numOfSSCCyclesForMemory = (int)((int)NumberofSSCCyclesNeeded + (int)3);
+				int numOfSSCCyclesForMemory = NumberofSSCCyclesNeeded + 3;
 				// With 10 cycles: 333,334 x 13 = 4,333,342 points. This is int arithmetic and
 				// overflows once the configured cycle count goes above about 6,400.
-				int recordLength = (int)((int)NumberOfSamplesPerSSCCycle*(int)numOfSSCCyclesForMemory);
-				int optimizedAcqPts = (int)0;
+				int recordLength = NumberOfSamplesPerSSCCycle*numOfSSCCyclesForMemory;
+				int optimizedAcqPts = 0;
 				if (recordLength<scopeMaxMemory)
 				{
 					optimizedAcqPts = recordLength;
@@ -245,8 +245,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 				ScopeIO.Output(":ACQuire:POINts " + optimizedAcqPts);
 				optimizedNewTimeBase = OptimizedTimeBase(timeBtwSamples, optimizedAcqPts);
 				ScopeIO.Output(":TIMebase:RANGe " + optimizedNewTimeBase.ToString(CultureInfo.InvariantCulture));
-				long accumulatedSamples = (long)0;
-				long oldAccumulatedSamples = (long)0;
+				long accumulatedSamples = 0;
+				long oldAccumulatedSamples = 0;
 
 				long neededSamples = recordLength;
 				CheckForCancel();
@@ -311,8 +311,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 					resultGood = SpecialGetSSCStatFunc();
 					if (resultGood)
 					{
-						accumulatedSamples = accumulatedSamples + (long)optimizedAcqPts;
-						neededSamples = (long)((long)recordLength-(long)accumulatedSamples);
+						accumulatedSamples = accumulatedSamples + optimizedAcqPts;
+						neededSamples = recordLength-accumulatedSamples;
 					}
 					int tmpNumberofSSCCyclesNeeded = NumberofSSCCyclesNeeded - SSCFrequencyNumberOfMeas;
 					if (tmpNumberofSSCCyclesNeeded < 0)
@@ -334,8 +334,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 					//		((10-x)) * NumberOfSamplesPerSSCCycle + 3 * NumberOfSamplesPerSSCCycle
 					//		tmpAccumulatedSamples + 3 * NumberOfSamplesPerSSCCycle
 					//	total = tmpAccumulatedSamples + 3 * NumberOfSamplesPerSSCCycle
-					int tmpAccumulatedSamples = (int)tmpNumberofSSCCyclesNeeded * NumberOfSamplesPerSSCCycle;
-					int tmpAccumulatedSamples2 = (int)NumberOfSamplesPerSSCCycle * 3;
+					int tmpAccumulatedSamples = tmpNumberofSSCCyclesNeeded * NumberOfSamplesPerSSCCycle;
+					int tmpAccumulatedSamples2 = NumberOfSamplesPerSSCCycle * 3;
 					int total = tmpAccumulatedSamples + tmpAccumulatedSamples2;
 					// When fewer samples remain than the remaining cycles plus three need, the
 					// request is raised to that amount, and recordLength grows by three cycles so
@@ -401,12 +401,12 @@ namespace Agilent.Velmevio.Apps.SATA2
 		{
 			// The memory limit is applied again here, so the time base never exceeds what the
 			// scope can hold.
-			if ((int)optimizedAcqPts > Eval.StringToInt("ScopeMaxMemoryDepth"))
+			if (optimizedAcqPts > Eval.StringToInt("ScopeMaxMemoryDepth"))
 			{
 				optimizedAcqPts = Eval.StringToInt("ScopeMaxMemoryDepth");
 			}
 			// Example: 2,050,000 points x 0.1 ns x 1.01 = about 207 us.
-			double optimizedNewTimeBase = (double)optimizedAcqPts * timeBtwSamples * (double)1.01; //add 1% of the full timebase range to aid in the possibility
+			double optimizedNewTimeBase = optimizedAcqPts * timeBtwSamples * 1.01; //add 1% of the full timebase range to aid in the possibility
 			// that a truncated waveform may still give meaningful range.
 			return optimizedNewTimeBase;
 		}
@@ -496,7 +496,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 					{
 						ScopeIO.Output(":ACQuire:POINts 2.05E+6");
 						ScopeIO.Output(":ACQUIRE:SRATE 20E+9");
-						optimizedNewTimeBase = OptimizedTimeBase(5E-11, (int)2050000);
+						optimizedNewTimeBase = OptimizedTimeBase(5E-11, 2050000);
 						ScopeIO.Output(":TIMebase:RANGe " + optimizedNewTimeBase.ToString(CultureInfo.InvariantCulture));
 						ScopeIO.Output(":MEASURE:FREQuency MTREND,RISing");
 						ScopeIO.Output(":MARKer:MODE MEASurement");
@@ -510,10 +510,10 @@ namespace Agilent.Velmevio.Apps.SATA2
 						AxBx = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,RISing", ScopeIO), CultureInfo.InvariantCulture);
 						// A frequency above 300 kHz, or the no-result value, counts as a failed
 						// edge. The rising edge is tried first, then the falling edge.
-						if (AxBx == System.Convert.ToDouble(9.99999E+37) || (AxBx > 300000))
+						if (AxBx == 9.99999E+37 || (AxBx > 300000))
 						{
 							AxBx = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,FALLing", ScopeIO), CultureInfo.InvariantCulture);
-							if (AxBx == System.Convert.ToDouble(9.99999E+37) || (AxBx > 300000))
+							if (AxBx == 9.99999E+37 || (AxBx > 300000))
 								null2decWarning++;
 							else
 							{
@@ -568,7 +568,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 					// The frequency is taken from the operator's final marker spacing, F = 1/|dX|;
 					// a zero spacing is stored as 0 Hz.
 					double ax2mBx2 = Math.Abs(System.Convert.ToDouble(MyUtils.ReturnQuery(":MARKer:XDELta?", ScopeIO), CultureInfo.InvariantCulture));
-					if (ax2mBx2 == (double)0)
+					if (ax2mBx2 == 0)
 					{
 						this.SSCFrequency[this.SSCFrequencyCounter] = 0;
 					}
