@@ -431,8 +431,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 				// Fields are read by position in the :meas:res? reply. Field 4 is the mean
 				// frequency and decides validity; 18, 11 and 6 are taken as Vmax, Vmin and the
 				// cycle count.
-				double maxIntel = System.Convert.ToDouble(tokens[4], CultureInfo.InvariantCulture);
-				if (maxIntel < IllegalValue)
+				double meanFrequency = System.Convert.ToDouble(tokens[4], CultureInfo.InvariantCulture);
+				if (meanFrequency < IllegalValue)
 				{
 					SSCVmax[SSCVmaxCounter] = System.Convert.ToDouble(tokens[18], CultureInfo.InvariantCulture);
 					SSCVmin[SSCVminCounter] = System.Convert.ToDouble(tokens[11], CultureInfo.InvariantCulture);
