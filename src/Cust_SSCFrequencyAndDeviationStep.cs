@@ -480,15 +480,15 @@ namespace Agilent.Velmevio.Apps.SATA2
 			{
 				
 				ScopeIO = AgilentATE.Framework.FW.IO.Scope;
-				int null2decWarning =0;
-				double AxBx = 0;
+				int failedReadings =0;
+				double trendFrequency = 0;
 				PercentComplete = 0;
 				// The loop runs once per stored frequency, until the configured count is reached
 				// or the test is cancelled.
 				while ((this.SSCFrequencyCounter < this.NumberofSSCCyclesNeeded)&&(!Test.IsCancelled()))
 				{
-					double abx = 0;
-					double abx2 = 0;
+					double ax = 0;
+					double bx = 0;
 					double middleY = 0;
 					bool waveFound = false;
 					bool manualFixRequired = false;
@@ -507,28 +507,28 @@ namespace Agilent.Velmevio.Apps.SATA2
 						this.SSCVminCounter = this.SSCFrequencyCounter + 1;
 						this.SSCVmax[this.SSCFrequencyCounter] = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:Vmax? MTREND", ScopeIO), CultureInfo.InvariantCulture);
 						this.SSCVmaxCounter = this.SSCFrequencyCounter + 1;
-						AxBx = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,RISing", ScopeIO), CultureInfo.InvariantCulture);
+						trendFrequency = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,RISing", ScopeIO), CultureInfo.InvariantCulture);
 						// A frequency above 300 kHz, or the no-result value, counts as a failed
 						// edge. The rising edge is tried first, then the falling edge.
-						if (AxBx == 9.99999E+37 || (AxBx > 300000))
+						if (trendFrequency == 9.99999E+37 || (trendFrequency > 300000))
 						{
-							AxBx = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,FALLing", ScopeIO), CultureInfo.InvariantCulture);
-							if (AxBx == 9.99999E+37 || (AxBx > 300000))
-								null2decWarning++;
+							trendFrequency = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:FREQuency? MTREnd,FALLing", ScopeIO), CultureInfo.InvariantCulture);
+							if (trendFrequency == 9.99999E+37 || (trendFrequency > 300000))
+								failedReadings++;
 							else
 							{
 								waveFound = true;
-								null2decWarning = 1;
+								failedReadings = 1;
 							}
 						}
 						else
 						{
 							waveFound = true;
-							null2decWarning = 1;
+							failedReadings = 1;
 						}
 						// After three failed tries in a row, the operator places the markers by
 						// hand, starting from zero.
-						if (null2decWarning > 2)
+						if (failedReadings > 2)
 						{
 							manualFixRequired = true;
 							waveFound = false;
@@ -536,13 +536,13 @@ namespace Agilent.Velmevio.Apps.SATA2
 					}
 					if (waveFound)
 					{
-						abx = System.Convert.ToDouble(MyUtils.ReturnQuery(":MARKer:X1Position?", ScopeIO), CultureInfo.InvariantCulture);
-						abx2 = System.Convert.ToDouble(MyUtils.ReturnQuery(":MARKer:X2Position?", ScopeIO), CultureInfo.InvariantCulture);
+						ax = System.Convert.ToDouble(MyUtils.ReturnQuery(":MARKer:X1Position?", ScopeIO), CultureInfo.InvariantCulture);
+						bx = System.Convert.ToDouble(MyUtils.ReturnQuery(":MARKer:X2Position?", ScopeIO), CultureInfo.InvariantCulture);
 					}
 					else
 					{
-						abx = 0;
-						abx2 = 0;
+						ax = 0;
+						bx = 0;
 					}
 					double tmpVMax = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:VMAX? MTREnd", ScopeIO), CultureInfo.InvariantCulture);
 					double tmpVMin = System.Convert.ToDouble(MyUtils.ReturnQuery(":MEASURE:VMIN? MTREnd", ScopeIO), CultureInfo.InvariantCulture);
@@ -550,8 +550,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 					// aligns the crossing edges.
 					middleY = tmpVMin + ((tmpVMax-tmpVMin)/2);
 					ScopeIO.Output(":MARKer:MODE MANual");
-					ScopeIO.Output(":MARKer:X1Position " + abx.ToString(CultureInfo.InvariantCulture));
-					ScopeIO.Output(":MARKer:X2Position " + abx2.ToString(CultureInfo.InvariantCulture));
+					ScopeIO.Output(":MARKer:X1Position " + ax.ToString(CultureInfo.InvariantCulture));
+					ScopeIO.Output(":MARKer:X2Position " + bx.ToString(CultureInfo.InvariantCulture));
 					ScopeIO.Output(":MARKer:Y1Position " + middleY.ToString(CultureInfo.InvariantCulture));
 					ScopeIO.Output(":MARKer:Y2Position " + middleY.ToString(CultureInfo.InvariantCulture));
 					System.Windows.Forms.DialogResult result = 	UserMsg.Ask("The oscilloscope has identified the potential measurement points." +
