@@ -179,9 +179,9 @@ namespace Agilent.Velmevio.Apps.SATA2
 				double Bx = 0;
 				double y = 0;
 				bool SampleFound = false;
-				bool CancelFlag = false;
+				bool manualFixRequired = false;
 
-				while ( (!CancelFlag) && (!Test.IsCancelled()) && (!SampleFound))
+				while ( (!manualFixRequired) && (!Test.IsCancelled()) && (!SampleFound))
 				{
 					ScopeDevice.Output(":MARKer:MODE MEASurement");
                     ScopeDevice.Output(":DIG");
@@ -223,7 +223,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 					if (iAlternateZero > 2)
 					{
-						CancelFlag = true;
+						manualFixRequired = true;
 						SampleFound = false;
 					}
 				}
