@@ -156,7 +156,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 				}
 				if (SampleFound)
 					k++;
-				PercentComplete = (double)k * 1.0 / (double)NumberOfCycles;
+				PercentComplete = (double)k * 1.0 / NumberOfCycles;
 				CancelFlag = Test.IsCancelled();
 			}
 			Array.Resize(ref MeasArray, k);
@@ -272,7 +272,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 				} 
 				k = k + 1;
 
-				PercentComplete = (double)k * 1.0 / (double)NumberOfCycles;
+				PercentComplete = (double)k * 1.0 / NumberOfCycles;
 			}
 			Array.Resize(ref MeasArray, k);
 		}
