@@ -126,11 +126,9 @@ namespace Agilent.Velmevio.Apps.SATA2
         {
             get
             {
-                decimal pulsegenSearchStepResInFreq = new decimal(0);
                 // Converts parts per million into Hz; for example, 100 ppm of 1.5E9 Hz gives
                 // 150000 Hz.
-                pulsegenSearchStepResInFreq = (nPulsegenFreqTrigAttemptStepResolutionPPM * PulseGeneratorFrequency) / Convert.ToDecimal(1E+06);
-                return pulsegenSearchStepResInFreq;
+                return (nPulsegenFreqTrigAttemptStepResolutionPPM * PulseGeneratorFrequency) / Convert.ToDecimal(1E+06);
             }
         }
 
@@ -138,11 +136,9 @@ namespace Agilent.Velmevio.Apps.SATA2
         {
             get
             {
-                decimal pulsegenTrigAttemptRangeInFreq = new decimal(0);
                 // Width of the upward sweep above the base frequency; for example, 5000 ppm of
                 // 1.5E9 Hz gives 7.5E6 Hz.
-                pulsegenTrigAttemptRangeInFreq = (nPulsegenFreqRangeTrigAttemptPPM * PulseGeneratorFrequency) / Convert.ToDecimal(1E+06);
-                return pulsegenTrigAttemptRangeInFreq;
+                return (nPulsegenFreqRangeTrigAttemptPPM * PulseGeneratorFrequency) / Convert.ToDecimal(1E+06);
             }
         }
 
