@@ -201,12 +201,12 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                 if (!VerifyTrigger()) //VerifyTrigger() returns "false"
                 {
-                    decimal pulsegenCurrentFrequencyInSearchRange = PulseGeneratorFrequency + PulseGeneratorTrigSearchRangeInFreq;
+                    decimal pulsegenSearchRangeEndFrequency = PulseGeneratorFrequency + PulseGeneratorTrigSearchRangeInFreq;
                     decimal pulsegenCurrentFrequency = PulseGeneratorFrequency;
                     // Each VerifyTrigger call can take several seconds, and it leaves
                     // isTriggerRegistered true once a trigger is found. The sweep only goes upward;
                     // reaching the edge of the range without a trigger cancels the test.
-                    while (pulsegenCurrentFrequency < pulsegenCurrentFrequencyInSearchRange && VerifyTrigger() == false)
+                    while (pulsegenCurrentFrequency < pulsegenSearchRangeEndFrequency && VerifyTrigger() == false)
                     {
                         RepeatPulsegenFire(ref PulseIO);
 
