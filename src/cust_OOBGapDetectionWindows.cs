@@ -313,7 +313,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 		{
 			try
 			{
-				this.PulseIO = (Sicl) FW.IO.GetConnection("pulsegen");
+				this.PulseIO = FW.IO.GetConnection("pulsegen");
 				this.ScopeIO = FW.IO.Scope;
 
 				// Allow for user flexibility for Pulsegen Voltage
@@ -433,7 +433,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 		{
 			try
 			{
-				this.PulseIO = (Sicl) FW.IO.GetConnection("pulsegen");
+				this.PulseIO = FW.IO.GetConnection("pulsegen");
 							
 				// The arm source is set to manual before the stop, so the stop applies to manual
 				// arming.
