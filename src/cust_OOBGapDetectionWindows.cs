@@ -357,14 +357,14 @@ namespace Agilent.Velmevio.Apps.SATA2
 							UserMsg.Tell("ATF ATFOOBResponseCMDFileArray Flag Trigger From Cust_OOBGapDetectionWindows->LoadPulsegenStimulusVpp",UserMsg.EMsgType.eWarning);
 							// Polls every 2 s and counts the total wait; the timeout trips once 240 s
 							// in total have passed.
-							int noOfSecondsToWait=0;
+							int millisecondsWaited=0;
 							while(cfgVar.GetVariable("ATFReady") == "false")
 							{
 								System.Threading.Thread.Sleep(2000);
-								noOfSecondsToWait += 2000;
-								if(noOfSecondsToWait >= 240000)
+								millisecondsWaited += 2000;
+								if(millisecondsWaited >= 240000)
 								{
-									throw new ATFException("ATF Pooling Timeout after " + noOfSecondsToWait + "ms");
+									throw new ATFException("ATF Pooling Timeout after " + millisecondsWaited + "ms");
 								}
 							}
 							// The flag is reset after it is consumed, so the next load has to wait
