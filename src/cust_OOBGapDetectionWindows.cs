@@ -454,7 +454,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 		public void OOBGapDetectionReportPassFail()
 		{                                          
 			// This value is 0.0 for pass and 1.0 for fail, unless no branch ran, in which case it
-			// stays at its default 0.0.
+			// stays at its starting 1.0 (fail).
 			this.Eval.SetVar("OOBGapResponseRejectStatus", this.OOBResponseRejectStatus);
 		}
 	}
