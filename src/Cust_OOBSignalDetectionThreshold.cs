@@ -111,8 +111,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                     if (OOBResponseRejectStatus == 1)
                     {
                         // Keys are in volts; for example 0.15 is reported as "150mV".
-                        double supposedSecondBlock = pair.Key * 1000;
-                        OOBResponseRejectStatusString = supposedSecondBlock + "mV";
+                        double amplitudeMillivolts = pair.Key * 1000;
+                        OOBResponseRejectStatusString = amplitudeMillivolts + "mV";
                         OOBThresholdDetectionReportPassFail(true, OOBResponseRejectStatusString);
                         break;
                     }
