@@ -333,15 +333,15 @@ namespace Agilent.Velmevio.Apps.SATA2
                             string htmlFile = Eval.SubstituteVars(@"help\Drive_FERT_Attenuator.html");
                             string htmlPath = Utils.GetFile(s.GetTestConfigDir(), htmlFile);
 
-                            string filePath = "REMOTE ONLY:\n";
-                            filePath += "1)Connect the SMA Cable from 81134A Trigger Out to CH4 of the oscilloscope";
-                            filePath += "\n" + "2)Connect the SMA Cable from Pulse Generator CH1 Tx+ and CH2 Tx- to 2 (J2) of the test fixture via 11636B Power Splitter and 8493C (10dB or 20dB) attenuators.";
-                            filePath += "\n" + "3)Connect the SMA Cable from Pulse Generator CH1 Tx- and CH2 Tx+ to 3 (J3) of the test fixture via 11636B Power Splitter and 8493C (10dB or 20dB) attenuators.";
-                            filePath += "\n" + "4)Connect the SMA Cable from 5 (J4) of the test fixture to CH3 of the oscilloscope via an 11742A DC blocker.";
-                            filePath += "\n" + "5)Connect the SMA Cable from 6 (J5) of the test fixture to CH1 of the oscilloscope via an 11742A DC blocker.";
-                            filePath += "\n\n" + "Please refer to the connection diagram at the following path: " + htmlPath;
+                            string connectionMessage = "REMOTE ONLY:\n";
+                            connectionMessage += "1)Connect the SMA Cable from 81134A Trigger Out to CH4 of the oscilloscope";
+                            connectionMessage += "\n" + "2)Connect the SMA Cable from Pulse Generator CH1 Tx+ and CH2 Tx- to 2 (J2) of the test fixture via 11636B Power Splitter and 8493C (10dB or 20dB) attenuators.";
+                            connectionMessage += "\n" + "3)Connect the SMA Cable from Pulse Generator CH1 Tx- and CH2 Tx+ to 3 (J3) of the test fixture via 11636B Power Splitter and 8493C (10dB or 20dB) attenuators.";
+                            connectionMessage += "\n" + "4)Connect the SMA Cable from 5 (J4) of the test fixture to CH3 of the oscilloscope via an 11742A DC blocker.";
+                            connectionMessage += "\n" + "5)Connect the SMA Cable from 6 (J5) of the test fixture to CH1 of the oscilloscope via an 11742A DC blocker.";
+                            connectionMessage += "\n\n" + "Please refer to the connection diagram at the following path: " + htmlPath;
 
-                            UserMsg.Tell(filePath, "SATA Test Connection", UserMsg.EMsgType.Warning);
+                            UserMsg.Tell(connectionMessage, "SATA Test Connection", UserMsg.EMsgType.Warning);
                         }
                         else
                         {
@@ -357,15 +357,15 @@ namespace Agilent.Velmevio.Apps.SATA2
                             string htmlFile = Eval.SubstituteVars(@"help\Host_FERT_Attenuator.html");
                             string htmlPath = Utils.GetFile(s.GetTestConfigDir(), htmlFile);
 
-                            string filePath = "REMOTE ONLY:\n";
-                            filePath += "1)Connect the SMA Cable from 81134A Trigger Out to CH4 of the oscilloscope.";
-                            filePath += "\n" + "2)Connect the SMA Cable from Pulse Generator CH1 Tx+ and CH2 Tx- to 6 (J5) of the test fixture via 11636B Power Splitter and 8493C (10dB or 20dB) attenuators.";
-                            filePath += "\n" + "3)Connect the SMA Cable from Pulse Generator CH1 Tx- and CH2 Tx+ to 5 (J4) of the test fixture via 11636B Power Splitter and 8493C (10dB or 20dB) attenuators.";
-                            filePath += "\n" + "4)Connect the SMA Cable from 3 (J3) of the test fixture to CH3 of the oscilloscope via an 11742A DC blocker.";
-                            filePath += "\n" + "5)Connect the SMA Cable from 2 (J2) of the test fixture to CH1 of the oscilloscope via an 11742A DC blocker.";
-                            filePath += "\n" + "Please refer to the connection diagram at the following path: " + htmlPath;
+                            string connectionMessage = "REMOTE ONLY:\n";
+                            connectionMessage += "1)Connect the SMA Cable from 81134A Trigger Out to CH4 of the oscilloscope.";
+                            connectionMessage += "\n" + "2)Connect the SMA Cable from Pulse Generator CH1 Tx+ and CH2 Tx- to 6 (J5) of the test fixture via 11636B Power Splitter and 8493C (10dB or 20dB) attenuators.";
+                            connectionMessage += "\n" + "3)Connect the SMA Cable from Pulse Generator CH1 Tx- and CH2 Tx+ to 5 (J4) of the test fixture via 11636B Power Splitter and 8493C (10dB or 20dB) attenuators.";
+                            connectionMessage += "\n" + "4)Connect the SMA Cable from 3 (J3) of the test fixture to CH3 of the oscilloscope via an 11742A DC blocker.";
+                            connectionMessage += "\n" + "5)Connect the SMA Cable from 2 (J2) of the test fixture to CH1 of the oscilloscope via an 11742A DC blocker.";
+                            connectionMessage += "\n" + "Please refer to the connection diagram at the following path: " + htmlPath;
 
-                            UserMsg.Tell(filePath, "SATA Test Connection", UserMsg.EMsgType.Warning);
+                            UserMsg.Tell(connectionMessage, "SATA Test Connection", UserMsg.EMsgType.Warning);
 
                         }
                         else
