@@ -372,17 +372,17 @@ namespace Agilent.Velmevio.Apps.SATA2
             ScopeIO.Output(":RUN");
             System.Threading.Thread.Sleep(2000);
 
-            string differ = ScopeIO.Query(":TER?");
+            string triggerEventReply = ScopeIO.Query(":TER?");
 
             System.Threading.Thread.Sleep(2000);
 
             
             // The response can carry NUL and newline terminators, which would make the "+0"
             // comparison fail.
-            differ = differ.Trim('\0'); 
-            differ = differ.Trim('\n');
+            triggerEventReply = triggerEventReply.Trim('\0'); 
+            triggerEventReply = triggerEventReply.Trim('\n');
 
-               if (differ.Equals("+0"))
+               if (triggerEventReply.Equals("+0"))
                {
                    throw new Exception("OOB Signal Trigger not found");
                }
