@@ -395,7 +395,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     // count is always one less than the burst count.
                     DutTxDiffGapStart = oobBurst[burstCounter - 1].endTime;
                     DutTxDiffGapEnd = oobBurst[burstCounter].startTime;
-                    oobGap[gapCounter] = new OOBGap(Convert.ToDouble(gapCounter), DutTxDiffGapStart, DutTxDiffGapEnd, targetOOBResponse, currentOOBCountRespectToType);
+                    oobGap[gapCounter] = new OOBGap(gapCounter, DutTxDiffGapStart, DutTxDiffGapEnd, targetOOBResponse, currentOOBCountRespectToType);
                     gapCounter++;
                 }
 
