@@ -208,11 +208,9 @@ namespace Agilent.Velmevio.Apps.SATA2
                     runningEdgeCounter++;
                     VerifyNoEdgeOccurence();
 
-                    double vb = triggerPulse[totalTriggerEdgeCounter].endTrigEdge;
-
                     // Moves the window just past the end of this trigger pulse; the read-back
                     // position is what ends the loop.
-                    ScopeIO.Output(":TIMebase:POSition " + (vb + 0.3E-6).ToString(CultureInfo.InvariantCulture));   //Set TIMebase Position
+                    ScopeIO.Output(":TIMebase:POSition " + (triggerPulse[totalTriggerEdgeCounter].endTrigEdge + 0.3E-6).ToString(CultureInfo.InvariantCulture));   //Set TIMebase Position
                     screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"), CultureInfo.InvariantCulture);
                     // Edge numbering restarts at one because the screen has moved.
                     runningTriggerEdgeCounter = 1;
