@@ -278,8 +278,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     SpeedNegotiationVerification();
 
                     // Timebase
-                    double triggerEdge1 = triggerPulse[totalTriggerEdgeCounter].endTrigEdge;
-                    ScopeIO.Output(":TIMebase:POSition " + (triggerEdge1 + .00000030).ToString(CultureInfo.InvariantCulture));
+                    ScopeIO.Output(":TIMebase:POSition " + (triggerPulse[totalTriggerEdgeCounter].endTrigEdge + .00000030).ToString(CultureInfo.InvariantCulture));
                     screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"), CultureInfo.InvariantCulture);
 
                     // The timebase has moved, so edge numbering restarts from the first trigger
