@@ -167,7 +167,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 			try
 			{
 				this.ScopeIO = FW.IO.Scope;
-				this.PulseIO = (AgtAppUtilClass.Sicl) FW.IO.GetConnection("pulsegen");
+				this.PulseIO = FW.IO.GetConnection("pulsegen");
 				// Adjust the current timebase to 200us.
 				this.ScopeIO.Output(":TIMebase:SCALe 200E-6");
 				this.ScopeIO.Output(":TIMebase:POSition 0E-6");
