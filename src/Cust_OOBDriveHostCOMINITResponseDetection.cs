@@ -215,8 +215,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 				}
 				// Trims the arrays to the entries filled, so later readers see no trailing nulls.
-				Array.Resize(ref (oobSignal), oobSignalCounter);
-				Array.Resize(ref (triggerPulse), totalTriggerEdgeCounter);
+				Array.Resize(ref oobSignal, oobSignalCounter);
+				Array.Resize(ref triggerPulse, totalTriggerEdgeCounter);
 				ScopeIO.Output(":TIMebase:POSition 0");
 				ScopeIO.Output(":TIMebase:scale 200E-6");
 				// 0 means the response was detected; the catch below sets 1, which is also the
@@ -228,7 +228,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 			{
 				// Only OOBInconsistencyException is caught here; any other exception reaches the
 				// caller with OOBResponseStatus still at its previous value.
-				cfgVar.SetVariable("OOBGapVthreshErrorMesssage",(e.Message));				
+				cfgVar.SetVariable("OOBGapVthreshErrorMesssage",e.Message);				
 				OOBResponseStatus = 1.00;
 			}		
 		}
