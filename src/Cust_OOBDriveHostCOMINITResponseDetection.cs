@@ -16,7 +16,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 	public class Cust_OOBDriveHostCOMINITResponseDetection : TestStep
 	{		
 		/// <summary>
-		/// Number of OOB signals expected on one screen; not read anywhere in the shown code.
+		/// Number of OOB signals expected on one screen; not read anywhere in this class.
 		/// </summary>
 		const int targetOOBSignalOnScreen = 3;
 		/// <summary>
