@@ -73,7 +73,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 		/// <summary>
 		/// Starts at 1, so the step reads as failed until OOBResponseDetection finishes its sweep.
 		/// </summary>
-		public double OOBResponseStatus = (double) 1.0f;
+		public double OOBResponseStatus = 1.0;
 
 		public Cust_OOBHostCOMWAKEResponseDetection()
 		{
@@ -136,7 +136,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 			triggerOutDivisor = Convert.ToInt32(Eval.GetVar("CurrentTriggerOutDivisor"));
 			// This is the expected trigger pulse width, and it scales linearly with the
 			// trigger-out divisor.
-			triggerPulseTimeTarget = (double)triggerOutDivisor * 6.666666666666666E-10;
+			triggerPulseTimeTarget = triggerOutDivisor * 6.666666666666666E-10;
 		}
 
 		public void FirstResponsePolarityScrollScreen()
@@ -237,13 +237,13 @@ namespace Agilent.Velmevio.Apps.SATA2
 				ScopeIO.Output(":TIMebase:POSition 0");
 				ScopeIO.Output(":TIMebase:scale 200E-6");
 
-				OOBResponseStatus = (double) 0.0f;
+				OOBResponseStatus = 0.0;
 				Thread.Sleep(3000);
 			}
 			catch (OOBInconsistencyException exp)
 			{
 				cfgVar.SetVariable("OOBGapVthreshErrorMesssage", exp.Message);
-				OOBResponseStatus = (double) 1.0f;
+				OOBResponseStatus = 1.0;
 			}
 		}
 
