@@ -222,8 +222,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 					// records the seventh rising and falling edge pair.
 					SpeedNegotiationVerification();
 
-					double tempCalcVal = triggerPulse[totalTriggerEdgeCounter].endTrigEdge;
-					ScopeIO.Output(":TIMebase:POSition " + (tempCalcVal + 3E-07).ToString(CultureInfo.InvariantCulture));
+					ScopeIO.Output(":TIMebase:POSition " + (triggerPulse[totalTriggerEdgeCounter].endTrigEdge + 3E-07).ToString(CultureInfo.InvariantCulture));
 					screenOffset = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:POSITION?"), CultureInfo.InvariantCulture);
 					// After the scroll the next trigger edge is again the first edge on screen.
 					runningTriggerEdgeCounter = 1;
