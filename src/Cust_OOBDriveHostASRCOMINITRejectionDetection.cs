@@ -277,7 +277,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 {
                     DutTxDiffGapStart = oobBurst[tempBurstCounter - 1].endTime;
                     DutTxDiffGapEnd = oobBurst[tempBurstCounter].startTime;
-                    oobGap[tempGapCounter] = new OOBGap(Convert.ToDouble(tempGapCounter), DutTxDiffGapStart, DutTxDiffGapEnd, this.targetOOBResponse, oobSignalCounterCOMINIT);
+                    oobGap[tempGapCounter] = new OOBGap(tempGapCounter, DutTxDiffGapStart, DutTxDiffGapEnd, this.targetOOBResponse, oobSignalCounterCOMINIT);
                     tempGapCounter = tempGapCounter + 1;
                 }
 
