@@ -163,8 +163,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                         double timebaseval = Convert.ToDouble(ScopeIO.Query(":TIMEBASE:RANGE?"), CultureInfo.InvariantCulture);
                         // Advances by a full window minus 10 µs so a burst straddling the window
                         // edge is seen again in the next window.
-                        double screenoffsetdelta = screenoffsetinit + timebaseval - 0.00001;
-                        ScopeIO.Output(":TIMebase:POSition " + screenoffsetdelta.ToString(CultureInfo.InvariantCulture));
+                        double nextScreenOffset = screenoffsetinit + timebaseval - 0.00001;
+                        ScopeIO.Output(":TIMebase:POSition " + nextScreenOffset.ToString(CultureInfo.InvariantCulture));
                     }  
                     else
                     {
