@@ -145,15 +145,15 @@ namespace Agilent.Velmevio.Apps.SATA2
                 ScopeIO.Output(":TRIGger:EDGE:SLOPe POS");
                 ScopeIO.Output(":DIG");
                 
-                int testmode = 0;
+                int triggerPollCount = 0;
 
                 // Waits up to 10 polls of 1.5 s each for a trigger event before giving up.
                 while (ScopeIO.Query(":TER?") == "+0")
                 {
-                    testmode++;
+                    triggerPollCount++;
                     System.Threading.Thread.Sleep(1500);
                     
-                    if (testmode == 10)
+                    if (triggerPollCount == 10)
                         throw new TriggerNotFoundException("From Cust_TxDifferentialSkewTest->TimingAndVertDisplayAndThreshold: Trigger Error. Test will be cancelled.");
                 }
 
