@@ -282,8 +282,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                     base.CheckForCancel();
                     
                     ScopeIO.Output(":DIG");
-                    string TempResults = ScopeIO.Query(":meas:res?");
-                    string[] RawResults = TempResults.Split(new Char[] { ',' });
+                    string[] RawResults = ScopeIO.Query(":meas:res?").Split(new Char[] { ',' });
                     
                     // Fields 8 and 1 of the result list are taken as the two delta-time values,
                     // and a value of 9.99999E+37 marks no result. Only captures where both values
@@ -341,8 +340,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             {
                 ScopeIO = FW.IO.Scope;
 
-                string TempResults = ScopeIO.Query(":meas:res?");
-                string[] RawResults = TempResults.Split(new Char[] { ',' });
+                string[] RawResults = ScopeIO.Query(":meas:res?").Split(new Char[] { ',' });
                 // Fields 11 and 4 are read as the statistics for the two delta-time measurements;
                 // this depends on the measurement order and on the scope's result layout.
                 deltaPosRise1MidNegFall1MidMean = Convert.ToDouble(RawResults[11], CultureInfo.InvariantCulture);
