@@ -84,7 +84,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             {
                 // Seconds between scope samples; a zero sampling rate gives infinity here, not an
                 // exception, because the division is done in double.
-                nTimeBtwSamples = 1/ Convert.ToDouble(nSamplingRate);
+                nTimeBtwSamples = 1/ nSamplingRate;
                 return nTimeBtwSamples;
             }
         }
