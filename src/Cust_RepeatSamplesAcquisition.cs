@@ -222,8 +222,7 @@ namespace Agilent.Velmevio.Apps.SATA2
         {
             // The range is set to 2% more than the span of one chunk. Example: 1000 points at 25
             // ps gives 25.5 ns.
-            double tempNewTimeBase = optimizedAcqPts * timeBtwSamples * 1.02; //1.02 to improve the instrument setting
-            return tempNewTimeBase;
+            return optimizedAcqPts * timeBtwSamples * 1.02; //1.02 to improve the instrument setting
         }
         /// <summary>
         /// Returns the smallest ceil(total/n), for n of 2 or more, that fits the memory depth.
