@@ -103,8 +103,8 @@ namespace Agilent.Velmevio.Apps.SATA2
             meanValue = (upperBound + lowerBound)/2 ;
             worstValue = arrayValue[0];
 
-            double minDifference = Math.Abs(worstValue - meanValue);
-            minDifference = Math.Round(minDifference, roundPrecision);
+            double maxDifference = Math.Abs(worstValue - meanValue);
+            maxDifference = Math.Round(maxDifference, roundPrecision);
 
             for (int i = 0; i < ParameterList.Count; i++)
             {
@@ -113,9 +113,9 @@ namespace Agilent.Velmevio.Apps.SATA2
                 double difference = Math.Abs(currentValue - meanValue);
                 difference = Math.Round(difference, roundPrecision);
                 // The comparison is strict, so when two values tie, the earlier one is kept.
-                if (difference > minDifference)
+                if (difference > maxDifference)
                 {
-                    minDifference = difference;
+                    maxDifference = difference;
                     worstValue = currentValue;
                 }
             }
