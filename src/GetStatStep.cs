@@ -47,75 +47,75 @@ namespace Agilent.Velmevio.Apps.SATA2
             // Both attributes may contain variable references, so they are substituted before
             // building the search label.
             string newBaseVariable = Eval.SubstituteVars(BaseVariable);
-            String resultText = Eval.SubstituteVars(Channel);
-            String temp = "";
+            String channel = Eval.SubstituteVars(Channel);
+            String label = "";
             // Maps the channel name to the label suffix the scope uses in its result string, for
             // example Frequency with CHAN1-CHAN2 gives "Frequency(1-2)"; unknown names are put in
             // the parentheses as given.
-            switch (resultText)
+            switch (channel)
             {
                 case "CHAN1":
-                    temp = newBaseVariable + "(1)";
+                    label = newBaseVariable + "(1)";
                     break;
                 case "CHAN2":
-                    temp = newBaseVariable + "(2)";
+                    label = newBaseVariable + "(2)";
                     break;
                 case "CHAN3":
-                    temp = newBaseVariable + "(3)";
+                    label = newBaseVariable + "(3)";
                     break;
                 case "CHAN4":
-                    temp = newBaseVariable + "(4)";
+                    label = newBaseVariable + "(4)";
                     break;
                 case "FUNC1":
-                    temp = newBaseVariable + "(f1)";
+                    label = newBaseVariable + "(f1)";
                     break;
                 case "FUNC2":
-                    temp = newBaseVariable + "(f2)";
+                    label = newBaseVariable + "(f2)";
                     break;
                 case "FUNC3":
-                    temp = newBaseVariable + "(f3)";
+                    label = newBaseVariable + "(f3)";
                     break;
                 case "FUNC4":
-                    temp = newBaseVariable + "(f4)";
+                    label = newBaseVariable + "(f4)";
                     break;
                 case "CHAN1-CHAN2":
-                    temp = newBaseVariable + "(1-2)";
+                    label = newBaseVariable + "(1-2)";
                     break;
                 case "CHAN1-CHAN3":
-                    temp = newBaseVariable + "(1-3)";
+                    label = newBaseVariable + "(1-3)";
                     break;
                 case "CHAN1-CHAN4":
-                    temp = newBaseVariable + "(1-4)";
+                    label = newBaseVariable + "(1-4)";
                     break;
                 case "CHAN2-CHAN1":
-                    temp = newBaseVariable + "(2-1)";
+                    label = newBaseVariable + "(2-1)";
                     break;
                 case "CHAN2-CHAN3":
-                    temp = newBaseVariable + "(2-3)";
+                    label = newBaseVariable + "(2-3)";
                     break;
                 case "CHAN2-CHAN4":
-                    temp = newBaseVariable + "(2-4)";
+                    label = newBaseVariable + "(2-4)";
                     break;
                 case "CHAN3-CHAN1":
-                    temp = newBaseVariable + "(3-1)";
+                    label = newBaseVariable + "(3-1)";
                     break;
                 case "CHAN3-CHAN2":
-                    temp = newBaseVariable + "(3-2)";
+                    label = newBaseVariable + "(3-2)";
                     break;
                 case "CHAN3-CHAN4":
-                    temp = newBaseVariable + "(3-4)";
+                    label = newBaseVariable + "(3-4)";
                     break;
                 case "CHAN4-CHAN1":
-                    temp = newBaseVariable + "(4-1)";
+                    label = newBaseVariable + "(4-1)";
                     break;
                 case "CHAN4-CHAN2":
-                    temp = newBaseVariable + "(4-2)";
+                    label = newBaseVariable + "(4-2)";
                     break;
                 case "CHAN4-CHAN3":
-                    temp = newBaseVariable + "(4-3)";
+                    label = newBaseVariable + "(4-3)";
                     break;
                 default:
-                    temp = newBaseVariable + "(" + resultText + ")";
+                    label = newBaseVariable + "(" + channel + ")";
                     break;
             }
 
@@ -130,7 +130,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                 // Only Frequency on source "mt" re-digitizes on invalid values; the other branches
                 // fail at once.
-                if ((resultText == "mt") && (newBaseVariable == "Frequency"))
+                if ((channel == "mt") && (newBaseVariable == "Frequency"))
                 {
                     bool keepMeas = true;
                     // After the split, index 0 holds the label and indices 1 to 6 the six
@@ -143,30 +143,30 @@ namespace Agilent.Velmevio.Apps.SATA2
                     {
                         //Look for a results by calling :MEAS:RES? and removing the null characters and the
                         //end lines, up to 5 attempts.
-                        //temp will have the results as a string.
+                        //reply will have the results as a string.
                         int j = 5;
-                        int isResult = -1;
-                        string tempTemp = "";
+                        int labelIndex = -1;
+                        string reply = "";
                         // Up to five queries are tried until the label appears in the reply.
-                        while ((isResult < 0) && (j > 0))
+                        while ((labelIndex < 0) && (j > 0))
                         {
-                            tempTemp = io.Query(":MEAS:RES?");
-                            tempTemp = tempTemp.Trim('\0');
-                            tempTemp = tempTemp.Trim('\n');
-                            isResult = tempTemp.IndexOf(temp);
+                            reply = io.Query(":MEAS:RES?");
+                            reply = reply.Trim('\0');
+                            reply = reply.Trim('\n');
+                            labelIndex = reply.IndexOf(label);
                             j--;
                         }
 
-                        if (isResult < 0)
+                        if (labelIndex < 0)
                             throw new Exception("No valid responses from DUT for measurement. Verify setup and try again.");
                         else
                         {
                             // Drops everything before the label so that field 0 is this
                             // measurement's own label.
-                            tempTemp = tempTemp.Substring(isResult);
+                            reply = reply.Substring(labelIndex);
                             //Once it can find a result then split it and find if the results are not valid (9.99999E+37)
                             //if they are not then we need to clear the display and digitize again.
-                            results = tempTemp.Split(',');
+                            results = reply.Split(',');
                             keepMeas = false;
                             // 9.99999E+37 is the value the code treats as invalid; any such field
                             // clears the display and digitizes again.
@@ -202,23 +202,23 @@ namespace Agilent.Velmevio.Apps.SATA2
                     //Looking for measurements. Match the correct one.
                     //Used by: Unit Int and Data rate
                     int j = 5;
-                    int isResult = -1;
-                    string tempTemp = "";
-                    while ((isResult < 0) && (j > 0))
+                    int labelIndex = -1;
+                    string reply = "";
+                    while ((labelIndex < 0) && (j > 0))
                     {
-                        tempTemp = MyUtils.ReturnQuery(":MEAS:RES?", io);
-                        isResult = tempTemp.IndexOf(temp);
+                        reply = MyUtils.ReturnQuery(":MEAS:RES?", io);
+                        labelIndex = reply.IndexOf(label);
                         j--;
                     }
 
-                    if (isResult < 0)
+                    if (labelIndex < 0)
                         throw new Exception("No valid responses from DUT for measurement. Verify setup and try again.");
                     else
                     {
-                        tempTemp = tempTemp.Substring(isResult);
+                        reply = reply.Substring(labelIndex);
                         //Split it to get the results.
                         //Set the variables to the Results Table
-                        String[] results = tempTemp.Split(',');
+                        String[] results = reply.Split(',');
 
                         // Only min, max and mean are checked here; an invalid current, std. dev.
                         // or count is still converted and stored.
@@ -242,24 +242,24 @@ namespace Agilent.Velmevio.Apps.SATA2
                 {
                     //Looking for measurements. Match the correct one.
                     int j = 5;
-                    int isResult = -1;
-                    string tempTemp = "";     
+                    int labelIndex = -1;
+                    string reply = "";     
                    
-                    while ((isResult < 0) && (j > 0))
+                    while ((labelIndex < 0) && (j > 0))
                     {
-                        tempTemp = MyUtils.ReturnQuery(":MEAS:RES?", io);
-                        isResult = tempTemp.IndexOf(temp);
+                        reply = MyUtils.ReturnQuery(":MEAS:RES?", io);
+                        labelIndex = reply.IndexOf(label);
                         j--;
                     }
 
-                    if (isResult < 0)
+                    if (labelIndex < 0)
                         throw new Exception("No valid responses from DUT for measurement. Verify setup and try again.");
                     else
                     {
-                        tempTemp = tempTemp.Substring(isResult);
+                        reply = reply.Substring(labelIndex);
                         //Split it to get the results.
                         //Set the variables to the Results Table
-                        String[] results = tempTemp.Split(',');
+                        String[] results = reply.Split(',');
                         // In the general case any invalid value among the six statistics fails the
                         // step.
                         for (int i = 1; i <= 6; i++)
