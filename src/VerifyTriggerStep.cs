@@ -63,7 +63,6 @@ namespace Agilent.Velmevio.Apps.SATA2
 			bool LoopCounter=false;
 			string temp="false";
 			ComplianceStep Compliance	=new ComplianceStep();
-			string _Settings = "";
 			string _report_dir="";
 			bool passed = false;
 			
@@ -72,8 +71,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 				//connect to oscope via host name.
 				Scope.Connect(Timeout);
 
-				_Settings = Settings.GetInstance().ReportDir;
-				_report_dir=_Settings;
+				_report_dir=Settings.GetInstance().ReportDir;
 
 				MyUtils.ReturnQuery(":ACQUire:POINts?",Scope);
 				OldSweep=MyUtils.ReturnQuery(":TRIGger:SWEep?",Scope);
