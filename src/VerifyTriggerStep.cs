@@ -58,10 +58,10 @@ namespace Agilent.Velmevio.Apps.SATA2
 			string OldSweep="";
 			string OldAutoPoints="";
 			int Counter=0;
-			int MaxCount=0;
+			int promptCount=0;
 			bool Loop=true;
-			bool LoopCounter=false;
-			string temp="false";
+			bool setupSaved=false;
+			string triggered="false";
 			ComplianceStep Compliance	=new ComplianceStep();
 			string _report_dir="";
 			bool passed = false;
@@ -87,7 +87,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 					// The first phase gives at most 4 rounds of polling. Each round reads the
 					// trigger event register up to three times, waiting 200 ms, 1.5 s and then 3
 					// s, so a full round takes about 4.7 s before Counter advances.
-					if(Counter<4 && temp=="false")
+					if(Counter<4 && triggered=="false")
 					{
 						
 						//wait for 200 ms for the scope to update the regs
@@ -97,7 +97,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 						if(val=="+1")
 						{
 							Loop=false;
-							temp="true";
+							triggered="true";
 							passed = true;
 						}
 						else
@@ -110,7 +110,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 							if(val=="+1")
 							{
 								Loop=false;
-								temp="true";
+								triggered="true";
 								passed = true;
 							}
 							else
@@ -123,7 +123,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 								if(val=="+1")
 								{
 									Loop=false;
-									temp="true";
+									triggered="true";
 									passed = true;
 								}
 								else
@@ -136,42 +136,42 @@ namespace Agilent.Velmevio.Apps.SATA2
 					}
 						//begin the second part
 						//if:the scope was not triggered, tell the user to verify the setup
-					else if(Loop==true && temp=="false")
+					else if(Loop==true && triggered=="false")
 					{
-						if(LoopCounter==false)
+						if(setupSaved==false)
 						{
 							// The scope setup is saved to the report directory once, before the
 							// first switch to AUTO sweep, so that the finally block can reload the
 							// state from before the retries.
 							Scope.Output(":DISK:STORE SETUP,\""+_report_dir+"\\satatemp.set\"");
 							
-							LoopCounter=true;
+							setupSaved=true;
 						}
 						// AUTO sweep keeps the display updating while the operator checks the
 						// connections, even when there is no trigger.
 						Scope.Output(":TRIGger:SWEep AUTO");
 						Scope.Output("*CLS");
 						Scope.Output(":RUN");
-						// MaxCount climbs from 1 to 5 across prompts. The text reports 6-MaxCount
+						// promptCount climbs from 1 to 5 across prompts. The text reports 6-promptCount
 						// tries left, so the first prompt says 5 and the last says 1.
-						MaxCount=MaxCount+1;
-						if(MaxCount<=5 && !Test.IsCancelled())
+						promptCount=promptCount+1;
+						if(promptCount<=5 && !Test.IsCancelled())
 						{
 							DialogResult answer;
 							if(TestType=="Basic")
 							{
 								
-								answer=UserMsg.Ask("The oscilloscope could not be triggered. Please verify the setups or connections.\n\nYou have "+System.Convert.ToString(6-MaxCount)+" more time(s) left to try.","",MessageBoxButtons.RetryCancel,MessageBoxDefaultButton.Button1);
+								answer=UserMsg.Ask("The oscilloscope could not be triggered. Please verify the setups or connections.\n\nYou have "+System.Convert.ToString(6-promptCount)+" more time(s) left to try.","",MessageBoxButtons.RetryCancel,MessageBoxDefaultButton.Button1);
 							}
 							else
 							{
 								
-								answer=UserMsg.Ask("The oscilloscope could not be triggered. Please verify that "+CurTestPat+" at "+Gen+" speed is available.\n\nYou have "+System.Convert.ToString(6-MaxCount)+" more time(s) left to try.","",MessageBoxButtons.RetryCancel,MessageBoxDefaultButton.Button1);
+								answer=UserMsg.Ask("The oscilloscope could not be triggered. Please verify that "+CurTestPat+" at "+Gen+" speed is available.\n\nYou have "+System.Convert.ToString(6-promptCount)+" more time(s) left to try.","",MessageBoxButtons.RetryCancel,MessageBoxDefaultButton.Button1);
 							}
 							if(answer==DialogResult.Cancel)
 							{
 								Loop=false;
-								temp="false";
+								triggered="false";
 								passed = false;
 								Test.CancelTest();
 								
@@ -180,7 +180,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 							else if (answer==DialogResult.Retry)
 							{
 								// Retry resets Counter to 0 and returns to TRIGGered sweep, so the
-								// trigger is polled again; MaxCount keeps counting the prompts.
+								// trigger is polled again; promptCount keeps counting the prompts.
 								Counter=0;
 
 								Scope.Output(":TRIGger:SWEep TRIGGered");
@@ -191,7 +191,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 						else
 						{
 							Loop=false;
-							temp="false";
+							triggered="false";
 							passed = false;
 							if(!Test.IsCancelled())
 							{
@@ -203,7 +203,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 				// The base variable stores "true" only when :TER? returned "+1". Cancel and
 				// exhausted retries both store "false".
-				Config.GetInstance().SetVariable(BaseVar,temp,true);
+				Config.GetInstance().SetVariable(BaseVar,triggered,true);
 			}
 			catch(Exception)
 			{
@@ -220,13 +220,13 @@ namespace Agilent.Velmevio.Apps.SATA2
 				{
 					// The setup file is reloaded and deleted only if it was saved. The sweep and
 					// auto-points values read before the test are then reapplied on top of it.
-					if(LoopCounter)
+					if(setupSaved)
 					{
 						
 						Scope.Output(":DISK:LOAD \""+_report_dir+"\\satatemp.set\"");
 						string loadfile=_report_dir+"\\satatemp.set";
 						File.Delete(loadfile);
-						LoopCounter=false;
+						setupSaved=false;
 					}
 					Scope.Output(":STOP");
 					Scope.Output(":ACQUire:POINts:Auto "+OldAutoPoints);
