@@ -134,39 +134,39 @@ namespace Agilent.Velmevio.Apps.SATA2
         {
             // The pattern divisor lowers the expected rate: LFTP is 3, MFTP is 2, and everything
             // else is 1.
-            double newDUTTestPatternCount = 1;  // For MTP for Gen 1 and Gen 2 and for HFTP for Gen 2!!
+            double patternDivisor = 1;  // For MTP for Gen 1 and Gen 2 and for HFTP for Gen 2!!
             
             if (realTestPattern == "LFTP" || realTestPattern == "80bitsLFTP")
-                newDUTTestPatternCount = 3;     // For LFTP for Gen 1 and Gen 2!!
+                patternDivisor = 3;     // For LFTP for Gen 1 and Gen 2!!
             else if (realTestPattern == "MFTP" || realTestPattern == "80bitsMFTP")
-                newDUTTestPatternCount = 2;     // For MTP for Gen 1 and Gen 2
+                patternDivisor = 2;     // For MTP for Gen 1 and Gen 2
 
-            double l_rangeHighGen1 = 1.5e9 / newDUTTestPatternCount * 0.6;
-            double l_rangeLowGen1 = 1.5e9 / newDUTTestPatternCount * 1.4;
-            double l_rangeHighGen2 = 3.0e9 / newDUTTestPatternCount * 0.6;
-            double l_rangeLowGen2 = 3.0e9 / newDUTTestPatternCount * 1.4;
+            double l_minRateGen1 = 1.5e9 / patternDivisor * 0.6;
+            double l_maxRateGen1 = 1.5e9 / patternDivisor * 1.4;
+            double l_minRateGen2 = 3.0e9 / patternDivisor * 0.6;
+            double l_maxRateGen2 = 3.0e9 / patternDivisor * 1.4;
             
             // Any speed other than exactly "Gen I" is checked against the Gen II limits.
             if (realSpeed == "Gen I")
             {
                 if (realTestPattern == "LFTP" || realTestPattern == "MFTP" || realTestPattern == "80bitsLFTP" || realTestPattern == "80bitsMFTP")
                 {
-                    if (MeasDataRate > l_rangeLowGen1)
+                    if (MeasDataRate > l_maxRateGen1)
                     {
                         errorStringCol.Add("Invalid test pattern or a Gen II speed signal detected at "+Channel+" while expecting for "+realTestPattern+" at Gen I speed.");
                     }
-                    else if (MeasDataRate < l_rangeHighGen1)
+                    else if (MeasDataRate < l_minRateGen1)
                     {
                         errorStringCol.Add("Invalid test pattern or signals detected at " + Channel + " while expecting for " + realTestPattern + " at Gen I speed.");
                     }
                 }
                 else
                 {
-                    if (MeasDataRate > l_rangeLowGen1)
+                    if (MeasDataRate > l_maxRateGen1)
                     {
                         errorStringCol.Add("Gen II speed signal detected at " + Channel + " while expecting for " + realTestPattern + " at Gen I speed.");
                     }
-                    else if (MeasDataRate < l_rangeHighGen1)
+                    else if (MeasDataRate < l_minRateGen1)
                     {
                         errorStringCol.Add("Invalid test pattern or signals detected at " + Channel + " while expecting for " + realTestPattern + " at Gen I speed.");
                     }
@@ -174,22 +174,22 @@ namespace Agilent.Velmevio.Apps.SATA2
             }
             else  if (realTestPattern == "LFTP" || realTestPattern == "MFTP" || realTestPattern == "80bitsLFTP" || realTestPattern == "80bitsMFTP")
             {
-                if (MeasDataRate > l_rangeLowGen2)
+                if (MeasDataRate > l_maxRateGen2)
                 {
                     errorStringCol.Add("Invalid test pattern detected at " + Channel + " while expecting for " + realTestPattern + " at Gen II speed.");
                 }
-                else if (MeasDataRate < l_rangeHighGen2)
+                else if (MeasDataRate < l_minRateGen2)
                 {
                     errorStringCol.Add("Invalid test pattern or a Gen I speed signal detected at " + Channel + " while expecting for " + realTestPattern + " at Gen II speed.");
                 }
             }
             else
             {
-                if (MeasDataRate < l_rangeHighGen2)
+                if (MeasDataRate < l_minRateGen2)
                 {
                     errorStringCol.Add("Invalid test pattern or a Gen I speed signal detected at " + Channel + " while expecting for " + realTestPattern + " at Gen II speed.");
                 }
-                else if (MeasDataRate > l_rangeLowGen2)
+                else if (MeasDataRate > l_maxRateGen2)
                 {
                     errorStringCol.Add("Invalid test pattern or signals detected at " + Channel + " while expecting for " + realTestPattern + " at Gen II speed.");
                 }
