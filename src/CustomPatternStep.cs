@@ -44,7 +44,7 @@ public class CustomPatternStep : TestStepLib.Steps.TestStep
             // DelayTime goes through variable substitution and then float.Parse, so an empty or
             // non-numeric result throws here, before any file is touched.
             float totalDelay = float.Parse(Eval.SubstituteVars(DelayTime));
-            string host = Eval.SubstituteVars(AppPath) + "\\app\\81134\\OOB\\";
+            string oobDir = Eval.SubstituteVars(AppPath) + "\\app\\81134\\OOB\\";
         //check to see if the case where DUT take too long to respond
         if (totalDelay > 12)
         {
@@ -140,8 +140,8 @@ public class CustomPatternStep : TestStepLib.Steps.TestStep
                     pad = 0;
                     filler = "";
 
-                    templateFileName = host + cmd[j] + "_Template.cmd";
-                    customFileName = host + cmd[j] + "_Custom.cmd";
+                    templateFileName = oobDir + cmd[j] + "_Template.cmd";
+                    customFileName = oobDir + cmd[j] + "_Custom.cmd";
 
                     // Any earlier custom file is removed so a failed write cannot leave the
                     // previous run's pattern in place.
