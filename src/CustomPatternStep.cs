@@ -178,7 +178,6 @@ public class CustomPatternStep : TestStepLib.Steps.TestStep
                     reader.Close();
 
                     //get size of pattern and prepend length count for pattern header
-                    strCmdSize = Convert.ToString(strCmdSize);
                     // Puts the digit count of the size in front of it, e.g. "5792" becomes
                     // "45792", so the header carries its own length.
                     strCmdSize = strCmdSize.Length + strCmdSize;
