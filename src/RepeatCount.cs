@@ -51,8 +51,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 			int hist_timeOut =  int.Parse(Eval.SubstituteVars(timeout));
 
 			// Reciprocals, so this is seconds per sample and the next is seconds per bit.
-			double SampleRate = (1.0/Convert.ToDouble(Eval.SubstituteVars(SamplingRate), CultureInfo.InvariantCulture));
-			double rate = (1.0/Convert.ToDouble(Eval.SubstituteVars(DataRate), CultureInfo.InvariantCulture));
+			double samplePeriod = (1.0/Convert.ToDouble(Eval.SubstituteVars(SamplingRate), CultureInfo.InvariantCulture));
+			double unitInterval = (1.0/Convert.ToDouble(Eval.SubstituteVars(DataRate), CultureInfo.InvariantCulture));
 			double mem_dep = Convert.ToDouble( Eval.SubstituteVars(MemoryDepth), CultureInfo.InvariantCulture);
 
 			string changeSetting = Eval.SubstituteVars(ChangeSetting);
@@ -61,28 +61,28 @@ namespace Agilent.Velmevio.Apps.SATA2
 			double def_timerange = 0;
 			// Samples per unit interval plus one, for example 40 GSa/s and 1.5 Gb/s give 27 + 1 =
 			// 28.
-			int Gen1UI =  Convert.ToInt32(System.Math.Round(rate/SampleRate)) + 1;
-			int gen1_Data = (Gen1UI*rawRepCount);//compute total Data 
+			int samplesPerUI =  Convert.ToInt32(System.Math.Round(unitInterval/samplePeriod)) + 1;
+			int totalSamples = (samplesPerUI*rawRepCount);//compute total Data 
 
 			if ( changeSetting == "true")
 			{
 				// When the needed samples exceed the depth, the depth stays at its maximum and the
 				// hit target is cut to how many full screens that covers; the 1.02 leaves 2%
 				// margin in time range.
-				if ( (gen1_Data) >= mem_dep )//Test if the Require data is more than scope
+				if ( (totalSamples) >= mem_dep )//Test if the Require data is more than scope
 				{
 					//reset setting to greater than repeat
-					def_timerange = Convert.ToInt32(mem_dep) * SampleRate * 1.02;
+					def_timerange = Convert.ToInt32(mem_dep) * samplePeriod * 1.02;
 					def_mem_dep = Convert.ToInt32(mem_dep);
 
 					// Integer division, so a total only slightly above the depth gives one.
-					rawRepCount = (gen1_Data)/Convert.ToInt32(mem_dep);
+					rawRepCount = (totalSamples)/Convert.ToInt32(mem_dep);
 				}
 				else
 				{			
 					//reset setting to greater than repeat
-					def_timerange = (gen1_Data) * SampleRate * 1.02 ;
-					def_mem_dep = (gen1_Data);
+					def_timerange = (totalSamples) * samplePeriod * 1.02 ;
+					def_mem_dep = (totalSamples);
 					rawRepCount = 1;
 				} // End If 
 			} // End If
@@ -94,7 +94,7 @@ namespace Agilent.Velmevio.Apps.SATA2
             {
                 string ret = "";
                 int histhit = 0;
-                int newtemphisthit = 0;
+                int invalidReadings = 0;
                 double temphisthit = 0;
                 double oldtemphisthit = 0;
                 bool histon = false;
@@ -145,8 +145,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                     if (temphisthit == 9.99999e37)
                     {
                         temphisthit = 0;
-                        newtemphisthit++;
-                        if (newtemphisthit > 10)
+                        invalidReadings++;
+                        if (invalidReadings > 10)
                         {
                             scopeError = true;
                             throw new Exception("Scope failed to acquire required waveform !");
@@ -158,7 +158,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                         // acquisitions without progress; fifty of those throws.
                         if (oldtemphisthit < temphisthit)
                             {
-                                newtemphisthit = 0;
+                                invalidReadings = 0;
                                 if (histhit == 0)
                                 {
                                     histhit = 1;
