@@ -96,14 +96,14 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 				// Each of the four measurements must read below the invalid marker; any invalid
 				// one aborts the step and cancels the test.
-				foreach (string nGetStringIndicator in new string[] { "V p-p(", "V min(", "V max(", "V middle(" }) {
+				foreach (string measLabel in new string[] { "V p-p(", "V min(", "V max(", "V middle(" }) {
 					siclScope.Output(":DIG");
 					TempVPP = siclScope.Query(":MEAS:RES?");
 					TempVPP = TempVPP.Trim(new char[] { '\0' });
 					int strPtr;
 					// Character 4 of the channel name is taken as the channel digit, so this
 					// assumes names like "CHAN1" and a single-digit channel.
-					strPtr = TempVPP.IndexOf(nGetStringIndicator + nActiveChannel.Substring(4, 1) + ")");
+					strPtr = TempVPP.IndexOf(measLabel + nActiveChannel.Substring(4, 1) + ")");
 					TempVPP = TempVPP.Substring(strPtr);
 
 					string[] TempFields = TempVPP.Split(new Char[] { ',' });
