@@ -70,7 +70,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 }
                 else
                 {
-                    string destination = Eval.SubstituteVars(DUT);
+                    string dutGeneration = Eval.SubstituteVars(DUT);
                     string pattern = Eval.SubstituteVars(TestPattern);
 
                     string longtestpattern = "";
@@ -80,7 +80,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                     // Only the exact "Gen I" string selects 1.5 Gb/s; every other DUT value,
                     // including the "Gen2i" default, uses 3 Gb/s.
-                    if (destination == "Gen I")
+                    if (dutGeneration == "Gen I")
                     {
                         UI = 1.0 / 1.5E+9;
                         rate = 1.5E+9;
