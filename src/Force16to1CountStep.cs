@@ -47,7 +47,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 			double DataTime = 1 / Convert.ToDouble(Eval.SubstituteVars(DataRate));       // 333ps or 3GHz
 			double MemoryDepth_Value = Convert.ToDouble(Eval.SubstituteVars(MemoryDepth));   // MemoryDepth = 2050000
 
-			int OrgMemoryDepth = 2050000;
+			int AcquirePoints = 2050000;
 
 			double Scaler_Range = 0;
 
@@ -65,7 +65,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 				// Horizontal range gets 2% headroom over the record length, e.g. 2,050,000 x 25ps
 				// x 1.02 is about 52.3us.
 				Scaler_Range = System.Convert.ToInt32(MemoryDepth_Value) * SampleTime * 1.02;
-				OrgMemoryDepth = System.Convert.ToInt32(MemoryDepth_Value);
+				AcquirePoints = System.Convert.ToInt32(MemoryDepth_Value);
 				// Integer division, so a partly filled last record is not counted.
 				RepeatCount = Pattern_Length/System.Convert.ToInt32(MemoryDepth_Value);
 			}
@@ -73,7 +73,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 			{
 				// A single record holds every pattern, with 1% headroom.
 				Scaler_Range = Pattern_Length * SampleTime * 1.01;
-				OrgMemoryDepth = Pattern_Length;
+				AcquirePoints = Pattern_Length;
 				RepeatCount = 1;
 			}
 
@@ -87,8 +87,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 					string response = "";
 					int count = 0;
 					int lp = 0;
-					double Data1 = 0;
-					double Data2 = 0;
+					double runningCount = 0;
+					double lastRunningCount = 0;
 					bool done = false;
 
 					theIO.Connect(mytimeout);
@@ -97,11 +97,11 @@ namespace Agilent.Velmevio.Apps.SATA2
 					theIO.Output(":FUNC4:HORizontal:MANual");
 					theIO.Output(":FUNC4:HORizontal:RANGe " + Scaler_Range.ToString(CultureInfo.InvariantCulture));
 			
-					theIO.Output(":ACQuire:POINts " + OrgMemoryDepth);
+					theIO.Output(":ACQuire:POINts " + AcquirePoints);
 			
 					// Acquires repeatedly until the seventh measurement result reaches the
 					// required count, or until the retry limits are hit.
-					while(Data1 <RepeatCount && !done)
+					while(runningCount <RepeatCount && !done)
 					{
 						theIO.Output(":DIG");
 						// Gives the acquisition and measurement a second to settle before the
@@ -110,17 +110,17 @@ namespace Agilent.Velmevio.Apps.SATA2
 
 						response = MyUtils.ReturnQuery(":MEAS:RES?", theIO);
 					
-						string[] final = response.Split(',');
+						string[] fields = response.Split(',');
 
-						Data2 = Data1;
+						lastRunningCount = runningCount;
 						// Field index 6 of the comma-separated result list is used as the running
 						// count; a shorter reply throws here.
-						Data1 = Convert.ToDouble(final[6], CultureInfo.InvariantCulture);
+						runningCount = Convert.ToDouble(fields[6], CultureInfo.InvariantCulture);
 
 						// Missed strobe, need to recapture
-						if(Data1 == 9.99999E+37)
+						if(runningCount == 9.99999E+37)
 						{
-							Data1 = 0;
+							runningCount = 0;
 							count ++;
 							// More than ten consecutive missing readings fail the step.
 							if(count >10)
@@ -129,7 +129,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 								throw new Exception("Scope failed to acquire required waveform !");
 							}
 						}
-						else if(Data2 <Data1)
+						else if(lastRunningCount <runningCount)
 						{
 							count = 0;
 							// A rising count resets the failure counter and holds lp near one, so
