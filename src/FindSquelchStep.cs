@@ -44,9 +44,9 @@ namespace Agilent.Velmevio.Apps.SATA2
 
         public override bool ImplementPerformStep()
         {
-            float stepUp = 0;
-            float stepDown = 0;
-            float amplFound = 100;
+            float bracketHigh = 0;
+            float bracketLow = 0;
+            float bracketWidth = 100;
             
             float measuredRange = 0;
             bool foundDifferent = false;
@@ -70,7 +70,7 @@ namespace Agilent.Velmevio.Apps.SATA2
                 string amplitude = siclPulseGen.Query(":SOUR:VOLT1:AMPL?");
                 amplitude = amplitude.Trim(new char[] { '\0' }).Trim(new char[] { '\n' });
                 float myAmplitude = Convert.ToSingle(amplitude, CultureInfo.InvariantCulture);
-                stepUp = myAmplitude;
+                bracketHigh = myAmplitude;
 
                 scope.Output(":MEAS:DEF TOPBASE, STANdard, FUNC4");
                 scope.Output(":MEAS:VPP FUNC4");
@@ -98,8 +98,8 @@ namespace Agilent.Velmevio.Apps.SATA2
                     {
                         // The bracket spans from the failing amplitude to 20 mV above it. For
                         // example, failing at 0.15 V gives a bracket of 0.15 to 0.17 V.
-                        stepUp = myAmplitude + 0.02F;
-                        stepDown = myAmplitude;
+                        bracketHigh = myAmplitude + 0.02F;
+                        bracketLow = myAmplitude;
                         foundDifferent = true;
                     }
                 }
@@ -110,7 +110,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 
                 // Bisection until the bracket is narrower than 1 mV; from a 20 mV bracket that
                 // takes about five halvings.
-                while (amplFound >= 0.001F)
+                while (bracketWidth >= 0.001F)
                 {
                     // Both generator outputs are set to the same amplitude, with a 200 ms wait
                     // after each, so the pair is driven together before the scope captures.
@@ -128,15 +128,15 @@ namespace Agilent.Velmevio.Apps.SATA2
                    
                     if (measuredRange >= 0.350F)
                     {
-                        stepUp = myAmplitude;
-                        amplFound = stepUp - stepDown;
-                        myAmplitude = stepDown + ((stepUp - stepDown) / 2);
+                        bracketHigh = myAmplitude;
+                        bracketWidth = bracketHigh - bracketLow;
+                        myAmplitude = bracketLow + ((bracketHigh - bracketLow) / 2);
                     }
                     else
                     {
-                        stepDown = myAmplitude;
-                        amplFound = stepUp - stepDown;
-                        myAmplitude = stepDown + ((stepUp - stepDown) / 2);
+                        bracketLow = myAmplitude;
+                        bracketWidth = bracketHigh - bracketLow;
+                        myAmplitude = bracketLow + ((bracketHigh - bracketLow) / 2);
                     }
                 }
 
