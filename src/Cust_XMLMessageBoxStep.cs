@@ -48,14 +48,14 @@ namespace Agilent.Velmevio.Apps.SATA2
 					else if (cfgVar.GetVariable("VthreshDebugResponsetoInconsistent") == "Enable")
 					{
 						// either PulsegenCalibrationStatus or DebugCalibrationAndInterpolationStatus exist
-						bool valA = cfgVar.VariableExists("PulsegenCalibrationStatus");
-						bool valB = cfgVar.VariableExists("DebugCalibrationAndInterpolationStatus");
+						bool pulsegenStatusExists = cfgVar.VariableExists("PulsegenCalibrationStatus");
+						bool debugStatusExists = cfgVar.VariableExists("DebugCalibrationAndInterpolationStatus");
 
-						if(valA == true)	// if PulsegenCalibrationStatus exists
+						if(pulsegenStatusExists == true)	// if PulsegenCalibrationStatus exists
 						{
 							// In debug mode both calibration status variables must exist, or the
 							// test is cancelled.
-							if(valB == true)	// if DebugCalibrationAndInterpolationStatus exists
+							if(debugStatusExists == true)	// if DebugCalibrationAndInterpolationStatus exists
 							{
 								// variable null exist if user cancelled the calibration process
 								if(cfgVar.GetVariable("PulsegenCalibrationStatus") == "null")
