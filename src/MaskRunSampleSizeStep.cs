@@ -33,12 +33,9 @@ namespace Agilent.Velmevio.Apps.SATA2
 			double lastWF=0;
 			double curWF = 0;
 			string WorkingDir="";
-			string WorkingDirTemp="";
 
 			WorkingDir = Settings.GetInstance().ReportDir;
 
-
-			WorkingDirTemp=WorkingDir;
 
 			Sicl MyIO = FW.IO.Scope;
 			try
@@ -67,13 +64,13 @@ namespace Agilent.Velmevio.Apps.SATA2
 					{
 						// Saves the scope setup so a retry can restore it before acquisition
 						// starts again.
-						MyIO.Output(":DISK:STORE SETUP,\""+WorkingDirTemp+"\\satatemp.set\"");
+						MyIO.Output(":DISK:STORE SETUP,\""+WorkingDir+"\\satatemp.set\"");
 						DialogResult actionResult = UserMsg.Ask("There was a timeout during the acquisition cycle for the selected sample " +
 							"size / trigger pattern. Please verify required test pattern is available before retry.",
 							"", MessageBoxButtons.RetryCancel, MessageBoxDefaultButton.Button1);
 						if (actionResult == DialogResult.Cancel)
 						{
-							string deleteFile=WorkingDirTemp+"\\satatemp.set";
+							string deleteFile=WorkingDir+"\\satatemp.set";
 							System.IO.File.Delete(deleteFile);
 							cancelTest=true;
 							Test.CancelTest();
@@ -83,8 +80,8 @@ namespace Agilent.Velmevio.Apps.SATA2
 							// Four retries reload the setup; the fifth retry cancels the test.
 							if ((++retry) < 5)
 							{
-								MyIO.Output(":DISK:LOAD \""+WorkingDirTemp+"\\satatemp.set\"");
-								string deleteFile2=WorkingDirTemp+"\\satatemp.set";
+								MyIO.Output(":DISK:LOAD \""+WorkingDir+"\\satatemp.set\"");
+								string deleteFile2=WorkingDir+"\\satatemp.set";
 								System.IO.File.Delete(deleteFile2);
 								attempt = 0;
 							}
@@ -95,7 +92,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 									"Please verify the setup and the required test pattern is available before retry.", 
 									UserMsg.EMsgType.Exclamation);
 								cancelTest=true;
-								string deleteFile3=WorkingDirTemp+"\\satatemp.set";
+								string deleteFile3=WorkingDir+"\\satatemp.set";
 								System.IO.File.Delete(deleteFile3);
 								Test.CancelTest();
 							}
