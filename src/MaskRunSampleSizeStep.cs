@@ -70,8 +70,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 							"", MessageBoxButtons.RetryCancel, MessageBoxDefaultButton.Button1);
 						if (actionResult == DialogResult.Cancel)
 						{
-							string deleteFile=WorkingDir+"\\satatemp.set";
-							System.IO.File.Delete(deleteFile);
+							System.IO.File.Delete(WorkingDir+"\\satatemp.set");
 							cancelTest=true;
 							Test.CancelTest();
 						}
@@ -81,8 +80,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 							if ((++retry) < 5)
 							{
 								MyIO.Output(":DISK:LOAD \""+WorkingDir+"\\satatemp.set\"");
-								string deleteFile2=WorkingDir+"\\satatemp.set";
-								System.IO.File.Delete(deleteFile2);
+								System.IO.File.Delete(WorkingDir+"\\satatemp.set");
 								attempt = 0;
 							}
 								//To cancel the current test and proceed to the next one to be run after currect test.
@@ -92,8 +90,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 									"Please verify the setup and the required test pattern is available before retry.", 
 									UserMsg.EMsgType.Exclamation);
 								cancelTest=true;
-								string deleteFile3=WorkingDir+"\\satatemp.set";
-								System.IO.File.Delete(deleteFile3);
+								System.IO.File.Delete(WorkingDir+"\\satatemp.set");
 								Test.CancelTest();
 							}
 						}
