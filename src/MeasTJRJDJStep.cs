@@ -74,13 +74,13 @@ namespace Agilent.Velmevio.Apps.SATA2
                     throw (new Exception("timeout issuing query: " + query));
                 }
 
-                string message1 = message.Trim(new char[] { '\0' });
-                int num1 = message1.IndexOf("TJ(1E-12)");
-                string message2 = message1.Substring(num1);
+                string trimmedMessage = message.Trim(new char[] { '\0' });
+                int tjIndex = trimmedMessage.IndexOf("TJ(1E-12)");
+                string tjMessage = trimmedMessage.Substring(tjIndex);
 
                 // The reply is treated as a comma list in which field 1 is total jitter and field
                 // 7 is deterministic jitter, so at least eight fields are needed.
-                string[] messageSplit = message1.Split(new char[] { ',' });
+                string[] messageSplit = trimmedMessage.Split(new char[] { ',' });
 
                 // Any parse or index failure lands in the catch, leaves the result false and skips
                 // setting both variables.
