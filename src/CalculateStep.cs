@@ -45,17 +45,17 @@ namespace Agilent.Velmevio.Apps.SATA2
 				// Sample-size check: 1537 is about (1.96/0.05)^2, so this needs enough samples for
 				// a 95% interval within 5% of the mean. Example: a 10% ratio of deviation to mean
 				// needs at least 16 samples.
-				if((1537*System.Math.Pow(System.Convert.ToDouble(StandardDeviation)/System.Convert.ToDouble(Mean),2))<=System.Convert.ToDouble(SampleSize))
+				if((1537*System.Math.Pow(StandardDeviation/Mean,2))<=System.Convert.ToDouble(SampleSize))
 				{
 					if((ResultLocation=="UH")||(ResultLocation=="UM") || (ResultLocation=="VdiffTx_A"))
 					{
 						// Upper-limit locations take the lower 95% confidence bound of the mean.
-						Result= System.Convert.ToDouble(Mean)-1.96*System.Convert.ToDouble(StandardDeviation)/(System.Math.Sqrt(System.Convert.ToDouble(SampleSize)));
+						Result= Mean-1.96*StandardDeviation/(System.Math.Sqrt(System.Convert.ToDouble(SampleSize)));
 					}
 					else if((ResultLocation=="LH")||(ResultLocation=="LM")||(ResultLocation=="VdiffTx_B"))
 					{
 						// Lower-limit locations take the upper 95% confidence bound of the mean.
-						Result= System.Convert.ToDouble(Mean)+1.96*System.Convert.ToDouble(StandardDeviation)/(System.Math.Sqrt(System.Convert.ToDouble(SampleSize)));
+						Result= Mean+1.96*StandardDeviation/(System.Math.Sqrt(System.Convert.ToDouble(SampleSize)));
 					}
 					// A location name not in either list still passes, with Result left at 0.
 					Status = "Passed";
