@@ -77,9 +77,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 				// Runs even on error, so the result location always gets a value (0 when the
 				// sample size check fails).
 				Eval.SetVar(ResultLocation,Result);
-				Config CFG = Config.GetInstance();
-
-				CFG.SetVariable("CalulationStepStatus",Status);
+				Config.GetInstance().SetVariable("CalulationStepStatus",Status);
 				
 			}
 			return base.ImplementPerformStep();
