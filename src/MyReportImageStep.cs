@@ -48,14 +48,14 @@ namespace Agilent.Velmevio.Apps.SATA2
 			// FireNewResult; this step itself always returns true.
 			ComplianceStep	step	=	new	ComplianceStep	();
 			step.Test								=	mTest;
-			(step as TestStepLib.Steps.ComplianceStep).NeedImage	=	true;
-			(step as TestStepLib.Steps.ComplianceStep).code = true;
-			(step as TestStepLib.Steps.ComplianceStep).SummaryReference = true;
-			(step as TestStepLib.Steps.ComplianceStep).Imagefile = imageFile;
-			(step as TestStepLib.Steps.ComplianceStep).ActualDescriptor = strActualDesc;
-			(step as TestStepLib.Steps.ComplianceStep).ActualText = actual;
-			(step as TestStepLib.Steps.ComplianceStep).ImageCaption		=imagecaption;
-			(step as TestStepLib.Steps.ComplianceStep).ReportImageDescription	=	imageDesc;
+			step.NeedImage	=	true;
+			step.code = true;
+			step.SummaryReference = true;
+			step.Imagefile = imageFile;
+			step.ActualDescriptor = strActualDesc;
+			step.ActualText = actual;
+			step.ImageCaption		=imagecaption;
+			step.ReportImageDescription	=	imageDesc;
 			FireNewResult	(	step,	new	ReportResultArgs	(	mTest,	step,	true	));
 			return	true;
 		}
