@@ -22,9 +22,9 @@ namespace Agilent.Velmevio.Apps.SATA2
 		public override bool ImplementPerformStep()
 		{
 			// substitute vars
-			string soccurrence			= Eval.SubstituteVars(singletest);
+			string sSingleTestOnly			= Eval.SubstituteVars(singletest);
 			// The string must parse as a boolean, or Convert throws. The default is "false".
-			Test.CancelTest(Convert.ToBoolean(soccurrence));
+			Test.CancelTest(Convert.ToBoolean(sSingleTestOnly));
 
 			return base.ImplementPerformStep();
 		}
