@@ -621,7 +621,7 @@ namespace Agilent.Velmevio.Apps.SATA2
 			if(this.firstSNPulseWidth < this.minAlignTime)
 			{ 
 
-                throw new OOBInconsistencyException("Inconsistency detected at Speed Negotiation pulse number " + (this.SNNumber) + ". Detected Speed Negotiation Boundary Width is " + String.Format(Globals.Format000point00us, firstSNPulseWidth) + "s", SNNumber, "Speed Negotiation", firstSNPulseWidth);
+                throw new OOBInconsistencyException("Inconsistency detected at Speed Negotiation pulse number " + (this.SNNumber) + ". Detected Speed Negotiation Boundary Width is " + String.Format(Globals.Format00point0us, firstSNPulseWidth) + "s", SNNumber, "Speed Negotiation", firstSNPulseWidth);
 			}
 
 			return true;			

@@ -15,10 +15,7 @@ namespace Agilent.Velmevio.Apps.SATA2
     
 		
 		public static string Format000point00ns = "{0:000.00e+00}";
-		/// <summary>
-		/// Despite its name this is a one-decimal exponent format, e.g. 12.3e-06.
-		/// </summary>
-		public static string Format000point00us = "{0:00.0e+00}";		
+		public static string Format00point0us = "{0:00.0e+00}";		
 		
 		
 		//Static variable for storing the pulsegen Calibration table
