@@ -136,13 +136,22 @@ namespace SATA2.Tests
 							return;
 						mAnswered.Add(form);
 						Shown.Add(form is UserMsgForm ? ((UserMsgForm)form).MessageText : form.Text);
-						form.Invoke((MethodInvoker)delegate
+						MethodInvoker answer = delegate
 						{
 							if (button == Return)
 								PressReturn(form);
 							else
 								Click(form, button);
-						});
+						};
+						form.Invoke(answer);
+						// A click that lands before the dialog's modal loop has started can be lost: every answer
+						// closes its window, so one still open a second later is answered again.
+						for (int wait = 1; form.Visible && !mStop; wait++)
+						{
+							Thread.Sleep(50);
+							if (wait % 20 == 0 && form.Visible)
+								try { form.Invoke(answer); } catch (InvalidOperationException) { }
+						}
 					}
 				});
 				mThread.IsBackground = true;
